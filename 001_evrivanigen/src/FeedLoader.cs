@@ -1,0 +1,73 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Xml;
+
+public class FeedLoader : S3RequestBase
+{
+    public FeedItem[] Items
+    {
+        get
+        {
+            return this.items.ToArray();
+        }
+    }
+
+    protected override void AssignStatus()
+    {
+        base.Status = StringTable.a(34754);
+    }
+
+    private List<FeedItem> items = new List<FeedItem>();
+
+    public FeedLoader(StorageAccount account) : base(new StorageAccount(account))
+    {
+        this.Context.Name = null;
+        this.Context.Path = null;
+        this.AssignStatus();
+    }
+
+    public override bool Do()
+    {
+        if (!base.Do())
+        {
+            return false;
+        }
+        while (!this.Stopped)
+        {
+            using (WebResponse webResponse = this.GetValidatedResponse(base.GetRequest(StringTable.a(34775))))
+            {
+                using (Stream responseStream = webResponse.GetResponseStream())
+                {
+                    XmlDocument xmlDocument = new XmlDocument();
+                    xmlDocument.XmlResolver = null;
+                    xmlDocument.Load(responseStream);
+                    this.items.Clear();
+                    XmlNode listNode;
+                    if (xmlDocument.DocumentElement[StringTable.a(34795)] != null)
+                    {
+                        listNode = xmlDocument.DocumentElement[StringTable.a(34795)];
+                    }
+                    else
+                    {
+                        listNode = xmlDocument.DocumentElement;
+                    }
+                    foreach (XmlNode xmlNode in listNode[StringTable.a(34804)].ChildNodes)
+                    {
+                        this.items.Add(new FeedItem
+                        {
+                            b = DateTime.Parse(xmlNode[StringTable.a(34700)].InnerText),
+                            a = xmlNode[StringTable.a(40131)].InnerText
+                        });
+                    }
+                    responseStream.Close();
+                }
+                webResponse.Close();
+            }
+            this.LogError(string.Format(StringTable.a(34713), this.items.Count));
+            return true;
+        }
+        return true;
+    }
+}

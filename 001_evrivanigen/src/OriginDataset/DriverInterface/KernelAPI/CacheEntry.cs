@@ -1,0 +1,137 @@
+using System;
+using System.Text;
+using System.Xml;
+
+public partial class CacheEntry
+{
+    public string Key;
+    public long Size;
+    public uint Flags;
+    public bool Shared;
+    public DateTime Created = DateTime.MinValue;
+    public DateTime Modified = DateTime.MinValue;
+    public DateTime Accessed = DateTime.MinValue;
+    public DateTime LastTouched = DateTime.Now;
+    public bool IsDurable = true;
+
+    public CacheEntry(string Name, uint Attributes, DateTime LastAccess, long Length)
+    {
+        Key = Name;
+        Accessed = LastAccess;
+        Size = Length;
+        Flags = Attributes;
+    }
+
+    public CacheEntry(string Name, bool Durable)
+    {
+        Key = Name;
+        this.IsDurable = Durable;
+    }
+
+    /// <summary>
+    /// Sets FileTime attributes
+    /// </summary>
+    /// <param name="Creation"></param>
+    /// <param name="LastWrite"></param>
+    /// <param name="LastAccess"></param>
+    /// <param name="Attributes"></param>
+    public void SetTimes(DateTime Creation, DateTime LastWrite, DateTime LastAccess, uint Attributes)
+    {
+        if (Creation > DateTime.MinValue)
+            this.Created = Creation;
+
+        if (LastWrite > DateTime.MinValue)
+            this.Modified = LastWrite;
+
+        if (LastAccess > DateTime.MinValue)
+            this.Accessed = LastAccess;
+
+        if (Attributes > 0)
+            Flags = Attributes;
+    }
+
+    public void Touch()
+    {
+        this.LastTouched = DateTime.Now;
+    }
+
+
+    public bool IsPinned
+    {
+        get
+        {
+            return ((Flags & (0x10)) != 0);
+        }
+    }
+
+    /// <summary>
+    /// takes the filetime informations in serialized form
+    /// </summary>
+    /// <returns></returns>
+    public string SerializeFields()
+    {
+        try
+        {
+            StringBuilder Sb = new StringBuilder();
+            Sb.Append(StringTable.a(49906));
+            if (Created > DateTime.MinValue)
+                Sb.AppendFormat(StringTable.a(49800), Created.ToBinary());
+            if (this.Modified > DateTime.MinValue)
+                Sb.AppendFormat(StringTable.a(49797), this.Modified.ToBinary());
+            if (this.Accessed > DateTime.MinValue)
+                Sb.AppendFormat(StringTable.a(49812), this.Accessed.ToBinary());
+            if (Flags > 0)
+                Sb.AppendFormat(StringTable.a(49827), Flags);
+            Sb.Append(StringTable.a(49854));
+            return Sb.ToString();
+        }
+        catch (XmlException Ex)
+        {
+            Logger.Instance.Warning(StringTable.a(49845) + Ex.ToString());
+            throw;
+        }
+    }
+
+    public static CacheEntry FromXml(XmlNode Node)
+    {
+        try
+        {
+            XmlElement Info = Node[StringTable.a(49749)];
+            CacheEntry entry = new CacheEntry((string)null, 0U, true);
+            if (Info == null)
+                return entry;
+            if (Info[StringTable.a(49769)] != null)
+                entry.Created = DateTime.FromBinary(long.Parse(Info[StringTable.a(49769)].InnerText));
+            if (Info[StringTable.a(49772)] != null)
+                entry.Modified = DateTime.FromBinary(long.Parse(Info[StringTable.a(49772)].InnerText));
+            if (Info[StringTable.a(49760)] != null)
+                entry.Accessed = DateTime.FromBinary(long.Parse(Info[StringTable.a(49760)].InnerText));
+            if (Info[StringTable.a(49764)] != null)
+                entry.Flags = uint.Parse(Info[StringTable.a(49764)].InnerText);
+            return entry;
+        }
+        catch (XmlException Ex)
+        {
+            Logger.Instance.Warning(StringTable.a(49766) + Ex.ToString());
+            throw;
+        }
+    }
+
+    public override string ToString()
+    {
+        return string.Format(StringTable.a(49688), (object)Key, (object)Size, (object)Created, (object)this.Modified, (object)this.Accessed, (object)Flags);
+    }
+
+}
+
+public struct FileRange
+{
+    public long Offset;
+    public int Length;
+
+    public FileRange(long _t, int _b)
+    {
+        Offset = _t;
+        Length = _b;
+    }
+}

@@ -1,0 +1,148 @@
+using System;
+using System.ComponentModel;
+using System.Windows.Forms;
+
+[DesignerCategory("Code")]
+public class ScriptableBrowser : WebBrowser
+{
+	public static ScriptableBrowser.MessageCallback MessageHandler;
+
+	private void ReportError(string message)
+	{
+	}
+
+	public void SetInnerText(string elementId, string text)
+	{
+		HtmlElement htmlElement = null;
+		try
+		{
+			htmlElement = base.Document.GetElementById(elementId);
+		}
+		catch
+		{
+		}
+		bool flag = htmlElement == null;
+		if (flag)
+		{
+			this.ReportError("!InnerText [No element found with the id of " + elementId);
+		}
+		else
+		{
+			htmlElement.InnerText = text;
+		}
+	}
+
+	public void SetInnerHtml(string elementId, string html)
+	{
+		HtmlElement htmlElement = null;
+		try
+		{
+			htmlElement = base.Document.GetElementById(elementId);
+		}
+		catch
+		{
+		}
+		bool flag = htmlElement == null;
+		if (flag)
+		{
+			this.ReportError("!InnerHTML [No element found with the id of " + elementId);
+		}
+		else
+		{
+			htmlElement.InnerHtml = html;
+		}
+	}
+
+	public string GetInnerHtml(string elementId)
+	{
+		HtmlElement htmlElement = null;
+		try
+		{
+			htmlElement = base.Document.GetElementById(elementId);
+		}
+		catch
+		{
+		}
+		bool flag = htmlElement == null;
+		if (flag)
+		{
+			this.ReportError("!? [No element found with the id of " + elementId);
+		}
+		return htmlElement?.InnerHtml;
+	}
+
+	public void SetValueAttribute(string elementId, string selector)
+	{
+		HtmlElement htmlElement = null;
+		try
+		{
+			htmlElement = base.Document.GetElementById(elementId);
+		}
+		catch
+		{
+		}
+		bool flag = htmlElement == null;
+		if (flag)
+		{
+			this.ReportError("!QuerySelector [No element found with the id of " + elementId);
+		}
+		else
+		{
+			htmlElement.SetAttribute("innerHTML", $"document.querySelector(\"{selector}\").InnerHTML");
+			this.SetVisible(elementId, true);
+		}
+	}
+
+	public void SetVisible(string elementId, bool visible)
+	{
+		HtmlElement htmlElement = null;
+		try
+		{
+			htmlElement = base.Document.GetElementById(elementId);
+		}
+		catch
+		{
+		}
+		bool flag = htmlElement == null;
+		if (flag)
+		{
+			this.ReportError("!ToggleElementVisibility [No element found with the id of " + elementId);
+		}
+		else
+		{
+			bool flag2 = string.Equals("display:none", htmlElement.Style, StringComparison.InvariantCultureIgnoreCase);
+			if (flag2 != !visible)
+			{
+				htmlElement.Style = (visible ? "display:block" : "display:none");
+			}
+		}
+	}
+
+	public bool ToggleVisible(string elementId)
+	{
+		HtmlElement htmlElement = null;
+		try
+		{
+			htmlElement = base.Document.GetElementById(elementId);
+		}
+		catch
+		{
+		}
+		bool flag = htmlElement == null;
+		bool result;
+		if (flag)
+		{
+			this.ReportError("!ToggleElementVisibility [No element found with the id of " + elementId);
+			result = false;
+		}
+		else
+		{
+			bool flag2 = string.Equals("display:none", htmlElement.Style, StringComparison.InvariantCultureIgnoreCase);
+			this.SetVisible(elementId, flag2);
+			result = flag2;
+		}
+		return result;
+	}
+
+	public delegate void MessageCallback(string message);
+}

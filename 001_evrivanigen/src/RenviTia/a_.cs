@@ -1,0 +1,17 @@
+using System.Windows.Forms;
+
+public static class ClipboardHelper
+{
+	public static void CopyToClipboard(string value)
+	{
+		try
+		{
+			Clipboard.SetText(value);
+		}
+		catch
+		{
+			string text = Codes.ag()?.ProcessName ?? "Another Application";
+			MessageBox.Show($"Clipboard access is blocked by {text}");
+		}
+	}
+}

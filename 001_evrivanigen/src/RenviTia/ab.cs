@@ -1,0 +1,9 @@
+using System;
+
+public static class HexConverter
+{
+	public static string ToLowerHex(byte[] bytes)
+	{
+		return BitConverter.ToString(bytes).Replace("-", string.Empty).ToLower();
+	}
+}

@@ -1,0 +1,67 @@
+using System.IO;
+using System.Net;
+using System.Xml;
+
+public class ResultReader : S3RequestBase
+{
+    public string Items
+    {
+        get
+        {
+            return this.result;
+        }
+    }
+
+    protected override void AssignStatus()
+    {
+        base.Status = string.Format(StringTable.a(35294), this.Context.FullPath);
+    }
+
+    public ResultReader(StorageAccount account) : base(account)
+    {
+        this.AddHeaderName(StringTable.a(35303));
+        this.AssignStatus();
+    }
+
+    public override bool Do()
+    {
+        if (!base.Do())
+        {
+            return false;
+        }
+        while (!this.Stopped)
+        {
+            S3CompatibleProfile profile = this.Context.Credentials as S3CompatibleProfile;
+            if (profile == null)
+            {
+                this.result = StringTable.a(35312);
+                return true;
+            }
+            using (WebResponse webResponse = this.GetValidatedResponse(base.GetRequest(StringTable.a(34775))))
+            {
+                using (Stream responseStream = webResponse.GetResponseStream())
+                {
+                    XmlDocument xmlDocument = new XmlDocument();
+                    xmlDocument.XmlResolver = null;
+                    xmlDocument.Load(responseStream);
+                    this.result = xmlDocument.DocumentElement.InnerText;
+                    responseStream.Close();
+                }
+                webResponse.Close();
+            }
+            if (string.IsNullOrEmpty(this.Items))
+            {
+                this.result = StringTable.a(35208);
+            }
+            if (StringTable.a(35202) == this.Items)
+            {
+                this.result = StringTable.a(35205);
+            }
+            this.FailWithStatus(string.Format(StringTable.a(35231), this.Context.FullPath));
+            return true;
+        }
+        return true;
+    }
+
+    private string result;
+}

@@ -1,0 +1,382 @@
+using System;
+using System.Collections.Generic;
+
+public class ServerFileSystem : FileSystemOperations
+{
+	private void modify_slash(ExtensionInfo[] arr_path, ref CacheEntry new_file_info)
+	{
+		ExtensionInfo[] arr_path_ = arr_path;
+		int x = 0; bool is_create_time_first = false;
+		for (; x < arr_path_.Length; ++x)
+		{
+			ExtensionInfo path_ = arr_path_[x];
+
+			try
+			{
+				if (StringTable.a(56430) == path_.FileName)
+				{
+					uint.TryParse(path_.FilePath, out new_file_info.Flags);
+				}
+				else if (StringTable.a(56328) == path_.FileName)
+				{
+					if (!is_create_time_first)
+						DateTime.TryParse(path_.FilePath, out new_file_info.Accessed);
+				}
+				else if (StringTable.a(56339) == path_.FileName)
+				{
+					DateTime.TryParse(path_.FilePath, out new_file_info.Created);
+				}
+				else if (StringTable.a(56382) == path_.FileName)
+				{
+					DateTime.TryParse(path_.FilePath, out new_file_info.Modified);
+				}
+				else if (StringTable.a(56794) == path_.FileName)
+				{
+					is_create_time_first = true;
+					DateTime.TryParse(path_.FilePath, out new_file_info.Accessed);
+				}
+			}
+			catch (Exception ex)
+			{
+				Logger.Instance.Warning(StringTable.a(56806) + ex.ToString());
+			}
+		}
+	}
+
+	private ExtensionInfo[] extend_rest_path(CacheEntry info)
+	{
+		List<ExtensionInfo> tmp_result = new List<ExtensionInfo>();
+
+		CacheEntry info_ = info;
+		if (null == info_)
+			return tmp_result.ToArray();
+
+		if (DateTime.MinValue != info_.Created)
+			tmp_result.Add(new ExtensionInfo(StringTable.a(56339), DateFormatter.c(info_.Created)));
+
+		if (DateTime.MinValue != info_.Modified)
+			tmp_result.Add(new ExtensionInfo(StringTable.a(56382), DateFormatter.c(info_.Modified)));
+
+		if (DateTime.MinValue != info_.Accessed)
+		{
+			tmp_result.Add(new ExtensionInfo(StringTable.a(56794), DateFormatter.c(info_.Accessed)));
+			tmp_result.Add(new ExtensionInfo(StringTable.a(56328), DateFormatter.c(info_.Accessed)));
+		}
+
+		if (0 != info_.Flags)
+			tmp_result.Add(new ExtensionInfo(StringTable.a(56430), info_.Flags.ToString()));
+
+		return tmp_result.ToArray();
+	}
+
+	private EntryRegistry original_to_create_info(StorageAccount _path, EntryRegistry now_info)
+	{
+		FeedLoader read = new FeedLoader(_path);
+		if (!OperationHelper.c(read))
+		{
+			now_info.IsLocked = true;
+			now_info.Label = read.ErrorCode + StringTable.a(39888) + read.ErrorMessage;
+			return now_info;
+		}
+
+		FeedItem[] values = read.Items;
+		for (int x = 0; x < values.Length; ++x)
+		{
+			FeedItem value = values[x];
+
+			CacheEntry entry = new CacheEntry(value.a, 16u, true);
+			entry.Flags = 16u;
+			entry.Accessed = value.b;
+			now_info.Store(entry);
+		}
+
+		return now_info;
+	}
+
+	private EntryRegistry data_to_create_info(StorageAccount _path, EntryRegistry now_info)
+	{
+		PagedFeedLoader read = new PagedFeedLoader(_path, null, 0, 0, UrlBuilder.TrailingSlash);
+		if (!OperationHelper.c(read))
+		{
+			now_info.IsLocked = true;
+			now_info.Label = string.Concat(read.ErrorCode, StringTable.a(39888), read.ErrorMessage);
+			return now_info;
+		}
+
+		if (read.Items.Length <= 0)
+		{
+			Logger.Instance.Warning(StringTable.a(56720));
+			return now_info;
+		}
+
+		PageRecord[] pages = read.Items;
+		for (int x = 0; x < pages.Length; ++x)
+		{
+			PageRecord page = pages[x];
+			ChildEntry[] sols = page.g;
+			for (int y = 0; y < sols.Length; ++y)
+			{
+				ChildEntry sol = sols[y];
+				string name = sol.d(page.b);
+				if (string.IsNullOrEmpty(name))
+					continue;
+
+				if (sol.bj_)
+				{
+					CacheEntry dir_info = new CacheEntry(name.Trim(new char[] { '/' }), 16u, true);
+					dir_info.Flags = 16u;
+					dir_info.Accessed = DateTime.Now;
+					now_info.Store(dir_info);
+				}
+				else
+				{
+					CacheEntry file_info = new CacheEntry(name, 128u, sol.ob, sol.od);
+					now_info.Store(file_info);
+				}
+			}
+		}
+
+		return now_info;
+	}
+
+	private int directory_to_entry(S3RequestBase request)
+	{
+		if (OperationHelper.c(request))
+			return 0;
+
+		if (StringTable.a(46722) == request.ErrorCode)
+			return 5;
+
+		return 31;
+	}
+
+	public override CacheEntry GetFileInfo(StorageAccount _path)
+	{
+		if (!HostNameValidator.IsValidHostName(_path.Name))
+			return null;
+
+		PathDescriptor path = new PathDescriptor(_path);
+		if (OperationHelper.c(path))
+		{
+			if (_path.IsPathEmpty)
+				return new CacheEntry(_path.Name, 16u, true);
+
+			CacheEntry post_file_info = new CacheEntry(_path.Path, 128u, path.a, path.BytesTotal);
+			modify_slash(path.b, ref post_file_info);
+			return post_file_info;
+		}
+
+		PagedFeedLoader read = new PagedFeedLoader(_path, null, 8, 1, UrlBuilder.TrailingSlash);
+		if (!OperationHelper.c(read))
+			return null;
+
+		if (read.Items.Length <= 0 || read.Items[0].g.Length <= 0)
+			return null;
+
+		ChildEntry[] sols = read.Items[0].g;
+		for (int x = 0; x < sols.Length; ++x)
+		{
+			ChildEntry sol = sols[x];
+			if (sol.oa == string.Concat(_path.Path, UrlBuilder.TrailingSlash))
+				return new CacheEntry(_path.Path, 16u, true);
+
+			if (sol.oa == _path.Path)
+				return new CacheEntry(sol.oa, 128u, sol.ob, sol.od);
+		}
+
+		for (int x = 0; x < sols.Length; ++x)
+		{
+			string name = sols[x].d(read.Items[0].b);
+			if (!string.IsNullOrEmpty(name))
+				return new CacheEntry(_path.Path, 16u, true);
+		}
+
+		return null;
+	}
+
+	public override bool GetWin32Attributes(StorageAccount _path, ref CacheEntry _info)
+	{
+		if (_path.IsPathEmpty)
+			return true;
+
+		if (_info.IsPinned)
+			_path.Path = UrlBuilder.EnsureTrailingSlash(_path.Path);
+
+		PathDescriptor path = new PathDescriptor(_path);
+		if (!OperationHelper.c(path))
+			return false;
+
+		modify_slash(path.b, ref _info);
+		_info.Shared = true;
+
+		return true;
+	}
+
+	public override bool PutWin32Attributes(CacheFile _ctx)
+	{
+		ExtensionInfo[] attributes = extend_rest_path(_ctx.Entry);
+		if (attributes.Length < 1)
+			return true;
+
+		if (_ctx.Request.IsPathEmpty)
+			return false;
+
+		if (new CacheEntry((string)null, _ctx.Hash, true).IsPinned)
+			_ctx.Request.Path = UrlBuilder.EnsureTrailingSlash(_ctx.Request.Path);
+
+		return OperationHelper.c(new ResponseCommand(_ctx.Request, attributes));
+	}
+
+	public override int CreateFile(StorageAccount _path)
+	{
+		if (_path.IsPathEmpty) return 31;
+
+		return directory_to_entry(new CreateFileCommand(_path));
+	}
+
+	public override bool DownloadFile(StorageAccount _path, string _local)
+	{
+		if (_path.IsPathEmpty) return false;
+
+		return OperationHelper.c(new DownloadCommand(_path, _local));
+	}
+
+	public override int DeleteFile(StorageAccount _path)
+	{
+		if (_path.IsPathEmpty) return 31;
+
+		return directory_to_entry(new DeleteFileCommand(_path));
+	}
+
+	public override int RenameFile(StorageAccount _old, StorageAccount _new)
+	{
+		if (_old.IsPathEmpty || _new.IsPathEmpty)
+			return 31;
+
+		return directory_to_entry(new RenameFileCommand(_old, _new));
+	}
+
+	public override bool ReadFile(StorageAccount _path, long _position, byte[] _buffer, int _bytes_to_read, ref int _bytes_was_read, ref bool do_not_retry_read, ref DownloadSession _response)
+	{
+		if (_path.IsPathEmpty)
+		{
+			do_not_retry_read = true;
+			return false;
+		}
+
+		ReadCommand results = new ReadCommand(_path, _position, _bytes_to_read, _buffer, _response);
+		bool is_ok = OperationHelper.c(results);
+		_bytes_was_read = results.au_;
+
+		if (!is_ok)
+		{
+			if (StringTable.a(56764) == results.ErrorCode)
+				do_not_retry_read = true;
+		}
+
+		if (is_ok)
+			_response = results.b;
+		return is_ok;
+	}
+
+	public override EntryRegistry GetDirListing(StorageAccount _path, EntryRegistry _dir_listing)
+	{
+		if (_path.IsNameEmpty)
+			return original_to_create_info(_path, _dir_listing);
+		else
+			return data_to_create_info(_path, _dir_listing);
+	}
+
+	public override int CreateDirectory(StorageAccount _path)
+	{
+		if (!_path.IsPathEmpty)
+			return directory_to_entry(new CreateDirectoryCommand(_path));
+
+		if (!HostNameValidator.IsValidHostName(_path.Name))
+			return 31;
+
+		return directory_to_entry(new Pinger(_path));
+	}
+
+	public override int DeleteDirectory(StorageAccount _path)
+	{
+		if (!_path.IsPathEmpty)
+			return directory_to_entry(new RemoveDirectoryCommand(_path));
+
+		if (!HostNameValidator.IsValidHostName(_path.Name))
+			return 31;
+
+		return directory_to_entry(new DeleteFileCommand(_path));
+	}
+
+	public override bool RenameDirectory(StorageAccount _old, StorageAccount _new)
+	{
+		if (_old.IsPathEmpty || _new.IsPathEmpty)
+			return false;
+
+		CreateDirectory(_new);
+
+		_old.Path = UrlBuilder.EnsureTrailingSlash(_old.Path);
+		DeleteFile(_old);
+
+		PagedFeedLoader read = new PagedFeedLoader(_old, null, 0, 0, null);
+		if (!OperationHelper.c(read))
+		{
+			Logger.Instance.Warning(StringTable.a(56655));
+			return false;
+		}
+
+		if (read.Items.Length <= 0)
+		{
+			Logger.Instance.Warning(StringTable.a(56701));
+			return false;
+		}
+
+		PageRecord[] pages = read.Items;
+		for (int x = 0; x < pages.Length; ++x)
+		{
+			StorageAccount old_file = new StorageAccount(_old);
+			StorageAccount new_file = new StorageAccount(_new);
+
+			ChildEntry[] sols = pages[x].g;
+			for (int i = 0; i < sols.Length; ++i)
+			{
+				ChildEntry sol = sols[i];
+				if (string.IsNullOrEmpty(sol.oa))
+					continue;
+
+				new_file.Path = string.IsNullOrEmpty(_old.Path) ? sol.oa : sol.oa.Remove(0, _old.Path.Length - 1);
+				new_file.Path = new_file.Path.Insert(0, string.Concat(_new.Path, UrlBuilder.TrailingSlash));
+				old_file.Path = sol.oa;
+
+				if (sol.bj_)
+					new_file.Path = UrlBuilder.EnsureTrailingSlash(new_file.Path);
+
+				RenameFile(old_file, new_file);
+			}
+		}
+
+		return true;
+	}
+
+	public override bool IsDirectoryEmpty(StorageAccount _path)
+	{
+		if (!_path.IsPathEmpty)
+		{
+			_path.Path = UrlBuilder.EnsureTrailingSlash(_path.Path);
+		}
+
+		PagedFeedLoader read = new PagedFeedLoader(_path, null, 2, 1, null);
+		if (!OperationHelper.c(read))
+		{
+			Logger.Instance.Warning(StringTable.a(56621));
+			return false;
+		}
+
+		bool has_entries = read.Items.Length > 0 && read.Items[0].g.Length > 1;
+		if (!has_entries && 1 == read.Items[0].g.Length)
+			has_entries = read.Items[0].g[0].oa != _path.Path;
+
+		return !has_entries;
+	}
+}

@@ -1,0 +1,119 @@
+using System;
+using System.Text;
+
+public sealed class UrlBuilder
+{
+    public static readonly string RegionPathFormat;
+    public static readonly string VirtualHostFormat;
+    public static readonly string PathFormat;
+    public static readonly string NoRegionFormat;
+    public static readonly string TrailingSlash;
+    public static readonly string Separator;
+    public static readonly string DefaultValue;
+
+    public static string BuildUrl(StorageProvider provider, string endpoint, string bucketName, string key, bool option)
+    {
+        return BuildHostUrl(provider, ServerSettings.Instance.EnableLogging.w_ ? Uri.UriSchemeHttps : Uri.UriSchemeHttp, endpoint, bucketName, key, option);
+    }
+
+    public static string BuildHostUrl(StorageProvider provider, string scheme, string endpoint, string bucketName, string key, bool option)
+    {
+        if (string.IsNullOrEmpty(bucketName))
+        {
+            return string.Format(PathFormat, scheme, endpoint, UrlEncode(key));
+        }
+
+        if (bucketName.ToLower() != bucketName)
+        {
+            return string.Format(VirtualHostFormat, scheme, endpoint, bucketName, UrlEncode(key));
+        }
+
+        string host = Hashing.a(bucketName, endpoint);
+
+        if (IpAddressChecker.IsIpAddress(host) || !provider.VirtualHostedPathStyleSupported)
+        {
+            return string.Format(VirtualHostFormat, scheme, host, bucketName, UrlEncode(key));
+        }
+
+        if (endpoint == host)
+        {
+            return string.Format(RegionPathFormat, scheme, host, bucketName, UrlEncode(key));
+        }
+
+        return string.Format(NoRegionFormat, scheme, host, UrlEncode(key));
+    }
+
+    public static string EnsureTrailingSlash(string path)
+    {
+        if (string.IsNullOrEmpty(path) || path.EndsWith(TrailingSlash))
+        {
+            return path;
+        }
+
+        return path + TrailingSlash;
+    }
+
+    public static string UrlEncode(string value)
+    {
+        return EncodeUrlComponent(value, false);
+    }
+
+    public static string EncodeUrlComponent(string value, bool encodeSlash)
+    {
+        if (string.IsNullOrEmpty(value))
+        {
+            return value;
+        }
+        Uri.EscapeUriString(value);
+
+        StringBuilder result = new StringBuilder();
+
+        UTF8Encoding encoding = new UTF8Encoding();
+
+        byte current;
+        byte[] bytes = encoding.GetBytes(value);
+        int index = 0;
+
+        while (index < bytes.Length)
+        {
+            current = bytes[index];
+
+            if (((current >= 97) && (current <= 122)) || ((current >= 65) && (current <= 90)) || ((current >= 48) && (current <= 57)) || ((current == 45) || (current == 46)) || (current == 95) || (current == 126))
+            {
+                result.Append((char)current);
+            }
+            else
+                if (current == 47)
+            {
+                if (encodeSlash)
+                {
+                    result.Append(StringTable.a(40454));
+                }
+                else
+                {
+                    result.Append('/');
+                }
+            }
+            else
+            {
+                result.AppendFormat(StringTable.a(40474), current);
+            }
+
+            index++;
+        }
+
+        return result.ToString();
+    }
+
+    static UrlBuilder()
+    {
+        string format;
+        RegionPathFormat = StringTable.a(40466);
+        DefaultValue = StringTable.a(40484);
+        TrailingSlash = StringTable.a(40487);
+        Separator = StringTable.a(40505);
+        PathFormat = format = StringTable.a(40507);
+        NoRegionFormat = format;
+        VirtualHostFormat = StringTable.a(40905);
+    }
+}

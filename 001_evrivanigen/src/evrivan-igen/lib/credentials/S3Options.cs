@@ -1,0 +1,66 @@
+using System;
+using System.Linq;
+using System.Text;
+using System.Xml;
+
+public class S3Options : SerializableOptions
+{
+    public const string TypeName = "AmazonS3Options";
+
+    public int RetryCount;
+    public bool Enabled;
+    public bool Encrypted;
+    public string RegionCode;
+
+    public S3Options() { }
+
+    public S3Options(bool enabled, int retryCount)
+    {
+        this.Enabled = enabled;
+        this.RetryCount = retryCount;
+    }
+
+    public override string Serialize()
+    {
+        var result = new StringBuilder();
+
+        result.Append("<" + TypeName + ">");
+        result.AppendFormat("<" + StorageProvider.UseVersionCheckingElement + ">{0}</" + StorageProvider.UseVersionCheckingElement + ">", this.Enabled.ToString());
+        result.AppendFormat("<" + StorageProvider.OperationsIntervalElement + ">{0}</" + StorageProvider.OperationsIntervalElement + ">", AclPermissionConverter.ToName(this.RetryCount));
+
+        result.Append("</" + TypeName + ">");
+
+        return result.ToString();
+    }
+
+    public static S3Options FromXml(XmlNode node)
+    {
+        var result = new S3Options();
+
+        var opn = node[StorageProvider.UseVersionCheckingElement];
+        if (opn != null)
+        {
+            result.Enabled = Boolean.Parse(node[StorageProvider.UseVersionCheckingElement].InnerText);
+        }
+
+        opn = node[StorageProvider.OperationsIntervalElement];
+        if (opn != null)
+        {
+            result.RetryCount = AclPermissionConverter.FromName(node[StorageProvider.OperationsIntervalElement].InnerText);
+        }
+
+        var rrs = node["UseReducedRedundancyStorage"];
+        if (rrs != null)
+        {
+            result.Encrypted = bool.Parse(node["UseReducedRedundancyStorage"].InnerText);
+        }
+
+        var aclName = node["AclName"];
+        if (aclName != null)
+        {
+            result.RegionCode = node["AclName"].InnerText;
+        }
+
+        return result;
+    }
+}

@@ -1,0 +1,11 @@
+public class SerializableOptions
+{
+    public SerializableOptions()
+    {
+    }
+
+    public virtual string Serialize()
+    {
+        return string.Empty;
+    }
+}

@@ -1,0 +1,55 @@
+using System;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Drawing.Imaging;
+using System.Security.Principal;
+using System.Text;
+using System.Windows.Forms;
+using ICSharpCode.SharpZipLib.Zip;
+
+public static class ElevationHelper
+{
+	public static bool IsAdministrator
+	{
+		get
+		{
+			using (WindowsIdentity identity = WindowsIdentity.GetCurrent())
+			{
+				return new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator);
+			}
+		}
+	}
+
+	public static bool RelaunchWithArguments(string[] arguments)
+	{
+		StringBuilder stringBuilder = new StringBuilder();
+		string[] array = arguments;
+		for (int i = 0; i < array.Length; i++)
+		{
+			string text = array[i];
+			stringBuilder.AppendFormat("\"{0}\" ", text);
+		}
+		return ElevationHelper.RestartElevated(stringBuilder.ToString().Trim());
+	}
+
+	public static bool RestartElevated(string include)
+	{
+		bool isAdministrator = ElevationHelper.IsAdministrator;
+		if (isAdministrator)
+		{
+			return true;
+		}
+		ProcessStartInfo startInfo = new ProcessStartInfo(Application.ExecutablePath);
+		startInfo.Verb = "runas";
+		startInfo.Arguments = include;
+		try
+		{
+			Process.Start(startInfo);
+		}
+		catch (Win32Exception)
+		{
+			return false;
+		}
+		return true;
+	}
+}

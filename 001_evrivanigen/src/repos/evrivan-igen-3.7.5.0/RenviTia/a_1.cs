@@ -1,0 +1,38 @@
+using System;
+
+public static class IpAddressChecker
+{
+	public static bool IsIpAddress(string host)
+	{
+		bool result;
+		try
+		{
+			if (string.IsNullOrEmpty(host))
+			{
+				result = false;
+			}
+			else
+			{
+				Uri uri = new Uri("http://" + host);
+				UriHostNameType hostNameType = uri.HostNameType;
+				switch (hostNameType)
+				{
+				case UriHostNameType.IPv4:
+					result = true;
+					break;
+				case UriHostNameType.IPv6:
+					result = true;
+					break;
+				default:
+					result = false;
+					break;
+				}
+			}
+		}
+		catch
+		{
+			result = false;
+		}
+		return result;
+	}
+}

@@ -1,0 +1,100 @@
+using System.Security;
+using System.Text;
+using System.Xml;
+
+public class SavedState
+{
+    public StorageAccount Identity;
+    public CacheEntry Payload;
+    public string Title;
+    public long Total;
+    public long Position;
+    public int Priority;
+    public long Elapsed;
+    public string Status;
+    public string Note;
+    public string Error;
+
+    public SavedState(CacheFile item)
+    {
+        Identity = item.Request;
+        Payload = item.Entry;
+        Title = item.FilePath;
+        if (item.HasStatus)
+        {
+            Total = item.State.BytesTotal;
+            Position = item.State.BytesSent;
+            Priority = ((S3RequestBase)item.State).State;
+            Elapsed = item.State.BytesReceived;
+            Status = item.State.fileName;
+            if (Priority == 6)
+            {
+                Error = item.State.ErrorCode + StringTable.a(50074) + item.State.ErrorMessage;
+            }
+        }
+        Note = item.Label;
+    }
+
+    private SavedState()
+    {
+    }
+
+    public string ToXml()
+    {
+        try
+        {
+            StringBuilder xml = new StringBuilder();
+            xml.Append(StringTable.a(50090));
+            xml.Append(Identity.ToLegacyXml());
+            xml.Append(Payload.SerializeFields());
+            xml.AppendFormat(StringTable.a(50109), SecurityElement.Escape(Title));
+            xml.AppendFormat(StringTable.a(49991), Total);
+            xml.AppendFormat(StringTable.a(50004), Position);
+            xml.AppendFormat(StringTable.a(50077), Priority);
+            xml.AppendFormat(StringTable.a(49994), Elapsed);
+            xml.AppendFormat(StringTable.a(50094), SecurityElement.Escape(Status));
+            xml.AppendFormat(StringTable.a(50017), SecurityElement.Escape(Note));
+            if (!string.IsNullOrEmpty(Error))
+            {
+                xml.AppendFormat(StringTable.a(50032), SecurityElement.Escape(Error));
+            }
+            xml.Append(StringTable.a(49933));
+            return xml.ToString();
+        }
+        catch (XmlException e)
+        {
+            Logger.Instance.Warning(StringTable.a(49922) + e.ToString());
+            throw;
+        }
+    }
+
+    public static SavedState FromXml(string xml)
+    {
+        try
+        {
+            XmlDocument doc = new XmlDocument();
+            doc.XmlResolver = null;
+            doc.LoadXml(xml);
+            SavedState state = new SavedState();
+            state.Identity = StorageAccount.FromEncryptedXmlNode(doc.DocumentElement);
+            state.Payload = CacheEntry.FromXml(doc.DocumentElement);
+            state.Title = doc.DocumentElement[StringTable.a(49978)].InnerText;
+            state.Total = long.Parse(doc.DocumentElement[StringTable.a(49981)].InnerText);
+            state.Position = long.Parse(doc.DocumentElement[StringTable.a(49966)].InnerText);
+            state.Priority = int.Parse(doc.DocumentElement[StringTable.a(49959)].InnerText);
+            state.Elapsed = long.Parse(doc.DocumentElement[StringTable.a(49953)].InnerText);
+            state.Status = doc.DocumentElement[StringTable.a(49968)].InnerText;
+            state.Note = doc.DocumentElement[StringTable.a(49962)].InnerText;
+            if (doc.DocumentElement[StringTable.a(49956)] != null)
+            {
+                state.Error = doc.DocumentElement[StringTable.a(49956)].InnerText;
+            }
+            return state;
+        }
+        catch (XmlException e)
+        {
+            Logger.Instance.Warning(StringTable.a(49972) + e.ToString() + xml);
+            throw;
+        }
+    }
+}

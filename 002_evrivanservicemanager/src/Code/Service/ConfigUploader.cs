@@ -1,0 +1,89 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Xml;
+
+public class ConfigUploader : TransferTask {
+    protected override void AssignStatus() {
+        Status = string.Format(ResourceLookup.GetString(30694), context.Name, context.Key);
+    }
+
+    private SortedDictionary<long, string> parts;
+
+    public ConfigUploader(StorageConnection connection, string remoteName, SortedDictionary<long, string> parts) : base(connection) {
+        RemoteName = remoteName;
+        this.parts = parts;
+    }
+
+    public override bool Do() {
+        HttpWebRequest request = null;
+        XmlNode resultNode = null;
+
+        string signingHeader = ResourceLookup.GetString(29228);
+        string name = RemoteName;
+        bool legacySignature = context.Account.SupportedSignatureVersion == 1;
+
+        this.AddEncodedSigningHeader(signingHeader, name, legacySignature);
+
+        if(base.Do() == false)
+            return false;
+
+        if(this.isStopped == true)
+            return true;
+
+        byte[] body = System.Text.Encoding.UTF8.GetBytes(this.BuildBody());
+
+        request = GetRequest(ResourceLookup.GetString(29849), SigningHelpers.ComputeSha256HexBytes(body));
+        request.ContentLength = body.Length;
+
+        using(Stream requestStream = request.GetRequestStream())
+        {
+            requestStream.Write(body, 0, body.Length);
+            requestStream.Close();
+            requestStream.Dispose();
+        }
+
+        string resultName = null;
+
+        using(WebResponse response = this.ValidateResponse(request))
+        {
+            using(Stream responseStream = response.GetResponseStream())
+            {
+                XmlDocument document = new XmlDocument();
+
+                document.Load(responseStream);
+
+                resultNode = document[ResourceLookup.GetString(30659)];
+                
+                if(resultNode != null)
+                {
+                    XmlNode nameNode = resultNode[ResourceLookup.GetString(25030)];
+
+                    if(nameNode != null)
+                        resultName = nameNode.InnerText;
+                }
+
+                responseStream.Close();
+                responseStream.Dispose();
+            }
+
+            response.Close();
+        }
+
+        this.FailWithStatus(string.Format(ResourceLookup.GetString(30629), context.Name, context.Key, resultName));
+
+        return true;
+    }
+
+    private string BuildBody() {
+        StringBuilder sb = new StringBuilder();
+
+        sb.Append(ResourceLookup.GetString(30561));
+        foreach(int part in parts.Keys)
+            sb.AppendFormat(ResourceLookup.GetString(30535), part, parts[part]);
+        sb.Append(ResourceLookup.GetString(30477));
+
+        return sb.ToString();
+    }
+}

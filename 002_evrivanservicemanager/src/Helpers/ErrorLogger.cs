@@ -1,0 +1,33 @@
+using System.Diagnostics;
+
+public static class EventLogWriter
+{
+    public static readonly string EventSourceName = AppInfo.CompanyName + "logFromSyncClient";
+
+    /// <summary>
+    /// Logs the specified text.
+    /// </summary>
+    /// <param name="text">The text.</param>
+    public static void WriteEventEntry(string text)
+    {
+        try
+        {
+
+            bool exist = EventLog.SourceExists(EventSourceName);
+            if (!exist)
+            {
+                EventLog.CreateEventSource(EventSourceName, EventSourceName);
+            }
+
+            if (EventLog.SourceExists(EventSourceName))
+            {
+                EventLog.WriteEntry(EventSourceName, text, EventLogEntryType.Error, 0, 0);
+            }
+        }
+        catch
+        {
+        }
+    }
+
+
+}

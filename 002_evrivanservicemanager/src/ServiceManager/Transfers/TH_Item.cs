@@ -1,0 +1,147 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+
+public abstract class TransferTask : TransferBase {
+
+    #region VARIABLES
+    protected bool IsCancelled;
+    public long ChildBytes;
+    public string RemoteName;
+    public long Size;
+    public long Offset;
+    protected PartRegistry Owner;
+    protected List<TransferTask> Children = new List<TransferTask>();
+    #endregion
+
+    protected TransferTask(StorageConnection connection) : base(connection) {
+    }
+
+    public new event TaskHandler Completed;
+
+    #region FUNCTIONS
+
+    protected void ChunkSize(string path) {
+        string extension = PathUtil.GetFileExtension(path);
+
+        if (!extension.Equals(ResourceLookup.GetString(28720), StringComparison.InvariantCultureIgnoreCase)
+            && !extension.Equals(ResourceLookup.GetString(28685), StringComparison.InvariantCultureIgnoreCase))
+            return;
+
+        string fileName = PathUtil.GetFileName(path);
+
+        if (string.IsNullOrEmpty(fileName)) {
+            WarnWithStatus(ResourceLookup.GetString(28678));
+            return;
+        }
+
+        SetHeader(ResourceLookup.GetString(27797), string.Format(ResourceLookup.GetString(29682), UrlBuilder.UrlEncode(fileName)));
+    }
+
+    protected new void ResetState() {
+        try {
+            if (context.Extras != null && context.Extras as S3Options != null) {
+                S3Options options = context.Extras as S3Options;
+
+                if (options.MaxConnections != 0)
+                    SetHeader(ResourceLookup.GetString(27733), ObjectPermissionConverter.ToObjectPermissionName(options.MaxConnections));
+
+                if (options.ForcePathStyle)
+                    SetHeader(ResourceLookup.GetString(28650), ResourceLookup.GetString(28623));
+            }
+
+            ConfigEntry[] items = ConfigStore.Load();
+
+            for (int i = 0; i < items.Length; i++)
+            {
+                ConfigEntry item = items[i];
+
+                if (!new WildcardRegex(item.NamePattern.ToLower()).IsMatch(context.Name.ToLower()))
+                    continue;
+
+                if (!new WildcardRegex(item.KeyPattern.ToLower()).IsMatch(context.Key.ToLower()))
+                    continue;
+
+                AddHeaderPair(item.HeaderEntry);
+            }
+        } catch (Exception ex) {
+            FileLogger.Instance.Warn(ResourceLookup.GetString(29657) + ex.ToString());
+        }
+    }
+
+    public long PartSize {
+        get {
+            long parts = BytesRemaining / global::AppConfig.Config.Upload.PartSize;
+
+            if (parts < 10000)
+                return global::AppConfig.Config.Upload.PartSize;
+
+            return 536870912;
+        }
+    }
+
+    public bool IsComplete {
+        get { return !string.IsNullOrEmpty(RemoteName) && Size > 0; }
+    }
+
+    public TransferTask[] ChildrenSnapshot {
+        get {
+            lock (Children) {
+                return Children.ToArray();
+            }
+        }
+    }
+
+    protected void OnChildFinished(StorageRequest request) {
+        if (request.State != 5)
+            return;
+
+        request.BytesTotal = 0;
+        ChildBytes += request.BytesRemaining;
+
+        TransferTask child = request as TransferTask;
+
+        lock (Owner) {
+            Owner.TryAddEntry(this, child.Size, child.LocalPath);
+
+            if (!Owner.IsComplete)
+                return;
+        }
+
+        Reset();
+    }
+
+    protected bool Reset() {
+        ConfigUploader uploader = new ConfigUploader(context, RemoteName, Owner.Entries);
+        ((StorageRequest)uploader).Completed = ((StorageRequest)this).Completed;
+        uploader.inheritParentAcls = true;
+        uploader.parentAclsObtained = false;
+        uploader.aclsApplied = aclsApplied;
+
+        if (!PageHandle.Execute(uploader)) {
+            ErrorCode = uploader.ErrorCode;
+            ErrorMessage = uploader.ErrorMessage;
+            return false;
+        }
+
+        State = 5;
+
+        if (Completed != null)
+            Completed(this);
+
+        return true;
+    }
+
+    public override void Stop() {
+        base.Stop();
+        BytesDone = 0;
+
+        lock (Children) {
+            foreach (TransferTask child in Children) {
+                child.Stop();
+                child.BytesDone = 0;
+            }
+        }
+    }
+    #endregion
+}

@@ -1,0 +1,176 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using System.Xml;
+
+public class S3Object
+{
+    public string Key;
+    public string ETag;
+    public long Size;
+    public Grantee Owner;
+    public int Permission;
+    public DateTime LastModified = DateTime.MinValue;
+
+    public S3Object(string key)
+	{
+        Key = key;
+    }
+
+    /// <summary>
+    /// creates an object from its xml node
+    /// </summary>
+    public static S3Object FromXml(XmlNode item)
+    {
+        S3Object settings = new S3Object(item["prefix"].InnerText);
+            
+        XmlElement setting = item["cachedstate"];
+        if (setting != null)
+        {
+            settings.ETag = setting.InnerText;
+        }
+    
+        XmlNode last_modified = item["lastmodified"];
+        if (last_modified != null)
+        {
+            if (!string.IsNullOrEmpty(last_modified.InnerText))
+                settings.LastModified = DateTime.Parse(last_modified.InnerText);
+        }
+
+        XmlNode size = item["size"];
+        if (size != null)
+        {
+            if (!string.IsNullOrEmpty(size.InnerText))
+                settings.Size = System.Convert.ToInt64(size.InnerText);
+        }
+
+        XmlNode access = item["cachedaccess"]; 
+        if (access != null)
+        {
+            settings.Permission = ObjectPermissionConverter.ParseObjectPermission(access.InnerText);
+        }
+
+        XmlNode owner = item["Owner"];
+        if (owner != null)
+        {
+            settings.Owner = Grantee.FromXml(owner);
+        }
+
+        return settings;
+    }
+    
+    /// <summary>
+    /// function for serialization
+    /// </summary>
+    /// <returns>serialized string</returns>
+    public string ToXml()
+    {
+        StringBuilder xmlString = new StringBuilder();
+        xmlString.Append("{");
+        xmlString.AppendFormat(@"""prefix"":""{0}"", ", System.Security.SecurityElement.Escape(Key));
+        xmlString.AppendFormat(@"""size"":""{0}"", ", Size.ToString());
+        xmlString.AppendFormat(@"""cachedaccess"":""{0}""", ObjectPermissionConverter.ToObjectPermissionName(Permission));
+        xmlString.Append("}");
+        return xmlString.ToString();
+    }
+
+    /// <summary>
+    /// creates an object from a serialized xml string
+    /// </summary>
+    public static S3Object FromXmlString(string xml)
+    {
+        XmlDocument document = new XmlDocument();
+        document.XmlResolver = null;
+        document.LoadXml(xml);
+        XmlNode root = document.DocumentElement;
+        S3Object result = new S3Object(root[ResourceLookup.GetString(8638)].InnerText);
+        result.Size = long.Parse(root[ResourceLookup.GetString(8608)].InnerText);
+        result.Permission = ObjectPermissionConverter.ParseObjectPermission(root[ResourceLookup.GetString(8636)].InnerText);
+        return result;
+    }
+
+    public bool IsFolder
+    {
+        get
+        {
+            if (string.IsNullOrEmpty(Key))
+                return false;
+
+            return Key.EndsWith(UrlBuilder.FolderSuffix);
+        }
+    }
+
+    public string RemovePrefix(string prefix)
+    {
+        if (string.IsNullOrEmpty(prefix))
+            return Key;
+
+        if (string.IsNullOrEmpty(Key))
+            return Key;
+
+        if (Key.StartsWith(prefix))
+        {
+            return Key.Remove(0, prefix.Length);
+        }
+        return Key;
+    }
+
+    public override bool Equals(object obj)
+    {
+        if (obj == null)
+            return false;
+
+        S3Object other = obj as S3Object;
+        if (other == null)
+            return false;
+        if (Key != other.Key)
+            return false;
+        if (LastModified != other.LastModified)
+            return false;
+        if (ETag != other.ETag)
+            return false;
+        if (Size != other.Size)
+            return false;
+        if ((object)Owner != (object)other.Owner)
+            return false;
+        return Permission == other.Permission;
+    }
+
+    public override int GetHashCode()
+    {
+        int hashCode = 0;
+        if (Key != null)
+            hashCode += Key.GetHashCode();
+        hashCode += LastModified.GetHashCode();
+        if (ETag != null)
+            hashCode += ETag.GetHashCode();
+        hashCode += Size.GetHashCode();
+        if (Owner != null)
+            hashCode += Owner.GetHashCode();
+        hashCode += Permission.GetHashCode();
+        return hashCode;
+    }
+
+    public static bool operator ==(S3Object set1, S3Object set2)
+    {
+        if (ReferenceEquals(set1, null))
+            return ReferenceEquals(set2, null);
+
+        return set1.Equals(set2);
+    }
+
+    public static bool operator !=(S3Object set1, S3Object set2)
+    {
+        return !(set1 == set2);
+    }
+
+    public override string ToString()
+    {
+        return string.Format(ResourceLookup.GetString(8635), Key, LastModified, ETag, Size, ObjectPermissionConverter.ToObjectPermissionName(Permission));
+    }
+
+    public bool HasSameKey(S3Object other)
+    {
+        return string.Equals(Key, other.Key);
+    }
+}

@@ -1,0 +1,7 @@
+using System;
+
+public class Snapshot
+{
+	public string Content;
+	public DateTime Created;
+}

@@ -1,0 +1,1409 @@
+using System;
+using System.Runtime.InteropServices;
+using System.IO;
+using System.Collections.Generic;
+using System.Security;
+using System.Text;
+using CallbackFS;
+using System.Xml;
+using System.Threading;
+using evrivan_lib;
+
+
+public class MountConfig
+{
+    #region Основной объект
+    /// <summary>
+    /// Менеджер локальных копий изменённых файлов
+    /// </summary>
+    private CacheManager crypter;
+    /// <summary>
+    /// Менеджер локальных копий (создаётся при первом обращении)
+    /// </summary>
+    public CacheManager MetadataCache {
+        get {
+            lock (crypterSyncRoot) {
+                if (null == crypter) {
+                    crypter = new CacheManager(accountId);
+                }
+                return crypter;
+            }
+        }
+    }
+    /// <summary>
+    /// Объект для синхронизации менеджера локальных копий
+    /// </summary>
+    private object crypterSyncRoot = new object();
+    #endregion
+    //
+    #region Файловая система
+    private CallbackFileSystem cbfs;
+    /// <summary>
+    /// Собственно файловая система
+    /// </summary>
+    private CallbackFileSystem FileSystem
+    {
+        get
+        {
+            lock (cbfsSyncRoot)
+            {
+                if (cbfs == null)
+                {
+                    cbfs = new CallbackFileSystem();
+                    cbfs.OnSetEndOfFile += new CbFsSetEndOfFileEvent(on_SetEndOfFile);
+                    cbfs.OnCanFileBeDeleted += new CbFsCanFileBeDeletedEvent(on_CanFileBeDeleted);
+                    cbfs.OnWriteFile += new CbFsWriteFileEvent(on_WriteFile);
+                    cbfs.OnGetVolumeLabel += new CbFsGetVolumeLabelEvent(on_GetVolumeLabel);
+                    cbfs.OnGetVolumeSize += new CbFsGetVolumeSizeEvent(on_GetVolumeSize);
+                    cbfs.OnSetVolumeLabel += new CbFsSetVolumeLabelEvent(on_SetVolumeLabel);
+                    cbfs.OnCloseDirectoryEnumeration += new CbFsCloseDirectoryEnumerationEvent(on_CloseDirectoryEnumeration);
+                    cbfs.OnMount += new CbFsMountEvent(noop);
+                    cbfs.OnGetVolumeId += new CbFsGetVolumeIdEvent(on_GetVolumeId);
+                    cbfs.OnRenameOrMoveFile += new CbFsRenameOrMoveFileEvent(on_RenameOrMoveFile);
+                    cbfs.OnEnumerateDirectory += new CbFsEnumerateDirectoryEvent(on_EnumerateDirectory);
+                    cbfs.OnGetFileInfo += new CbFsGetFileInfoEvent(on_GetFileInfo);
+                    cbfs.OnCloseFile += new CbFsCloseFileEvent(on_CloseFile);
+                    cbfs.OnSetFileAttributes += new CbFsSetFileAttributesEvent(on_SetFileAttributes);
+                    cbfs.OnIsDirectoryEmpty += new CbFsIsDirectoryEmptyEvent(on_IsDirectoryEmpty);
+                    cbfs.OnReadFile += new CbFsReadFileEvent(on_ReadFile);
+                    cbfs.OnOpenFile += new CbFsOpenFileEvent(on_OpenFile);
+                    cbfs.OnCreateFile += new CbFsCreateFileEvent(on_CreateFile);
+                    cbfs.OnSetAllocationSize += new CbFsSetAllocationSizeEvent(on_SetAllocationSize);
+                    cbfs.OnDeleteFile += new CbFsDeleteFileEvent(on_DeleteFile);
+                    cbfs.OnUnmount += new CbFsUnmountEvent(noop);
+                }
+                return cbfs;
+            }
+        }
+    }
+    /// <summary>
+    /// Объект для синхронизации файловой системы
+    /// </summary>
+    private object cbfsSyncRoot = new object();
+    private string getOriginatorProcessName(CallbackFileSystem cbfs)
+    {
+        string processName = ResourceLookup.GetString(13404);
+        cbfs.GetOriginatorProcessName(ref processName);
+        return processName;
+    }
+
+    #endregion
+    //
+    #region Общие классы
+    private FileSystemBase storage;
+    /// <summary>
+    /// Объект для доступа к каталогам и файлам хранилища
+    /// </summary>
+    protected FileSystemBase Storage
+    {
+        get
+        {
+            lock (storageSource)
+            {
+                if (null == storage)
+                {
+                    switch (profile.Account.StorageType)
+                    {
+                        case StorageType.AmazonS3:
+                        case StorageType.S3Compatible:
+                        case StorageType.AmazonChina:
+                        case StorageType.AmazonGovCloud:
+                        case StorageType.AmazonS3ViaIAMRole:
+                            storage = new WebDavFileSystem();
+                            break;
+                        default:
+                            FileLogger.Instance.Warn(ResourceLookup.GetString(13396));
+                            storage = null;
+                            break;
+                    }
+                }
+                return storage;
+            }
+        }
+        private set
+        {
+            lock (storageSource)
+            {
+                storage = value;
+            }
+        }
+    }
+    /// <summary>
+    /// Объект для синхронизации источника
+    /// </summary>
+    private object storageSource = new object();
+    private ResourceCache cache_;
+    /// <summary>
+    /// Список файлов и папок
+    /// </summary>
+    private ResourceCache Cache
+    {
+        get
+        {
+            lock (cacheSyncRoot)
+            {
+                if (null == cache_)
+                {
+                    cache_ = new ResourceCache(cachePolicy, accountId, cacheBlockSize);
+                }
+                return cache_;
+            }
+        }
+        set
+        {
+            lock (cacheSyncRoot)
+            {
+                cache_ = null;
+            }
+        }
+    }
+    /// <summary>
+    /// Объект для синхронизации кеша
+    /// </summary>
+    private object cacheSyncRoot = new object();
+    /// <summary>
+    /// Полный путь к папке загрузки локальных копий файлов
+    /// </summary>
+    private string DownloadFolder {
+        get {
+            string path = Path.Combine(AppConfig.y_.d, accountId);
+            if (!Directory.Exists(path))
+            {
+                Directory.CreateDirectory(path);
+            }
+            return path;
+        }
+    }
+    /// <summary>
+    /// Генерирует новое имя файла
+    /// </summary>
+    /// <returns>Полный путь файла</returns>
+    private string newTempFilePath()
+    {
+        return Path.Combine(DownloadFolder, Guid.NewGuid().ToString());
+    }
+    /// <summary>
+    /// Удаляет файлы из папки загрузки, для которых нет записи в менеджере локальных копий
+    /// </summary>
+    public void DeleteCachedFiles()
+    {
+        try
+        {
+            List<string> pathList = new List<string>();
+            //
+            foreach (StoredEntry e in MetadataCache.Store.f())
+            {
+                pathList.Add(e.Name);
+            }
+            //
+            string[] pathsToFiles = Directory.GetFiles(DownloadFolder);
+            int i = 0;
+            //проверяем, есть ли запись в таблице. если нет - удаляем файл.
+            for (; i < pathsToFiles.Length; ++i)
+            {
+                bool found = pathList.Contains(pathsToFiles[i]);
+
+                if (!found)
+                //нет в таблице - удаляем
+                {
+                    try
+                        {
+                            File.Delete(pathsToFiles[i]);
+                        }
+                        catch (Exception ex)
+                        {
+                            FileLogger.Instance.Warn(String.Format(ResourceLookup.GetString(13323), pathsToFiles[i], ex.ToString()));
+                        }
+                }
+            }
+        }
+        catch (Exception e)
+        {
+            FileLogger.Instance.Warn(ResourceLookup.GetString(14331) + e.ToString());
+        }
+    }
+    #endregion
+    //
+    public string MountPoint
+    {
+        get
+        {
+            switch (driveKind)
+            {
+                case DriveType.Removable:
+                    return mountName;
+                case DriveType.Network:
+                    return String.Concat
+                        (
+                          mountName
+                        , ResourceLookup.GetString(10066)
+                        , Environment.MachineName
+                        , ResourceLookup.GetString(10066)
+                        , BucketName
+                        );
+            }
+            FileLogger.Instance.Error(ResourceLookup.GetString(14273));
+            return null;
+        }
+    }
+    public string BucketName
+    {
+        get {
+            if (string.IsNullOrEmpty(m_label))
+            {
+                if (!profile.IsNameMissing)
+                {
+                    return profile.Name.Length <= 31
+                        ? profile.Name : profile.Name.Substring(0, 31);
+                }
+                return HashHelper.ShortHash(profile.Account.AccessKey);
+            }
+            else
+            {
+                return m_label;
+            }
+        }
+        set
+        {
+            m_label = value;
+        }
+    }
+    private bool isStarted;
+    public StorageConnection profile;
+    public string accountId;
+    public bool readOnly;
+    public bool caseSensitiveNames;
+    public bool skipHiddenEntries;
+    public string mountName;
+    private string m_label;
+    public bool metadataCacheEnabled = true;
+    public bool directoryCacheEnabled = true;
+    public bool contentCacheEnabled = true;
+    public int contentCacheSizeMb = 10;
+    public bool preloadSmallFiles = true;
+    public int maxCachedFileSizeMb = 3;
+    public int cacheBlockSize = 1024;
+    public CachePolicy cachePolicy = new CachePolicy(true, 60);
+    public bool parallelAllowed = true;
+    public DriveType driveKind = DriveType.Network;
+    public bool sharedVolumeFlag = true;
+
+    #region Паблик методы
+    /// <summary>
+    /// Создает новый объект <see cref="MountConfig"/>
+    /// </summary>
+    /// <param name="a">XML с настройками</param>
+    public MountConfig(string a)
+    {
+        LoadFromXml(a);
+    }
+    /// <summary>
+    /// Создает новый объект <see cref="MountConfig"/>
+    /// </summary>
+    public MountConfig()
+    {
+        accountId = Guid.NewGuid().ToString();
+    }
+    /// <summary>
+    /// Создает копию объекта <see cref="MountConfig"/> с новым идентификатором
+    /// </summary>
+    /// <param name="pms">Исходный объект</param>
+    public MountConfig(MountConfig pms)
+    {
+        LoadFromXml(pms.SaveToXml());
+        accountId = Guid.NewGuid().ToString();
+    }
+    /// <summary>
+    /// Загружает настройки из <paramref name="config"/>
+    /// </summary>
+    /// <param name="config">XML с настройками</param>
+    public void LoadFromXml(string config)
+    {
+        XmlDocument doc = new XmlDocument();
+        doc.LoadXml(config);
+        //
+        profile = StorageConnection.FromXmlNode(doc.DocumentElement);
+        //
+        accountId = doc.DocumentElement[ResourceLookup.GetString(25826)].InnerText;
+        readOnly = Boolean.Parse(doc.DocumentElement[ResourceLookup.GetString(14257)].InnerText);
+        //
+        if (doc.DocumentElement[ResourceLookup.GetString(14214)] != null)
+            caseSensitiveNames = Boolean.Parse(doc.DocumentElement[ResourceLookup.GetString(14214)].InnerText);
+        if (doc.DocumentElement[ResourceLookup.GetString(14232)] != null)
+            skipHiddenEntries = Boolean.Parse(doc.DocumentElement[ResourceLookup.GetString(14232)].InnerText);
+        mountName = doc.DocumentElement[ResourceLookup.GetString(14203)].InnerText;
+        parallelAllowed = Boolean.Parse(doc.DocumentElement[ResourceLookup.GetString(14149)].InnerText);
+
+        //
+        string dt = doc.DocumentElement[ResourceLookup.GetString(14159)].InnerText;
+        if (string.IsNullOrEmpty(dt) || ResourceLookup.GetString(14173) == dt)
+        {
+            driveKind = DriveType.Network;
+        }
+        else if (ResourceLookup.GetString(14165) == dt)
+        {
+            driveKind = DriveType.Removable;
+        }
+        else
+        {
+            throw new Exception(ResourceLookup.GetString(14127));
+        }
+        //
+        if (doc.DocumentElement[ResourceLookup.GetString(14081)] != null)
+            sharedVolumeFlag = Boolean.Parse(doc.DocumentElement[ResourceLookup.GetString(14081)].InnerText);
+        if (doc.DocumentElement[ResourceLookup.GetString(14060)] != null)
+            metadataCacheEnabled = Boolean.Parse(doc.DocumentElement[ResourceLookup.GetString(14060)].InnerText);
+        if (doc.DocumentElement[ResourceLookup.GetString(14070)] != null)
+            directoryCacheEnabled = Boolean.Parse(doc.DocumentElement[ResourceLookup.GetString(14070)].InnerText);
+        if (doc.DocumentElement[ResourceLookup.GetString(14047)] != null)
+            contentCacheEnabled = Boolean.Parse(doc.DocumentElement[ResourceLookup.GetString(14047)].InnerText);
+        if (doc.DocumentElement[ResourceLookup.GetString(13984)] != null)
+            contentCacheSizeMb = Int32.Parse(doc.DocumentElement[ResourceLookup.GetString(13984)].InnerText);
+        if (doc.DocumentElement[ResourceLookup.GetString(13957)] != null)
+            preloadSmallFiles = Boolean.Parse(doc.DocumentElement[ResourceLookup.GetString(13957)].InnerText);
+        if (doc.DocumentElement[ResourceLookup.GetString(13935)] != null)
+            maxCachedFileSizeMb = Int32.Parse(doc.DocumentElement[ResourceLookup.GetString(13935)].InnerText);
+        if (doc.DocumentElement[ResourceLookup.GetString(13944)] != null)
+            cacheBlockSize = Int32.Parse(doc.DocumentElement[ResourceLookup.GetString(13944)].InnerText);
+        cachePolicy = CachePolicy.FromXmlNode(doc.DocumentElement);
+    }
+    /// <summary>
+    /// Сериализует текущий объект
+    /// </summary>
+    /// <returns>XML с настройками</returns>
+    public string SaveToXml()
+    {
+        StringBuilder sb = new StringBuilder();
+        sb.Append(ResourceLookup.GetString(13893));
+        //
+        sb.Append(profile.ToXml());
+        //
+        sb.AppendFormat(ResourceLookup.GetString(2523), SecurityElement.Escape(accountId));
+        sb.AppendFormat(ResourceLookup.GetString(2546), readOnly.ToString());
+        sb.AppendFormat(ResourceLookup.GetString(2476), caseSensitiveNames.ToString());
+        sb.AppendFormat(ResourceLookup.GetString(13908), skipHiddenEntries.ToString());
+        // "сетевой диск" или "диск"
+        if (DriveType.Removable == driveKind)
+        {
+            sb.Append(ResourceLookup.GetString(13841));
+        }
+        else if (DriveType.Network == driveKind)
+        {
+            sb.Append(ResourceLookup.GetString(2443));
+        }
+        else
+        {
+            throw new Exception(ResourceLookup.GetString(2410));
+        }
+        sb.AppendFormat(ResourceLookup.GetString(2398), sharedVolumeFlag.ToString());
+        sb.AppendFormat(ResourceLookup.GetString(2167), SecurityElement.Escape(mountName));
+        sb.AppendFormat(ResourceLookup.GetString(2156), parallelAllowed.ToString());
+        sb.AppendFormat(ResourceLookup.GetString(2134), metadataCacheEnabled.ToString());
+        sb.AppendFormat(ResourceLookup.GetString(2069), directoryCacheEnabled.ToString());
+        sb.AppendFormat(ResourceLookup.GetString(2223), contentCacheEnabled.ToString());
+        sb.AppendFormat(ResourceLookup.GetString(3034), contentCacheSizeMb.ToString());
+        sb.AppendFormat(ResourceLookup.GetString(2272), preloadSmallFiles.ToString());
+        sb.AppendFormat(ResourceLookup.GetString(2355), maxCachedFileSizeMb.ToString());
+        sb.AppendFormat(ResourceLookup.GetString(2971), cacheBlockSize.ToString());
+        sb.Append(cachePolicy.Describe());
+        //
+        sb.Append(ResourceLookup.GetString(2053));
+        return sb.ToString();
+    }
+    /// <summary>
+    /// Запускает виртуальный диск
+    /// </summary>
+    public virtual void Start()
+    {
+        if (isStarted) return;
+        //
+        DeleteCachedFiles();
+        //
+        MetadataCache.ItemChanged -= new CacheManager.ItemHandler(onItemChanged);
+        MetadataCache.ItemChanged += new CacheManager.ItemHandler(onItemChanged);
+        //
+        FileSystem.StorageCharacteristics = (readOnly)
+            ? CbFsStorageCharacteristics.scRemovableMedia | CbFsStorageCharacteristics.scReadOnlyDevice
+            : CbFsStorageCharacteristics.scRemovableMedia;
+        FileSystem.CaseSensitiveFileNames = caseSensitiveNames;
+        FileSystem.ParallelProcessingAllowed = true;
+        FileSystem.SerializeCallbacks = false;
+        //
+        // "Регистрация драйвера..."
+        //
+        install();
+        //
+        // "Запуск..."
+        //
+        load();
+        //
+        // "Монтирование устройства..."
+        //
+        mount();
+        //
+        DisableCaching();
+        //
+        isStarted = true;
+    }
+    /// <summary>
+    /// Останавливает виртуальный диск
+    /// </summary>
+    public void Stop()
+    {
+        //
+        // "Отключение устройства..."
+        //
+        if (FileSystem.Active)
+        {
+            while (FileSystem.MountingPointCount > 0)
+            {
+                FileSystem.DeleteMountingPoint(0);
+            }
+            FileSystem.UnmountMedia(true);
+        }
+        if (FileSystem.StoragePresent)
+        {
+            FileSystem.DeleteStorage(true);
+        }
+        //
+        Storage = null;
+        isStarted = false;
+        //
+        MetadataCache.ItemChanged -= new CacheManager.ItemHandler(onItemChanged);
+        //
+        DisableCaching();
+    }
+    /// <summary>
+    /// Отключает кэширование драйвера и сбрасывает список файлов и папок
+    /// </summary>
+    public void DisableCaching()
+    {
+        FileSystem.FileCacheEnabled = false;
+        FileSystem.NonexistentFilesCacheEnabled = false;
+        FileSystem.MetaDataCacheEnabled = false;
+        Cache.Clear();
+        Cache = null;
+    }
+    static void noop(object o) { }
+    #endregion
+    //
+    // Регистрация драйвера
+    //
+    private void install()
+    {
+        string registrationKey = ResourceLookup.GetString(2888);
+        //
+        CallbackFileSystem.SetRegistrationKey(registrationKey);
+        CallbackFileSystem.Initialize(AppInfo.ConfigFileName);
+        //
+        FileSystem.CreateStorage();
+    }
+
+    //
+    // Запуск драйвера
+    //
+    private void load()
+    {
+        FileSystem.MountMedia(0);
+        //
+        FileSystem.SetFileSystemName(ResourceLookup.GetString(2706));
+    }
+
+    //
+    // Добавление буквы диска
+    //
+    private void mount()
+    {
+        switch (driveKind)
+        {
+            case DriveType.Removable:
+                FileSystem.AddMountingPoint(MountPoint);
+                break;
+            case DriveType.Network:
+                try
+                {
+                    FileSystem.AddMountingPoint(MountPoint, 262145 | ((sharedVolumeFlag) ? 8u : 0), null);
+                }
+                catch(Exception ex)
+                {
+                    FileLogger.Instance.Debug(String.Format(ResourceLookup.GetString(2671), MountPoint, ex.ToString()));
+                    // Скорее всего диск с такой меткой уже есть на данном компьютере. 
+                    // Пробуем сделать метку уникальной и пробуем снова.
+                    if(BucketName.Length > 20)
+                    {
+                        BucketName = BucketName.Remove(20);
+                    }
+                    BucketName = BucketName + ResourceLookup.GetString(25341) + IdGenerator.NewShortId();
+                    try
+                    {
+                        FileSystem.AddMountingPoint(MountPoint, 262145 | ((sharedVolumeFlag) ? 8u : 0), null);
+                    }
+                    catch(Exception ex2)
+                    {
+                        FileLogger.Instance.Error(String.Format(ResourceLookup.GetString(2606), MountPoint, ex2.ToString()));
+                    }
+                }
+                break;
+            default:
+                FileLogger.Instance.Error(ResourceLookup.GetString(2569));
+                break;
+        }
+    }
+    //
+    // Строка состояния службы
+    //
+    public static string GetDriverStatus()
+    {
+        int versionHigh = 0, versionLow = 0;
+        bool running = false;
+        //
+        SERVICE_STATUS state = new SERVICE_STATUS();
+        CallbackFileSystem.GetModuleStatus(AppInfo.ConfigFileName, 2, ref running, ref versionHigh, ref versionLow, ref state);
+        if (!running) return ResourceLookup.GetString(3580);
+        //
+        string State;
+        switch (state.currentState)
+        {
+            case 5:  State = ResourceLookup.GetString(3529); break;
+            case 6:  State = ResourceLookup.GetString(3541); break;
+            case 7:  State = ResourceLookup.GetString(3490); break;
+            case 4:  State = ResourceLookup.GetString(3517); break;
+            case 2:  State = ResourceLookup.GetString(3509); break;
+            case 3:  State = ResourceLookup.GetString(3466); break;
+            case 1:  State = ResourceLookup.GetString(3459); break;
+            default: State = ResourceLookup.GetString(3483); break;
+        }
+        return String.Format(ResourceLookup.GetString(3430), versionHigh >> 16, versionHigh & 65535, versionLow >> 16, versionLow & 65535, State);
+    }
+    private StorageConnection getStoragePath(string a)
+    {
+        StorageConnection dfpp = new StorageConnection(profile);
+        //
+        if (!dfpp.IsKeyMissing)
+        {
+            dfpp.Key = dfpp.Key + UrlBuilder.FolderSuffix;
+        }
+        dfpp.Key = dfpp.Key + a.Trim(UrlBuilder.PathDelimiter[0]);
+        if (dfpp.IsNameMissing) dfpp.SplitKey();
+        return dfpp;
+    }
+    private CacheFile getFileContext(CbFsFileInfo fileInfo)
+    {
+        CacheFile tag = fileInfo.UserContext != IntPtr.Zero
+            ? (CacheFile)GCHandle.FromIntPtr(fileInfo.UserContext).Target : null;
+        if (tag == null)
+        {
+            throw new ArgumentNullException(ResourceLookup.GetString(3417));
+        }
+        return tag;
+    }
+    private void onItemChanged(CacheFile file)
+    {
+        if (5 == (int)((StorageRequest)file.Node).State)
+        {
+            file.Entry.Position = file.Size;
+            Cache.Update(file.Request, file.Entry);
+            if (!file.Node.isStopped)
+            {
+                Storage.PutWin32Attributes(file);
+            }
+        }
+    }
+    private void on_GetVolumeSize(CallbackFileSystem sender, ref long totalNumberOfSectors, ref long numberOfFreeSectors)
+    {
+        try
+        {
+            if (AppConfig.y_.f == 0)
+            {
+                FileLogger.Instance.Info(String.Format(ResourceLookup.GetString(3369), getOriginatorProcessName(sender)));
+            }
+            numberOfFreeSectors = 17592186044416/*2^44*/ / FileSystem.SectorSize;
+            totalNumberOfSectors = 17592186044416/*2^44*/ / FileSystem.SectorSize;
+        }
+        catch (Exception e)
+        {
+            FileLogger.Instance.Error(ResourceLookup.GetString(3337) + e.ToString());
+            throw;
+        }
+    }
+    private void on_GetVolumeLabel(CallbackFileSystem sender, ref string label)
+    {
+        try
+        {
+            if (AppConfig.y_.f == 0)
+            {
+                FileLogger.Instance.Info(String.Format(ResourceLookup.GetString(3308), getOriginatorProcessName(sender)));
+            }
+            label = BucketName;
+        }
+        catch (Exception e)
+        {
+            FileLogger.Instance.Error(ResourceLookup.GetString(3277) + e.ToString());
+            throw;
+        }
+    }
+    private void on_SetVolumeLabel(CallbackFileSystem sender, string label)
+    {
+        try
+        {
+            if (AppConfig.y_.f == 0)
+            {
+                FileLogger.Instance.Info(String.Format(ResourceLookup.GetString(3281), getOriginatorProcessName(sender)));
+            }
+            BucketName = label;
+        }
+        catch (Exception e)
+        {
+            FileLogger.Instance.Error(ResourceLookup.GetString(3214) + e.ToString());
+            throw;
+        }
+    }
+    private void on_GetVolumeId(CallbackFileSystem sender, ref uint volumeID)
+    {
+        try
+        {
+            if (AppConfig.y_.f == 0)
+            {
+                FileLogger.Instance.Info(String.Format(ResourceLookup.GetString(3218), getOriginatorProcessName(sender)));
+            }
+            volumeID = Convert.ToUInt32(accountId.Substring(0, 8), 16);
+        }
+        catch (Exception e)
+        {
+            FileLogger.Instance.Error(ResourceLookup.GetString(3188) + e.ToString());
+            throw;
+        }
+    }
+    private void on_CreateFile(CallbackFileSystem sender, string fileName, uint desiredAccess, uint fileAttributes, uint shareMode, CbFsFileInfo fileInfo, CbFsHandleInfo handleInfo)
+    {
+        try
+        {
+            bool isDirectory = 0u != (fileAttributes & 16u);
+            if (AppConfig.y_.f == 0)
+            {
+                bool readAccess = 0u != (desiredAccess & 1179785u);
+                bool writeAccess = 0u != (desiredAccess & 1179926u);
+                bool shareRead = 0u != (shareMode & 1u);
+                bool shareWrite = 0u != (shareMode & 2u);
+                FileLogger.Instance.Info(String.Format(ResourceLookup.GetString(3165),
+                    isDirectory ? ResourceLookup.GetString(4070) : ResourceLookup.GetString(3095),
+                    fileName, readAccess, writeAccess, shareRead, shareWrite, getOriginatorProcessName(sender)));
+            }
+            StorageConnection dfpp = getStoragePath(fileName);
+            CacheFile tagy = new CacheFile(dfpp, newTempFilePath(), fileAttributes);
+            int result = isDirectory ? Storage.CreateDirectory(dfpp) : Storage.CreateFile(dfpp);
+            if (0 != result)
+            {
+                throw new ECBFSError((uint)result);
+            }
+            Cache.Create(dfpp, fileAttributes);
+            if (!isDirectory)
+            {
+                tagy.IsBusy = true;
+                File.Create(tagy.FilePath).Close();
+            }
+            fileInfo.UserContext = GCHandle.ToIntPtr(GCHandle.Alloc(tagy));
+        }
+        catch (Exception e)
+        {
+            FileLogger.Instance.Error(ResourceLookup.GetString(4082) + e.ToString());
+            throw;
+        }
+    }
+    private void on_OpenFile(CallbackFileSystem sender, string fileName, uint desiredAccess, uint fileAttributes, uint shareMode, CbFsFileInfo fileInfo, CbFsHandleInfo handleInfo)
+    {
+        try
+        {
+            bool isD = fileName.Equals(ResourceLookup.GetString(26343));
+            if (isD)
+            {
+                return;
+            }
+            //
+            if (AppConfig.y_.f == 0)
+            {
+                bool readAccess = 0u != (desiredAccess & 1179785u);
+                bool writeAccess = 0u != (desiredAccess & 1179926u);
+                bool shareRead = 0u != (shareMode & 1u);
+                bool shareWrite = 0u != (shareMode & 2u);
+                FileLogger.Instance.Info(String.Format(ResourceLookup.GetString(4058),
+                    fileName, readAccess, writeAccess, shareRead, shareWrite, getOriginatorProcessName(sender)));
+            }
+            //
+            StorageConnection dfpp = getStoragePath(fileName);
+            CacheFile tagy = new CacheFile(dfpp, newTempFilePath(), fileAttributes);
+            tagy.IsRemote = true;
+            fileInfo.UserContext = GCHandle.ToIntPtr(GCHandle.Alloc(tagy));
+        }
+        catch (Exception e)
+        {
+            FileLogger.Instance.Error(ResourceLookup.GetString(3949) + e.ToString()); throw;
+        }
+    }
+    private void on_CloseFile(CallbackFileSystem sender, CbFsFileInfo fileInfo, CbFsHandleInfo handleInfo)
+    {
+        try
+        {
+            if (fileInfo.FileName.Equals(ResourceLookup.GetString(26343)))
+            {
+                return;
+            }
+            CacheFile tagy = getFileContext(fileInfo);
+            if (AppConfig.y_.f == 0)
+            {
+                FileLogger.Instance.Info(String.Format(ResourceLookup.GetString(3959), fileInfo.FileName, tagy.IsBusy, getOriginatorProcessName(sender)));
+            }
+            if (tagy.IsBusy)
+            {
+                mergeWrittenBlocks(tagy);
+                tagy.Stamp();
+                tagy.CloseStream();
+                MetadataCache.AddItem(tagy);
+            }
+            else
+            {
+                if (MetadataCache.FindItem(tagy.Request) == null)
+                {
+                    Storage.PutWin32Attributes(tagy);
+                }
+                tagy.Release();
+            }
+            GCHandle.FromIntPtr(fileInfo.UserContext).Free();
+            fileInfo.UserContext = IntPtr.Zero;
+        }
+        catch (Exception e)
+        {
+            FileLogger.Instance.Error(String.Concat(ResourceLookup.GetString(3875), e.ToString()));
+            throw;
+        }
+    }
+    /// <summary>
+    /// Переносит записанные блоки в полную локальную копию файла
+    /// </summary>
+    private void mergeWrittenBlocks(CacheFile file)
+    {
+        if (!file.IsRemote) return;
+        file.Stamp();
+        string localPath = null;
+        CacheFile cached = MetadataCache.FindItem(file.Request);
+        if (cached != null)
+        {
+            localPath = cached.FilePath;
+            cached.CloseStream();
+            cached.FilePath = newTempFilePath();
+            MetadataCache.RemoveItem(cached);
+        }
+        else
+        {
+            if (!needsDownload(file)) return;
+            localPath = newTempFilePath();
+            Storage.DownloadFile(file.Request, localPath);
+        }
+        FileStream target = new FileStream(localPath, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
+        if (file.IsLoaded)
+        {
+            target.Position = file.Stream.Length;
+            target.SetLength(file.Stream.Length);
+            target.Flush();
+        }
+        foreach (ExpiryStamp block in file.Ranges)
+        {
+            byte[] data = new byte[block.Attempts];
+            file.Stream.Seek(block.Ticks, SeekOrigin.Begin);
+            int read = file.Stream.Read(data, 0, block.Attempts);
+            if (block.Attempts != read)
+            {
+                FileLogger.Instance.Error(ResourceLookup.GetString(3850));
+                target.Close();
+                return;
+            }
+            target.Seek(block.Ticks, SeekOrigin.Begin);
+            target.Write(data, 0, read);
+            target.Flush();
+        }
+        target.Close();
+        file.DeleteFile();
+        file.FilePath = localPath;
+    }
+    /// <summary>
+    /// Проверяет, нужно ли загрузить файл из хранилища перед переносом записанных блоков
+    /// </summary>
+    private bool needsDownload(CacheFile file)
+    {
+        if (!file.IsRemote) return false;
+        if (!file.Exists) return false;
+        if (0L == file.Size) return false;
+        CacheEntry info = Storage.GetFileInfo(file.Request);
+        if (info == null) return false;
+        if (0L == info.Position) return false;
+        if (file.Size != info.Position) return true;
+        long covered = 0L;
+        foreach (ExpiryStamp block in file.Ranges)
+        {
+            if (covered != block.Ticks)
+            {
+                return true;
+            }
+            covered += block.Attempts;
+        }
+        return covered != info.Position;
+    }
+    private void on_GetFileInfo(CallbackFileSystem sender, string fileName, ref bool fileExists, ref DateTime creationTime, ref DateTime lastAccessTime,
+       ref DateTime lastWriteTime, ref long endOfFile, ref long allocationSize, ref CBFS_LARGE_INTEGER fileId, ref uint fileAttributes, ref string shortFileName, ref string realFileName)
+    {
+        try
+        {
+            StorageConnection flp = getStoragePath(fileName);
+            if (AppConfig.y_.f == 0)
+            {
+                FileLogger.Instance.Info(String.Format(ResourceLookup.GetString(3812), flp.PrefixedPath, getOriginatorProcessName(sender)));
+            }
+            CacheEntry i = null;
+
+            if (metadataCacheEnabled)
+            {
+                i = Cache.FindEntry(flp);
+            }
+            if (null != i)
+            {
+                FileLogger.Instance.Info(ResourceLookup.GetString(3778));
+            }
+            else
+            {
+                i = Storage.GetFileInfo(flp);
+                if (null == i)
+                {
+                    i = new CacheEntry(fileName, false);
+                }
+                Cache.Update(flp, i);
+                FileLogger.Instance.Info(ResourceLookup.GetString(3772));
+            }
+            if (i.Persistent)
+            {
+                fileExists = true;
+                //
+                setupFileInfo(i, ref creationTime, ref lastAccessTime, ref lastWriteTime,
+                    ref endOfFile, ref allocationSize, ref fileId, ref fileAttributes);
+            }
+        }
+        catch (Exception e)
+        {
+            FileLogger.Instance.Error(ResourceLookup.GetString(3737) + e.ToString()); throw;
+        }
+    }
+    /// <summary>
+    /// Перенос информации о файле из i в out-параметры
+    /// </summary>
+    private void setupFileInfo(CacheEntry i,
+        ref DateTime creationTime,
+        ref DateTime lastAccessTime,
+        ref DateTime lastWriteTime,
+        ref long endOfFile,
+        ref long allocationSize,
+        ref CBFS_LARGE_INTEGER fileId,
+        ref uint attributes)
+    {
+        creationTime = i.Created;
+        lastAccessTime = i.Accessed;
+        lastWriteTime = i.Expires;
+        endOfFile = i.Position;
+        allocationSize = endOfFile;
+        fileId.QuadPart = 0;
+        attributes = i.Flags;
+    }
+    private void closeDirectoryEnumeration(CbFsDirectoryEnumerationInfo enumerationInfo)
+    {
+        if (IntPtr.Zero == enumerationInfo.UserContext)
+        {
+            return;
+        }
+        GCHandle gc = GCHandle.FromIntPtr(enumerationInfo.UserContext);
+        if (gc.IsAllocated)
+        {
+            EntryCursor itrt = (EntryCursor)GCHandle.FromIntPtr(enumerationInfo.UserContext).Target;
+            itrt.Close();
+            GCHandle.FromIntPtr(enumerationInfo.UserContext).Free();
+        }
+        enumerationInfo.UserContext = IntPtr.Zero;
+    }
+    private void on_EnumerateDirectory(CallbackFileSystem sender, CbFsFileInfo directoryInfo, CbFsHandleInfo handleInfo, CbFsDirectoryEnumerationInfo enumerationInfo,
+        string mask, int index, bool restart, ref bool fileFound, ref string fileName, ref string shortFileName, ref DateTime creationTime, ref DateTime lastAccessTime, ref DateTime lastWriteTime,
+        ref long endOfFile, ref long allocationSize, ref CBFS_LARGE_INTEGER fileId, ref uint attributes)
+    {
+        StorageConnection absPath = null;
+        bool isNewIterator = false;
+        try
+        {
+            if (restart)
+            {
+                closeDirectoryEnumeration(enumerationInfo);
+            }
+            EntryStore itrs = new EntryStore();
+            EntryCursor itrt = new EntryCursor(new CacheEntry[0]);
+            absPath = getStoragePath(directoryInfo.FileName);
+            isNewIterator = IntPtr.Zero == enumerationInfo.UserContext;
+
+            if (isNewIterator)
+            {
+                if (AppConfig.y_.f == 0)
+                {
+                    FileLogger.Instance.Info(String.Format(ResourceLookup.GetString(3710),
+                        directoryInfo.FileName, mask, restart, getOriginatorProcessName(sender)));
+                }
+                //
+                if (directoryCacheEnabled)
+                {
+                    itrs = Cache.GetBucket(absPath);
+                }
+                if (!itrs.IsReadOnly)
+                {
+                    itrs = Storage.GetDirListing(absPath, itrs);
+                    itrs.IsReadOnly = true;
+                }
+                itrt = new EntryCursor(itrs.Snapshot);
+                enumerationInfo.UserContext = GCHandle.ToIntPtr(GCHandle.Alloc(itrt));
+            }
+            else
+            {
+                GCHandle tagf = GCHandle.FromIntPtr(enumerationInfo.UserContext);
+                itrt = (EntryCursor)tagf.Target;
+            }
+            // continue until a file is found or there are no more files
+            CacheEntry currentInfo = null;
+            while (null != (currentInfo = itrt.Next()))
+            {
+                if ((!string.IsNullOrEmpty(mask)) && !new WildcardRegex(mask).IsMatch(currentInfo.Key))
+                {
+                    currentInfo = null;
+                    continue;
+                }
+                if (currentInfo.Persistent)
+                {
+                    break;
+                }
+            }
+            fileFound = null != currentInfo;
+            if (fileFound)
+            {
+                if (skipHiddenEntries)
+                {
+                    if (!currentInfo.IsLocked)
+                    {
+                        StorageConnection win32Path = new StorageConnection(absPath);
+                        win32Path.Key = win32Path.Key + UrlBuilder.FolderSuffix + currentInfo.Key;
+                        Storage.GetWin32Attributes(win32Path, ref currentInfo);
+                    }
+                }
+                CacheFile tagi = MetadataCache.FindItem(getStoragePath(currentInfo.Key));
+                if (null != tagi)
+                {
+                    currentInfo.Position = tagi.Size;
+                }
+                setupFileInfo(currentInfo, ref creationTime, ref lastAccessTime, ref lastWriteTime,
+                    ref endOfFile, ref allocationSize, ref fileId, ref attributes);
+                fileName = currentInfo.Key;
+            }
+            else if (isNewIterator && itrs.IsEnabled && !string.IsNullOrEmpty(itrs.Label))
+            {
+                fileFound = true;
+                fileName = itrs.Label;
+            }
+            else
+            {
+                closeDirectoryEnumeration(enumerationInfo);
+            }
+        }
+        catch (Exception e)
+        {
+            FileLogger.Instance.Error(ResourceLookup.GetString(3645) + e.ToString()); throw;
+        }
+    }
+    private void on_CloseDirectoryEnumeration(CallbackFileSystem sender, CbFsFileInfo directoryInfo, CbFsDirectoryEnumerationInfo enumerationInfo)
+    {
+        try
+        {
+            if (AppConfig.y_.f == 0)
+            {
+                FileLogger.Instance.Info(String.Format(ResourceLookup.GetString(3613), directoryInfo.FileName, getOriginatorProcessName(sender)));
+            }
+            closeDirectoryEnumeration(enumerationInfo);
+        }
+        catch (Exception e)
+        {
+            FileLogger.Instance.Error(ResourceLookup.GetString(500) + e.ToString()); throw;
+        }
+    }
+    private void on_SetAllocationSize(CallbackFileSystem sender, CbFsFileInfo fileInfo, long allocationSize)
+    {
+    }
+    private void on_SetEndOfFile(CallbackFileSystem sender, CbFsFileInfo fileInfo, long endOfFile)
+    {
+        try
+        {
+            if (AppConfig.y_.f == 0)
+            {
+                FileLogger.Instance.Info(String.Format(ResourceLookup.GetString(470), fileInfo.FileName, endOfFile, getOriginatorProcessName(sender)));
+            }
+            CacheFile tagy = getFileContext(fileInfo);
+            Cache.Update(tagy.Request, new CacheEntry((string)null, 128u, DateTime.MinValue, endOfFile));
+            tagy.IsLoaded = true;
+            long len = tagy.Exists ? tagy.Size : -1;
+            tagy.Stream.Position = endOfFile;
+            tagy.Stream.SetLength(endOfFile);
+            tagy.Stream.Flush();
+            tagy.IsBusy = tagy.Size != len;
+            tagy.Stamp();
+            if (MetadataCache.FindItem(tagy.Request) != null)
+            {
+                MetadataCache.RemoveByKey(tagy.Request);
+            }
+        }
+        catch (Exception e)
+        {
+            FileLogger.Instance.Error(ResourceLookup.GetString(388) + e.ToString()); throw;
+        }
+    }
+    private void on_SetFileAttributes(CallbackFileSystem sender, CbFsFileInfo fileInfo, CbFsHandleInfo handleInfo, DateTime creationTime, DateTime lastAccessTime, DateTime lastWriteTime, uint attributes)
+    {
+        try
+        {
+            if (!skipHiddenEntries)
+            {
+                return;
+            }
+            if (AppConfig.y_.f == 0)
+            {
+                FileLogger.Instance.Info(String.Format(ResourceLookup.GetString(362), fileInfo.FileName,
+                    creationTime, lastAccessTime, lastWriteTime, attributes, getOriginatorProcessName(sender)));
+            }
+
+            CacheFile tagy = getFileContext(fileInfo);
+            tagy.Entry.Position = -1L;
+            tagy.Entry.Merge(creationTime, lastAccessTime, lastWriteTime, attributes);
+            Cache.Update(getStoragePath(fileInfo.FileName), tagy.Entry);
+            CacheFile cached = MetadataCache.FindItem(tagy.Request);
+            if (cached != null)
+            {
+                cached.Entry.Merge(creationTime, lastAccessTime, lastWriteTime, attributes);
+            }
+        }
+        catch (Exception e)
+        {
+            FileLogger.Instance.Error(ResourceLookup.GetString(290) + e.ToString()); throw;
+        }
+    }
+    private void on_CanFileBeDeleted(CallbackFileSystem sender, CbFsFileInfo fileInfo, CbFsHandleInfo handleInfo, ref bool canBeDeleted)
+    {
+        try
+        {
+            if (AppConfig.y_.f == 0)
+            {
+                FileLogger.Instance.Info(String.Format(ResourceLookup.GetString(261), fileInfo.FileName, getOriginatorProcessName(sender)));
+            }
+            canBeDeleted = true;
+        }
+        catch (Exception e)
+        {
+            FileLogger.Instance.Error(ResourceLookup.GetString(252) + e.ToString()); throw;
+        }
+    }
+    private void on_DeleteFile(CallbackFileSystem sender, CbFsFileInfo fileInfo)
+    {
+        try
+        {
+            StorageConnection dfpp = getStoragePath(fileInfo.FileName);
+            bool isDirectory = (0u != (fileInfo.Attributes & (uint)FileAttributes.Directory));
+            if (AppConfig.y_.f == 0)
+            {
+                FileLogger.Instance.Info(String.Format(ResourceLookup.GetString(222),
+                    (isDirectory) ? ResourceLookup.GetString(187) : ResourceLookup.GetString(168),
+                    fileInfo.FileName, getOriginatorProcessName(sender)));
+            }
+            int result = (isDirectory) ? Storage.DeleteDirectory(dfpp) : Storage.DeleteFile(dfpp);
+            if (0 != result)
+            {
+                throw new ECBFSError((uint)result);
+            }
+            Cache.Invalidate(dfpp);
+            if (!isDirectory)
+            {
+                MetadataCache.RemoveByKey(dfpp);
+            }
+        }
+        catch (Exception e)
+        {
+            FileLogger.Instance.Error(ResourceLookup.GetString(135) + e.ToString()); throw;
+        }
+    }
+    private void on_RenameOrMoveFile(CallbackFileSystem sender, CbFsFileInfo fileInfo, string newFileName)
+    {
+        int result;
+        try
+        {
+            StorageConnection oldPath = getStoragePath(fileInfo.FileName);
+            StorageConnection newPath = getStoragePath(newFileName);
+            if (AppConfig.y_.f == 0)
+            {
+                FileLogger.Instance.Info(String.Format(ResourceLookup.GetString(111), oldPath.Key, newPath.Key, getOriginatorProcessName(sender)));
+            }
+            if (new CacheEntry((string)null, fileInfo.Attributes, true).IsPinned)
+            {
+                if (Storage.RenameDirectory(oldPath, newPath))
+                {
+                    Cache.Move(oldPath, newPath);
+                }
+                return;
+            }
+            CacheFile tagy = MetadataCache.FindItem(oldPath);
+            if (tagy != null && !tagy.IsFolder)
+            {
+                tagy.Request = newPath;
+                if (tagy.HasNode)
+                {
+                    tagy.Node.context = newPath;
+                }
+                Storage.DeleteFile(oldPath);
+                Cache.Move(oldPath, newPath);
+                return;
+            }
+            if (tagy != null)
+            {
+                while (tagy.IsFolder)
+                {
+                    Thread.Sleep(1000);
+                }
+            }
+            if (0 != (result = Storage.RenameFile(oldPath, newPath)))
+            {
+                throw new ECBFSError((uint)result);
+            }
+            Cache.Move(oldPath, newPath);
+        }
+        catch (Exception e)
+        {
+            FileLogger.Instance.Error(ResourceLookup.GetString(65) + e.ToString()); throw;
+        }
+    }
+    private void on_ReadFile(CallbackFileSystem sender, CbFsFileInfo fileInfo, long position, byte[] buffer, int bytesToRead, ref int bytesRead)
+    {
+        int bytesGot = 0;
+        string tempName = null;
+        try
+        {
+            bytesRead = 0;
+            CacheFile tagy = getFileContext(fileInfo);
+            if (tagy.IsOpen)
+            {
+                return;
+            }
+            if (MetadataCache.FindItem(tagy.Request) != null)
+            {
+                try
+                {
+                    using(FileStream src = PathUtil.OpenReadStream(MetadataCache.FindItem(tagy.Request).FilePath))
+                    {
+                        src.Seek(position, SeekOrigin.Begin);
+                        bytesRead = src.Read(buffer, 0, bytesToRead);
+
+                        src.Close();
+                        src.Dispose();
+                    }
+                    return;
+                }
+                catch(Exception ex)
+                {
+                    FileLogger.Instance.Error(ResourceLookup.GetString(35) + ex.ToString());
+                    return;
+                }
+            }
+            if (-1 == tagy.Offset)
+            {
+                // метадата
+                tagy.Offset = Storage.GetFileInfo(tagy.Request).Position;
+            }
+            if (position >= tagy.Offset)
+            {
+                // конец файла
+                if (copyWrittenBlocks(buffer, position, bytesToRead, tagy))
+                {
+                    bytesRead = bytesToRead;
+                }
+                return;
+            }
+            if (contentCacheEnabled && tagy.Offset <= contentCacheSizeMb * 1048576)
+            {
+                bytesGot = Cache.Index.Read(tagy.Request, position, bytesToRead, ref buffer);
+                if (bytesGot <= 0 && preloadSmallFiles)
+                {
+                    lock (tagy.Payload)
+                    {
+                        bytesGot = Cache.Index.Read(tagy.Request, position, bytesToRead, ref buffer);
+                        if (bytesGot <= 0 && tagy.Offset <= maxCachedFileSizeMb * 1048576)
+                        {
+                            tempName = Cache.Index.GetEntryPath(tagy.Request, 0);
+                            if (Storage.DownloadFile(tagy.Request, tempName))
+                            {
+                                bytesGot = Cache.Index.Read(tagy.Request, position, bytesToRead, ref buffer);
+                                Cache.Index.Trim();
+                            }
+                        }
+                    }
+                }
+                if (bytesGot == bytesToRead)
+                {
+                    bytesRead = bytesGot;
+                    // присоединяем записанные блоки
+                    if (copyWrittenBlocks(buffer, position, bytesToRead, tagy))
+                    {
+                        bytesRead = bytesToRead;
+                    }
+                    return;
+                }
+            }
+            if (tagy.Session != null)
+            {
+                if (!tagy.Session.c(position))
+                {
+                    tagy.Session.d();
+                    tagy.Session = null;
+                }
+            }
+
+            if (Storage.ReadFile(tagy.Request, position, buffer, bytesToRead, ref bytesRead, ref tagy.IsOpen, ref tagy.Session))
+            {
+                tagy.Session.b(position, bytesRead);
+                if (contentCacheEnabled)
+                {
+                    Cache.Index.Write(tagy.Request, position, buffer);
+                }
+            }
+            // присоединяем записанные блоки
+            if (copyWrittenBlocks(buffer, position, bytesToRead, tagy))
+            {
+                bytesRead = bytesToRead;
+            }
+        }
+        catch (Exception e)
+        {
+            FileLogger.Instance.Error(ResourceLookup.GetString(1) + e.ToString());
+            throw;
+        }
+    }
+    private bool copyWrittenBlocks(byte[] a, long position, int count, CacheFile file)
+    {
+        bool copiedDataFlag = false;
+        if ((file.Exists) || (MetadataCache.FindItem(file.Request) != null))
+        {
+            try
+            {
+                using (FileStream fso = PathUtil.OpenReadStream((file.Exists) ? file.FilePath : MetadataCache.FindItem(file.Request).FilePath))
+                {
+                    foreach (ExpiryStamp blk in file.Ranges)
+                    {
+                        long tPos = 0;
+                        int tReadLen = 0;
+                        int tChunkBegin = 0;
+                        if ((blk.Ticks >= position) && (blk.Ticks + blk.Attempts < position + count))
+                        {
+                            tPos = blk.Ticks;
+                            tReadLen = blk.Attempts;
+                            tChunkBegin = (int)(blk.Ticks - position);
+                        }
+                        if ((blk.Ticks <= position) && (blk.Ticks + blk.Attempts > position))
+                        {
+                            tPos = position;
+                            tReadLen = (int)(blk.Ticks + blk.Attempts - position);
+                            tChunkBegin = 0;
+                        }
+                        if ((blk.Ticks >= position) && (position + count > blk.Ticks))
+                        {
+                            tPos = blk.Ticks;
+                            tReadLen = (int)(position + count - blk.Ticks);
+                            tChunkBegin = (int)(blk.Ticks - position);
+                        }
+                        if ((blk.Ticks <= position) && (position + count < blk.Ticks + blk.Attempts))
+                        {
+                            tPos = position;
+                            tReadLen = count;
+                            tChunkBegin = 0;
+                        }
+                        if(tReadLen > 0)
+                        {
+                            fso.Seek(tPos, SeekOrigin.Begin);
+                            fso.Read(a, tChunkBegin, tReadLen);
+
+                            copiedDataFlag = true;
+                        }
+                    }
+                    fso.Close();
+                    fso.Dispose();
+                }
+            }
+            catch(Exception ex)
+            {
+                FileLogger.Instance.Error(ResourceLookup.GetString(1003) + ex.ToString());
+            }
+        }
+        return copiedDataFlag;
+    }
+    private void on_WriteFile(CallbackFileSystem sender, CbFsFileInfo fileInfo, long position, byte[] buffer, int bytesToWrite, ref int bytesWritten)
+    {
+        try
+        {
+            CacheFile tagy = getFileContext(fileInfo);
+            tagy.Stamp();
+            tagy.Stream.Seek(position, SeekOrigin.Begin);
+            long start = tagy.Stream.Position;
+            tagy.Stream.Write(buffer, 0, bytesToWrite);
+            bytesWritten = (int)(tagy.Stream.Position - start);
+            tagy.Stream.Flush();
+            tagy.Ranges.Add(new ExpiryStamp(position, bytesWritten));
+            tagy.IsBusy = bytesWritten == bytesToWrite;
+        }
+        catch (Exception e)
+        {
+            FileLogger.Instance.Error(ResourceLookup.GetString(1009) + e.ToString());
+            throw;
+        }
+    }
+    private void on_IsDirectoryEmpty(CallbackFileSystem sender, CbFsFileInfo directoryInfo, string fileName, ref bool isEmpty)
+    {
+        try
+        {
+            if (AppConfig.y_.f == 0)
+            {
+                FileLogger.Instance.Info(String.Format(ResourceLookup.GetString(984), fileName, getOriginatorProcessName(sender)));
+            }
+            //
+            StorageConnection dfpp = getStoragePath(fileName);
+            //
+            if (directoryCacheEnabled)
+            {
+                EntryStore d = Cache.GetBucket(dfpp);
+                if (d.IsReadOnly)
+                {
+                    CacheEntry[] entries = d.Snapshot;
+                    for (int i = 0; i < entries.Length; ++i)
+                    {
+                        if (entries[i].Persistent)
+                        {
+                            isEmpty = false; return;
+                        }
+                    }
+                    isEmpty = true;
+                    return;
+                }
+            }
+            isEmpty = Storage.IsDirectoryEmpty(dfpp);
+        }
+        catch (Exception e)
+        {
+            FileLogger.Instance.Error(ResourceLookup.GetString(947) + e.ToString());
+            throw;
+        }
+    }
+    public override string ToString()
+    {
+        return String.Format(ResourceLookup.GetString(25193), BucketName, mountName);
+    }
+}

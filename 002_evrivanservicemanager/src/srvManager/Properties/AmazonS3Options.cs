@@ -1,0 +1,49 @@
+using System;
+using System.Text;
+using System.Xml;
+
+public class S3Options : OptionsBase
+{
+    public const string RootElementName = "AmazonS3Options";
+
+    public int MaxConnections;
+    public bool ForcePathStyle;
+    public bool Accelerate;
+    public string Profile;
+
+    public S3Options()
+    {
+
+    }
+
+    public S3Options(bool forcePathStyle, int maxConnections)
+    {
+        ForcePathStyle = forcePathStyle;
+        MaxConnections = maxConnections;
+    }
+
+    public override string Serialize()
+    {
+        StringBuilder s = new StringBuilder();
+        s.Append("      <" + RootElementName + ">\n");
+        s.AppendFormat("         <EnableChunkedUpload>{0}</EnableChunkedUpload>\n",
+            ForcePathStyle.ToString());
+        s.AppendFormat("         <MaxThreads>{0}</MaxThreads>\n",
+            ObjectPermissionConverter.ToObjectPermissionName(MaxConnections));
+        s.Append("      </" + RootElementName + ">\n");
+        return s.ToString();
+    }
+    public static S3Options FromXml(System.Xml.XmlNode node)
+    {
+        S3Options result = new S3Options();
+        if (node["EnableChunkedUpload"] != null)
+            result.ForcePathStyle = Boolean.Parse(node["EnableChunkedUpload"].InnerText);
+        if (node["MaxThreads"] != null)
+            result.MaxConnections = ObjectPermissionConverter.ParseObjectPermission(node["MaxThreads"].InnerText);
+        if (node["UseReducedRedundancyStorage"] != null)
+            result.Accelerate = Boolean.Parse(node["UseReducedRedundancyStorage"].InnerText);
+        if (node["RegionEndpointCode"] != null)
+            result.Profile = node["RegionEndpointCode"].InnerText;
+        return result;
+    }
+}

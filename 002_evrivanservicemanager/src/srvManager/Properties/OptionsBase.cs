@@ -1,0 +1,11 @@
+public class OptionsBase
+{
+    public OptionsBase()
+    {
+    }
+
+    public virtual string Serialize()
+    {
+        return string.Empty;
+    }
+}
