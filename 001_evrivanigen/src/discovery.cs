@@ -2,29 +2,29 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 
-public class ItemManager
+public class CacheManager
 {
-    public delegate void ItemEventHandler(CacheFile info);
+    public delegate void ItemHandler(CacheFile info);
 
-    public event ItemEventHandler ItemChanged;
+    public event ItemHandler ItemChanged;
 
     private Thread monitorThread;
     private string storePath;
-    public FileBackedStore Store;
+    public ItemFileStore Store;
     private List<CacheFile> items = new List<CacheFile>();
 
-    public ItemManager(string path)
+    public CacheManager(string path)
     {
         storePath = path;
-        Store = new FileBackedStore(storePath);
+        Store = new ItemFileStore(storePath);
         try
         {
             Load();
         }
         catch (Exception e)
         {
-            Logger.Instance.Warning(StringTable.a(50398));
-            ErrorReporter.WriteErrorReport(e);
+            FileLogger.Instance.Warn(StringTable.a(50398));
+            CrashReporter.WriteCrashReport(e);
         }
         try
         {
@@ -34,12 +34,12 @@ public class ItemManager
         }
         catch (Exception ex)
         {
-            Logger.Instance.Error(StringTable.a(50419));
-            ErrorReporter.WriteErrorReport(ex);
+            FileLogger.Instance.Error(StringTable.a(50419));
+            CrashReporter.WriteCrashReport(ex);
         }
     }
 
-    public void Add(CacheFile item)
+    public void AddItem(CacheFile item)
     {
         if (item == null)
             throw new ArgumentNullException(StringTable.a(50322));
@@ -47,10 +47,10 @@ public class ItemManager
         {
             items.Add(item);
         }
-        Store.Save(item);
+        Store.SaveItem(item);
     }
 
-    public CacheFile Find(StorageAccount account)
+    public CacheFile FindItem(StorageConnection account)
     {
         lock (items)
         {
@@ -63,11 +63,11 @@ public class ItemManager
         }
     }
 
-    private void RemoveItem(CacheFile item)
+    private void DropItem(CacheFile item)
     {
         if (item == null)
             return;
-        if (item.HasStatus && !item.IsFailed && ItemChanged != null)
+        if (item.HasNode && !item.IsFile && ItemChanged != null)
         {
             ItemChanged(item);
         }
@@ -75,44 +75,44 @@ public class ItemManager
         {
             items.Remove(item);
         }
-        Store.Remove(item);
+        Store.RemoveItem(item);
     }
 
     public void Load()
     {
-        SavedState[] records = Store.LoadAll();
+        StoredEntry[] records = Store.LoadItems();
         for (int i = 0; i < records.Length; i++)
         {
-            SavedState record = records[i];
-            CacheFile item = new CacheFile(record.Identity, record.Title, 128u);
-            item.IsFrozen = true;
-            item.Identity = record.Status;
+            StoredEntry record = records[i];
+            CacheFile item = new CacheFile(record.Identity, record.Name, 128u);
+            item.IsBusy = true;
+            item.Name = record.Status;
             item.Label = record.Note;
             item.Entry = record.Payload;
-            Add(item);
+            AddItem(item);
         }
     }
 
-    public void Remove(StorageAccount account)
+    public void RemoveByKey(StorageConnection account)
     {
-        Deactivate(Find(account));
+        RemoveItem(FindItem(account));
     }
 
-    public void Deactivate(CacheFile item)
+    public void RemoveItem(CacheFile item)
     {
         if (item == null)
             return;
-        if (item.HasStatus)
+        if (item.HasNode)
         {
-            EntryState state = item.State;
+            TransferTask state = item.Node;
             state.Stop();
-            if (!string.IsNullOrEmpty(item.State.fileName))
+            if (!string.IsNullOrEmpty(item.Node.RemoteName))
             {
-                OperationHelper.c(new ConstantProvider(item.Request, item.State.fileName));
+                PageHandle.c(new ConnectionProbe(item.Request, item.Node.RemoteName));
             }
         }
-        item.RemoveFile();
-        RemoveItem(item);
+        item.DeleteFile();
+        DropItem(item);
     }
 
     public void StopAll()
@@ -121,11 +121,11 @@ public class ItemManager
         {
             foreach (CacheFile item in items)
             {
-                if (item.HasStatus)
+                if (item.HasNode)
                 {
-                    item.State.Stop();
+                    item.Node.Stop();
                 }
-                Store.Save(item);
+                Store.SaveItem(item);
             }
         }
     }
@@ -137,9 +137,9 @@ public class ItemManager
         {
             foreach (CacheFile item in items)
             {
-                if (item.HasStatus)
+                if (item.HasNode)
                 {
-                    int state = ((S3RequestBase)item.State).State;
+                    int state = ((StorageRequest)item.Node).State;
                     if (state == 7 || state == 6)
                     {
                         pending.Add(item);
@@ -149,8 +149,8 @@ public class ItemManager
         }
         foreach (CacheFile item in pending)
         {
-            ((S3RequestBase)item.State).ResetState();
-            w.a.j_.g(item.State);
+            ((StorageRequest)item.Node).Reset();
+            CodeTable.Scheduler.Pending.Enqueue(item.Node);
         }
     }
 
@@ -162,7 +162,7 @@ public class ItemManager
             items.CopyTo(copy);
             for (int i = 0; i < copy.Length; i++)
             {
-                Deactivate(copy[i]);
+                RemoveItem(copy[i]);
             }
         }
     }
@@ -174,7 +174,7 @@ public class ItemManager
         {
             foreach (CacheFile item in items)
             {
-                if (item.HasStatus && ((S3RequestBase)item.State).State == 6)
+                if (item.HasNode && ((StorageRequest)item.Node).State == 6)
                 {
                     failed.Add(item);
                 }
@@ -182,9 +182,9 @@ public class ItemManager
         }
         foreach (CacheFile item in failed)
         {
-            item.State = null;
-            RemoveItem(item);
-            Add(item);
+            item.Node = null;
+            DropItem(item);
+            AddItem(item);
         }
     }
 
@@ -195,7 +195,7 @@ public class ItemManager
         {
             foreach (CacheFile item in items)
             {
-                if (item.HasStatus && ((S3RequestBase)item.State).State == 6)
+                if (item.HasNode && ((StorageRequest)item.Node).State == 6)
                 {
                     failed.Add(item);
                 }
@@ -203,7 +203,7 @@ public class ItemManager
         }
         foreach (CacheFile item in failed)
         {
-            Deactivate(item);
+            RemoveItem(item);
         }
     }
 
@@ -218,77 +218,77 @@ public class ItemManager
                 {
                     foreach (CacheFile item in items)
                     {
-                        if (Environment.TickCount - item.LastActivity < 3000)
+                        if (Environment.TickCount - item.LastAccessTick < 3000)
                             continue;
-                        if (!item.IsFrozen)
+                        if (!item.IsBusy)
                             continue;
-                        if (item.HasStatus)
+                        if (item.HasNode)
                         {
                             try
                             {
-                                if (item.State is RemoteTask && item.State.Children != null)
+                                if (item.Node is FileUploadJob && item.Node.ChildrenSnapshot != null)
                                 {
-                                    item.State.BytesReceived = 0L;
-                                    item.State.BytesSent = ((RemoteTask)item.State).bytesTotal;
-                                    EntryState[] children = item.State.Children;
+                                    item.Node.BytesDone = 0L;
+                                    item.Node.BytesTotal = ((FileUploadJob)item.Node).ChildBytes;
+                                    TransferTask[] children = item.Node.ChildrenSnapshot;
                                     for (int i = 0; i < children.Length; i++)
                                     {
-                                        LocalTask child = (LocalTask)children[i];
-                                        item.State.BytesSent += child.BytesSent;
-                                        item.State.BytesReceived += child.BytesReceived;
+                                        FilePartUpload child = (FilePartUpload)children[i];
+                                        item.Node.BytesTotal += child.BytesTotal;
+                                        item.Node.BytesDone += child.BytesDone;
                                     }
                                 }
-                                Store.Save(item);
+                                Store.SaveItem(item);
                             }
                             catch (Exception e)
                             {
-                                Logger.Instance.Error(StringTable.a(50355) + e.ToString());
+                                FileLogger.Instance.Error(StringTable.a(50355) + e.ToString());
                             }
                             continue;
                         }
                         try
                         {
-                            if (item.IsWithinLimit)
+                            if (item.ExceedsLimit)
                             {
-                                item.State = new RemoteTask(item.Request, item.FilePath);
-                                item.State.fileName = item.Identity;
-                                item.State.Items += new S3RequestBase.TaskCompletedHandler(OnTaskCompleted);
+                                item.Node = new FileUploadJob(item.Request, item.FilePath);
+                                item.Node.RemoteName = item.Name;
+                                item.Node.Completed += new StorageRequest.TaskHandler(OnTaskCompleted);
                             }
                             else
                             {
-                                item.State = new LocalTask(item.Request, item.FilePath);
-                                ((S3RequestBase)item.State).Items += new S3RequestBase.TaskCompletedHandler(OnTaskCompleted);
+                                item.Node = new FilePartUpload(item.Request, item.FilePath);
+                                ((StorageRequest)item.Node).Completed += new StorageRequest.TaskHandler(OnTaskCompleted);
                             }
-                            w.a.j_.g(item.State);
-                            Store.Save(item);
+                            CodeTable.Scheduler.Pending.Enqueue(item.Node);
+                            Store.SaveItem(item);
                         }
                         catch (Exception ex)
                         {
-                            Logger.Instance.Error(StringTable.a(50269) + ex.ToString());
+                            FileLogger.Instance.Error(StringTable.a(50269) + ex.ToString());
                         }
                     }
                 }
-                cg.p(storePath, Store.ReadAllContents());
+                RemoteLogger.LogLines(storePath, Store.ReadAllItemTexts());
             }
             catch (Exception e)
             {
-                ErrorReporter.WriteErrorReport(e);
+                CrashReporter.WriteCrashReport(e);
             }
         }
     }
 
-    private void OnTaskCompleted(S3RequestBase task)
+    private void OnTaskCompleted(StorageRequest task)
     {
-        CacheFile item = Find(task.Context);
+        CacheFile item = FindItem(task.context);
         if (item == null)
             return;
         if (task.State == 6 || task.State == 7)
         {
-            (task as TransferJob).BytesReceived = 0L;
-            Store.Save(item);
+            (task as TransferBase).BytesDone = 0L;
+            Store.SaveItem(item);
             return;
         }
-        RemoveItem(item);
-        item.Reset();
+        DropItem(item);
+        item.Release();
     }
 }

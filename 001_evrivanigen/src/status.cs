@@ -1,12 +1,13 @@
+using System;
 using System.Security;
 using System.Text;
 using System.Xml;
 
-public class SavedState
+public class StoredEntry
 {
-    public StorageAccount Identity;
+    public StorageConnection Identity;
     public CacheEntry Payload;
-    public string Title;
+    public string Name;
     public long Total;
     public long Position;
     public int Priority;
@@ -15,27 +16,27 @@ public class SavedState
     public string Note;
     public string Error;
 
-    public SavedState(CacheFile item)
+    public StoredEntry(CacheFile item)
     {
         Identity = item.Request;
         Payload = item.Entry;
-        Title = item.FilePath;
-        if (item.HasStatus)
+        Name = item.FilePath;
+        if (item.HasNode)
         {
-            Total = item.State.BytesTotal;
-            Position = item.State.BytesSent;
-            Priority = ((S3RequestBase)item.State).State;
-            Elapsed = item.State.BytesReceived;
-            Status = item.State.fileName;
+            Total = item.Node.BytesRemaining;
+            Position = item.Node.BytesTotal;
+            Priority = ((StorageRequest)item.Node).State;
+            Elapsed = item.Node.BytesDone;
+            Status = item.Node.RemoteName;
             if (Priority == 6)
             {
-                Error = item.State.ErrorCode + StringTable.a(50074) + item.State.ErrorMessage;
+                Error = item.Node.ErrorCode + StringTable.a(50074) + item.Node.ErrorMessage;
             }
         }
         Note = item.Label;
     }
 
-    private SavedState()
+    private StoredEntry()
     {
     }
 
@@ -45,9 +46,9 @@ public class SavedState
         {
             StringBuilder xml = new StringBuilder();
             xml.Append(StringTable.a(50090));
-            xml.Append(Identity.ToLegacyXml());
-            xml.Append(Payload.SerializeFields());
-            xml.AppendFormat(StringTable.a(50109), SecurityElement.Escape(Title));
+            xml.Append(Identity.ToXmlVariant().Replace(Environment.NewLine, string.Empty));
+            xml.Append(Payload.Serialize());
+            xml.AppendFormat(StringTable.a(50109), SecurityElement.Escape(Name));
             xml.AppendFormat(StringTable.a(49991), Total);
             xml.AppendFormat(StringTable.a(50004), Position);
             xml.AppendFormat(StringTable.a(50077), Priority);
@@ -63,22 +64,22 @@ public class SavedState
         }
         catch (XmlException e)
         {
-            Logger.Instance.Warning(StringTable.a(49922) + e.ToString());
+            FileLogger.Instance.Warn(StringTable.a(49922) + e.ToString());
             throw;
         }
     }
 
-    public static SavedState FromXml(string xml)
+    public static StoredEntry FromXml(string xml)
     {
         try
         {
             XmlDocument doc = new XmlDocument();
             doc.XmlResolver = null;
             doc.LoadXml(xml);
-            SavedState state = new SavedState();
-            state.Identity = StorageAccount.FromEncryptedXmlNode(doc.DocumentElement);
-            state.Payload = CacheEntry.FromXml(doc.DocumentElement);
-            state.Title = doc.DocumentElement[StringTable.a(49978)].InnerText;
+            StoredEntry state = new StoredEntry();
+            state.Identity = StorageConnection.FromProtectedXmlNode(doc.DocumentElement);
+            state.Payload = CacheEntry.Deserialize(doc.DocumentElement);
+            state.Name = doc.DocumentElement[StringTable.a(49978)].InnerText;
             state.Total = long.Parse(doc.DocumentElement[StringTable.a(49981)].InnerText);
             state.Position = long.Parse(doc.DocumentElement[StringTable.a(49966)].InnerText);
             state.Priority = int.Parse(doc.DocumentElement[StringTable.a(49959)].InnerText);
@@ -93,7 +94,7 @@ public class SavedState
         }
         catch (XmlException e)
         {
-            Logger.Instance.Warning(StringTable.a(49972) + e.ToString() + xml);
+            FileLogger.Instance.Warn(StringTable.a(49972) + e.ToString() + xml);
             throw;
         }
     }

@@ -34,7 +34,7 @@ public sealed class FileLogger
     {
         get
         {
-            string folder = Path.Combine(AppConfig.a(), ResourceLookup.GetString(26511));
+            string folder = Path.Combine(AppConfig.GetConfigDirectory(), ResourceLookup.GetString(26511));
 
             if (PathUtil.DirectoryExists(folder) == false) PathUtil.EnsureDirectoryExists(folder);
 
@@ -119,7 +119,7 @@ public sealed class FileLogger
     {
         try
         {
-            if (AppConfig.y_.x.v_)
+            if (AppConfig.Current.LogToFile.BoolValue)
             {
                 StringBuilder                       text = new StringBuilder();
                 
@@ -138,8 +138,8 @@ public sealed class FileLogger
     }
     private void    AddEntry(int level, string message)
     {
-        if (1 == AppConfig.y_.f && 1 == level) return;
-        if (2 == AppConfig.y_.f && 2 != level && 3 != level) return;
+        if (1 == AppConfig.Current.LogLevel && 1 == level) return;
+        if (2 == AppConfig.Current.LogLevel && 2 != level && 3 != level) return;
 
         lock (entries) entries.Add(new LogEntry(level, message));
     }

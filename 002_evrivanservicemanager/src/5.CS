@@ -13,7 +13,7 @@ public sealed class UrlBuilder
 
     public static string        BuildUrl(StorageProfile profile, string endpoint, string bucket, string key, bool option)
     {
-        string  scheme = AppConfig.y_.it.v_ ? Uri.UriSchemeHttps : Uri.UriSchemeHttp;
+        string  scheme = AppConfig.Current.UseHttps.BoolValue ? Uri.UriSchemeHttps : Uri.UriSchemeHttp;
 
         return BuildUrlWithScheme(profile, scheme, endpoint, bucket, key, option);
     }

@@ -66,7 +66,7 @@ public class SettingNode
     {
         // Issue cannot allow empty tags
         if (!string.IsNullOrEmpty(RawValue))
-            return string.Format("<{0}>{1}</{0}>", Name, SecurityElement.Escape(RawValue));
+            return string.Format("<{0} Value=\"{1}\" />", Name, SecurityElement.Escape(RawValue));
 
         if (children.Count > 0)
         {

@@ -21,8 +21,8 @@ public static class ProxyResolver
                     return null;
                 }
             case 2:
-                var proxy = new WebProxy(AppConfig.Current.ProxyHost.Value, AppConfig.Current.ProxyPort.Number);
-                if (!AppConfig.Current.ProxyAuthRequired.Enabled)
+                var proxy = new WebProxy(AppConfig.Current.ProxyHost.Value, AppConfig.Current.ProxyPort.IntValue);
+                if (!AppConfig.Current.ProxyAuthRequired.BoolValue)
                     return proxy;
                 if (string.IsNullOrEmpty(AppConfig.Current.ProxyUserName.Value))
                     return proxy;

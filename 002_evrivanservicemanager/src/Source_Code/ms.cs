@@ -309,6 +309,12 @@ public partial class CacheEntry
 		Key = s;
 		Persistent = opened;
 	}
+	public CacheEntry(string key, uint flags, bool persistent)
+	{
+		Key = key;
+		Flags = flags;
+		Persistent = persistent;
+	}
 	public void Merge(DateTime c, DateTime m, DateTime l, uint flags)
 	{
 		if (c > DateTime.MinValue)
@@ -436,6 +442,16 @@ public class CacheFile
 	public bool IsRemote;
 	public List<ExpiryStamp> Ranges;
 	string filePath;
+	public CacheFile(StorageConnection request, string filePath, uint attributes)
+	{
+		Request = request;
+		FilePath = filePath;
+		Revision = attributes;
+		Entry = new CacheEntry(request.Key, attributes, true);
+		Offset = -1L;
+		Ranges = new List<ExpiryStamp>();
+		Label = Path.GetFileName(filePath);
+	}
 	public string Label
 	{
 		get
@@ -494,7 +510,7 @@ public class CacheFile
 	{
 		get
 		{
-			return (AppConfig.y_.n.v_ && AppConfig.y_.o.u_ < Size);
+			return (AppConfig.Current.MultipartUpload.BoolValue && AppConfig.Current.MultipartThreshold.LongValue < Size);
 		}
 	}
 	public bool IsLoaded = false;

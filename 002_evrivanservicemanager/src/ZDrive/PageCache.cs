@@ -9,11 +9,18 @@ public class PageCache
    private long maxSizeMegabytes;
    private int lastTrimTicks;
 
+   public PageCache(CachePolicy policy, string folderName, long maxSizeMegabytes)
+   {
+      this.policy = policy;
+      this.folderName = folderName;
+      this.maxSizeMegabytes = maxSizeMegabytes;
+   }
+
    private string CacheRoot
    {
       get
       {
-         string path = Path.Combine(AppConfig.y_.d, this.folderName);
+         string path = Path.Combine(AppConfig.Current.DataDirectory, this.folderName);
          path = Path.Combine(path, ResourceLookup.GetString(9819));
          if (!PathUtil.DirectoryExists(path))
          {

@@ -26,7 +26,7 @@ public abstract class SettingsBase
         {
             this.folderType = folderType;
             this.fileName = fileName;
-            Restore();
+            if (fileName != null) Restore();
         }
         catch (Exception ex)
         {
@@ -36,7 +36,7 @@ public abstract class SettingsBase
 
     ~SettingsBase()
     {
-        WriteToDisk();
+        if (fileName != null) WriteToDisk();
     }
 
     #endregion Constructors

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 
-public class HostClient : ce
+public class HostClient : LoggerBase
 {
     private const int LevelDebug = 0;
 
@@ -70,7 +70,7 @@ public class HostClient : ce
 
     public static ParameterHandler DetailReceived;
 
-    private static cb pipe = null;
+    private static MessageChannel pipe = null;
 
     private HostClient()
     {
@@ -87,13 +87,13 @@ public class HostClient : ce
         {
             if (pipe == null)
             {
-                pipe = new cb();
-                pipe.a += new cb.fe(OnDataReceived);
+                pipe = new MessageChannel(false);
+                pipe.DataReceived += new MessageChannel.DataHandler(OnDataReceived);
             }
 
-            if (!pipe.a)
+            if (!pipe.IsConnected)
             {
-                pipe.b(ResourceLookup.GetString(17246));
+                pipe.Connect(ResourceLookup.GetString(17246));
             }
         }
         catch (Exception ex)
@@ -138,7 +138,7 @@ public class HostClient : ce
                 if (RegistrationReceived != null)
                 {
                     sss = ss.Split(new char[] { ':' }, StringSplitOptions.RemoveEmptyEntries);
-                    RegistrationReceived(Boolean.Parse(sss[0]), bu.la.b(sss[1]));
+                    RegistrationReceived(Boolean.Parse(sss[0]), new KeyedStrings(null).FindKey(sss[1]));
                 }
             }
             else if (command == ResourceLookup.GetString(17705))
@@ -289,10 +289,10 @@ public class HostClient : ce
     {
         try
         {
-            if (pipe != null && pipe.a)
+            if (pipe != null && pipe.IsConnected)
             {
                 byte[] bda = new UTF8Encoding().GetBytes(command + payload);
-                pipe.e(bda);
+                pipe.Send(bda);
                 System.Threading.Thread.Sleep(1);
                 return;
             }
@@ -342,7 +342,7 @@ public class HostClient : ce
 
     public static void SendSettings(AppConfig settings)
     {
-        Send(ResourceLookup.GetString(17035), settings.c());
+        Send(ResourceLookup.GetString(17035), settings.Serialize());
     }
 
     public static void SendPath(String text)
@@ -362,7 +362,7 @@ public class HostClient : ce
 
     public static void SendFourFields(String first, String second, String third, String fourth)
     {
-        Send(ResourceLookup.GetString(17061), bx.a(first, second, third, fourth));
+        Send(ResourceLookup.GetString(17061), new XmlEnvelope(first) { Status = second, Path = third, Description = fourth }.ToXml());
     }
 
     public static void SendStop()

@@ -7,7 +7,7 @@ using ICSharpCode.SharpZipLib.Core;
 
 public static class RequestSigner
 {
-    public static ExtensionInfo SignRequest(StorageProvider connectionOptions,
+    public static FileTypeEntry BuildSignedRequest(StorageProfile connectionOptions,
                                      string resourcePrefix,
                                      string resourcePath,
                                      string httpMethod,
@@ -29,15 +29,15 @@ public static class RequestSigner
         // Build the canonical resource string.
         StringBuilder queryStringBuilder = new StringBuilder();
 
-        if (connectionOptions is S3CompatibleProfile)
+        if (connectionOptions is S3CompatibleProvider)
         {
-            string apiEndpointPath = (connectionOptions as S3CompatibleProfile).ApiEndpoint;
+            string apiEndpointPath = (connectionOptions as S3CompatibleProvider).ApiEndpoint;
             string endpointQueryStringParams = null;
-            int queryStringStartPos = apiEndpointPath.IndexOf(UrlBuilder.TrailingSlash);
+            int queryStringStartPos = apiEndpointPath.IndexOf(UrlBuilder.FolderSuffix);
 
             if (queryStringStartPos > 0)
             {
-                endpointQueryStringParams = apiEndpointPath.Substring(queryStringStartPos + 1);
+                endpointQueryStringParams = apiEndpointPath.Substring(queryStringStartPos);
             }
 
             if (!string.IsNullOrEmpty(endpointQueryStringParams))
@@ -48,10 +48,10 @@ public static class RequestSigner
 
         if (!string.IsNullOrEmpty(resourcePrefix))
         {
-            queryStringBuilder.AppendFormat("{0}", resourcePrefix);
+            queryStringBuilder.AppendFormat("/{0}", resourcePrefix);
         }
 
-        queryStringBuilder.AppendFormat("{0}", UrlBuilder.UrlEncode(resourcePath));
+        queryStringBuilder.AppendFormat("/{0}", UrlBuilder.UrlEncode(resourcePath));
 
         // Sub-resource parameters that are part of the signed resource.
         List<string> signedParameters = new List<string>(new string[]
@@ -103,7 +103,7 @@ public static class RequestSigner
         // Construct the string to be signed.
         StringBuilder resourceBuilder = new StringBuilder();
         resourceBuilder.AppendFormat("{0}\n", httpMethod);
-        resourceBuilder.AppendFormat("{0}\n", Convert.ToBase64String(contentMd5));
+        resourceBuilder.AppendFormat("{0}\n", contentMd5 == null ? "" : Convert.ToBase64String(contentMd5));
         resourceBuilder.AppendFormat("{0}\n", contentType);
         resourceBuilder.Append(StringTable.a(56929));
         resourceBuilder.AppendFormat("{0}\n", headerParamValues.ToString().Trim('\n'));
@@ -113,8 +113,8 @@ public static class RequestSigner
         HMACSHA1 signer = new HMACSHA1(encoding.GetBytes(connectionOptions.SecretKey));
         string signature = Convert.ToBase64String(signer.ComputeHash(encoding.GetBytes(resourceBuilder.ToString().ToCharArray())));
 
-        return new ExtensionInfo(StringTable.a(38666),
-                                 string.Format("AWSAccessKeyId={0}&Signature={1}",
+        return new FileTypeEntry(StringTable.a(38666),
+                                 string.Format("AWS {0}:{1}",
                                                connectionOptions.AccessKey,
                                                signature));
     }

@@ -7,7 +7,7 @@ using System.Security.Cryptography;
 /// <summary>
 /// Provides mechanisms for generating AWS version 4 authentication signatures.
 /// </summary>
-public static class SignatureBuilder
+public static class SigningHelpers
 {
     /// <summary>
     /// Builds the canonical query string from the supplied parameters.
@@ -59,17 +59,17 @@ public static class SignatureBuilder
 
     public static string HashString(string text)
     {
-        return HexConverter.ToLowerHex(SHA256.Create().ComputeHash(new UTF8Encoding().GetBytes(text)));
+        return HexEncoder.ToHexString(SHA256.Create().ComputeHash(new UTF8Encoding().GetBytes(text)));
     }
 
-    public static string HashBytes(byte[] data)
+    public static string ComputeSha256HexBytes(byte[] data)
     {
-        return HexConverter.ToLowerHex(SHA256.Create().ComputeHash(data));
+        return HexEncoder.ToHexString(SHA256.Create().ComputeHash(data));
     }
 
     private static string BuildCredentialScope(DateTime dateTime, string region)
     {
-        return string.Format(StringTable.a(56843), DateFormatter.h(dateTime), region);
+        return string.Format(StringTable.a(56843), DateFormatter.ToDateStamp(dateTime), region);
     }
 
     private static byte[] HmacSha256(byte[] key, byte[] data)
@@ -79,7 +79,7 @@ public static class SignatureBuilder
 
     private static byte[] DeriveSigningKey(DateTime dateTime, string secretKey, string region)
     {
-        string dateStamp = DateFormatter.h(dateTime);
+        string dateStamp = DateFormatter.ToDateStamp(dateTime);
         ASCIIEncoding encoding = new ASCIIEncoding();
 
         byte[] dateKey = HmacSha256(encoding.GetBytes(StringTable.a(56851) + secretKey), encoding.GetBytes(dateStamp));
@@ -93,13 +93,13 @@ public static class SignatureBuilder
     private static string BuildAuthorization(DateTime dateTime, byte[] signature, string accessKey, string region,
                                              SortedDictionary<string, string> headers)
     {
-        string dateStamp = DateFormatter.h(dateTime);
+        string dateStamp = DateFormatter.ToDateStamp(dateTime);
         StringBuilder authorizationBuilder = new StringBuilder();
 
         authorizationBuilder.Append(StringTable.a(56888));
         authorizationBuilder.AppendFormat(StringTable.a(57290), accessKey, dateStamp, region);
         authorizationBuilder.AppendFormat(StringTable.a(57329), BuildSignedHeaders(headers));
-        authorizationBuilder.AppendFormat(StringTable.a(57314), HexConverter.ToLowerHex(signature));
+        authorizationBuilder.AppendFormat(StringTable.a(57314), HexEncoder.ToHexString(signature));
 
         return authorizationBuilder.ToString();
     }
@@ -107,29 +107,29 @@ public static class SignatureBuilder
     /// <summary>
     /// Returns an AWS Signature Version 4 authorization header.
     /// </summary>
-    public static ExtensionInfo Sign(StorageProvider connectionOptions, string region, string httpMethod, string resourcePath,
+    public static FileTypeEntry BuildAuthorizationHeader(StorageProfile connectionOptions, string region, string httpMethod, string resourcePath,
                                      SortedDictionary<string, string> queryStringParameters, DateTime dateTime,
                                      SortedDictionary<string, string> headers, string payloadHash)
     {
         byte[] signature = ComputeSignature(connectionOptions, region, httpMethod, resourcePath, queryStringParameters, dateTime, headers, payloadHash);
-        return new ExtensionInfo(StringTable.a(38666), BuildAuthorization(dateTime, signature, connectionOptions.AccessKey, region, headers));
+        return new FileTypeEntry(StringTable.a(38666), BuildAuthorization(dateTime, signature, connectionOptions.AccessKey, region, headers));
     }
 
-    public static byte[] ComputeSignature(StorageProvider connectionOptions, string region, string httpMethod, string resourcePath,
+    public static byte[] ComputeSignature(StorageProfile connectionOptions, string region, string httpMethod, string resourcePath,
                                           SortedDictionary<string, string> queryStringParameters, DateTime dateTime,
                                           SortedDictionary<string, string> headers, string payloadHash)
     {
         StringBuilder canonicalRequest = new StringBuilder();
         canonicalRequest.Append(httpMethod + StringTable.a(56929));
-        canonicalRequest.Append(UrlBuilder.TrailingSlash + UrlBuilder.UrlEncode(resourcePath) + StringTable.a(56929));
-        canonicalRequest.Append(BuildQueryString(queryStringParameters) + StringTable.a(56929));
+        canonicalRequest.Append(UrlBuilder.FolderSuffix + UrlBuilder.UrlEncode(resourcePath) + StringTable.a(56929));
+        canonicalRequest.Append(string.Join("&", queryStringParameters.Select(p => p.Key + "=" + p.Value)) + StringTable.a(56929));
         canonicalRequest.Append(BuildCanonicalHeaders(headers) + StringTable.a(56929));
         canonicalRequest.Append(BuildSignedHeaders(headers) + StringTable.a(56929));
         canonicalRequest.Append(payloadHash);
 
         StringBuilder stringToSign = new StringBuilder();
         stringToSign.Append(StringTable.a(57221));
-        stringToSign.Append(DateFormatter.g(dateTime) + StringTable.a(56929));
+        stringToSign.Append(DateFormatter.ToIsoTimestamp(dateTime) + StringTable.a(56929));
         stringToSign.Append(BuildCredentialScope(dateTime, region) + StringTable.a(56929));
         stringToSign.Append(HashString(canonicalRequest.ToString()));
 

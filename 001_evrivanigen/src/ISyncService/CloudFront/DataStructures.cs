@@ -4,7 +4,7 @@ using System.Xml;
 /// <summary>
 /// Represents a parsed time-to-live value.
 /// </summary>
-public class ExpiryPolicy
+public class CachePolicy
 {
     private bool myEnabled;
     private int myTimeToLiveSeconds;
@@ -30,7 +30,7 @@ public class ExpiryPolicy
     /// </summary>
     /// <param name="enabled">Specifies whether time to live is in use.</param>
     /// <param name="timeToLiveSeconds">The maximum amount of time allowed based on setting of enabled parameter.</param>
-    public ExpiryPolicy(bool enabled, int timeToLiveSeconds)
+    public CachePolicy(bool enabled, int timeToLiveSeconds)
     {
         this.myEnabled = enabled;
         this.myTimeToLiveSeconds = timeToLiveSeconds;
@@ -53,7 +53,7 @@ public class ExpiryPolicy
         return (timeSpan.TotalSeconds <= myTimeToLiveSeconds);
     }
 
-    public static ExpiryPolicy FromXml(XmlNode node)
+    public static CachePolicy FromXmlNode(XmlNode node)
     {
         XmlElement timeToLiveElement = node[StringTable.a(57239)];
 
@@ -62,14 +62,14 @@ public class ExpiryPolicy
             bool enabled = bool.Parse(timeToLiveElement[StringTable.a(57248)].InnerText);
             int timeToLiveSeconds = int.Parse(timeToLiveElement[StringTable.a(57272)].InnerText);
 
-            return new ExpiryPolicy(enabled, timeToLiveSeconds);
+            return new CachePolicy(enabled, timeToLiveSeconds);
         }
 
-        return new ExpiryPolicy(true, 60);
+        return new CachePolicy(true, 60);
     }
 
     public string Describe()
     {
-        return string.Format("Enabled: {0}, TimeToLiveSeconds: {1}", myEnabled, myTimeToLiveSeconds);
+        return string.Format("<{0}><{1}>{2}</{1}><{3}>{4}</{3}></{0}>", StringTable.a(57239), StringTable.a(57248), myEnabled, StringTable.a(57272), myTimeToLiveSeconds);
     }
 }

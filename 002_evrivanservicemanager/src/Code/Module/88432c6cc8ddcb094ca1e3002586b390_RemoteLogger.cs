@@ -139,7 +139,7 @@ public class RemoteLogger : LoggerBase
                     break;
 
                 case 4:
-                    WriteMessage(ResourceLookup.GetString(17825), ServiceInfo.Version);
+                    WriteMessage(ResourceLookup.GetString(17825), VersionInfo.Current);
                     break;
 
                 case 5:

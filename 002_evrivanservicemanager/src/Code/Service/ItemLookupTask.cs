@@ -34,9 +34,9 @@ public class ItemLookupTask : StorageRequest {
             return false;
         }
         
-        if(pager.Completed.Length > 0 && pager.Completed[0].Objects.Length > 0)
+        if(pager.Completed.Length > 0 && pager.Completed[0].Contents.Length > 0)
         {
-            this.foundObject = pager.Completed[0].Objects[0];
+            this.foundObject = pager.Completed[0].Contents[0];
         }
         else
         {

@@ -56,7 +56,7 @@ public class PagedSyncTask : TransferTask {
         {
             XmlStatusRequest request = new XmlStatusRequest(context);
             
-            request.Completed = Completed;
+            request.Acl = Acl;
 
             if (this.headers != null)
                 request.headerStore = this.headers;
@@ -103,7 +103,7 @@ public class PagedSyncTask : TransferTask {
             
                 task.RemoteName      = RemoteName;
 
-                task.Completed      += OnChildFinished;
+                ((StorageRequest)task).Completed += OnChildFinished;
 
                 this.GetPageHandle(this.Offset).Enqueue(task);
 

@@ -19,6 +19,10 @@ public abstract class TransferTask : TransferBase {
 
     public new event TaskHandler Completed;
 
+    public static class JobStatus {
+        public const int Done = 5;
+    }
+
     #region FUNCTIONS
 
     protected void ChunkSize(string path) {
@@ -71,10 +75,10 @@ public abstract class TransferTask : TransferBase {
 
     public long PartSize {
         get {
-            long parts = BytesRemaining / global::AppConfig.Config.Upload.PartSize;
+            long parts = BytesRemaining / global::AppConfig.Current.Upload.PartSize;
 
             if (parts < 10000)
-                return global::AppConfig.Config.Upload.PartSize;
+                return global::AppConfig.Current.Upload.PartSize;
 
             return 536870912;
         }
@@ -113,7 +117,7 @@ public abstract class TransferTask : TransferBase {
 
     protected bool Reset() {
         ConfigUploader uploader = new ConfigUploader(context, RemoteName, Owner.Entries);
-        ((StorageRequest)uploader).Completed = ((StorageRequest)this).Completed;
+        ((StorageRequest)uploader).Acl = ((StorageRequest)this).Acl;
         uploader.inheritParentAcls = true;
         uploader.parentAclsObtained = false;
         uploader.aclsApplied = aclsApplied;

@@ -29,7 +29,7 @@ public class CrashReporter
     {
         get
         {
-            string box = Path.Combine(FileLogger.EntriesReady, "Reports");
+            string box = Path.Combine(FileLogger.LogFolder, "Reports");
             if (!PathUtil.DirectoryExists(box))
             {
                 PathUtil.EnsureDirectoryExists(box);

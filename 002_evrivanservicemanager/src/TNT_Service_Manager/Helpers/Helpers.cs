@@ -7,6 +7,7 @@ using ICSharpCode.SharpZipLib.Zip;
 using System.Windows.Forms;
 using System.Threading;
 using System.IO;
+using System.Reflection;
 
 public class HashUtil
 {
@@ -87,7 +88,7 @@ public class AppInfo
     {
         get
         {
-            if (!NativeFileApi.Is64BitOperatingSystem())
+            if (!Environment.Is64BitOperatingSystem)
             {
                 return ResourceLookup.GetString(26790);
             }
@@ -260,5 +261,27 @@ public class AppInfo
         {
             return 2016;
         }
+    }
+}
+
+public static class VersionInfo
+{
+    // The product's version: the version of this assembly.
+    public static string Current = Assembly.GetExecutingAssembly().GetName().Version.ToString();
+}
+
+public static class ServiceSettings
+{
+    // The name the service is installed and controlled under.
+    public static string ServiceName = "EvriVan";
+}
+
+public static class Client
+{
+    // Whether an update of the program has been downloaded (crash reports tell it).
+    // This program downloads no update of itself, so the answer is always no.
+    public static bool IsDownloaded(bool check)
+    {
+        return false;
     }
 }

@@ -166,7 +166,7 @@ public class MountConfig
     /// </summary>
     private string DownloadFolder {
         get {
-            string path = Path.Combine(AppConfig.y_.d, accountId);
+            string path = Path.Combine(AppConfig.Current.DataDirectory, accountId);
             if (!Directory.Exists(path))
             {
                 Directory.CreateDirectory(path);
@@ -191,7 +191,7 @@ public class MountConfig
         {
             List<string> pathList = new List<string>();
             //
-            foreach (StoredEntry e in MetadataCache.Store.f())
+            foreach (StoredEntry e in MetadataCache.Store.LoadItems())
             {
                 pathList.Add(e.Name);
             }
@@ -613,7 +613,7 @@ public class MountConfig
     {
         try
         {
-            if (AppConfig.y_.f == 0)
+            if (AppConfig.Current.LogLevel == 0)
             {
                 FileLogger.Instance.Info(String.Format(ResourceLookup.GetString(3369), getOriginatorProcessName(sender)));
             }
@@ -630,7 +630,7 @@ public class MountConfig
     {
         try
         {
-            if (AppConfig.y_.f == 0)
+            if (AppConfig.Current.LogLevel == 0)
             {
                 FileLogger.Instance.Info(String.Format(ResourceLookup.GetString(3308), getOriginatorProcessName(sender)));
             }
@@ -646,7 +646,7 @@ public class MountConfig
     {
         try
         {
-            if (AppConfig.y_.f == 0)
+            if (AppConfig.Current.LogLevel == 0)
             {
                 FileLogger.Instance.Info(String.Format(ResourceLookup.GetString(3281), getOriginatorProcessName(sender)));
             }
@@ -662,7 +662,7 @@ public class MountConfig
     {
         try
         {
-            if (AppConfig.y_.f == 0)
+            if (AppConfig.Current.LogLevel == 0)
             {
                 FileLogger.Instance.Info(String.Format(ResourceLookup.GetString(3218), getOriginatorProcessName(sender)));
             }
@@ -679,7 +679,7 @@ public class MountConfig
         try
         {
             bool isDirectory = 0u != (fileAttributes & 16u);
-            if (AppConfig.y_.f == 0)
+            if (AppConfig.Current.LogLevel == 0)
             {
                 bool readAccess = 0u != (desiredAccess & 1179785u);
                 bool writeAccess = 0u != (desiredAccess & 1179926u);
@@ -720,7 +720,7 @@ public class MountConfig
                 return;
             }
             //
-            if (AppConfig.y_.f == 0)
+            if (AppConfig.Current.LogLevel == 0)
             {
                 bool readAccess = 0u != (desiredAccess & 1179785u);
                 bool writeAccess = 0u != (desiredAccess & 1179926u);
@@ -749,7 +749,7 @@ public class MountConfig
                 return;
             }
             CacheFile tagy = getFileContext(fileInfo);
-            if (AppConfig.y_.f == 0)
+            if (AppConfig.Current.LogLevel == 0)
             {
                 FileLogger.Instance.Info(String.Format(ResourceLookup.GetString(3959), fileInfo.FileName, tagy.IsBusy, getOriginatorProcessName(sender)));
             }
@@ -854,7 +854,7 @@ public class MountConfig
         try
         {
             StorageConnection flp = getStoragePath(fileName);
-            if (AppConfig.y_.f == 0)
+            if (AppConfig.Current.LogLevel == 0)
             {
                 FileLogger.Instance.Info(String.Format(ResourceLookup.GetString(3812), flp.PrefixedPath, getOriginatorProcessName(sender)));
             }
@@ -945,7 +945,7 @@ public class MountConfig
 
             if (isNewIterator)
             {
-                if (AppConfig.y_.f == 0)
+                if (AppConfig.Current.LogLevel == 0)
                 {
                     FileLogger.Instance.Info(String.Format(ResourceLookup.GetString(3710),
                         directoryInfo.FileName, mask, restart, getOriginatorProcessName(sender)));
@@ -1022,7 +1022,7 @@ public class MountConfig
     {
         try
         {
-            if (AppConfig.y_.f == 0)
+            if (AppConfig.Current.LogLevel == 0)
             {
                 FileLogger.Instance.Info(String.Format(ResourceLookup.GetString(3613), directoryInfo.FileName, getOriginatorProcessName(sender)));
             }
@@ -1040,7 +1040,7 @@ public class MountConfig
     {
         try
         {
-            if (AppConfig.y_.f == 0)
+            if (AppConfig.Current.LogLevel == 0)
             {
                 FileLogger.Instance.Info(String.Format(ResourceLookup.GetString(470), fileInfo.FileName, endOfFile, getOriginatorProcessName(sender)));
             }
@@ -1071,7 +1071,7 @@ public class MountConfig
             {
                 return;
             }
-            if (AppConfig.y_.f == 0)
+            if (AppConfig.Current.LogLevel == 0)
             {
                 FileLogger.Instance.Info(String.Format(ResourceLookup.GetString(362), fileInfo.FileName,
                     creationTime, lastAccessTime, lastWriteTime, attributes, getOriginatorProcessName(sender)));
@@ -1096,7 +1096,7 @@ public class MountConfig
     {
         try
         {
-            if (AppConfig.y_.f == 0)
+            if (AppConfig.Current.LogLevel == 0)
             {
                 FileLogger.Instance.Info(String.Format(ResourceLookup.GetString(261), fileInfo.FileName, getOriginatorProcessName(sender)));
             }
@@ -1113,7 +1113,7 @@ public class MountConfig
         {
             StorageConnection dfpp = getStoragePath(fileInfo.FileName);
             bool isDirectory = (0u != (fileInfo.Attributes & (uint)FileAttributes.Directory));
-            if (AppConfig.y_.f == 0)
+            if (AppConfig.Current.LogLevel == 0)
             {
                 FileLogger.Instance.Info(String.Format(ResourceLookup.GetString(222),
                     (isDirectory) ? ResourceLookup.GetString(187) : ResourceLookup.GetString(168),
@@ -1142,7 +1142,7 @@ public class MountConfig
         {
             StorageConnection oldPath = getStoragePath(fileInfo.FileName);
             StorageConnection newPath = getStoragePath(newFileName);
-            if (AppConfig.y_.f == 0)
+            if (AppConfig.Current.LogLevel == 0)
             {
                 FileLogger.Instance.Info(String.Format(ResourceLookup.GetString(111), oldPath.Key, newPath.Key, getOriginatorProcessName(sender)));
             }
@@ -1262,16 +1262,16 @@ public class MountConfig
             }
             if (tagy.Session != null)
             {
-                if (!tagy.Session.c(position))
+                if (!tagy.Session.IsAt(position))
                 {
-                    tagy.Session.d();
+                    tagy.Session.Close();
                     tagy.Session = null;
                 }
             }
 
             if (Storage.ReadFile(tagy.Request, position, buffer, bytesToRead, ref bytesRead, ref tagy.IsOpen, ref tagy.Session))
             {
-                tagy.Session.b(position, bytesRead);
+                tagy.Session.Advance(position, bytesRead);
                 if (contentCacheEnabled)
                 {
                     Cache.Index.Write(tagy.Request, position, buffer);
@@ -1370,7 +1370,7 @@ public class MountConfig
     {
         try
         {
-            if (AppConfig.y_.f == 0)
+            if (AppConfig.Current.LogLevel == 0)
             {
                 FileLogger.Instance.Info(String.Format(ResourceLookup.GetString(984), fileName, getOriginatorProcessName(sender)));
             }

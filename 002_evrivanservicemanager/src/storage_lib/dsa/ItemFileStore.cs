@@ -7,7 +7,7 @@ public class ItemFileStore
 {
 	private string GetStorageDirectory(string name)
 	{
-		string text2 = Path.Combine(AppConfig.a(), "AddonApplicationInfo");
+		string text2 = Path.Combine(AppConfig.GetConfigDirectory(), "AddonApplicationInfo");
 		string text = Path.Combine(text2, name);
 		if (!PathUtil.DirectoryExists(text))
 		{

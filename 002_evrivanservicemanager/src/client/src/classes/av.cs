@@ -95,14 +95,14 @@ public class FilePartUpload : TransferTask
                     using (FileStream stream = PathUtil.OpenReadStream(BucketName))
                     {
                         stream.Position = this.position;
-                        ContentMd5 = ComputeMd5(stream, BytesRemaining);
+                        ContentDigest = ComputeMd5(stream, BytesRemaining);
                         stream.Close();
                         stream.Dispose();
                     }
-                    if (ContentMd5 == null || ContentMd5.Length != 16)
+                    if (ContentDigest == null || ContentDigest.Length != 16)
                         throw new Exception(ResourceLookup.GetString(29221));
-                    if (!IsComplete && ContentMd5 != null)
-                        SetHeader(FileTypeEntry.SecondaryTag, HexEncoder.ToHexString(ContentMd5));
+                    if (!IsComplete && ContentDigest != null)
+                        SetHeader(FileTypeEntry.SecondaryTag, HexEncoder.ToHexString(ContentDigest));
                 }
                 catch (Exception ex)
                 {
@@ -238,6 +238,11 @@ public class ChunkReader : TransferBase
         get { return this.bytesRead; }
     }
 
+    public DownloadSession Session
+    {
+        get { return this.session; }
+    }
+
     public override bool Do()
     {
         bool ok = base.Do();
@@ -250,6 +255,14 @@ public class ChunkReader : TransferBase
             return true;
         }
 
+        if (this.session == null)
+        {
+            // open a ranged GET from the position on; the session keeps its stream for the next sequential reads
+            HttpWebRequest request = GetRequest(ResourceLookup.GetString(32500));
+            request.AddRange(this.from);
+            this.session = DownloadSession.Open(ValidateResponse(request).GetResponseStream(), BufferSize);
+        }
+
         this.bytesRead = 0;
         while (true)
         {
@@ -257,9 +270,9 @@ public class ChunkReader : TransferBase
             int read;
 
             // Lock on the parent session's I/O, not our own
-            lock (ParentSession.SyncRoot)
+            lock (this.session.SyncRoot)
             {
-                read = ParentSession.Source.Read(this.buffer, this.bytesRead, howMany);
+                read = this.session.Source.Read(this.buffer, this.bytesRead, howMany);
             }
             this.bytesRead += read;
 
@@ -375,7 +388,7 @@ public class FileUploadJob : TransferTask
         if (string.IsNullOrEmpty(RemoteName))
         {
             XmlStatusRequest cbo = new XmlStatusRequest(context);
-            cbo.Completed = Completed;
+            cbo.Acl = Acl;
             cbo.BucketName = BucketName;
             if (!PageHandle.Execute(cbo))
             {
@@ -437,7 +450,7 @@ public class FileUploadJob : TransferTask
             tCurrentPage.Size = pageNumber;
             tCurrentPage.RemoteName = RemoteName;
             tCurrentPage.Offset = this.Offset;
-            tCurrentPage.Completed += new StorageRequest.TaskHandler(OnChildFinished);
+            ((StorageRequest)tCurrentPage).Completed += new StorageRequest.TaskHandler(OnChildFinished);
 
             CodeTable.Scheduler.Pending.Enqueue(tCurrentPage);
 

@@ -11,7 +11,7 @@ public static class ClipboardHelper
         }
         catch
         {
-            Process process = NativeFileApi.ag();
+            Process process = NativeFileApi.GetClipboardOwner();
             string arg = (process != null) ? process.ProcessName : ResourceLookup.GetString(24805);
             MessageBox.Show(ResourceLookup.GetString(24821) + arg);
         }

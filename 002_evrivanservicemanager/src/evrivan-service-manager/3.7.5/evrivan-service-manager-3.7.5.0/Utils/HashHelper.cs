@@ -2,6 +2,6 @@ public static class HashHelper
 {
     public static string ShortHash(string value)
     {
-        return bu.f(value).Substring(0, 8);
+        return HashUtil.ComputeMd5Hex(value).Substring(0, 8);
     }
 }

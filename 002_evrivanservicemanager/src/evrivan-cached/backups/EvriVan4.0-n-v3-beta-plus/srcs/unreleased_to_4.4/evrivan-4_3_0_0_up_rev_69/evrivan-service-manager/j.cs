@@ -70,7 +70,7 @@ public class FeedPager : StorageRequest
   public string apiKey;
   public bool hasMore;
 
-  public new event StorageRequest.TaskHandler Completed
+  public event StorageRequest.TaskHandler PageLoaded
   {
     add
     {
@@ -96,7 +96,7 @@ public class FeedPager : StorageRequest
     }
   }
 
-  public BucketListing[] Pages
+  public new BucketListing[] Completed
   {
     get
     {
@@ -194,7 +194,7 @@ public class FeedPager : StorageRequest
         nextUrl = null;
         if (hasMore)
         {
-          nextUrl = currentPage.Marker;
+          nextUrl = currentPage.NextMarker;
           if (string.IsNullOrEmpty(nextUrl))
           {
             var contents = currentPage.Contents;

@@ -1,0 +1,5 @@
+public class CreateDirectoryRequest : CreateFileRequest {
+    public CreateDirectoryRequest(StorageConnection connection) : base(new StorageConnection(connection)) {
+        context.Key = UrlBuilder.EnsureTrailingSlash(context.Key);
+    }
+}

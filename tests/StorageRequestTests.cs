@@ -1,0 +1,133 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Threading;
+using Xunit;
+
+// AWS's published examples (S3 REST authentication V2; SigV4 "GET object" and "GET bucket lifecycle"); no network.
+public class SigningTests
+{
+    const string Key = "AKIAIOSFODNN7EXAMPLE";
+    const string Secret = "wJalrXUtnFEMI/K7MDENG/bPxRfiCYEXAMPLEKEY";
+
+    static StorageProfile Amazon()
+    {
+        StorageProfile profile = new S3Provider();
+        profile.AccessKey = Key;
+        profile.SecretKey = Secret;
+        return profile;
+    }
+
+    static SortedDictionary<string, string> Dict(params string[] pairs)
+    {
+        SortedDictionary<string, string> d = new SortedDictionary<string, string>(new NullSafeComparer());
+        for (int i = 0; i < pairs.Length; i += 2)
+            d.Add(pairs[i], pairs[i + 1]);
+        return d;
+    }
+
+    [Fact]
+    public void SignsV2LikeTheAwsDeleteExample()
+    {
+        FileTypeEntry auth = RequestSigner.BuildSignedRequest(Amazon(), "johnsmith", "photos/puppy.jpg", "DELETE", null, null,
+            Dict("x-amz-date", "Tue, 27 Mar 2007 21:20:26 +0000"), new SortedDictionary<string, string>());
+
+        Assert.Equal("Authorization", auth.Extension);
+        Assert.Equal("AWS AKIAIOSFODNN7EXAMPLE:R4dJ53KECjStyBO5iTBJZ4XVOaI=", auth.Description);
+    }
+
+    [Fact]
+    public void SignsV4LikeTheAwsExamplesIncludingASubresource()
+    {
+        DateTime date = new DateTime(2013, 5, 24, 0, 0, 0, DateTimeKind.Utc);
+        SortedDictionary<string, string> headers = Dict("host", "examplebucket.s3.amazonaws.com", "range", "bytes=0-9",
+            "x-amz-content-sha256", StorageRequest.EmptyPayloadHash, "x-amz-date", DateFormatter.ToIsoTimestamp(date));
+
+        FileTypeEntry auth = SigningHelpers.BuildAuthorizationHeader(Amazon(), "us-east-1", "GET", "test.txt",
+            new SortedDictionary<string, string>(), date, headers, StorageRequest.EmptyPayloadHash);
+        Assert.Equal("AWS4-HMAC-SHA256 Credential=AKIAIOSFODNN7EXAMPLE/20130524/us-east-1/s3/aws4_request, "
+            + "SignedHeaders=host;range;x-amz-content-sha256;x-amz-date, "
+            + "Signature=f0e8bdb87c964420e857bd35b5d6ed310bd44f0170aba48dd91039c6036bdb41", auth.Description);
+
+        headers.Remove("range");
+        SortedDictionary<string, string> query = new SortedDictionary<string, string>();
+        query.Add("lifecycle", null);
+        auth = SigningHelpers.BuildAuthorizationHeader(Amazon(), "us-east-1", "GET", "", query, date, headers, StorageRequest.EmptyPayloadHash);
+        Assert.EndsWith("Signature=fea454ca298b7da1c68078a5d1bdbfbbe0d65c699e0f91ac7a200a0136783543", auth.Description);
+    }
+
+    class RequestProbe : StorageRequest
+    {
+        public RequestProbe(StorageConnection connection) : base(connection) { }
+        protected override void AssignStatus() { }
+        public HttpWebRequest Build(string method) { return GetRequest(method); }
+    }
+
+    [Fact]
+    public void AmazonRequestGoesToTheBucketHostItSigns()
+    {
+        StorageConnection connection = new StorageConnection(evrivan_lib.StorageType.AmazonS3, Key, Secret, "examplebucket/photos/a b.jpg", new S3Options());
+        SimpleCache.Store("examplebucket", connection.Account.DefaultRegionCode);
+
+        HttpWebRequest request = new RequestProbe(connection).Build("GET");
+
+        Assert.Equal("examplebucket.s3.amazonaws.com", request.RequestUri.Host);
+        Assert.Equal("/photos/a%20b.jpg", request.RequestUri.AbsolutePath);
+        string isoDate = request.Headers["x-amz-date"];
+        DateTime date = DateTime.ParseExact(isoDate, "yyyyMMdd'T'HHmmss'Z'", null, System.Globalization.DateTimeStyles.AdjustToUniversal);
+        FileTypeEntry expected = SigningHelpers.BuildAuthorizationHeader(connection.Account, connection.Account.DefaultRegionCode, "GET", "photos/a b.jpg",
+            new SortedDictionary<string, string>(), date, Dict("host", request.RequestUri.Host, "user-agent", request.UserAgent,
+            "x-amz-content-sha256", StorageRequest.EmptyPayloadHash, "x-amz-date", isoDate), StorageRequest.EmptyPayloadHash);
+        Assert.Equal(expected.Description, request.Headers["Authorization"]);
+    }
+}
+
+public class StorageRequestTests : IClassFixture<MotoServer>
+{
+    private readonly MotoServer moto;
+
+    public StorageRequestTests(MotoServer moto)
+    {
+        this.moto = moto;
+    }
+
+    [Fact]
+    public void CreatesABucketAndListsIt()
+    {
+        Assert.True(PageHandle.Execute(new ConnectivityCheck(moto.Connect("listed-bucket"))));
+
+        FeedLoader loader = new FeedLoader(moto.Connect(""));
+        Assert.True(PageHandle.Execute(loader));
+        Assert.Equal(5, loader.State);
+        Assert.Contains(loader.Completed, bucket => bucket.Content == "listed-bucket");
+    }
+
+    [Fact]
+    public void ParsesTheS3ErrorCodeAndReportsTheFailure()
+    {
+        FeedPager pager = new FeedPager(moto.Connect("missing-bucket"), null, 10, 10, UrlBuilder.FolderSuffix);
+        int stateWhenCompleted = 0;
+        ((StorageRequest)pager).Completed += delegate(StorageRequest task) { stateWhenCompleted = task.State; };
+
+        Assert.False(PageHandle.Execute(pager));
+        Assert.Equal("NoSuchBucket", pager.ErrorCode);
+        Assert.Equal(6, stateWhenCompleted);
+    }
+
+    [Fact]
+    public void QueueRunsEveryRequest()
+    {
+        PageHandle queue = new PageHandle(2);
+        int done = 0;
+        for (int i = 0; i < 5; i++)
+        {
+            ConnectivityCheck check = new ConnectivityCheck(moto.Connect("queued-" + i));
+            check.Completed += delegate(StorageRequest task) { if (task.State == 5) Interlocked.Increment(ref done); };
+            queue.Enqueue(check);
+        }
+        for (int i = 0; i < 300 && done < 5; i++)
+            Thread.Sleep(100);
+        queue.Shutdown();
+        Assert.Equal(5, done);
+    }
+}
