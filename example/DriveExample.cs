@@ -17,6 +17,7 @@ internal static class DriveExample
             Console.WriteLine("usage: DriveExample vol | ls PATH | info PATH | cat PATH | put LOCALFILE PATH | mkdir PATH | mv PATH NEWPATH | rm PATH");
             return 2;
         }
+        AppConfig.Current.UseHttps.BoolValue = false; // the local S3 server (moto_server) speaks plain http
         MountConfig drive = new MountConfig();
         drive.profile = new StorageConnection(StorageType.S3Compatible, Env("S3_KEY"), Env("S3_SECRET"), Env("S3_BUCKET"), null);
         (drive.profile.Account as S3CompatibleProvider).ApiEndpoint = Env("S3_ENDPOINT");

@@ -1,7 +1,7 @@
 // Stand-in for the Windows service control manager (System.ServiceProcess.ServiceController, whose members throw
 // NotImplementedException under Mono), compiled into the CLI only. The named service is EvriVan.Service.exe next to the
-// CLI, run by mono-service with the lock file /tmp/<name>.lock: the service is Running while that file exists
-// (mono-service holds it and removes it on exit), Stop sends SIGTERM to the process id written in it.
+// CLI, run by mono-service with the lock file /tmp/<name>.lock: the service is Running while the process whose id
+// mono-service wrote in that file is alive; Stop sends it SIGTERM and waits until it has ended.
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
@@ -28,20 +28,44 @@ namespace System.ServiceProcess
 			get { return Path.Combine(Path.GetTempPath(), name + ".lock"); }
 		}
 
+		// the id of the service's process, 0 when it is not running (a hard-killed service leaves its lock file)
+		private int ProcessId
+		{
+			get
+			{
+				int id;
+				if (File.Exists(LockFile) && int.TryParse(File.ReadAllText(LockFile).Trim(), out id) && Directory.Exists("/proc/" + id))
+				{
+					return id;
+				}
+				return 0;
+			}
+		}
+
 		public ServiceControllerStatus Status
 		{
-			get { return File.Exists(LockFile) ? ServiceControllerStatus.Running : ServiceControllerStatus.Stopped; }
+			get { return ProcessId != 0 ? ServiceControllerStatus.Running : ServiceControllerStatus.Stopped; }
 		}
 
 		public void Start()
 		{
+			File.Delete(LockFile); // left by a service that was killed: mono-service would not start with it
 			string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "EvriVan.Service.exe");
 			Process.Start("mono-service", "-l:" + LockFile + " -n:" + name + " " + exe).WaitForExit();
 		}
 
 		public void Stop()
 		{
-			Process.Start("kill", File.ReadAllText(LockFile).Trim()).WaitForExit();
+			int id = ProcessId;
+			if (id == 0)
+			{
+				return;
+			}
+			Process.Start("kill", id.ToString()).WaitForExit();
+			while (Directory.Exists("/proc/" + id))
+			{
+				Thread.Sleep(100);
+			}
 		}
 
 		public void WaitForStatus(ServiceControllerStatus status, TimeSpan timeout)

@@ -1,41 +1,45 @@
 using System;
+using System.IO;
 using System.Linq;
-using System.Net;
 using System.Text;
 using System.Threading;
 using CallbackFS;
 using Xunit;
 
-// The upload queue (CacheManager), its store (StoredEntry), header rules (ConfigEntry) and the content cache (PageCache),
-// through MountConfig's handlers as the CBFS stand-in calls them, against moto.
+// The upload queue's store (CacheManager, StoredEntry) and the content cache of ranged reads (PageCache), through
+// MountConfig's handlers as the CBFS stand-in calls them, against moto. Uploads on close, in parts, with header rules and
+// reads of preloaded files are in DriveTests.
 public class CacheTests : IClassFixture<MotoServer>
 {
     private readonly MotoServer moto;
+    private readonly WebDavFileSystem fs = new WebDavFileSystem();
 
     public CacheTests(MotoServer moto)
     {
         this.moto = moto;
     }
 
-    private string Http(string method, string path, string body = null)
+    // test data, put by the upload request itself
+    private void Put(string path, string content)
     {
-        using (WebClient client = new WebClient())
-        {
-            string url = "http://" + moto.Endpoint + "/" + path;
-            return method == "GET" ? client.DownloadString(url) : client.UploadString(url, method, body ?? "");
-        }
+        string local = Path.GetTempFileName();
+        File.WriteAllText(local, content);
+        Assert.True(PageHandle.Execute(new FilePartUpload(moto.Connect(path), local)));
+        File.Delete(local);
     }
 
-    private WebHeaderCollection Head(string path)
+    private byte[] Get(string path)
     {
-        HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://" + moto.Endpoint + "/" + path);
-        request.Method = "HEAD";
-        using (WebResponse response = request.GetResponse())
-            return response.Headers;
+        string local = Path.GetTempFileName();
+        Assert.True(fs.DownloadFile(moto.Connect(path), local));
+        byte[] data = File.ReadAllBytes(local);
+        File.Delete(local);
+        return data;
     }
 
     private MountConfig Mount(string bucket, string letter)
     {
+        Assert.Equal(0, fs.CreateDirectory(moto.Connect(bucket)));
         MountConfig drive = new MountConfig();
         drive.profile = moto.Connect(bucket);
         drive.mountName = letter + ":";
@@ -43,77 +47,47 @@ public class CacheTests : IClassFixture<MotoServer>
         return drive;
     }
 
-    // the operating system writes a file in 64 KB calls and closes it; returns a signal set when the queue uploaded it
-    private ManualResetEvent Write(MountConfig drive, string path, byte[] data)
+    // the operating system writes a file and closes it: the drive queues its upload
+    private void Write(MountConfig drive, string path, string text)
     {
-        ManualResetEvent uploaded = new ManualResetEvent(false);
-        drive.MetadataCache.ItemChanged += delegate (CacheFile item) { if (item.Request.Key.EndsWith(path.Substring(1))) uploaded.Set(); };
         CallbackFileSystem os = CallbackFileSystem.Find(drive.mountName);
         CbFsFileInfo file = os.RaiseCreateFile(path, 0x80);
-        for (int at = 0; at < data.Length; at += 65536)
-        {
-            byte[] chunk = new byte[Math.Min(65536, data.Length - at)];
-            Array.Copy(data, at, chunk, 0, chunk.Length);
-            Assert.Equal(chunk.Length, os.RaiseWriteFile(file, at, chunk, chunk.Length));
-        }
+        Assert.Equal(text.Length, os.RaiseWriteFile(file, 0, Encoding.ASCII.GetBytes(text), text.Length));
         os.RaiseCloseFile(file);
-        return uploaded;
-    }
-
-    [Fact]
-    public void UploadsAClosedFileAndALargeOneInParts()
-    {
-        Http("PUT", "upload-bucket");
-        MountConfig drive = Mount("upload-bucket", "U");
-        try
-        {
-            byte[] large = new byte[AppConfig.Current.MultipartThreshold.LongValue + 3 * 1024 * 1024];
-            new Random(7).NextBytes(large);
-            ManualResetEvent small = Write(drive, "\\a.txt", Encoding.ASCII.GetBytes("hello"));
-            ManualResetEvent parts = Write(drive, "\\big.bin", large);
-
-            Assert.True(small.WaitOne(60000));
-            Assert.Equal("hello", Http("GET", "upload-bucket/a.txt"));
-            Assert.True(parts.WaitOne(120000));
-            Assert.EndsWith("-2\"", Head("upload-bucket/big.bin")["ETag"]);
-            using (WebClient client = new WebClient())
-                Assert.Equal(large, client.DownloadData("http://" + moto.Endpoint + "/upload-bucket/big.bin"));
-        }
-        finally
-        {
-            drive.Stop();
-        }
     }
 
     [Fact]
     public void AnUnfinishedUploadStaysQueuedAndIsFinishedAfterARestart()
     {
-        Http("PUT", "restart-bucket");
-        MountConfig drive = Mount("restart-bucket", "R");
+        MountConfig drive = Mount("restart-bucket", "Q");
         drive.cachePolicy = new CachePolicy(false, 5);
-        Write(drive, "\\r.txt", Encoding.ASCII.GetBytes("restarted"));
+        Write(drive, "\\r.txt", "restarted");
         // the bucket goes away before the queue starts (3 s after the close): the upload fails and stays in the store
-        Http("DELETE", "restart-bucket/r.txt");
-        Http("DELETE", "restart-bucket");
+        Assert.Equal(0, fs.DeleteFile(moto.Connect("restart-bucket/r.txt")));
+        Assert.Equal(0, fs.DeleteDirectory(moto.Connect("restart-bucket")));
         for (int i = 0; i < 300 && !drive.MetadataCache.Store.LoadItems().Any(e => e.Priority == 6); i++)
             Thread.Sleep(100);
+        StoredEntry failed = drive.MetadataCache.Store.LoadItems().Single();
+        Assert.Equal(6, failed.Priority);
         drive.Stop();
-        Http("PUT", "restart-bucket");
+        Assert.Equal(0, fs.CreateDirectory(moto.Connect("restart-bucket")));
 
         // the service starts again: the drive from its saved XML, with the same queue store
         MountConfig restarted = new MountConfig(drive.SaveToXml());
         Assert.False(restarted.cachePolicy.Enabled);
         Assert.Equal(5, restarted.cachePolicy.MaxAgeSeconds);
         StoredEntry pending = restarted.MetadataCache.Store.LoadItems().Single();
-        Assert.Equal(6, pending.Priority);
+        Assert.Equal(failed.Name, pending.Name);
         Assert.Equal("restart-bucket", pending.Identity.Name);
+        // the service sends the store one entry a line (pipe code 17601)
+        Assert.DoesNotContain("\n", restarted.MetadataCache.Store.ReadAllItemTexts().Single());
         ManualResetEvent uploaded = new ManualResetEvent(false);
         restarted.MetadataCache.ItemChanged += delegate { uploaded.Set(); };
         restarted.Start();
         try
         {
             Assert.True(uploaded.WaitOne(60000));
-            Assert.Equal("restarted", Http("GET", "restart-bucket/r.txt"));
+            Assert.Equal("restarted", Encoding.ASCII.GetString(Get("restart-bucket/r.txt")));
         }
         finally
         {
@@ -122,32 +96,10 @@ public class CacheTests : IClassFixture<MotoServer>
     }
 
     [Fact]
-    public void HeaderRulesAreSentWithTheUploadsTheyMatch()
-    {
-        Http("PUT", "header-bucket");
-        ConfigStore.Save(new[] { new ConfigEntry { NamePattern = "header-*", KeyPattern = "*.txt", HeaderEntry = new FileTypeEntry("x-amz-meta-color", "blue") } });
-        MountConfig drive = Mount("header-bucket", "H");
-        try
-        {
-            ManualResetEvent text = Write(drive, "\\h.txt", Encoding.ASCII.GetBytes("text"));
-            ManualResetEvent other = Write(drive, "\\h.bin", Encoding.ASCII.GetBytes("bin"));
-            Assert.True(text.WaitOne(60000) && other.WaitOne(60000));
-            Assert.Equal("blue", Head("header-bucket/h.txt")["x-amz-meta-color"]);
-            Assert.Null(Head("header-bucket/h.bin")["x-amz-meta-color"]);
-        }
-        finally
-        {
-            ConfigStore.Save(new ConfigEntry[0]);
-            drive.Stop();
-        }
-    }
-
-    [Fact]
     public void ASecondReadOfARangeComesFromTheContentCache()
     {
-        Http("PUT", "read-cache-bucket");
-        Http("PUT", "read-cache-bucket/c.txt", "0123456789");
         MountConfig drive = Mount("read-cache-bucket", "C");
+        Put("read-cache-bucket/c.txt", "0123456789");
         drive.preloadSmallFiles = false;
         try
         {
@@ -156,7 +108,7 @@ public class CacheTests : IClassFixture<MotoServer>
             CbFsFileInfo file = os.RaiseOpenFile("\\c.txt", 0x80);
             Assert.Equal(4, os.RaiseReadFile(file, 2, first, 4));
             os.RaiseCloseFile(file);
-            Http("PUT", "read-cache-bucket/c.txt", "abcdefghij");
+            Put("read-cache-bucket/c.txt", "abcdefghij");
 
             file = os.RaiseOpenFile("\\c.txt", 0x80);
             Assert.Equal(4, os.RaiseReadFile(file, 2, second, 4));

@@ -50,9 +50,11 @@ public class MotoServer : IDisposable
     }
 
     // An S3-compatible drive connection to "bucket" or "bucket/key" on this server (V2 signing, path-style).
+    // moto reads a V2 Authorization value with exactly four '/' as a V4 credential scope and answers 500;
+    // an access key with more '/' never gives four.
     public StorageConnection Connect(string bucketAndKey)
     {
-        StorageConnection connection = new StorageConnection(StorageType.S3Compatible, "testkey", "testsecret", bucketAndKey, new S3Options());
+        StorageConnection connection = new StorageConnection(StorageType.S3Compatible, "test/key/with/more/than/four/slashes", "testsecret", bucketAndKey, new S3Options());
         connection.Account.ApiEndpoint = Endpoint;
         return connection;
     }

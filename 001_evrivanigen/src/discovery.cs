@@ -108,7 +108,7 @@ public class CacheManager
             state.Stop();
             if (!string.IsNullOrEmpty(item.Node.RemoteName))
             {
-                PageHandle.c(new ConnectionProbe(item.Request, item.Node.RemoteName));
+                PageHandle.Execute(new ConnectionProbe(item.Request, item.Node.RemoteName));
             }
         }
         item.DeleteFile();

@@ -69,11 +69,6 @@ public class PageHandle
 		return success;
 	}
 
-	public static bool c(StorageRequest request)
-	{
-		return Execute(request);
-	}
-
 	public void Enqueue(StorageRequest request)
 	{
 		lock(pending)

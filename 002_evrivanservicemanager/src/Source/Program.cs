@@ -127,7 +127,7 @@ internal sealed class Program
 		ConnectToService();
 		MountConfig config = new MountConfig();
 		config.profile = new StorageConnection(StorageType.AmazonS3, args[1], args[2], args[3], null);
-		config.mountName = args[4][0] + ResourceLookup.GetString(19594);
+		config.mountName = char.ToUpper(args[4][0]) + ResourceLookup.GetString(19594);
 		HostClient.SendDriveInfo(config);
 	}
 
@@ -137,7 +137,7 @@ internal sealed class Program
 		MountConfig config = new MountConfig();
 		config.profile = new StorageConnection(StorageType.S3Compatible, args[2], args[3], args[4], null);
 		(config.profile.Account as S3CompatibleProvider).ApiEndpoint = args[1];
-		config.mountName = args[5][0] + ResourceLookup.GetString(19594);
+		config.mountName = char.ToUpper(args[5][0]) + ResourceLookup.GetString(19594);
 		HostClient.SendDriveInfo(config);
 	}
 

@@ -655,6 +655,10 @@ public class DownloadSession
 				}
 				response.Close();
 			}
+			if (null != source)
+			{
+				source.Close();
+			}
 			nextPosition = 0L;
 			response = null;
 		}

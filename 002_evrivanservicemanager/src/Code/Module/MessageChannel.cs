@@ -74,12 +74,15 @@ public class MessageChannel
         }
     }
 
+    // The next instance is made before a client is served, so that the pipe stays open for the clients after it.
     private void Listen(string pipeName)
     {
+        NamedPipeServerStream next = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 2, PipeTransmissionMode.Byte);
         while (true)
         {
-            NamedPipeServerStream server = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte);
+            NamedPipeServerStream server = next;
             server.WaitForConnection();
+            next = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 2, PipeTransmissionMode.Byte);
             stream = server;
             Receive(server);
         }

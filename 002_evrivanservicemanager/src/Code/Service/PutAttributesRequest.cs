@@ -1,6 +1,6 @@
 using System.Net;
 
-public class PutAttributesRequest : StorageRequest {
+public class PutAttributesRequest : TransferTask {
     private FileTypeEntry[] attributes;
 
     protected override void AssignStatus() {
@@ -19,10 +19,13 @@ public class PutAttributesRequest : StorageRequest {
         if(this.isStopped == true)
             return true;
 
-        // copy the object onto itself, replacing its metadata
+        // copy the object onto itself with the attributes as its metadata; a copy keeps no other header, so it gets those of an upload again
         this.SetHeader(AmzCopySourceHeader, context.SuffixedPath);
         this.SetHeader(AmzMetadataDirectiveHeader, "REPLACE");
         this.SetHeader(ResourceLookup.GetString(27673), MimeTypes.GetMimeType(context.Key));
+        inheritParentAcls = true;
+        ResetState();
+        ChunkSize(context.Key);
 
         foreach(FileTypeEntry attribute in attributes)
             this.AddHeaderPair(attribute);

@@ -994,7 +994,7 @@ public class MountConfig
                         Storage.GetWin32Attributes(win32Path, ref currentInfo);
                     }
                 }
-                CacheFile tagi = MetadataCache.FindItem(getStoragePath(currentInfo.Key));
+                CacheFile tagi = MetadataCache.FindItem(getStoragePath(directoryInfo.FileName + UrlBuilder.PathDelimiter + currentInfo.Key));
                 if (null != tagi)
                 {
                     currentInfo.Position = tagi.Size;

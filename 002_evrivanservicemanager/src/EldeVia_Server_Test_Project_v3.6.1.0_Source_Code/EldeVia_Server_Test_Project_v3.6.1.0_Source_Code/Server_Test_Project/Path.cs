@@ -43,7 +43,7 @@ public static class PathUtil
 			}
 		}
 
-		return System.IO.Path.GetDirectoryName(path);
+		return path.LastIndexOf('\\') > path.LastIndexOf('/') ? path.Substring(0, path.LastIndexOf('\\')) : System.IO.Path.GetDirectoryName(path);
 	}
 
 	public static bool EnsureDirectoryExists(string path)
@@ -238,7 +238,7 @@ public static class PathUtil
 			}
 		}
 
-		return System.IO.Path.GetFileName(path);
+		return System.IO.Path.GetFileName(path.Substring(path.LastIndexOf('\\') + 1));
 	}
 
 	public static long GetFileSize(string path)

@@ -72,7 +72,7 @@ public class FilePartUpload : TransferTask
             BytesRemaining = this.fileStream.Length;
         }
 
-        if (!IsComplete)
+        if (IsComplete)
         {
             AddSigningHeaderValue(ResourceLookup.GetString(29273), Size.ToString());
             AddEncodedSigningHeader(ResourceLookup.GetString(29228), RemoteName, 1 == context.Account.SupportedSignatureVersion);

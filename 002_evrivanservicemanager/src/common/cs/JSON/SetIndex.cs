@@ -22,22 +22,22 @@ public class S3Object
     /// </summary>
     public static S3Object FromXml(XmlNode item)
     {
-        S3Object settings = new S3Object(item["prefix"].InnerText);
+        S3Object settings = new S3Object(item["Key"].InnerText);
             
-        XmlElement setting = item["cachedstate"];
+        XmlElement setting = item["ETag"];
         if (setting != null)
         {
             settings.ETag = setting.InnerText;
         }
     
-        XmlNode last_modified = item["lastmodified"];
+        XmlNode last_modified = item["LastModified"];
         if (last_modified != null)
         {
             if (!string.IsNullOrEmpty(last_modified.InnerText))
                 settings.LastModified = DateTime.Parse(last_modified.InnerText);
         }
 
-        XmlNode size = item["size"];
+        XmlNode size = item["Size"];
         if (size != null)
         {
             if (!string.IsNullOrEmpty(size.InnerText))

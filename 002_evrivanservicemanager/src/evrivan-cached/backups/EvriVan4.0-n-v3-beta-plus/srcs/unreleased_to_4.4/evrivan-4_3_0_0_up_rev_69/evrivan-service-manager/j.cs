@@ -326,7 +326,7 @@ public class ServiceCheck : StorageRequest
     if (isStopped)
       return true;
     FeedPager pager = new FeedPager(context, null, 1, 1, UrlBuilder.FolderSuffix);
-    isAvailable = PageHandle.c(pager);
+    isAvailable = PageHandle.Execute(pager);
     LogError(string.Format(ResourceLookup.GetString(28928), context.SuffixedPath, (isAvailable ? ResourceLookup.GetString(28900) : ResourceLookup.GetString(28949))));
     return true;
   }

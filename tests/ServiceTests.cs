@@ -1,0 +1,114 @@
+using System;
+using System.Collections.Concurrent;
+using CallbackFS;
+using Xunit;
+
+// The service's commands: the drive commands in this process (the CBFS stand-in shows the mounts), the others
+// through the pipe, HostClient against the service under mono-service.
+[Collection("service")]
+public class ServiceTests : IClassFixture<MotoServer>
+{
+    private readonly MotoServer moto;
+    private readonly BlockingCollection<object> replies = new BlockingCollection<object>();
+    private readonly BlockingCollection<string> uploads = new BlockingCollection<string>();
+
+    public ServiceTests(MotoServer moto)
+    {
+        this.moto = moto;
+    }
+
+    private MountConfig Drive(string bucket, string letter)
+    {
+        MountConfig drive = new MountConfig();
+        drive.profile = moto.Connect(bucket);
+        drive.mountName = letter;
+        return drive;
+    }
+
+    private object Ask(Action send)
+    {
+        send();
+        object reply;
+        Assert.True(replies.TryTake(out reply, 20000));
+        return reply;
+    }
+
+    [Fact]
+    public void DriveCommandsMountUnmountReplaceAndRemoveASavedDrive()
+    {
+        MountConfig drive = Drive("any-bucket", "Q:");
+        ServiceCommands.AddMount(drive);
+        Assert.Same(drive, EntryCache.Find(drive.accountId));
+        Assert.NotNull(CallbackFileSystem.Find("Q:"));
+        ServiceCommands.Unmount(drive.accountId);
+        Assert.Null(CallbackFileSystem.Find("Q:"));
+        ServiceCommands.Mount(drive.accountId);
+        Assert.NotNull(CallbackFileSystem.Find("Q:"));
+
+        MountConfig moved = new MountConfig(drive.SaveToXml());
+        moved.mountName = "P:";
+        ServiceCommands.UpdateMount(moved);
+        Assert.Null(CallbackFileSystem.Find("Q:"));
+        Assert.NotNull(CallbackFileSystem.Find("P:"));
+        Assert.Equal("P:", EntryCache.Find(drive.accountId).mountName);
+
+        ServiceCommands.RemoveMount(drive.accountId);
+        Assert.Null(CallbackFileSystem.Find("P:"));
+        Assert.Null(EntryCache.Find(drive.accountId));
+    }
+
+    [Fact]
+    public void PipeCommandsReachTheirHandlersAndAnswer()
+    {
+        HostClient.SettingsReceived = settings => replies.Add(settings);
+        HostClient.DrivesReceived = drives => replies.Add(drives);
+        HostClient.ReportReceived = HostClient.ResultReceived = HostClient.StateReceived = message => replies.Add(message);
+        // every drive also reports its uploads each second (CacheManager's monitor): apart from the other replies
+        HostClient.UploadsReceived = (id, entries) => uploads.Add(id + " " + entries.Length);
+        HostClient.ParameterReceived = text => replies.Add(text);
+        HostClient.RegistrationReceived = (registered, state) => replies.Add(registered);
+        HostClient.StatusReceived = flag => replies.Add(flag);
+        HostClient.DaysLeftReceived = days => replies.Add(days);
+        CliTests.StartService();
+        try
+        {
+            HostClient.Connect();
+            // settings text applied and saved (moto serves plain http)
+            HostClient.SendUpload("<Variables><UseHttps Value=\"False\" /></Variables>");
+            HostClient.SendDelete("<Variables><ProxyHost Value=\"proxy.test\" /></Variables>");
+            AppConfig settings = (AppConfig)Ask(HostClient.SendSettingsRequest);
+            Assert.False(settings.UseHttps.BoolValue);
+            Assert.Equal("proxy.test", settings.ProxyHost.Value);
+            HostClient.SendDelete("<Variables><ProxyHost Value=\"\" /></Variables>");
+
+            // a bucket is created, listed with the account's buckets and found accessible
+            MountConfig drive = Drive("pipe-bucket", "K:");
+            Assert.False(((XmlEnvelope)Ask(() => HostClient.SendDriveCheck(drive))).HasContent);
+            Assert.Contains("pipe-bucket", (string[])((XmlEnvelope)Ask(() => HostClient.SendDrive(drive))).Tag);
+            Assert.True((bool)((XmlEnvelope)Ask(() => HostClient.SendAction(drive.profile))).Tag);
+
+            // the drive is added, its pending uploads reported (none), and removed
+            Assert.Contains((MountConfig[])Ask(() => HostClient.SendDriveInfo(drive)), d => d.accountId == drive.accountId);
+            HostClient.SendLogout();
+            string report;
+            while (uploads.TryTake(out report, 20000) && report != drive.accountId + " 0")
+            {
+            }
+            Assert.Equal(drive.accountId + " 0", report);
+            Assert.DoesNotContain((MountConfig[])Ask(() => HostClient.SendKey(drive.accountId)), d => d.accountId == drive.accountId);
+            Assert.StartsWith("CBFS driver", (string)Ask(HostClient.SendRefresh));
+
+            // no licence or registration: every such command answers "not registered" (no days, no key taken)
+            Assert.False((bool)Ask(() => HostClient.SendNote("KEY-123")));
+            Assert.False((bool)Ask(HostClient.SendRegistrationRequest));
+            Assert.False((bool)Ask(() => HostClient.SendCreate("KEY-123")));
+            Assert.False((bool)Ask(() => HostClient.SendFourFields("name", "company", "mail", "KEY-123")));
+            Assert.False((bool)Ask(HostClient.SendResetSession));
+            Assert.Equal(0, Ask(HostClient.SendSync));
+        }
+        finally
+        {
+            CliTests.StopService();
+        }
+    }
+}
