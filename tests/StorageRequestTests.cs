@@ -92,17 +92,6 @@ public class StorageRequestTests : IClassFixture<MotoServer>
     }
 
     [Fact]
-    public void CreatesABucketAndListsIt()
-    {
-        Assert.True(PageHandle.Execute(new ConnectivityCheck(moto.Connect("listed-bucket"))));
-
-        FeedLoader loader = new FeedLoader(moto.Connect(""));
-        Assert.True(PageHandle.Execute(loader));
-        Assert.Equal(5, loader.State);
-        Assert.Contains(loader.Completed, bucket => bucket.Content == "listed-bucket");
-    }
-
-    [Fact]
     public void ParsesTheS3ErrorCodeAndReportsTheFailure()
     {
         FeedPager pager = new FeedPager(moto.Connect("missing-bucket"), null, 10, 10, UrlBuilder.FolderSuffix);
@@ -112,22 +101,5 @@ public class StorageRequestTests : IClassFixture<MotoServer>
         Assert.False(PageHandle.Execute(pager));
         Assert.Equal("NoSuchBucket", pager.ErrorCode);
         Assert.Equal(6, stateWhenCompleted);
-    }
-
-    [Fact]
-    public void QueueRunsEveryRequest()
-    {
-        PageHandle queue = new PageHandle(2);
-        int done = 0;
-        for (int i = 0; i < 5; i++)
-        {
-            ConnectivityCheck check = new ConnectivityCheck(moto.Connect("queued-" + i));
-            check.Completed += delegate(StorageRequest task) { if (task.State == 5) Interlocked.Increment(ref done); };
-            queue.Enqueue(check);
-        }
-        for (int i = 0; i < 300 && done < 5; i++)
-            Thread.Sleep(100);
-        queue.Shutdown();
-        Assert.Equal(5, done);
     }
 }

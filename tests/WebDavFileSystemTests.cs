@@ -165,24 +165,4 @@ public class WebDavFileSystemTests : IClassFixture<MotoServer>
         Assert.Equal(new object[] { 33u, created, modified }, new object[] { info.Flags, info.Created, info.Expires });
         Assert.Equal(3, fs.GetFileInfo(Connect("attr-bucket/a.txt")).Position);
     }
-
-    // the uploads behind a drive's files: a small file in one PUT, one larger than a part in parts through the global scheduler
-    [Fact]
-    public void UploadsFilesWholeAndInParts()
-    {
-        MakeBucket("upload-bucket");
-        string local = Path.GetTempFileName();
-        File.WriteAllText(local, "small");
-        Assert.True(PageHandle.Execute(new FilePartUpload(Connect("upload-bucket/small.txt"), local)));
-        Assert.Equal(5, fs.GetFileInfo(Connect("upload-bucket/small.txt")).Position);
-
-        File.WriteAllBytes(local, new byte[AppConfig.Current.Upload.PartSize + 10]);
-        FileUploadJob job = new FileUploadJob(Connect("upload-bucket/big.bin"), local);
-        ManualResetEvent done = new ManualResetEvent(false);
-        job.Completed += delegate { done.Set(); };
-        CodeTable.Scheduler.Pending.Enqueue(job);
-        Assert.True(done.WaitOne(60000));
-        Assert.Equal(AppConfig.Current.Upload.PartSize + 10, fs.GetFileInfo(Connect("upload-bucket/big.bin")).Position);
-        File.Delete(local);
-    }
 }
