@@ -105,6 +105,19 @@ public class ServiceTests : IClassFixture<MotoServer>
             Assert.False((bool)Ask(() => HostClient.SendFourFields("name", "company", "mail", "KEY-123")));
             Assert.False((bool)Ask(HostClient.SendResetSession));
             Assert.Equal(0, Ask(HostClient.SendSync));
+
+            // RemoteLogger's own answers: the version, the free drive letters, the header rules, and a client's log
+            // line, which comes back as the service logs it
+            HostClient.MessageReceived = text => replies.Add(text);
+            HostClient.ItemsReceived = letters => replies.Add(letters);
+            HostClient.HeadersReceived = headers => replies.Add(headers);
+            HostClient.LogEntryReceived = entry => { if (entry.Message.Contains("forwarded line")) replies.Add(entry.Message); };
+            Assert.Equal(VersionInfo.Current, Ask(HostClient.SendQueryState));
+            Assert.Contains("K:", (string[])Ask(HostClient.SendStop));
+            HostClient.SendHeaders(new[] { new ConfigEntry { NamePattern = "pipe-*", KeyPattern = "*", HeaderEntry = new FileTypeEntry("x-amz-meta-team", "blue") } });
+            Assert.Equal("blue", ((ConfigEntry[])Ask(HostClient.SendOpen))[0].HeaderEntry.Description);
+            HostClient.SendHeaders(new ConfigEntry[0]);
+            Assert.Contains("forwarded line", (string)Ask(() => HostClient.SendPath("forwarded line")));
         }
         finally
         {
