@@ -18,15 +18,10 @@ public class DriveTests : IClassFixture<MotoServer>
         this.moto = moto;
     }
 
-    private StorageConnection Connect(string path)
-    {
-        return moto.Connect(path);
-    }
-
     private MountConfig Mount(string bucket, string letter, bool skipHiddenEntries = false)
     {
         MountConfig drive = new MountConfig();
-        drive.profile = Connect(bucket);
+        drive.profile = moto.Connect(bucket);
         drive.mountName = letter + ":";
         drive.skipHiddenEntries = skipHiddenEntries;
         drive.Start();
@@ -120,7 +115,7 @@ public class DriveTests : IClassFixture<MotoServer>
     // the object as S3 has it, behind the drive's back
     private HeaderFetchTask Head(string path)
     {
-        HeaderFetchTask head = new HeaderFetchTask(Connect(path));
+        HeaderFetchTask head = new HeaderFetchTask(moto.Connect(path));
         Assert.True(PageHandle.Execute(head));
         return head;
     }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Net;
-using System.Threading;
 using Xunit;
 
 // AWS's published examples (S3 REST authentication V2; SigV4 "GET object" and "GET bucket lifecycle"); no network.

@@ -17,14 +17,9 @@ public class WebDavFileSystemTests : IClassFixture<MotoServer>
         this.moto = moto;
     }
 
-    private StorageConnection Connect(string path)
-    {
-        return moto.Connect(path);
-    }
-
     private void MakeBucket(string name)
     {
-        Assert.Equal(0, fs.CreateDirectory(Connect(name)));
+        Assert.Equal(0, fs.CreateDirectory(moto.Connect(name)));
     }
 
     // test data with content (WebDavFileSystem creates only empty objects)
@@ -36,7 +31,7 @@ public class WebDavFileSystemTests : IClassFixture<MotoServer>
 
     private string[] List(string path)
     {
-        return fs.GetDirListing(Connect(path), new EntryStore()).Snapshot.Select(e => e.Key).OrderBy(k => k).ToArray();
+        return fs.GetDirListing(moto.Connect(path), new EntryStore()).Snapshot.Select(e => e.Key).OrderBy(k => k).ToArray();
     }
 
     [Fact]
@@ -50,7 +45,7 @@ public class WebDavFileSystemTests : IClassFixture<MotoServer>
     public void ListsAFolderOfMoreThanOnePage()
     {
         MakeBucket("paged-bucket");
-        Assert.Equal(0, fs.CreateDirectory(Connect("paged-bucket/big/sub")));
+        Assert.Equal(0, fs.CreateDirectory(moto.Connect("paged-bucket/big/sub")));
         for (int i = 0; i < 1001; i++)
             Put("paged-bucket/big/f" + i.ToString("D4"), "");
 
@@ -65,12 +60,12 @@ public class WebDavFileSystemTests : IClassFixture<MotoServer>
         MakeBucket("info-bucket");
         Put("info-bucket/docs/a.txt", "hello");
 
-        CacheEntry file = fs.GetFileInfo(Connect("info-bucket/docs/a.txt"));
+        CacheEntry file = fs.GetFileInfo(moto.Connect("info-bucket/docs/a.txt"));
         Assert.Equal(128u, file.Flags);
         Assert.Equal(5, file.Position);
-        Assert.Equal(16u, fs.GetFileInfo(Connect("info-bucket/docs")).Flags); // a folder without a marker object
-        Assert.Equal(16u, fs.GetFileInfo(Connect("info-bucket")).Flags);
-        Assert.Null(fs.GetFileInfo(Connect("info-bucket/missing")));
+        Assert.Equal(16u, fs.GetFileInfo(moto.Connect("info-bucket/docs")).Flags); // a folder without a marker object
+        Assert.Equal(16u, fs.GetFileInfo(moto.Connect("info-bucket")).Flags);
+        Assert.Null(fs.GetFileInfo(moto.Connect("info-bucket/missing")));
     }
 
     [Fact]
@@ -78,7 +73,7 @@ public class WebDavFileSystemTests : IClassFixture<MotoServer>
     {
         MakeBucket("read-bucket");
         Put("read-bucket/r.txt", "0123456789abcdef");
-        StorageConnection path = Connect("read-bucket/r.txt");
+        StorageConnection path = moto.Connect("read-bucket/r.txt");
         DownloadSession session = null;
         bool doNotRetry = false;
         int read = 0;
@@ -96,9 +91,9 @@ public class WebDavFileSystemTests : IClassFixture<MotoServer>
     public void CreatesAnEmptyFile()
     {
         MakeBucket("create-bucket");
-        Assert.Equal(0, fs.CreateFile(Connect("create-bucket/new.txt")));
+        Assert.Equal(0, fs.CreateFile(moto.Connect("create-bucket/new.txt")));
 
-        CacheEntry file = fs.GetFileInfo(Connect("create-bucket/new.txt"));
+        CacheEntry file = fs.GetFileInfo(moto.Connect("create-bucket/new.txt"));
         Assert.Equal(128u, file.Flags);
         Assert.Equal(0, file.Position);
     }
@@ -107,13 +102,13 @@ public class WebDavFileSystemTests : IClassFixture<MotoServer>
     public void CreatesAFolder()
     {
         MakeBucket("folder-bucket");
-        Assert.Equal(0, fs.CreateDirectory(Connect("folder-bucket/dir")));
+        Assert.Equal(0, fs.CreateDirectory(moto.Connect("folder-bucket/dir")));
 
         Assert.Equal(new[] { "dir" }, List("folder-bucket"));
-        Assert.Equal(16u, fs.GetFileInfo(Connect("folder-bucket/dir")).Flags);
-        Assert.True(fs.IsDirectoryEmpty(Connect("folder-bucket/dir")));
+        Assert.Equal(16u, fs.GetFileInfo(moto.Connect("folder-bucket/dir")).Flags);
+        Assert.True(fs.IsDirectoryEmpty(moto.Connect("folder-bucket/dir")));
         Put("folder-bucket/dir/f.txt", "f");
-        Assert.False(fs.IsDirectoryEmpty(Connect("folder-bucket/dir")));
+        Assert.False(fs.IsDirectoryEmpty(moto.Connect("folder-bucket/dir")));
     }
 
     [Fact]
@@ -121,17 +116,17 @@ public class WebDavFileSystemTests : IClassFixture<MotoServer>
     {
         MakeBucket("rename-bucket");
         Put("rename-bucket/a.txt", "data");
-        Assert.Equal(0, fs.RenameFile(Connect("rename-bucket/a.txt"), Connect("rename-bucket/b.txt")));
-        Assert.Null(fs.GetFileInfo(Connect("rename-bucket/a.txt")));
-        Assert.Equal(4, fs.GetFileInfo(Connect("rename-bucket/b.txt")).Position);
+        Assert.Equal(0, fs.RenameFile(moto.Connect("rename-bucket/a.txt"), moto.Connect("rename-bucket/b.txt")));
+        Assert.Null(fs.GetFileInfo(moto.Connect("rename-bucket/a.txt")));
+        Assert.Equal(4, fs.GetFileInfo(moto.Connect("rename-bucket/b.txt")).Position);
 
-        Assert.Equal(0, fs.CreateDirectory(Connect("rename-bucket/old")));
+        Assert.Equal(0, fs.CreateDirectory(moto.Connect("rename-bucket/old")));
         Put("rename-bucket/old/x.txt", "x");
         Put("rename-bucket/old/sub/y.txt", "yy");
-        Assert.True(fs.RenameDirectory(Connect("rename-bucket/old"), Connect("rename-bucket/new")));
+        Assert.True(fs.RenameDirectory(moto.Connect("rename-bucket/old"), moto.Connect("rename-bucket/new")));
         Assert.Equal(new[] { "b.txt", "new" }, List("rename-bucket"));
         Assert.Equal(new[] { "sub", "x.txt" }, List("rename-bucket/new"));
-        Assert.Equal(2, fs.GetFileInfo(Connect("rename-bucket/new/sub/y.txt")).Position);
+        Assert.Equal(2, fs.GetFileInfo(moto.Connect("rename-bucket/new/sub/y.txt")).Position);
     }
 
     [Fact]
@@ -139,12 +134,12 @@ public class WebDavFileSystemTests : IClassFixture<MotoServer>
     {
         MakeBucket("delete-bucket");
         Put("delete-bucket/f.txt", "f");
-        Assert.Equal(0, fs.CreateDirectory(Connect("delete-bucket/dir")));
+        Assert.Equal(0, fs.CreateDirectory(moto.Connect("delete-bucket/dir")));
 
-        Assert.Equal(0, fs.DeleteFile(Connect("delete-bucket/f.txt")));
-        Assert.Equal(0, fs.DeleteDirectory(Connect("delete-bucket/dir")));
+        Assert.Equal(0, fs.DeleteFile(moto.Connect("delete-bucket/f.txt")));
+        Assert.Equal(0, fs.DeleteDirectory(moto.Connect("delete-bucket/dir")));
         Assert.Empty(List("delete-bucket"));
-        Assert.Equal(0, fs.DeleteDirectory(Connect("delete-bucket")));
+        Assert.Equal(0, fs.DeleteDirectory(moto.Connect("delete-bucket")));
         Assert.DoesNotContain("delete-bucket", List(null));
     }
 
@@ -155,14 +150,14 @@ public class WebDavFileSystemTests : IClassFixture<MotoServer>
         Put("attr-bucket/a.txt", "abc");
         DateTime created = new DateTime(2020, 1, 2, 3, 4, 5, DateTimeKind.Local);
         DateTime modified = new DateTime(2021, 6, 7, 8, 9, 10, DateTimeKind.Local);
-        CacheFile file = new CacheFile(Connect("attr-bucket/a.txt"), null, 128u);
+        CacheFile file = new CacheFile(moto.Connect("attr-bucket/a.txt"), null, 128u);
         file.Entry = new CacheEntry("a.txt", 33u, modified, 3);
         file.Entry.Created = created;
         Assert.True(fs.PutWin32Attributes(file));
 
         CacheEntry info = new CacheEntry("a.txt", 0u, DateTime.MinValue, 0);
-        Assert.True(fs.GetWin32Attributes(Connect("attr-bucket/a.txt"), ref info));
+        Assert.True(fs.GetWin32Attributes(moto.Connect("attr-bucket/a.txt"), ref info));
         Assert.Equal(new object[] { 33u, created, modified }, new object[] { info.Flags, info.Created, info.Expires });
-        Assert.Equal(3, fs.GetFileInfo(Connect("attr-bucket/a.txt")).Position);
+        Assert.Equal(3, fs.GetFileInfo(moto.Connect("attr-bucket/a.txt")).Position);
     }
 }
