@@ -27,6 +27,12 @@ internal static class DriveExample
         {
             return Run(drive, CallbackFileSystem.Find(drive.mountName), args) ? 0 : 1;
         }
+        catch (ECBFSError error)
+        {
+            // the drive refused the operation: the error code the operating system receives
+            Console.WriteLine("error {0}: {1}", error.ErrorCode, args[args.Length - 1]);
+            return 1;
+        }
         finally
         {
             drive.Stop();

@@ -25,12 +25,23 @@ public class CliTests : IClassFixture<MotoServer>
     // runs the CLI with its input redirected, checks its exit code and returns what it printed
     internal static string Run(int exitCode, params string[] args)
     {
+        return Run(exitCode, Mono("EvriVan.Cli.exe", args));
+    }
+
+    // mono PROGRAM ARGS in the tests' folder
+    private static ProcessStartInfo Mono(string program, params string[] args)
+    {
         string folder = Path.GetDirectoryName(new Uri(typeof(CliTests).Assembly.CodeBase).LocalPath);
-        ProcessStartInfo info = new ProcessStartInfo("mono", "EvriVan.Cli.exe " + string.Join(" ", Array.ConvertAll(args, arg => "\"" + arg + "\"")));
+        ProcessStartInfo info = new ProcessStartInfo("mono", program + " " + string.Join(" ", Array.ConvertAll(args, arg => "\"" + arg + "\"")));
         info.WorkingDirectory = folder;
         info.UseShellExecute = false;
         info.RedirectStandardInput = true;
         info.RedirectStandardOutput = true;
+        return info;
+    }
+
+    private static string Run(int exitCode, ProcessStartInfo info)
+    {
         using (Process process = Process.Start(info))
         {
             process.StandardInput.Close();
@@ -44,17 +55,10 @@ public class CliTests : IClassFixture<MotoServer>
         }
     }
 
-    // starts the service and waits until its pipe takes a client. The drives of other tests have opened the pipe's
-    // service end in this process too (CacheManager reports to it), so wait until the service has made the pipe anew.
+    // starts the service and waits until its pipe takes a client
     internal static void StartService(string verb = "start-service")
     {
-        string pipe = Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + ResourceLookup.GetString(17246));
-        DateTime before = File.GetLastWriteTimeUtc(pipe);
         Run(0, verb, ServiceSettings.ServiceName);
-        for (int i = 0; i < 300 && File.GetLastWriteTimeUtc(pipe) == before; i++)
-        {
-            Thread.Sleep(100);
-        }
         using (NamedPipeClientStream probe = new NamedPipeClientStream(".", ResourceLookup.GetString(17246), PipeDirection.InOut))
         {
             probe.Connect(30000);
@@ -64,6 +68,18 @@ public class CliTests : IClassFixture<MotoServer>
     internal static void StopService()
     {
         Run(0, "stop-service", ServiceSettings.ServiceName);
+    }
+
+    // the drive example for a bucket of the tests' S3 server (see MotoServer.Connect for the key)
+    private ProcessStartInfo Example(string bucket, params string[] args)
+    {
+        ProcessStartInfo info = Mono("DriveExample.exe", args);
+        info.EnvironmentVariables["S3_ENDPOINT"] = moto.Endpoint;
+        info.EnvironmentVariables["S3_KEY"] = "test/key/with/more/than/four/slashes";
+        info.EnvironmentVariables["S3_SECRET"] = "testsecret";
+        info.EnvironmentVariables["S3_BUCKET"] = bucket;
+        info.EnvironmentVariables["DRIVE"] = "B";
+        return info;
     }
 
     [Fact]
@@ -84,6 +100,11 @@ public class CliTests : IClassFixture<MotoServer>
         try
         {
             Run(0, "add-compatible", moto.Endpoint, "KEYC", "SECRETC", "cli-bucket/docs", "x");
+            // the drive example beside the service: its drive reports to RemoteLogger for over a second while it
+            // uploads, and the service keeps its pipe when the example ends; a refusal by the drive is one line
+            Assert.Equal("error 31: \\Bad_Bucket!", Run(1, Example("", "mkdir", "\\Bad_Bucket!")).Trim());
+            Run(0, Example("", "mkdir", "\\beside"));
+            Assert.Contains("uploaded", Run(0, Example("beside", "put", "EvriVan.Cli.exe", "\\f.bin")));
             Run(0, "add-amazon", "KEYA", "SECRETA", "amz-bucket", "Y");
             string list = Run(0, "list");
             Assert.Contains("KEYC\tcli-bucket/docs\tX:", list);

@@ -10,6 +10,7 @@ public class MessageChannelTests
     public void MessagesArriveWholeBothWaysAndConnectingToNoServiceGivesUp()
     {
         string name = "EvriVanTest" + Guid.NewGuid().ToString("N");
+        MessageChannel.ServedPipe = name;
         MessageChannel service = new MessageChannel();
         MessageChannel client = new MessageChannel(false);
         List<string> atService = new List<string>();

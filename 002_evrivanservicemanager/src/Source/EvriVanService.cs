@@ -11,6 +11,7 @@ public class EvriVanService : ServiceBase
 
 	protected override void OnStart(string[] args)
 	{
+		MessageChannel.ServedPipe = ResourceLookup.GetString(17246);
 		RemoteLogger.SubscribeEvents();
 		foreach (MountConfig config in EntryCache.Entries)
 		{

@@ -17,6 +17,12 @@ public class MessageChannel
 
     public event DataHandler DataReceived;
 
+    // The pipe this process serves: the service's, set when the service starts. A listening end of another pipe stays
+    // closed: under Mono a listening end takes the pipe's path from the process that serves it, and deletes it when
+    // its own process ends, so a process that mounts drives (their RemoteLogger opens the service's end) must leave
+    // the running service's pipe alone.
+    public static string ServedPipe;
+
     private readonly bool listening;
     private readonly object sendLock = new object();
     private PipeStream stream;
@@ -45,7 +51,7 @@ public class MessageChannel
     {
         if (listening)
         {
-            if (listener == null)
+            if (listener == null && pipeName == ServedPipe)
             {
                 listener = new Thread(() => Listen(pipeName));
                 listener.IsBackground = true;
