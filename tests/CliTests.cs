@@ -70,13 +70,14 @@ public class CliTests : IClassFixture<MotoServer>
         Run(0, "stop-service", ServiceSettings.ServiceName);
     }
 
-    // the drive example for a bucket of the tests' S3 server (see MotoServer.Connect for the key)
+    // the drive example for a bucket of the tests' S3 server, with the account of MotoServer.Connect
     private ProcessStartInfo Example(string bucket, params string[] args)
     {
+        StorageProfile account = moto.Connect(bucket).Account;
         ProcessStartInfo info = Mono("DriveExample.exe", args);
-        info.EnvironmentVariables["S3_ENDPOINT"] = moto.Endpoint;
-        info.EnvironmentVariables["S3_KEY"] = "test/key/with/more/than/four/slashes";
-        info.EnvironmentVariables["S3_SECRET"] = "testsecret";
+        info.EnvironmentVariables["S3_ENDPOINT"] = account.ApiEndpoint;
+        info.EnvironmentVariables["S3_KEY"] = account.AccessKey;
+        info.EnvironmentVariables["S3_SECRET"] = account.SecretKey;
         info.EnvironmentVariables["S3_BUCKET"] = bucket;
         info.EnvironmentVariables["DRIVE"] = "B";
         return info;
