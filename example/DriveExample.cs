@@ -125,10 +125,12 @@ internal static class DriveExample
                     Console.WriteLine("not empty: " + a[1]);
                     return false;
                 }
-                if (os.RaiseCanFileBeDeleted(info))
+                if (!os.RaiseCanFileBeDeleted(info))
                 {
-                    os.RaiseDeleteFile(info);
+                    Console.WriteLine("cannot be deleted: " + a[1]);
+                    return false;
                 }
+                os.RaiseDeleteFile(info);
                 Console.WriteLine("deleted " + a[1]);
                 return true;
         }

@@ -93,6 +93,15 @@ public class CacheTests : IClassFixture<MotoServer>
         {
             restarted.Stop();
         }
+
+        // a queued multipart upload whose upload the storage no longer knows, while the object is there in full, is done
+        Put("restart-bucket/whole.txt", "whole");
+        string local = Path.GetTempFileName();
+        File.WriteAllText(local, "whole");
+        FileUploadJob resumed = new FileUploadJob(moto.Connect("restart-bucket/whole.txt"), local);
+        resumed.RemoteName = "unknown-upload-id";
+        Assert.True(PageHandle.Execute(resumed));
+        File.Delete(local);
     }
 
     [Fact]

@@ -174,6 +174,24 @@ public class DriveTests : IClassFixture<MotoServer>
         Assert.Equal("0123456789", ReadText(drive, "\\small.txt", 10));
         drive.contentCacheEnabled = false;
         Assert.Equal("abcdefghij", ReadText(drive, "\\small.txt", 10));
+        // a read before the close lays only the written blocks over the stored content
+        Uploaded(drive, delegate
+        {
+            file = Open(drive, "\\small.txt");
+            os.RaiseWriteFile(file, 3, Encoding.ASCII.GetBytes("X"), 1);
+            os.RaiseWriteFile(file, 8, Encoding.ASCII.GetBytes("Y"), 1);
+            Assert.Equal("abcXefghYj", Encoding.ASCII.GetString(Read(file, os, 0, 10)));
+            os.RaiseCloseFile(file);
+        });
+        // an end of file set to the size the written file has keeps its upload
+        Uploaded(drive, delegate
+        {
+            file = os.RaiseCreateFile("\\eof.txt", 0x80);
+            os.RaiseWriteFile(file, 0, Encoding.ASCII.GetBytes("data"), 4);
+            os.RaiseSetEndOfFile(file, 4);
+            os.RaiseCloseFile(file);
+        });
+        Assert.Equal("data", ReadText(drive, "\\eof.txt", 4));
 
         // above the threshold: a multipart upload; read back by ranged GETs, sequential and not
         byte[] large = new byte[AppConfig.Current.MultipartThreshold.LongValue + 1000];
@@ -220,6 +238,10 @@ public class DriveTests : IClassFixture<MotoServer>
         os.RaiseRenameOrMoveFile(new CbFsFileInfo("\\b.txt", 0x80), "\\papers\\b.txt");
         Assert.Equal("a", ReadText(drive, "\\papers\\b.txt", 1));
         Assert.Throws<ECBFSError>(() => os.RaiseRenameOrMoveFile(new CbFsFileInfo("\\missing.txt", 0x80), "\\other.txt"));
+        // a folder rename the storage refuses (a bucket on a drive without one) is refused to the system
+        MountConfig root = Mount(null, "R");
+        Assert.Throws<ECBFSError>(() => Os(root).RaiseRenameOrMoveFile(new CbFsFileInfo("\\folder-bucket", 0x10), "\\other-bucket"));
+        root.Stop();
 
         Assert.True(os.RaiseCanFileBeDeleted(new CbFsFileInfo("\\papers\\b.txt", 0x80)));
         os.RaiseDeleteFile(new CbFsFileInfo("\\papers\\b.txt", 0x80));

@@ -72,7 +72,8 @@ public class ServiceTests : IClassFixture<MotoServer>
         CliTests.StartService();
         try
         {
-            HostClient.Connect();
+            // the first request connects
+            Assert.IsType<AppConfig>(Ask(HostClient.SendSettingsRequest));
             // settings text applied and saved (moto serves plain http)
             HostClient.SendUpload("<Variables><UseHttps Value=\"False\" /></Variables>");
             HostClient.SendDelete("<Variables><ProxyHost Value=\"proxy.test\" /></Variables>");

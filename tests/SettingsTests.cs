@@ -30,6 +30,14 @@ public class SettingsTests
         domain.DoCallBack(ReadSettings);
         Assert.Equal(settings.AccountName, domain.GetData("AccountName"));
         Assert.Equal(12345678901234, domain.GetData("TimeoutValue"));
+
+        // a process that read the settings and changed nothing leaves a later save alone when it ends
+        settings.AccountName = "saved while another process ran";
+        settings.WriteToDisk();
+        AppDomain.Unload(domain);
+        domain = AppDomain.CreateDomain("settings reader", null, AppDomain.CurrentDomain.SetupInformation);
+        domain.DoCallBack(ReadSettings);
+        Assert.Equal(settings.AccountName, domain.GetData("AccountName"));
         AppDomain.Unload(domain);
     }
 

@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 // AWS's published examples (S3 REST authentication V2; SigV4 "GET object" and "GET bucket lifecycle"); no network.
@@ -100,5 +104,53 @@ public class StorageRequestTests : IClassFixture<MotoServer>
         Assert.False(PageHandle.Execute(pager));
         Assert.Equal("NoSuchBucket", pager.ErrorCode);
         Assert.Equal(6, stateWhenCompleted);
+    }
+
+    [Fact]
+    public void ARedirectFailsTheRequestAndFreesItsConnection()
+    {
+        // a bucket in another region: S3 answers 301 with an error document and keeps the connection
+        TcpListener server = new TcpListener(IPAddress.Loopback, 0);
+        server.Start();
+        server.BeginAcceptTcpClient(AnswerMoved, server);
+        StorageConnection connection = moto.Connect("moved-bucket");
+        connection.Account.ApiEndpoint = "127.0.0.1:" + ((IPEndPoint)server.LocalEndpoint).Port;
+        try
+        {
+            for (int i = 0; i < 3; i++)
+            {
+                Task<bool> listed = Task.Run(() => PageHandle.Execute(new FeedPager(connection, null, 10, 10, UrlBuilder.FolderSuffix)));
+                Assert.True(listed.Wait(20000));
+                Assert.False(listed.Result);
+            }
+        }
+        finally
+        {
+            server.Stop();
+        }
+    }
+
+    private static void AnswerMoved(IAsyncResult accepted)
+    {
+        TcpListener server = (TcpListener)accepted.AsyncState;
+        string body = "<Error><Code>PermanentRedirect</Code></Error>";
+        byte[] moved = Encoding.ASCII.GetBytes("HTTP/1.1 301 Moved Permanently\r\nContent-Length: " + body.Length + "\r\n\r\n" + body);
+        try
+        {
+            using (TcpClient client = server.EndAcceptTcpClient(accepted))
+            using (StreamReader reader = new StreamReader(client.GetStream(), Encoding.ASCII))
+            {
+                server.BeginAcceptTcpClient(AnswerMoved, server);
+                for (string line; (line = reader.ReadLine()) != null; )
+                {
+                    if (line.Length == 0)
+                        client.GetStream().Write(moved, 0, moved.Length);
+                }
+            }
+        }
+        catch (Exception)
+        {
+            // the server was stopped, or the client closed the connection
+        }
     }
 }

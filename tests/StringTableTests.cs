@@ -8,7 +8,7 @@ public class StringTableTests
     private static MountConfig NewDrive()
     {
         MountConfig drive = new MountConfig();
-        drive.profile = new StorageConnection(StorageType.S3Compatible, "AKIA <key>", "secret & key", "bucket/folder/sub", new S3Options(true, 2));
+        drive.profile = new StorageConnection(StorageType.S3Compatible, "AKIA <key>", "secret & key", "bucket/folder/süb", new S3Options(true, 2) { Accelerate = true, Profile = "eu & west" });
         (drive.profile.Account as S3CompatibleProvider).ApiEndpoint = "127.0.0.1:9000";
         drive.accountId = Guid.NewGuid().ToString();
         drive.mountName = "Q:";
@@ -39,6 +39,8 @@ public class StringTableTests
         Assert.Equal(expected.Account.ApiEndpoint, actual.Account.ApiEndpoint);
         Assert.Equal(((S3Options)expected.Extras).ForcePathStyle, ((S3Options)actual.Extras).ForcePathStyle);
         Assert.Equal(((S3Options)expected.Extras).MaxConnections, ((S3Options)actual.Extras).MaxConnections);
+        Assert.Equal(((S3Options)expected.Extras).Accelerate, ((S3Options)actual.Extras).Accelerate);
+        Assert.Equal(((S3Options)expected.Extras).Profile, ((S3Options)actual.Extras).Profile);
     }
 
     private static void AssertSameDrive(MountConfig expected, MountConfig actual)

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 // The S3 file system of a drive (WebDavFileSystem) against moto: each job through its own method, read back through the code.
@@ -85,6 +86,15 @@ public class WebDavFileSystemTests : IClassFixture<MotoServer>
         buffer = new byte[20];
         Assert.True(fs.ReadFile(path, 6, buffer, 20, ref read, ref doNotRetry, ref session));
         Assert.Equal("6789abcdef", Encoding.ASCII.GetString(buffer, 0, read));
+
+        // a download whose object is shorter than the size it was told fails instead of waiting for more
+        string local = Path.GetTempFileName();
+        HttpDownload download = new HttpDownload(path, local);
+        download.BytesRemaining = 32;
+        Task<bool> downloaded = Task.Run(() => PageHandle.Execute(download));
+        Assert.True(downloaded.Wait(20000));
+        Assert.False(downloaded.Result);
+        File.Delete(local);
     }
 
     [Fact]

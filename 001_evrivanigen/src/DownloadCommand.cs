@@ -85,7 +85,7 @@ public class DownloadCommand : TransferJob
             DirectoryInfo directory = new DirectoryInfo(BucketName);
             do
             {
-                if ((directory.Attributes & FileAttributes.ReparsePoint) != 0)
+                if (directory.Exists && (directory.Attributes & FileAttributes.ReparsePoint) != 0)
                 {
                     return true;
                 }

@@ -87,6 +87,10 @@ public abstract class TransferJob : S3RequestBase
             {
                 break;
             }
+            if (read < 1)
+            {
+                throw new TransferException();
+            }
         }
         while (!Stopped);
         ResetState2();
@@ -138,6 +142,10 @@ public abstract class TransferJob : S3RequestBase
                     {
                         md5.TransformBlock(buffer, 0, read, buffer, 0);
                     }
+                }
+                if (length < 1)
+                {
+                    md5.TransformFinalBlock(buffer, 0, 0);
                 }
                 return md5.Hash;
             }
@@ -191,6 +199,10 @@ public abstract class TransferJob : S3RequestBase
                     {
                         sha256.TransformBlock(buffer, 0, read, buffer, 0);
                     }
+                }
+                if (length < 1)
+                {
+                    sha256.TransformFinalBlock(buffer, 0, 0);
                 }
                 return sha256.Hash;
             }

@@ -314,7 +314,8 @@ public class ServerFileSystem : FileSystemOperations
 		if (_old.IsPathEmpty || _new.IsPathEmpty)
 			return false;
 
-		CreateDirectory(_new);
+		if (0 != CreateDirectory(_new))
+			return false;
 
 		_old.Path = UrlBuilder.EnsureTrailingSlash(_old.Path);
 		DeleteFile(_old);
@@ -345,14 +346,15 @@ public class ServerFileSystem : FileSystemOperations
 				if (string.IsNullOrEmpty(sol.oa))
 					continue;
 
-				new_file.Path = string.IsNullOrEmpty(_old.Path) ? sol.oa : sol.oa.Remove(0, _old.Path.Length - 1);
+				new_file.Path = string.IsNullOrEmpty(_old.Path) ? sol.oa : sol.oa.Remove(0, _old.Path.Length);
 				new_file.Path = new_file.Path.Insert(0, string.Concat(_new.Path, UrlBuilder.TrailingSlash));
 				old_file.Path = sol.oa;
 
 				if (sol.bj_)
 					new_file.Path = UrlBuilder.EnsureTrailingSlash(new_file.Path);
 
-				RenameFile(old_file, new_file);
+				if (0 != RenameFile(old_file, new_file))
+					return false;
 			}
 		}
 
@@ -374,7 +376,7 @@ public class ServerFileSystem : FileSystemOperations
 		}
 
 		bool has_entries = read.Items.Length > 0 && read.Items[0].g.Length > 1;
-		if (!has_entries && 1 == read.Items[0].g.Length)
+		if (!has_entries && read.Items.Length > 0 && 1 == read.Items[0].g.Length)
 			has_entries = read.Items[0].g[0].oa != _path.Path;
 
 		return !has_entries;

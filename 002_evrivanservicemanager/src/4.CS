@@ -104,12 +104,12 @@ public sealed class FileLogger
             try
             {
                 if (entries.Count <= 0) continue;
-                if (entriesReady != null)
+                lock (entries)
                 {
-                    lock (entries) entriesReady(entries.ToArray());
+                    if (entriesReady != null) entriesReady(entries.ToArray());
+                    this.WriteEntries();
+                    entries.Clear();
                 }
-                this.WriteEntries();
-                lock (entries) entries.Clear();
             }
             catch (Exception ex) { CrashReporter.WriteCrashReport(ex); }
         }

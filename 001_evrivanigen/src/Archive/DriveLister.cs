@@ -28,7 +28,7 @@ public static class DriveLister
 			char c = 'A';
 			while (c <= 'Z')
 			{
-				string item = c + ":\\";
+				string item = c + ":";
 				if (!list.Contains(item))
 				{
 					list2.Add(item);

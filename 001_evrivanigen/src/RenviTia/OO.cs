@@ -88,7 +88,7 @@ public class ScriptableBrowser : WebBrowser
 		}
 		else
 		{
-			htmlElement.SetAttribute("innerHTML", $"document.querySelector(\"{selector}\").InnerHTML");
+			htmlElement.InnerHtml = base.Document.InvokeScript("eval", new object[] { $"document.querySelector(\"{selector}\").innerHTML" }) as string;
 			this.SetVisible(elementId, true);
 		}
 	}

@@ -8,21 +8,23 @@ public static class ZipArchiver
 {
 	public static void CreateZip(string path, string zip)
 	{
-		ZipOutputStream zipOutputStream = new ZipOutputStream(File.Create(zip));
-		zipOutputStream.SetLevel(9);
-		ZipArchiver.AddDirectory(path, zipOutputStream);
-		zipOutputStream.Finish();
-		zipOutputStream.Close();
+		using (ZipOutputStream zipOutputStream = new ZipOutputStream(File.Create(zip)))
+		{
+			zipOutputStream.SetLevel(9);
+			ZipArchiver.AddDirectory(path, Path.GetFileName(path), zipOutputStream);
+			zipOutputStream.Finish();
+			zipOutputStream.Close();
+		}
 	}
 
-	private static void AddDirectory(string path, ZipOutputStream zos)
+	private static void AddDirectory(string path, string entryFolder, ZipOutputStream zos)
 	{
 		byte[] array = new byte[4096];
 		string[] files = Directory.GetFiles(path);
 		for (int num = 0; num < files.Length; num++)
 		{
 			string text = files[num];
-			zos.PutNextEntry(new ZipEntry(Path.GetFileName(path) + UrlBuilder.Separator + Path.GetFileName(text)));
+			zos.PutNextEntry(new ZipEntry(entryFolder + UrlBuilder.Separator + Path.GetFileName(text)));
 			using (FileStream fileStream = File.Open(text, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
 			{
 				int num2;
@@ -36,7 +38,7 @@ public static class ZipArchiver
 		for (int num = 0; num < directories.Length; num++)
 		{
 			string path2 = directories[num];
-			ZipArchiver.AddDirectory(path2, zos);
+			ZipArchiver.AddDirectory(path2, entryFolder + UrlBuilder.Separator + Path.GetFileName(path2), zos);
 		}
 	}
 }

@@ -281,7 +281,7 @@ public abstract class StorageProvider
 
     public override int GetHashCode()
     {
-        return ((((this.AccessKey.GetHashCode() + this.SecretKey.GetHashCode()) + ((int) this.StorageType).GetHashCode()) + this.ApiEndpoint.GetHashCode()));
+        return (((((this.AccessKey ?? string.Empty).GetHashCode() + (this.SecretKey ?? string.Empty).GetHashCode()) + ((int) this.StorageType).GetHashCode()) + (this.ApiEndpoint ?? string.Empty).GetHashCode()));
     }
 
     public static bool operator ==(StorageProvider set1, StorageProvider set2)

@@ -136,7 +136,7 @@ public class StorageAccount {
     }
 
     public override int GetHashCode() {
-        return this.Name.GetHashCode() + this.Path.GetHashCode() + this.Credentials.GetHashCode();
+        return (this.Name ?? string.Empty).GetHashCode() + (this.Path ?? string.Empty).GetHashCode() + this.Credentials.GetHashCode();
     }
 
     public static bool operator ==(StorageAccount set1, StorageAccount set2) {

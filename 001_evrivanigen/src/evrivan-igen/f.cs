@@ -19,8 +19,8 @@ public static class FileSystemHelper
     private static readonly string LongPathPrefix = StringTable.a(33245);
 
     public static string CombinePaths(string path, string name) {
-        string basePath = NormalizePath(path).Trim(Path.DirectorySeparatorChar);
-        string combined = NormalizePath(basePath + Path.DirectorySeparatorChar + name).Trim(Path.DirectorySeparatorChar);
+        string basePath = NormalizePath(path).TrimEnd(Path.DirectorySeparatorChar);
+        string combined = NormalizePath(basePath + Path.DirectorySeparatorChar + name).TrimEnd(Path.DirectorySeparatorChar);
         if (path.StartsWith(LongPathPrefix) && !combined.StartsWith(LongPathPrefix)) {
             combined = combined.Insert(0, LongPathPrefix);
         }
@@ -52,7 +52,7 @@ public static class FileSystemHelper
             int index = path.LastIndexOf(Path.DirectorySeparatorChar);
             if (index > 0) {
                 string parent = path.Substring(0, index);
-                created = CreateDirectoryPath(parent) ? CreateDirectoryPath(path) : false;
+                created = CreateDirectoryPath(parent) ? Constants(path) : false;
             }
         } catch (IOException ex) {
             Logger.Instance.Error(StringTable.a(33023) + ex.ToString());
@@ -75,7 +75,8 @@ public static class FileSystemHelper
     public static bool DirectoryExists(string path) {
         string normalized = NormalizePath(path);
         if (normalized.Length >= MaxShortPathLength) {
-            return Codes.g(ToWin32Path(normalized)) >= 0;
+            int attributes = Codes.g(ToWin32Path(normalized));
+            return attributes >= 0 && (attributes & 16) != 0;
         }
         return Directory.Exists(normalized);
     }
@@ -83,7 +84,8 @@ public static class FileSystemHelper
     public static bool FileExists(string path) {
         string normalized = NormalizePath(path);
         if (normalized.Length >= MaxShortPathLength) {
-            return Codes.g(ToWin32Path(normalized)) >= 0;
+            int attributes = Codes.g(ToWin32Path(normalized));
+            return attributes >= 0 && (attributes & 16) == 0;
         }
         return File.Exists(normalized);
     }
@@ -92,7 +94,8 @@ public static class FileSystemHelper
         try {
             string normalized = NormalizePath(path);
             if (normalized.Length >= MaxShortPathLength) {
-                return !((Codes.g(ToWin32Path(normalized)) & 16L) == 0L);
+                int attributes = Codes.g(ToWin32Path(normalized));
+                return attributes >= 0 && (attributes & 16) != 0;
             }
             return !((File.GetAttributes(normalized) & FileAttributes.Directory) == 0);
         } catch (ArgumentException) {
@@ -183,6 +186,7 @@ public static class FileSystemHelper
             }
             long size = 0L;
             if (!Codes.i(handle, out size)) {
+                handle.Close();
                 throw new Win32Exception(StringTable.a(32811));
             }
             handle.Close();
@@ -201,9 +205,10 @@ public static class FileSystemHelper
             Codes.FileTimeInfo creationTime = default(Codes.FileTimeInfo);
             Codes.FileTimeInfo lastWriteTime = default(Codes.FileTimeInfo);
             if (!Codes.j(handle, ref creationTime, IntPtr.Zero, ref lastWriteTime)) {
+                handle.Close();
                 throw new Win32Exception(StringTable.a(32818));
             }
-            DateTime result = DateTime.FromFileTimeUtc((long)lastWriteTime.b << 32 | lastWriteTime.a);
+            DateTime result = DateTime.FromFileTime((long)lastWriteTime.b << 32 | lastWriteTime.a);
             handle.Close();
             return result;
         }
@@ -220,9 +225,10 @@ public static class FileSystemHelper
             Codes.FileTimeInfo creationTime = default(Codes.FileTimeInfo);
             Codes.FileTimeInfo lastWriteTime = default(Codes.FileTimeInfo);
             if (!Codes.j(handle, ref creationTime, IntPtr.Zero, ref lastWriteTime)) {
+                handle.Close();
                 throw new Win32Exception(StringTable.a(32818));
             }
-            DateTime result = DateTime.FromFileTimeUtc((long)creationTime.b << 32 | creationTime.a);
+            DateTime result = DateTime.FromFileTime((long)creationTime.b << 32 | creationTime.a);
             handle.Close();
             return result;
         }
@@ -296,7 +302,9 @@ public static class FileSystemHelper
             File.Delete(normalized);
             return;
         }
-        Codes.k(ToWin32Path(normalized));
+        if (!Codes.k(ToWin32Path(normalized))) {
+            throw new IOException(new Win32Exception().Message);
+        }
     }
 
     public static void MoveFile(string source, string destination) {
@@ -316,14 +324,17 @@ public static class FileSystemHelper
             }
             return;
         }
-        Codes.m(ToWin32Path(sourcePath), ToWin32Path(destinationPath));
+        if (!Codes.m(ToWin32Path(sourcePath), ToWin32Path(destinationPath))) {
+            throw new Win32Exception();
+        }
     }
 
     public static string NormalizePath(string path) {
         string result = UseDirectorySeparator(path);
         if (result.Length > 2) {
+            int driveColon = HasLongPathPrefix(result) ? LongPathPrefix.Length + 1 : 1;
             int index = result.LastIndexOf(':');
-            while (index > 1) {
+            while (index > driveColon) {
                 result = result.Remove(index, 1);
                 result = result.Insert(index, StringTable.a(33241));
                 index = result.LastIndexOf(':');
@@ -348,10 +359,13 @@ public static class FileSystemHelper
     }
 
     private static string ToWin32Path(string path) {
-        if (!HasLongPathPrefix(path)) {
+        if (HasLongPathPrefix(path)) {
+            return path;
+        }
+        if (!path.StartsWith(@"\\")) {
             return Codes.ly + path;
         }
-        return Codes.lz + path;
+        return Codes.lz + path.Substring(2);
     }
 
     private static string UseDirectorySeparator(string path) {

@@ -20,7 +20,7 @@ public static class EntryCache
 			builder.Append(configs[i].SaveToXml());
 		}
 		builder.Append(ResourceLookup.GetString(869));
-		return Convert.ToBase64String(new ASCIIEncoding().GetBytes(builder.ToString()));
+		return Convert.ToBase64String(new UTF8Encoding().GetBytes(builder.ToString()));
 	}
 
 	public static MountConfig[] Load(string data)
@@ -30,7 +30,7 @@ public static class EntryCache
 			entryList = new List<MountConfig>();
 			if (!string.IsNullOrEmpty(data))
 			{
-				string xml = new ASCIIEncoding().GetString(Convert.FromBase64String(data));
+				string xml = new UTF8Encoding().GetString(Convert.FromBase64String(data));
 				XmlDocument xmlDocument = new XmlDocument();
 				xmlDocument.XmlResolver = null;
 				xmlDocument.LoadXml(xml);

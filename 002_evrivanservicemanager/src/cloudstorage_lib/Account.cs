@@ -171,7 +171,7 @@ public class StorageConnection {
     /// A hash code for this instance, suitable for use in hashing algorithms and data structures like a hash table. 
     /// </returns>
     public override int GetHashCode() {
-        return Name.GetHashCode() + Key.GetHashCode() + Account.GetHashCode();
+        return (Name ?? string.Empty).GetHashCode() + (Key ?? string.Empty).GetHashCode() + Account.GetHashCode();
     }
 
     /// <summary>

@@ -27,6 +27,7 @@ public abstract class SettingsBase
             this.folderType = folderType;
             this.fileName = fileName;
             if (fileName != null) Restore();
+            saved = Serialize();
         }
         catch (Exception ex)
         {
@@ -36,7 +37,15 @@ public abstract class SettingsBase
 
     ~SettingsBase()
     {
-        if (fileName != null) WriteToDisk();
+        try
+        {
+            // only what this process changed and did not save yet
+            if (fileName != null && Serialize() != saved) WriteToDisk();
+        }
+        catch (Exception ex)
+        {
+            EventLogWriter.WriteEventEntry(ex.ToString());
+        }
     }
 
     #endregion Constructors
@@ -141,7 +150,7 @@ public abstract class SettingsBase
     {
         // Serialize all settings (encrypted)
         // to hard disk.
-        File.WriteAllText(BackupFile, StringCipher.Encrypt(Serialize(), SettingsKey));
+        File.WriteAllText(BackupFile, StringCipher.Encrypt(saved = Serialize(), SettingsKey));
         File.Copy(BackupFile, SettingsFile, true);
     }
 
@@ -162,4 +171,5 @@ public abstract class SettingsBase
     // Others
     private int folderType;
     private string fileName;
+    private string saved;
 }

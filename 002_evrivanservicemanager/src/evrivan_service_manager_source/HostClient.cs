@@ -289,6 +289,7 @@ public class HostClient : LoggerBase
     {
         try
         {
+            Connect();
             if (pipe != null && pipe.IsConnected)
             {
                 byte[] bda = new UTF8Encoding().GetBytes(command + payload);
@@ -296,8 +297,6 @@ public class HostClient : LoggerBase
                 System.Threading.Thread.Sleep(1);
                 return;
             }
-
-            Connect();
         }
         catch (Exception ex)
         {

@@ -123,18 +123,14 @@ public sealed class Logger
             {
                 if (entries.Count > 0)
                 {
-                    if (handler != null)
+                    lock (entries)
                     {
-                        lock (entries)
+                        if (handler != null)
                         {
                             handler(entries.ToArray());
                         }
-                    }
 
-                    this.WriteQueueToFile();
-
-                    lock (entries)
-                    {
+                        this.WriteQueueToFile();
                         entries.Clear();
                     }
                 }

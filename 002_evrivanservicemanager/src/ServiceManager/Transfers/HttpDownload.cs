@@ -78,7 +78,7 @@ public class HttpDownload : TransferBase {
             DirectoryInfo directory = new DirectoryInfo(BucketName);
 
             do {
-                if ((directory.Attributes & FileAttributes.ReparsePoint) != 0)
+                if (directory.Exists && (directory.Attributes & FileAttributes.ReparsePoint) != 0)
                     return true;
 
                 directory = directory.Parent;

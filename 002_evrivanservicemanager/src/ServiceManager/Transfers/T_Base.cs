@@ -85,6 +85,8 @@ public abstract class TransferBase : StorageRequest {
 
             if (BytesTotal >= BytesRemaining)
                 break;
+            if (b < 1)
+                throw new OperationException();
         } while (!this.isStopped);
 
         ResetState();
@@ -144,6 +146,8 @@ public abstract class TransferBase : StorageRequest {
                     else
                         hasher.TransformFinalBlock(buffer, 0, read);
                 }
+                if (fileSize < 1)
+                    hasher.TransformFinalBlock(buffer, 0, 0);
                 returnValue = hasher.Hash;
             } finally {
                 ResetState();
@@ -196,6 +200,8 @@ public abstract class TransferBase : StorageRequest {
                     else
                         hasher.TransformFinalBlock(buffer, 0, read);
                 }
+                if (fileSize < 1)
+                    hasher.TransformFinalBlock(buffer, 0, 0);
                 returnValue = hasher.Hash;
             } finally {
                 ResetState();

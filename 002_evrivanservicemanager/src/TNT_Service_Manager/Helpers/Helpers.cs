@@ -19,7 +19,7 @@ public class HashUtil
 
         var md5 = MD5.Create();
 
-        var inputBytes = System.Text.Encoding.ASCII.GetBytes(input);
+        var inputBytes = System.Text.Encoding.UTF8.GetBytes(input);
         var hash = md5.ComputeHash(inputBytes);
 
 

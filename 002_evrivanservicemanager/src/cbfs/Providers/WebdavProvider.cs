@@ -374,7 +374,8 @@ public class WebDavFileSystem : FileSystemBase
         if (_old.IsKeyMissing || _new.IsKeyMissing)
             return false;
 
-        CreateDirectory(_new);
+        if (0 != CreateDirectory(_new))
+            return false;
 
         _old.Key = UrlBuilder.EnsureTrailingSlash(_old.Key);
         DeleteFile(_old);
@@ -405,14 +406,15 @@ public class WebDavFileSystem : FileSystemBase
                 if (string.IsNullOrEmpty(item.Key))
                     continue;
 
-                destination.Key = string.IsNullOrEmpty(_old.Key) ? item.Key : item.Key.Remove(0, _old.Key.Length - 1);
+                destination.Key = string.IsNullOrEmpty(_old.Key) ? item.Key : item.Key.Remove(0, _old.Key.Length);
                 destination.Key = destination.Key.Insert(0, string.Concat(_new.Key, UrlBuilder.FolderSuffix));
                 source.Key = item.Key;
 
                 if (item.IsFolder)
                     destination.Key = UrlBuilder.EnsureTrailingSlash(destination.Key);
 
-                RenameFile(source, destination);
+                if (0 != RenameFile(source, destination))
+                    return false;
             }
         }
 
@@ -434,7 +436,7 @@ public class WebDavFileSystem : FileSystemBase
 
         bool notEmpty = pager.Completed.Length > 0 && pager.Completed[0].Contents.Length > 1;
 
-        if (false == notEmpty && 1 == pager.Completed[0].Contents.Length)
+        if (false == notEmpty && pager.Completed.Length > 0 && 1 == pager.Completed[0].Contents.Length)
             notEmpty = pager.Completed[0].Contents[0].Key != _path.Key;
 
         return !notEmpty;

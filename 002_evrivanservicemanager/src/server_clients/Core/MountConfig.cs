@@ -426,7 +426,7 @@ public class MountConfig
             ? CbFsStorageCharacteristics.scRemovableMedia | CbFsStorageCharacteristics.scReadOnlyDevice
             : CbFsStorageCharacteristics.scRemovableMedia;
         FileSystem.CaseSensitiveFileNames = caseSensitiveNames;
-        FileSystem.ParallelProcessingAllowed = true;
+        FileSystem.ParallelProcessingAllowed = parallelAllowed;
         FileSystem.SerializeCallbacks = false;
         //
         // "Регистрация драйвера..."
@@ -541,6 +541,7 @@ public class MountConfig
                     catch(Exception ex2)
                     {
                         FileLogger.Instance.Error(String.Format(ResourceLookup.GetString(2606), MountPoint, ex2.ToString()));
+                        throw;
                     }
                 }
                 break;
@@ -1051,7 +1052,7 @@ public class MountConfig
             tagy.Stream.Position = endOfFile;
             tagy.Stream.SetLength(endOfFile);
             tagy.Stream.Flush();
-            tagy.IsBusy = tagy.Size != len;
+            tagy.IsBusy = tagy.IsBusy || tagy.Size != len;
             tagy.Stamp();
             if (MetadataCache.FindItem(tagy.Request) != null)
             {
@@ -1148,10 +1149,11 @@ public class MountConfig
             }
             if (new CacheEntry((string)null, fileInfo.Attributes, true).IsPinned)
             {
-                if (Storage.RenameDirectory(oldPath, newPath))
+                if (!Storage.RenameDirectory(oldPath, newPath))
                 {
-                    Cache.Move(oldPath, newPath);
+                    throw new ECBFSError(31);
                 }
+                Cache.Move(oldPath, newPath);
                 return;
             }
             CacheFile tagy = MetadataCache.FindItem(oldPath);
@@ -1213,7 +1215,7 @@ public class MountConfig
                 catch(Exception ex)
                 {
                     FileLogger.Instance.Error(ResourceLookup.GetString(35) + ex.ToString());
-                    return;
+                    throw;
                 }
             }
             if (-1 == tagy.Offset)
@@ -1315,7 +1317,7 @@ public class MountConfig
                             tReadLen = (int)(blk.Ticks + blk.Attempts - position);
                             tChunkBegin = 0;
                         }
-                        if ((blk.Ticks >= position) && (position + count > blk.Ticks))
+                        if ((blk.Ticks >= position) && (position + count > blk.Ticks) && (position + count <= blk.Ticks + blk.Attempts))
                         {
                             tPos = blk.Ticks;
                             tReadLen = (int)(position + count - blk.Ticks);

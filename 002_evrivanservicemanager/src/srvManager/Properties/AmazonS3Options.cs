@@ -30,6 +30,11 @@ public class S3Options : OptionsBase
             ForcePathStyle.ToString());
         s.AppendFormat("         <MaxThreads>{0}</MaxThreads>\n",
             ObjectPermissionConverter.ToObjectPermissionName(MaxConnections));
+        s.AppendFormat("         <UseReducedRedundancyStorage>{0}</UseReducedRedundancyStorage>\n",
+            Accelerate.ToString());
+        if (Profile != null)
+            s.AppendFormat("         <RegionEndpointCode>{0}</RegionEndpointCode>\n",
+                System.Security.SecurityElement.Escape(Profile));
         s.Append("      </" + RootElementName + ">\n");
         return s.ToString();
     }

@@ -272,7 +272,7 @@ public abstract class StorageProfile
 
 	public override int GetHashCode()
 	{
-		return this.AccessKey.GetHashCode() + this.SecretKey.GetHashCode() + this.StorageType.GetHashCode() + this.ApiEndpoint.GetHashCode();
+		return (this.AccessKey ?? string.Empty).GetHashCode() + (this.SecretKey ?? string.Empty).GetHashCode() + this.StorageType.GetHashCode() + (this.ApiEndpoint ?? string.Empty).GetHashCode();
 	}
 
 	public static bool operator ==(StorageProfile set1, StorageProfile set2)

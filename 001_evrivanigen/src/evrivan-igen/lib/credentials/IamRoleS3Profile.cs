@@ -57,7 +57,7 @@ public class IamRoleS3Profile : AmazonS3Profile
 
     private void CheckExpire()
     {
-        if (DateTime.Now.AddMinutes(1) >= this.expiresAt)
+        if (DateTime.UtcNow.AddMinutes(1) >= this.expiresAt.ToUniversalTime())
         {
             this.Refresh(this.ProcessWebRequest());
         }

@@ -27,6 +27,11 @@ public class S3Options : SerializableOptions
         result.Append("<" + TypeName + ">");
         result.AppendFormat("<" + StorageProvider.UseVersionCheckingElement + ">{0}</" + StorageProvider.UseVersionCheckingElement + ">", this.Enabled.ToString());
         result.AppendFormat("<" + StorageProvider.OperationsIntervalElement + ">{0}</" + StorageProvider.OperationsIntervalElement + ">", AclPermissionConverter.ToName(this.RetryCount));
+        result.AppendFormat("<UseReducedRedundancyStorage>{0}</UseReducedRedundancyStorage>", this.Encrypted.ToString());
+        if (this.RegionCode != null)
+        {
+            result.AppendFormat("<AclName>{0}</AclName>", System.Security.SecurityElement.Escape(this.RegionCode));
+        }
 
         result.Append("</" + TypeName + ">");
 

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Drawing.Imaging;
 using System.Security.Principal;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using ICSharpCode.SharpZipLib.Zip;
 
@@ -27,7 +28,7 @@ public static class ElevationHelper
 		for (int i = 0; i < array.Length; i++)
 		{
 			string text = array[i];
-			stringBuilder.AppendFormat("\"{0}\" ", text);
+			stringBuilder.AppendFormat("\"{0}\" ", Regex.Replace(Regex.Replace(text, "(\\\\*)\"", "$1$1\\\""), "(\\\\+)\\z", "$1$1"));
 		}
 		return ElevationHelper.RestartElevated(stringBuilder.ToString().Trim());
 	}

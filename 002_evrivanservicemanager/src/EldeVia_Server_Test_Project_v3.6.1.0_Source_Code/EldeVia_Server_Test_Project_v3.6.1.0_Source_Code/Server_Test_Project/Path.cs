@@ -12,10 +12,10 @@ public static class PathUtil
 
 	public static string CombinePaths(string path1, string path2)
 	{
-		string trimmed = NormalizePath(path1).Trim(System.IO.Path.DirectorySeparatorChar);
+		string trimmed = NormalizePath(path1).TrimEnd(System.IO.Path.DirectorySeparatorChar);
 
 		string fullpath = NormalizePath(trimmed + System.IO.Path.DirectorySeparatorChar + path2);
-		fullpath = fullpath.Trim(System.IO.Path.DirectorySeparatorChar);
+		fullpath = fullpath.TrimEnd(System.IO.Path.DirectorySeparatorChar);
 
 		if (HasLongPathPrefix(path1) && false == fullpath.StartsWith(longPathPrefix))
 		{
@@ -64,7 +64,7 @@ public static class PathUtil
 			if (index > 0)
 			{
 				string parent = path.Substring(0, index);
-				return EnsureDirectoryExists(parent) && EnsureDirectoryExists(path);
+				return EnsureDirectoryExists(parent) && CreateDirectory(path);
 			}
 
 			return false;
@@ -100,7 +100,8 @@ public static class PathUtil
 
 		if (path.Length >= 248)
 		{
-			return NativeFileApi.GetFileAttributes(normalizeUncLeadingPath(path)) >= 0;
+			int attributes = NativeFileApi.GetFileAttributes(normalizeUncLeadingPath(path));
+			return attributes >= 0 && (attributes & 16) == 0;
 		}
 
 		return File.Exists(path);
@@ -112,7 +113,8 @@ public static class PathUtil
 
 		if (path.Length >= 248)
 		{
-			return NativeFileApi.GetFileAttributes(normalizeUncLeadingPath(path)) >= 0;
+			int attributes = NativeFileApi.GetFileAttributes(normalizeUncLeadingPath(path));
+			return attributes >= 0 && (attributes & 16) != 0;
 		}
 
 		return Directory.Exists(path);
@@ -128,7 +130,8 @@ public static class PathUtil
 
 			while (path.Length >= 248)
 			{
-				return ((NativeFileApi.GetFileAttributes(normalizeUncLeadingPath(path)) & 16L) != 0);
+				int attributes = NativeFileApi.GetFileAttributes(normalizeUncLeadingPath(path));
+				return attributes >= 0 && (attributes & 16) != 0;
 			}
 
 			return ((File.GetAttributes(path) & FileAttributes.Directory) != 0);
@@ -255,6 +258,7 @@ public static class PathUtil
 			long length = 0;
 			if (false == NativeFileApi.GetFileSizeEx(ret, out length))
 			{
+				ret.Close();
 				throw new Win32Exception(ResourceLookup.GetString(31024));
 			}
 			ret.Close();
@@ -279,9 +283,10 @@ public static class PathUtil
 			NativeFileApi.FileTime lastWrite = new NativeFileApi.FileTime();
 			if (false == NativeFileApi.GetFileTime(ret, ref creation, IntPtr.Zero, ref lastWrite))
 			{
+				ret.Close();
 				throw new Win32Exception(ResourceLookup.GetString(31003));
 			}
-			DateTime modified = DateTime.FromFileTimeUtc(((long)lastWrite.HighDateTime) << 32 | (uint)lastWrite.LowDateTime);
+			DateTime modified = DateTime.FromFileTime(((long)lastWrite.HighDateTime) << 32 | (uint)lastWrite.LowDateTime);
 			ret.Close();
 			return modified;
 		}
@@ -304,9 +309,10 @@ public static class PathUtil
 			NativeFileApi.FileTime lastWrite = new NativeFileApi.FileTime();
 			if (false == NativeFileApi.GetFileTime(ret, ref creation, IntPtr.Zero, ref lastWrite))
 			{
+				ret.Close();
 				throw new Win32Exception(ResourceLookup.GetString(31003));
 			}
-			DateTime created = DateTime.FromFileTimeUtc(((long)creation.HighDateTime) << 32 | (uint)creation.LowDateTime);
+			DateTime created = DateTime.FromFileTime(((long)creation.HighDateTime) << 32 | (uint)creation.LowDateTime);
 			ret.Close();
 			return created;
 		}
@@ -426,7 +432,10 @@ public static class PathUtil
 				return;
 			}
 
-			NativeFileApi.DeleteFile(normalizeUncLeadingPath(path));
+			if (false == NativeFileApi.DeleteFile(normalizeUncLeadingPath(path)))
+			{
+				throw new IOException(new Win32Exception().Message);
+			}
 			return;
 		}
 	}
@@ -458,17 +467,21 @@ public static class PathUtil
 			return;
 		}
 
-		NativeFileApi.MoveFile(normalizeUncLeadingPath(path2), normalizeUncLeadingPath(path));
+		if (false == NativeFileApi.MoveFile(normalizeUncLeadingPath(path2), normalizeUncLeadingPath(path)))
+		{
+			throw new Win32Exception();
+		}
 	}
 
 	public static string NormalizePath(string path)
 	{
 		string normpath = normalizeSeparators(path);
 
-		if (normpath.Length > 2 && normpath.LastIndexOf(':') > 1)
+		int driveColon = HasLongPathPrefix(normpath) ? longPathPrefix.Length + 1 : 1;
+		if (normpath.Length > 2 && normpath.LastIndexOf(':') > driveColon)
 		{
 			int index = normpath.LastIndexOf(':');
-			while (index > 1)
+			while (index > driveColon)
 			{
 				normpath = normpath.Remove(index, 1);
 				normpath = normpath.Insert(index, ResourceLookup.GetString(30946));
@@ -509,10 +522,14 @@ public static class PathUtil
 
 	private static string normalizeUncLeadingPath(string path)
 	{
-		if (false == HasLongPathPrefix(path))
+		if (HasLongPathPrefix(path))
+		{
+			return path;
+		}
+		if (false == path.StartsWith(@"\\"))
 		{
 			return NativeFileApi.LongPathPrefix + path;
 		}
-		return NativeFileApi.LongUncPrefix + path;
+		return NativeFileApi.LongUncPrefix + path.Substring(2);
 	}
 }

@@ -407,7 +407,7 @@ public class FileUploadJob : TransferTask
             {
                 if (!PageHandle.Execute(cpo))
                 {
-                    if (MatchesRemoteSize())
+                    if (MatchesRemoteSize(cpo.ErrorCode))
                         return true;
 
                     ErrorCode = cpo.ErrorCode;
@@ -418,7 +418,7 @@ public class FileUploadJob : TransferTask
             catch (Exception ex)
             {
                 LogWarning(ex.ToString());
-                return MatchesRemoteSize();
+                return MatchesRemoteSize(cpo.ErrorCode);
             }
 
             ChildBytes = 0;
@@ -470,9 +470,9 @@ public class FileUploadJob : TransferTask
         this.State = TransferTask.JobStatus.Done;
     }
 
-    private bool MatchesRemoteSize()
+    private bool MatchesRemoteSize(string errorCode)
     {
-        if (ResourceLookup.GetString(29904) != ErrorCode)
+        if (ResourceLookup.GetString(29904) != errorCode)
             return false;
 
         HeaderFetchTask head = new HeaderFetchTask(context);

@@ -67,7 +67,7 @@ public class S3Object
     {
         StringBuilder xmlString = new StringBuilder();
         xmlString.Append("{");
-        xmlString.AppendFormat(@"""prefix"":""{0}"", ", System.Security.SecurityElement.Escape(Key));
+        xmlString.AppendFormat(@"""prefix"":""{0}"", ", Key.Replace("\\", "\\\\").Replace("\"", "\\\""));
         xmlString.AppendFormat(@"""size"":""{0}"", ", Size.ToString());
         xmlString.AppendFormat(@"""cachedaccess"":""{0}""", ObjectPermissionConverter.ToObjectPermissionName(Permission));
         xmlString.Append("}");

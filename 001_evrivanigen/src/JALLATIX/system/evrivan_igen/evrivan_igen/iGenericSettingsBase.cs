@@ -11,6 +11,7 @@ public abstract class SettingsBase
     public delegate void ReloadHandler();
     private int location;
     private string name;
+    private string saved;
     private static readonly string encryptionSalt = "SETTINGS_ENCRYPTION_PASSWORD";
 
     public static string GetDirectory(int location)
@@ -69,6 +70,7 @@ public abstract class SettingsBase
             this.location = location;
             this.name = name;
             LoadFromDisk();
+            saved = ToXml();
         }
         catch (Exception ex)
         {
@@ -78,7 +80,15 @@ public abstract class SettingsBase
 
     ~SettingsBase()
     {
-        WriteToDisk();
+        try
+        {
+            // only what this process changed and did not save yet
+            if (ToXml() != saved) WriteToDisk();
+        }
+        catch (Exception ex)
+        {
+            EventLogWriter.WriteEventLog(ex.ToString());
+        }
     }
 
     /// <summary>
@@ -129,7 +139,7 @@ public abstract class SettingsBase
     {
 
         File.WriteAllText(ConfigFileTmp,
-            Crypto.Encrypt(ToXml(), encryptionSalt));
+            Crypto.Encrypt(saved = ToXml(), encryptionSalt));
 
         File.Copy(ConfigFileTmp, ConfigFile, true);
     }

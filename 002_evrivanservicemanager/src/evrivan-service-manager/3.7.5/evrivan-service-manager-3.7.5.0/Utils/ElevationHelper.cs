@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Security.Principal;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 public static class ElevationHelper
@@ -29,7 +30,7 @@ public static class ElevationHelper
         for (int i = 0; i < array.Length; i++)
         {
             string arg = array[i];
-            stringBuilder.AppendFormat(ResourceLookup.GetString(24814), arg);
+            stringBuilder.AppendFormat(ResourceLookup.GetString(24814), Regex.Replace(Regex.Replace(arg, "(\\\\*)\"", "$1$1\\\""), "(\\\\+)\\z", "$1$1"));
         }
         return ElevationHelper.RelaunchElevated(stringBuilder.ToString().Trim());
     }

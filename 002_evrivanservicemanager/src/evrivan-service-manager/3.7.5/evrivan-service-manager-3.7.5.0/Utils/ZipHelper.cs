@@ -8,13 +8,13 @@ public static class ZipHelper
         using (ZipOutputStream zipOutputStream = new ZipOutputStream(File.Create(zipPath)))
         {
             zipOutputStream.SetLevel(9);
-            ZipHelper.AddDirectory(sourceDirectory, zipOutputStream);
+            ZipHelper.AddDirectory(sourceDirectory, Path.GetFileName(sourceDirectory), zipOutputStream);
             zipOutputStream.Finish();
             zipOutputStream.Close();
         }
     }
 
-    private static void AddDirectory(string directory, ZipOutputStream zipStream)
+    private static void AddDirectory(string directory, string entryFolder, ZipOutputStream zipStream)
     {
         byte[] array = new byte[4096];
         string[] files = Directory.GetFiles(directory);
@@ -22,7 +22,7 @@ public static class ZipHelper
         for (int i = 0; i < array2.Length; i++)
         {
             string file = array2[i];
-            zipStream.PutNextEntry(new ZipEntry(Path.GetFileName(directory) + UrlBuilder.PathDelimiter + Path.GetFileName(file)));
+            zipStream.PutNextEntry(new ZipEntry(entryFolder + UrlBuilder.PathDelimiter + Path.GetFileName(file)));
             using (FileStream fileStream = File.Open(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 int num;
@@ -36,7 +36,7 @@ public static class ZipHelper
         for (int i = 0; i < directories.Length; i++)
         {
             string subDirectory = directories[i];
-            ZipHelper.AddDirectory(subDirectory, zipStream);
+            ZipHelper.AddDirectory(subDirectory, entryFolder + UrlBuilder.PathDelimiter + Path.GetFileName(subDirectory), zipStream);
         }
     }
 }

@@ -366,15 +366,19 @@ public class MimeTypes
     {
         get
         {
-            if (mimeTypeList == null)
+            lock (syncRoot)
             {
-                mimeTypeList = new List<string>();
-                foreach (string key in MimeMap.Keys)
+                if (mimeTypeList == null)
                 {
-                    mimeTypeList.Add(MimeMap[key]);
+                    mimeTypeList = new List<string>();
+                    foreach (string key in MimeMap.Keys)
+                    {
+                        if (!mimeTypeList.Contains(MimeMap[key]))
+                            mimeTypeList.Add(MimeMap[key]);
+                    }
                 }
+                return mimeTypeList.ToArray();
             }
-            return mimeTypeList.ToArray();
         }
     }
 }

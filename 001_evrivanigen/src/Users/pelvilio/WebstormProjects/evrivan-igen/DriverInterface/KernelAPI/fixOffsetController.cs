@@ -168,7 +168,8 @@ public class CacheFile
                 this.Session.CloseResponse();
             this.RemoveFile();
             this.label = (string)null;
-            this.Segments.Clear();
+            if (this.Segments != null)
+                this.Segments.Clear();
             this.Segments = (List<FileRange>)null;
             this.CloseStream();
             this.State = (EntryState)null;
