@@ -94,8 +94,7 @@ public static class FileSystemHelper
         try {
             string normalized = NormalizePath(path);
             if (normalized.Length >= MaxShortPathLength) {
-                int attributes = Codes.g(ToWin32Path(normalized));
-                return attributes >= 0 && (attributes & 16) != 0;
+                return DirectoryExists(normalized);
             }
             return !((File.GetAttributes(normalized) & FileAttributes.Directory) == 0);
         } catch (ArgumentException) {

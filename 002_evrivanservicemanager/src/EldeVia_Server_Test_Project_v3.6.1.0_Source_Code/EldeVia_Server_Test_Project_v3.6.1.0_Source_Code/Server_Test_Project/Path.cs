@@ -130,8 +130,7 @@ public static class PathUtil
 
 			while (path.Length >= 248)
 			{
-				int attributes = NativeFileApi.GetFileAttributes(normalizeUncLeadingPath(path));
-				return attributes >= 0 && (attributes & 16) != 0;
+				return DirectoryExists(path);
 			}
 
 			return ((File.GetAttributes(path) & FileAttributes.Directory) != 0);
