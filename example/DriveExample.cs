@@ -59,7 +59,7 @@ internal static class DriveExample
         if (a[0] == "put")
         {
             ManualResetEvent uploaded = new ManualResetEvent(false);
-            drive.MetadataCache.ItemChanged += delegate { uploaded.Set(); };
+            drive.UploadQueue.ItemChanged += delegate { uploaded.Set(); };
             CbFsFileInfo file = os.RaiseCreateFile(a[2], 0x80);
             using (FileStream source = File.OpenRead(a[1]))
             {

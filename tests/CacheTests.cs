@@ -65,9 +65,9 @@ public class CacheTests : IClassFixture<MotoServer>
         // the bucket goes away before the queue starts (3 s after the close): the upload fails and stays in the store
         Assert.Equal(0, fs.DeleteFile(moto.Connect("restart-bucket/r.txt")));
         Assert.Equal(0, fs.DeleteDirectory(moto.Connect("restart-bucket")));
-        for (int i = 0; i < 300 && !drive.MetadataCache.Store.LoadItems().Any(e => e.Priority == 6); i++)
+        for (int i = 0; i < 300 && !drive.UploadQueue.Store.LoadItems().Any(e => e.Priority == 6); i++)
             Thread.Sleep(100);
-        StoredEntry failed = drive.MetadataCache.Store.LoadItems().Single();
+        StoredEntry failed = drive.UploadQueue.Store.LoadItems().Single();
         Assert.Equal(6, failed.Priority);
         drive.Stop();
         Assert.Equal(0, fs.CreateDirectory(moto.Connect("restart-bucket")));
@@ -76,13 +76,13 @@ public class CacheTests : IClassFixture<MotoServer>
         MountConfig restarted = new MountConfig(drive.SaveToXml());
         Assert.False(restarted.cachePolicy.Enabled);
         Assert.Equal(5, restarted.cachePolicy.MaxAgeSeconds);
-        StoredEntry pending = restarted.MetadataCache.Store.LoadItems().Single();
+        StoredEntry pending = restarted.UploadQueue.Store.LoadItems().Single();
         Assert.Equal(failed.Name, pending.Name);
         Assert.Equal("restart-bucket", pending.Identity.Name);
         // the service sends the store one entry a line (pipe code 17601)
-        Assert.DoesNotContain("\n", restarted.MetadataCache.Store.ReadAllItemTexts().Single());
+        Assert.DoesNotContain("\n", restarted.UploadQueue.Store.ReadAllItemTexts().Single());
         ManualResetEvent uploaded = new ManualResetEvent(false);
-        restarted.MetadataCache.ItemChanged += delegate { uploaded.Set(); };
+        restarted.UploadQueue.ItemChanged += delegate { uploaded.Set(); };
         restarted.Start();
         try
         {

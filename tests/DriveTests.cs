@@ -60,10 +60,10 @@ public class DriveTests : IClassFixture<MotoServer>
         ManualResetEvent uploaded = new ManualResetEvent(false);
         TransferTask upload = null;
         CacheManager.ItemHandler handler = delegate (CacheFile item) { upload = item.Node; uploaded.Set(); };
-        drive.MetadataCache.ItemChanged += handler;
+        drive.UploadQueue.ItemChanged += handler;
         steps();
         Assert.True(uploaded.WaitOne(60000));
-        drive.MetadataCache.ItemChanged -= handler;
+        drive.UploadQueue.ItemChanged -= handler;
         return upload;
     }
 
@@ -138,7 +138,7 @@ public class DriveTests : IClassFixture<MotoServer>
         copy.readOnly = true;
         copy.Start();
         Assert.NotEqual(drive.MountPoint, copy.MountPoint);
-        Assert.StartsWith("volume-bucket", copy.BucketName);
+        Assert.StartsWith("volume-bucket", copy.VolumeLabel);
         Assert.Equal(CbFsStorageCharacteristics.scRemovableMedia | CbFsStorageCharacteristics.scReadOnlyDevice, Os(copy).StorageCharacteristics);
         copy.Stop();
 
@@ -296,8 +296,8 @@ public class DriveTests : IClassFixture<MotoServer>
             Write(drive, "\\a.txt", Encoding.ASCII.GetBytes("a"));
             Write(drive, "\\a.bin", Encoding.ASCII.GetBytes("a"));
             drive.Stop();
-            Assert.Contains(Head("header-bucket/a.txt").Headers2, h => h.Extension.ToLower() == "cache-control" && h.Description == "max-age=60");
-            Assert.DoesNotContain(Head("header-bucket/a.bin").Headers2, h => h.Extension.ToLower() == "cache-control");
+            Assert.Contains(Head("header-bucket/a.txt").Headers2, h => h.Name.ToLower() == "cache-control" && h.Value == "max-age=60");
+            Assert.DoesNotContain(Head("header-bucket/a.bin").Headers2, h => h.Name.ToLower() == "cache-control");
         }
         finally
         {

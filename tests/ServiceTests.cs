@@ -116,7 +116,7 @@ public class ServiceTests : IClassFixture<MotoServer>
             Assert.Equal(VersionInfo.Current, Ask(HostClient.SendQueryState));
             Assert.Contains("K:", (string[])Ask(HostClient.SendStop));
             HostClient.SendHeaders(new[] { new ConfigEntry { NamePattern = "pipe-*", KeyPattern = "*", HeaderEntry = new FileTypeEntry("x-amz-meta-team", "blue") } });
-            Assert.Equal("blue", ((ConfigEntry[])Ask(HostClient.SendOpen))[0].HeaderEntry.Description);
+            Assert.Equal("blue", ((ConfigEntry[])Ask(HostClient.SendOpen))[0].HeaderEntry.Value);
             HostClient.SendHeaders(new ConfigEntry[0]);
             Assert.Contains("forwarded line", (string)Ask(() => HostClient.SendPath("forwarded line")));
         }

@@ -35,8 +35,8 @@ public class SigningTests
         FileTypeEntry auth = RequestSigner.BuildSignedRequest(Amazon(), "johnsmith", "photos/puppy.jpg", "DELETE", null, null,
             Dict("x-amz-date", "Tue, 27 Mar 2007 21:20:26 +0000"), new SortedDictionary<string, string>());
 
-        Assert.Equal("Authorization", auth.Extension);
-        Assert.Equal("AWS AKIAIOSFODNN7EXAMPLE:R4dJ53KECjStyBO5iTBJZ4XVOaI=", auth.Description);
+        Assert.Equal("Authorization", auth.Name);
+        Assert.Equal("AWS AKIAIOSFODNN7EXAMPLE:R4dJ53KECjStyBO5iTBJZ4XVOaI=", auth.Value);
     }
 
     [Fact]
@@ -50,13 +50,13 @@ public class SigningTests
             new SortedDictionary<string, string>(), date, headers, StorageRequest.EmptyPayloadHash);
         Assert.Equal("AWS4-HMAC-SHA256 Credential=AKIAIOSFODNN7EXAMPLE/20130524/us-east-1/s3/aws4_request, "
             + "SignedHeaders=host;range;x-amz-content-sha256;x-amz-date, "
-            + "Signature=f0e8bdb87c964420e857bd35b5d6ed310bd44f0170aba48dd91039c6036bdb41", auth.Description);
+            + "Signature=f0e8bdb87c964420e857bd35b5d6ed310bd44f0170aba48dd91039c6036bdb41", auth.Value);
 
         headers.Remove("range");
         SortedDictionary<string, string> query = new SortedDictionary<string, string>();
         query.Add("lifecycle", null);
         auth = SigningHelpers.BuildAuthorizationHeader(Amazon(), "us-east-1", "GET", "", query, date, headers, StorageRequest.EmptyPayloadHash);
-        Assert.EndsWith("Signature=fea454ca298b7da1c68078a5d1bdbfbbe0d65c699e0f91ac7a200a0136783543", auth.Description);
+        Assert.EndsWith("Signature=fea454ca298b7da1c68078a5d1bdbfbbe0d65c699e0f91ac7a200a0136783543", auth.Value);
     }
 
     class RequestProbe : StorageRequest
@@ -81,7 +81,7 @@ public class SigningTests
         FileTypeEntry expected = SigningHelpers.BuildAuthorizationHeader(connection.Account, connection.Account.DefaultRegionCode, "GET", "photos/a b.jpg",
             new SortedDictionary<string, string>(), date, Dict("host", request.RequestUri.Host, "user-agent", request.UserAgent,
             "x-amz-content-sha256", StorageRequest.EmptyPayloadHash, "x-amz-date", isoDate), StorageRequest.EmptyPayloadHash);
-        Assert.Equal(expected.Description, request.Headers["Authorization"]);
+        Assert.Equal(expected.Value, request.Headers["Authorization"]);
     }
 }
 

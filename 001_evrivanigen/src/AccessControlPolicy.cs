@@ -15,20 +15,20 @@ public class AccessControlPolicy {
         List<Grant> grants;
         AccessControlPolicy policy = new AccessControlPolicy();
         XmlNode root;
-        XmlElement policyElement = document.DocumentElement[StringTable.a(56145)];
+        XmlElement policyElement = document.DocumentElement[StringTable.Get(56145)];
         if (policyElement != null)
-            root = document.DocumentElement[StringTable.a(56145)][StringTable.a(56182)];
-        else if (document.DocumentElement[StringTable.a(56090)] != null)
-            root = document.DocumentElement[StringTable.a(56090)][StringTable.a(56182)];
+            root = document.DocumentElement[StringTable.Get(56145)][StringTable.Get(56182)];
+        else if (document.DocumentElement[StringTable.Get(56090)] != null)
+            root = document.DocumentElement[StringTable.Get(56090)][StringTable.Get(56182)];
         else
             root = document.DocumentElement;
         grants = new List<Grant>();
         foreach (XmlNode child in root.ChildNodes) {
-            if (StringTable.a(55511) == child.Name)
+            if (StringTable.Get(55511) == child.Name)
                 policy.Owner = Grantee.FromXml(child);
-            else if (StringTable.a(56127) == child.Name) {
+            else if (StringTable.Get(56127) == child.Name) {
                 foreach (XmlNode grantNode in child.ChildNodes)
-                    if (StringTable.a(56513) == grantNode.Name)
+                    if (StringTable.Get(56513) == grantNode.Name)
                         grants.Add(Grant.FromXml(grantNode));
             }
         }
@@ -38,21 +38,21 @@ public class AccessControlPolicy {
 
     public string ToXml() {
         StringBuilder builder = new StringBuilder();
-        builder.Append(StringTable.a(56519));
+        builder.Append(StringTable.Get(56519));
         Grantee owner = Owner;
         if (owner != null) {
-            builder.Append(StringTable.a(56477));
-            builder.AppendFormat(StringTable.a(55800), (object)Owner.Identifier);
-            builder.Append(StringTable.a(56469));
+            builder.Append(StringTable.Get(56477));
+            builder.AppendFormat(StringTable.Get(55800), (object)Owner.Identifier);
+            builder.Append(StringTable.Get(56469));
         }
-        builder.Append(StringTable.a(56494));
+        builder.Append(StringTable.Get(56494));
         if (Grants != null) {
             Grant[] grants = Grants;
             foreach (Grant grant in grants)
                 builder.Append(grant.ToXml());
         }
-        builder.Append(StringTable.a(56498));
-        builder.Append(StringTable.a(56391));
+        builder.Append(StringTable.Get(56498));
+        builder.Append(StringTable.Get(56391));
         return builder.ToString();
     }
 }

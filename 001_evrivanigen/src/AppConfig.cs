@@ -23,9 +23,9 @@ public class AppConfig
         {
             if (Codes.ad())
             {
-                return StringTable.a(37273);
+                return StringTable.Get(37273);
             }
-            return StringTable.a(37253);
+            return StringTable.Get(37253);
         }
     }
 
@@ -59,7 +59,7 @@ public class AppConfig
     {
         get
         {
-            return CompanyName + StringTable.a(37277) + ProductName;
+            return CompanyName + StringTable.Get(37277) + ProductName;
         }
     }
 
@@ -67,20 +67,20 @@ public class AppConfig
     {
         get
         {
-            return string.Format(StringTable.a(37279), CompanyName, ProductName, UserName);
+            return string.Format(StringTable.Get(37279), CompanyName, ProductName, UserName);
         }
     }
 
     public static string FormatReportLine(string section, string suffix)
     {
-        return string.Format(StringTable.a(37283), UserName, section, ProductName, ElevationStatus, BuildTag, suffix);
+        return string.Format(StringTable.Get(37283), UserName, section, ProductName, ElevationStatus, BuildTag, suffix);
     }
 
     public static string HomePageUrl
     {
         get
         {
-            return FormatReportLine(StringTable.a(37214), "");
+            return FormatReportLine(StringTable.Get(37214), "");
         }
     }
 
@@ -88,7 +88,7 @@ public class AppConfig
     {
         get
         {
-            return FormatReportLine(StringTable.a(37214), StringTable.a(37235));
+            return FormatReportLine(StringTable.Get(37214), StringTable.Get(37235));
         }
     }
 
@@ -96,7 +96,7 @@ public class AppConfig
     {
         get
         {
-            return FormatReportLine(StringTable.a(37214), StringTable.a(37144));
+            return FormatReportLine(StringTable.Get(37214), StringTable.Get(37144));
         }
     }
 
@@ -104,7 +104,7 @@ public class AppConfig
     {
         get
         {
-            return FormatReportLine(StringTable.a(37162), "");
+            return FormatReportLine(StringTable.Get(37162), "");
         }
     }
 
@@ -112,7 +112,7 @@ public class AppConfig
     {
         get
         {
-            return FormatReportLine(StringTable.a(37155), "");
+            return FormatReportLine(StringTable.Get(37155), "");
         }
     }
 
@@ -120,7 +120,7 @@ public class AppConfig
     {
         get
         {
-            return FormatReportLine(StringTable.a(37169), "");
+            return FormatReportLine(StringTable.Get(37169), "");
         }
     }
 
@@ -128,7 +128,7 @@ public class AppConfig
     {
         get
         {
-            return FormatReportLine(StringTable.a(37579), "");
+            return FormatReportLine(StringTable.Get(37579), "");
         }
     }
 
@@ -136,20 +136,20 @@ public class AppConfig
     {
         get
         {
-            return FormatReportLine(StringTable.a(37596), string.Format(StringTable.a(37624), HashHelper.ax_));
+            return FormatReportLine(StringTable.Get(37596), string.Format(StringTable.Get(37624), HashHelper.ax_));
         }
     }
 
     public static string BuildQueryUrl(string query)
     {
-        return FormatReportLine(StringTable.a(37529), StringTable.a(37527) + query);
+        return FormatReportLine(StringTable.Get(37529), StringTable.Get(37527) + query);
     }
 
     public static string FeedbackUrl
     {
         get
         {
-            return FormatReportLine(StringTable.a(37547), null);
+            return FormatReportLine(StringTable.Get(37547), null);
         }
     }
 
@@ -157,7 +157,7 @@ public class AppConfig
     {
         get
         {
-            return FormatReportLine(StringTable.a(37562), null);
+            return FormatReportLine(StringTable.Get(37562), null);
         }
     }
 
@@ -165,7 +165,7 @@ public class AppConfig
     {
         get
         {
-            return FormatReportLine(StringTable.a(37450), "");
+            return FormatReportLine(StringTable.Get(37450), "");
         }
     }
 
@@ -173,24 +173,24 @@ public class AppConfig
     {
         get
         {
-            return FormatReportLine(StringTable.a(37460), "");
+            return FormatReportLine(StringTable.Get(37460), "");
         }
     }
 
     public static string BuildDatedUrl(string first, string second)
     {
         var releaseDate = new System.DateTime(ReleaseYear, ReleaseMonth, 1);
-        return FormatReportLine(StringTable.a(37490), string.Format(StringTable.a(37392), first, second, releaseDate.ToBinary()));
+        return FormatReportLine(StringTable.Get(37490), string.Format(StringTable.Get(37392), first, second, releaseDate.ToBinary()));
     }
 
     public static string BuildTaggedUrl(string first, string second)
     {
-        return FormatReportLine(StringTable.a(37434), string.Format(StringTable.a(37849), first, second));
+        return FormatReportLine(StringTable.Get(37434), string.Format(StringTable.Get(37849), first, second));
     }
 
     public static string BuildAccountUrl(string account)
     {
-        return FormatReportLine(StringTable.a(37868), string.Format(StringTable.a(37879), account));
+        return FormatReportLine(StringTable.Get(37868), string.Format(StringTable.Get(37879), account));
     }
 
     public static int ReleaseMonth
@@ -211,14 +211,14 @@ public class AppConfig
 
     static AppConfig()
     {
-        ProductName = StringTable.a(37761);
-        InstallPath = StringTable.a(37696);
-        CompanyName = StringTable.a(37815);
-        BuildTag = StringTable.a(37810);
+        ProductName = StringTable.Get(37761);
+        InstallPath = StringTable.Get(37696);
+        CompanyName = StringTable.Get(37815);
+        BuildTag = StringTable.Get(37810);
         RetentionDays = 30;
-        SupportEmail = StringTable.a(37789);
-        userName = StringTable.a(37720);
-        ReportFolder = StringTable.a(37767);
+        SupportEmail = StringTable.Get(37789);
+        userName = StringTable.Get(37720);
+        ReportFolder = StringTable.Get(37767);
     }
 
     internal static int MapCode(int code)

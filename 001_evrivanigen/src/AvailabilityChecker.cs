@@ -10,7 +10,7 @@ public class AvailabilityChecker : S3RequestBase
 
     protected override void AssignStatus()
     {
-        base.Status = string.Format(StringTable.a(34857), this.Context.FullPath);
+        base.Status = string.Format(StringTable.Get(34857), this.Context.FullPath);
     }
 
     public AvailabilityChecker(StorageAccount account) : base(account)
@@ -28,7 +28,7 @@ public class AvailabilityChecker : S3RequestBase
         {
             PagedFeedLoader loader = new PagedFeedLoader(this.Context, null, 1, 1, UrlBuilder.TrailingSlash);
             this.available = OperationHelper.c(loader);
-            this.LogError(string.Format(StringTable.a(34875), this.Context.FullPath, (!this.available) ? StringTable.a(35272) : StringTable.a(35271)));
+            this.LogError(string.Format(StringTable.Get(34875), this.Context.FullPath, (!this.available) ? StringTable.Get(35272) : StringTable.Get(35271)));
             return true;
         }
         return true;

@@ -162,7 +162,7 @@ public class BindingTable
             bool isRoot = this.MatchesRoot(rules[0].Grantee);
             if (isRoot && (4 == rules[0].Permission))
             {
-                return new ExtensionInfo(StringTable.a(38860), StringTable.a(38311));
+                return new ExtensionInfo(StringTable.Get(38860), StringTable.Get(38311));
             }
         }
         if (2 != rules.Length)
@@ -191,7 +191,7 @@ public class BindingTable
                 }
             }
         }
-        return new ExtensionInfo(StringTable.a(38860), StringTable.a(48838));
+        return new ExtensionInfo(StringTable.Get(38860), StringTable.Get(48838));
     }
 
     public string Describe()
@@ -211,11 +211,11 @@ public class BindingTable
                         int num = idEnumerator.Current;
                         if (2 == set.Owner.GranteeType)
                         {
-                            str1 = str1 + GrantPermissionConverter.ToName(num) + StringTable.a(48850);
+                            str1 = str1 + GrantPermissionConverter.ToName(num) + StringTable.Get(48850);
                         }
                         if (1 == set.Owner.GranteeType)
                         {
-                            str2 = str2 + GrantPermissionConverter.ToName(num) + StringTable.a(48850);
+                            str2 = str2 + GrantPermissionConverter.ToName(num) + StringTable.Get(48850);
                         }
                     }
                 }
@@ -228,15 +228,15 @@ public class BindingTable
         string resultList = "";
         if (!string.IsNullOrEmpty(str1))
         {
-            resultList += StringTable.a(48852) + str1;
+            resultList += StringTable.Get(48852) + str1;
         }
         if (!string.IsNullOrEmpty(resultList))
         {
-            resultList += StringTable.a(37277);
+            resultList += StringTable.Get(37277);
         }
         if (!string.IsNullOrEmpty(str2))
         {
-            resultList += StringTable.a(48879) + str2;
+            resultList += StringTable.Get(48879) + str2;
         }
         return resultList;
     }

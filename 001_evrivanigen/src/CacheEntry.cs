@@ -73,21 +73,21 @@ public partial class CacheEntry
         try
         {
             StringBuilder Sb = new StringBuilder();
-            Sb.Append(StringTable.a(49906));
+            Sb.Append(StringTable.Get(49906));
             if (Created > DateTime.MinValue)
-                Sb.AppendFormat(StringTable.a(49800), Created.ToBinary());
+                Sb.AppendFormat(StringTable.Get(49800), Created.ToBinary());
             if (this.Modified > DateTime.MinValue)
-                Sb.AppendFormat(StringTable.a(49797), this.Modified.ToBinary());
+                Sb.AppendFormat(StringTable.Get(49797), this.Modified.ToBinary());
             if (this.Accessed > DateTime.MinValue)
-                Sb.AppendFormat(StringTable.a(49812), this.Accessed.ToBinary());
+                Sb.AppendFormat(StringTable.Get(49812), this.Accessed.ToBinary());
             if (Flags > 0)
-                Sb.AppendFormat(StringTable.a(49827), Flags);
-            Sb.Append(StringTable.a(49854));
+                Sb.AppendFormat(StringTable.Get(49827), Flags);
+            Sb.Append(StringTable.Get(49854));
             return Sb.ToString();
         }
         catch (XmlException Ex)
         {
-            Logger.Instance.Warning(StringTable.a(49845) + Ex.ToString());
+            Logger.Instance.Warning(StringTable.Get(49845) + Ex.ToString());
             throw;
         }
     }
@@ -96,30 +96,30 @@ public partial class CacheEntry
     {
         try
         {
-            XmlElement Info = Node[StringTable.a(49749)];
+            XmlElement Info = Node[StringTable.Get(49749)];
             CacheEntry entry = new CacheEntry((string)null, 0U, true);
             if (Info == null)
                 return entry;
-            if (Info[StringTable.a(49769)] != null)
-                entry.Created = DateTime.FromBinary(long.Parse(Info[StringTable.a(49769)].InnerText));
-            if (Info[StringTable.a(49772)] != null)
-                entry.Modified = DateTime.FromBinary(long.Parse(Info[StringTable.a(49772)].InnerText));
-            if (Info[StringTable.a(49760)] != null)
-                entry.Accessed = DateTime.FromBinary(long.Parse(Info[StringTable.a(49760)].InnerText));
-            if (Info[StringTable.a(49764)] != null)
-                entry.Flags = uint.Parse(Info[StringTable.a(49764)].InnerText);
+            if (Info[StringTable.Get(49769)] != null)
+                entry.Created = DateTime.FromBinary(long.Parse(Info[StringTable.Get(49769)].InnerText));
+            if (Info[StringTable.Get(49772)] != null)
+                entry.Modified = DateTime.FromBinary(long.Parse(Info[StringTable.Get(49772)].InnerText));
+            if (Info[StringTable.Get(49760)] != null)
+                entry.Accessed = DateTime.FromBinary(long.Parse(Info[StringTable.Get(49760)].InnerText));
+            if (Info[StringTable.Get(49764)] != null)
+                entry.Flags = uint.Parse(Info[StringTable.Get(49764)].InnerText);
             return entry;
         }
         catch (XmlException Ex)
         {
-            Logger.Instance.Warning(StringTable.a(49766) + Ex.ToString());
+            Logger.Instance.Warning(StringTable.Get(49766) + Ex.ToString());
             throw;
         }
     }
 
     public override string ToString()
     {
-        return string.Format(StringTable.a(49688), (object)Key, (object)Size, (object)Created, (object)this.Modified, (object)this.Accessed, (object)Flags);
+        return string.Format(StringTable.Get(49688), (object)Key, (object)Size, (object)Created, (object)this.Modified, (object)this.Accessed, (object)Flags);
     }
 
 }

@@ -133,7 +133,7 @@ public class CacheFile
                 }
                 catch (Exception ex)
                 {
-                    Logger.Instance.Error(StringTable.a(50122) + ex.Message);
+                    Logger.Instance.Error(StringTable.Get(50122) + ex.Message);
                     return 0L;
                 }
             }
@@ -176,7 +176,7 @@ public class CacheFile
         }
         catch (Exception ex)
         {
-            Logger.Instance.Warning(StringTable.a(50130) + ex.ToString());
+            Logger.Instance.Warning(StringTable.Get(50130) + ex.ToString());
         }
     }
 }

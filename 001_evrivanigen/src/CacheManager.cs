@@ -23,7 +23,7 @@ public class CacheManager
         }
         catch (Exception e)
         {
-            FileLogger.Instance.Warn(StringTable.a(50398));
+            FileLogger.Instance.Warn(StringTable.Get(50398));
             CrashReporter.WriteCrashReport(e);
         }
         try
@@ -34,7 +34,7 @@ public class CacheManager
         }
         catch (Exception ex)
         {
-            FileLogger.Instance.Error(StringTable.a(50419));
+            FileLogger.Instance.Error(StringTable.Get(50419));
             CrashReporter.WriteCrashReport(ex);
         }
     }
@@ -42,7 +42,7 @@ public class CacheManager
     public void AddItem(CacheFile item)
     {
         if (item == null)
-            throw new ArgumentNullException(StringTable.a(50322));
+            throw new ArgumentNullException(StringTable.Get(50322));
         lock (items)
         {
             items.Add(item);
@@ -242,7 +242,7 @@ public class CacheManager
                             }
                             catch (Exception e)
                             {
-                                FileLogger.Instance.Error(StringTable.a(50355) + e.ToString());
+                                FileLogger.Instance.Error(StringTable.Get(50355) + e.ToString());
                             }
                             continue;
                         }
@@ -264,7 +264,7 @@ public class CacheManager
                         }
                         catch (Exception ex)
                         {
-                            FileLogger.Instance.Error(StringTable.a(50269) + ex.ToString());
+                            FileLogger.Instance.Error(StringTable.Get(50269) + ex.ToString());
                         }
                     }
                 }

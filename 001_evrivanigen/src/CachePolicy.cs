@@ -55,12 +55,12 @@ public class CachePolicy
 
     public static CachePolicy FromXmlNode(XmlNode node)
     {
-        XmlElement timeToLiveElement = node[StringTable.a(57239)];
+        XmlElement timeToLiveElement = node[StringTable.Get(57239)];
 
         if (timeToLiveElement != null)
         {
-            bool enabled = bool.Parse(timeToLiveElement[StringTable.a(57248)].InnerText);
-            int timeToLiveSeconds = int.Parse(timeToLiveElement[StringTable.a(57272)].InnerText);
+            bool enabled = bool.Parse(timeToLiveElement[StringTable.Get(57248)].InnerText);
+            int timeToLiveSeconds = int.Parse(timeToLiveElement[StringTable.Get(57272)].InnerText);
 
             return new CachePolicy(enabled, timeToLiveSeconds);
         }
@@ -70,6 +70,6 @@ public class CachePolicy
 
     public string Describe()
     {
-        return string.Format("<{0}><{1}>{2}</{1}><{3}>{4}</{3}></{0}>", StringTable.a(57239), StringTable.a(57248), myEnabled, StringTable.a(57272), myTimeToLiveSeconds);
+        return string.Format("<{0}><{1}>{2}</{1}><{3}>{4}</{3}></{0}>", StringTable.Get(57239), StringTable.Get(57248), myEnabled, StringTable.Get(57272), myTimeToLiveSeconds);
     }
 }

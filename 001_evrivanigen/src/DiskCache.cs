@@ -14,7 +14,7 @@ public class DiskCache
         get
         {
             string path = Path.Combine(ServerSettings.Instance.DataDirectory, folderName);
-            path = Path.Combine(path, StringTable.a(57202));
+            path = Path.Combine(path, StringTable.Get(57202));
             if (!FileSystemHelper.DirectoryExists(path))
             {
                 FileSystemHelper.CreateDirectoryPath(path);
@@ -115,7 +115,7 @@ public class DiskCache
         }
         catch (Exception ex)
         {
-            Logger.Instance.Error(StringTable.a(57094) + ex.ToString());
+            Logger.Instance.Error(StringTable.Get(57094) + ex.ToString());
         }
         return 0;
     }
@@ -133,7 +133,7 @@ public class DiskCache
         }
         catch (Exception ex)
         {
-            Logger.Instance.Error(StringTable.a(57120) + ex.ToString());
+            Logger.Instance.Error(StringTable.Get(57120) + ex.ToString());
         }
     }
 
@@ -148,7 +148,7 @@ public class DiskCache
         }
         catch (Exception ex)
         {
-            Logger.Instance.Error(StringTable.a(49352) + ex.ToString());
+            Logger.Instance.Error(StringTable.Get(49352) + ex.ToString());
         }
     }
 

@@ -70,7 +70,7 @@ public class DownloadSession
         }
         catch (Exception ex)
         {
-            Logger.Instance.Warning(StringTable.a(50174) + ex.ToString());
+            Logger.Instance.Warning(StringTable.Get(50174) + ex.ToString());
         }
     }
 }

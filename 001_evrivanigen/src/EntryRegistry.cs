@@ -53,7 +53,7 @@ public class EntryRegistry
                 {
                     return items[key];
                 }
-                Logger.Instance.Info(StringTable.a(49363) + key);
+                Logger.Instance.Info(StringTable.Get(49363) + key);
             }
         }
         return null;

@@ -8,7 +8,7 @@ public class ErrorReporter
     {
         get
         {
-            string path = System.IO.Path.Combine(Logger.LogFolder, StringTable.a(37717));
+            string path = System.IO.Path.Combine(Logger.LogFolder, StringTable.Get(37717));
             if (!FileSystemHelper.DirectoryExists(path))
             {
                 FileSystemHelper.CreateDirectoryPath(path);
@@ -22,7 +22,7 @@ public class ErrorReporter
         get
         {
             System.DateTime now = System.DateTime.Now;
-            string fileName = string.Format(StringTable.a(37728), now.Year, now.Month, now.Day, now.Hour, now.Minute, now.Second, now.Millisecond);
+            string fileName = string.Format(StringTable.Get(37728), now.Year, now.Month, now.Day, now.Hour, now.Minute, now.Second, now.Millisecond);
             return System.IO.Path.Combine(ReportDirectory, fileName);
         }
     }
@@ -46,13 +46,13 @@ public class ErrorReporter
     public static void WriteErrorReport(System.Exception exception)
     {
         var report = new System.Text.StringBuilder();
-        report.AppendFormat(StringTable.a(37652), AppConfig.CompanyName, AppConfig.ProductName, AppConfig.ElevationStatus);
-        report.AppendFormat(StringTable.a(37687), exception.GetType());
-        report.AppendFormat(StringTable.a(37688), exception.Message);
-        report.AppendFormat(StringTable.a(37632), exception.StackTrace);
+        report.AppendFormat(StringTable.Get(37652), AppConfig.CompanyName, AppConfig.ProductName, AppConfig.ElevationStatus);
+        report.AppendFormat(StringTable.Get(37687), exception.GetType());
+        report.AppendFormat(StringTable.Get(37688), exception.Message);
+        report.AppendFormat(StringTable.Get(37632), exception.StackTrace);
         if (exception.InnerException != null)
         {
-            report.AppendFormat(StringTable.a(38104), exception.InnerException.ToString());
+            report.AppendFormat(StringTable.Get(38104), exception.InnerException.ToString());
         }
 
         try
@@ -93,7 +93,7 @@ public class ErrorReporter
             EventLogWriter.WriteEventLog(ex.ToString());
         }
 
-        report.AppendFormat(StringTable.a(38113), v.k(false));
+        report.AppendFormat(StringTable.Get(38113), v.k(false));
 
         var handler = ErrorReported;
         if (handler != null)

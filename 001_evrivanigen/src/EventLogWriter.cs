@@ -3,7 +3,7 @@
 /// </summary>
 public static class EventLogWriter
 {
-    public static readonly string EventSourceName = string.Concat(AppConfig.CompanyName, StringTable.a(38119));
+    public static readonly string EventSourceName = string.Concat(AppConfig.CompanyName, StringTable.Get(38119));
 
     /// <summary>
     /// Método utilizado para armazenar no log de eventos uma mensagem de erro.

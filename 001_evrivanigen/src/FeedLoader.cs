@@ -16,7 +16,7 @@ public class FeedLoader : S3RequestBase
 
     protected override void AssignStatus()
     {
-        base.Status = StringTable.a(34754);
+        base.Status = StringTable.Get(34754);
     }
 
     private List<FeedItem> items = new List<FeedItem>();
@@ -36,7 +36,7 @@ public class FeedLoader : S3RequestBase
         }
         while (!this.Stopped)
         {
-            using (WebResponse webResponse = this.GetValidatedResponse(base.GetRequest(StringTable.a(34775))))
+            using (WebResponse webResponse = this.GetValidatedResponse(base.GetRequest(StringTable.Get(34775))))
             {
                 using (Stream responseStream = webResponse.GetResponseStream())
                 {
@@ -45,27 +45,27 @@ public class FeedLoader : S3RequestBase
                     xmlDocument.Load(responseStream);
                     this.items.Clear();
                     XmlNode listNode;
-                    if (xmlDocument.DocumentElement[StringTable.a(34795)] != null)
+                    if (xmlDocument.DocumentElement[StringTable.Get(34795)] != null)
                     {
-                        listNode = xmlDocument.DocumentElement[StringTable.a(34795)];
+                        listNode = xmlDocument.DocumentElement[StringTable.Get(34795)];
                     }
                     else
                     {
                         listNode = xmlDocument.DocumentElement;
                     }
-                    foreach (XmlNode xmlNode in listNode[StringTable.a(34804)].ChildNodes)
+                    foreach (XmlNode xmlNode in listNode[StringTable.Get(34804)].ChildNodes)
                     {
                         this.items.Add(new FeedItem
                         {
-                            b = DateTime.Parse(xmlNode[StringTable.a(34700)].InnerText),
-                            a = xmlNode[StringTable.a(40131)].InnerText
+                            b = DateTime.Parse(xmlNode[StringTable.Get(34700)].InnerText),
+                            a = xmlNode[StringTable.Get(40131)].InnerText
                         });
                     }
                     responseStream.Close();
                 }
                 webResponse.Close();
             }
-            this.LogError(string.Format(StringTable.a(34713), this.items.Count));
+            this.LogError(string.Format(StringTable.Get(34713), this.items.Count));
             return true;
         }
         return true;

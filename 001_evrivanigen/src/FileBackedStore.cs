@@ -8,7 +8,7 @@ public class FileBackedStore
 
     private string GetStoreDirectory(string name)
     {
-        string s = Path.Combine(ServerSettings.GetDefaultPath(), StringTable.a(50277));
+        string s = Path.Combine(ServerSettings.GetDefaultPath(), StringTable.Get(50277));
         string path = Path.Combine(s, name);
         if (!FileSystemHelper.DirectoryExists(path))
         {
@@ -19,12 +19,12 @@ public class FileBackedStore
 
     private string GetFilePath(CacheFile file)
     {
-        return Path.Combine(this.directory, file.Label + StringTable.a(50299));
+        return Path.Combine(this.directory, file.Label + StringTable.Get(50299));
     }
 
     private string GetTempFilePath(CacheFile file)
     {
-        return (this.GetFilePath(file) + StringTable.a(50288));
+        return (this.GetFilePath(file) + StringTable.Get(50288));
     }
 
     public FileBackedStore(string name)
@@ -44,7 +44,7 @@ public class FileBackedStore
         }
         catch (Exception exception)
         {
-            Logger.Instance.Error(StringTable.a(50293) + exception);
+            Logger.Instance.Error(StringTable.Get(50293) + exception);
         }
     }
 
@@ -62,7 +62,7 @@ public class FileBackedStore
         }
         catch (Exception exception)
         {
-            Logger.Instance.Error(StringTable.a(50193) + exception);
+            Logger.Instance.Error(StringTable.Get(50193) + exception);
         }
     }
 
@@ -81,7 +81,7 @@ public class FileBackedStore
                 }
                 catch (Exception exception)
                 {
-                    Logger.Instance.Warning(StringTable.a(50225) + exception);
+                    Logger.Instance.Warning(StringTable.Get(50225) + exception);
                 }
             }
             return list.ToArray();
@@ -93,7 +93,7 @@ public class FileBackedStore
         lock (this.syncRoot)
         {
             List<string> list = new List<string>();
-            string[] files = Directory.GetFiles(this.directory, StringTable.a(50655));
+            string[] files = Directory.GetFiles(this.directory, StringTable.Get(50655));
             for (int i = 0; i < files.Length; i++)
             {
                 string path = files[i];
@@ -103,7 +103,7 @@ public class FileBackedStore
                 }
                 catch (Exception exception)
                 {
-                    Logger.Instance.Warning(StringTable.a(50645) + exception);
+                    Logger.Instance.Warning(StringTable.Get(50645) + exception);
                 }
             }
             return list.ToArray();

@@ -16,7 +16,7 @@ public static class FileSystemHelper
     private const uint GenericWrite = 0x40000000u;
     private const uint GenericAll = 0x10000000u;
 
-    private static readonly string LongPathPrefix = StringTable.a(33245);
+    private static readonly string LongPathPrefix = StringTable.Get(33245);
 
     public static string CombinePaths(string path, string name) {
         string basePath = NormalizePath(path).TrimEnd(Path.DirectorySeparatorChar);
@@ -34,7 +34,7 @@ public static class FileSystemHelper
             if (index > 0) {
                 return normalized.Substring(0, index);
             }
-            Logger.Instance.Error(StringTable.a(40758));
+            Logger.Instance.Error(StringTable.Get(40758));
             return null;
         }
         return Path.GetDirectoryName(normalized);
@@ -55,7 +55,7 @@ public static class FileSystemHelper
                 created = CreateDirectoryPath(parent) ? Constants(path) : false;
             }
         } catch (IOException ex) {
-            Logger.Instance.Error(StringTable.a(33023) + ex.ToString());
+            Logger.Instance.Error(StringTable.Get(33023) + ex.ToString());
             return false;
         }
         return created;
@@ -100,7 +100,7 @@ public static class FileSystemHelper
         } catch (ArgumentException) {
             return false;
         } catch (Exception ex) {
-            Logger.Instance.Warning(string.Concat((object)StringTable.a(32914), (object)ex));
+            Logger.Instance.Warning(string.Concat((object)StringTable.Get(32914), (object)ex));
             return false;
         }
     }
@@ -120,7 +120,7 @@ public static class FileSystemHelper
     }
 
     public static string[] ListFiles(string path) {
-        return ListFilesMatching(path, StringTable.a(32952));
+        return ListFilesMatching(path, StringTable.Get(32952));
     }
 
     public static string[] ListFilesMatching(string path, string pattern) {
@@ -134,7 +134,7 @@ public static class FileSystemHelper
             var entries = new List<string>();
             try {
                 do {
-                    if (!data.FileName.Equals(StringTable.a(39369)) && !data.FileName.Equals(StringTable.a(40484))) {
+                    if (!data.FileName.Equals(StringTable.Get(39369)) && !data.FileName.Equals(StringTable.Get(40484))) {
                         entries.Add(normalized + Path.DirectorySeparatorChar + data.FileName);
                     }
                 } while (Codes.o(handle, out data));
@@ -157,7 +157,7 @@ public static class FileSystemHelper
             if (index > 0) {
                 return normalized.Substring(index, normalized.Length - index);
             }
-            Logger.Instance.Warning(StringTable.a(32954));
+            Logger.Instance.Warning(StringTable.Get(32954));
             return null;
         }
         return Path.GetExtension(normalized);
@@ -170,7 +170,7 @@ public static class FileSystemHelper
             if (index > 0) {
                 return normalized.Substring(index + 1, normalized.Length - index - 1);
             }
-            Logger.Instance.Warning(StringTable.a(32875));
+            Logger.Instance.Warning(StringTable.Get(32875));
             return null;
         }
         return Path.GetFileName(normalized);
@@ -181,12 +181,12 @@ public static class FileSystemHelper
         if (normalized.Length >= MaxShortPathLength) {
             SafeFileHandle handle = Codes.h(ToWin32Path(normalized), GenericRead, FileShare.Read, IntPtr.Zero, FileMode.Open, FileAttributes.Normal, IntPtr.Zero);
             if (handle.IsInvalid) {
-                throw new Win32Exception(StringTable.a(32775));
+                throw new Win32Exception(StringTable.Get(32775));
             }
             long size = 0L;
             if (!Codes.i(handle, out size)) {
                 handle.Close();
-                throw new Win32Exception(StringTable.a(32811));
+                throw new Win32Exception(StringTable.Get(32811));
             }
             handle.Close();
             return size;
@@ -199,13 +199,13 @@ public static class FileSystemHelper
         if (normalized.Length >= MaxShortPathLength) {
             SafeFileHandle handle = Codes.h(ToWin32Path(normalized), GenericRead, FileShare.Read, IntPtr.Zero, FileMode.Open, FileAttributes.Normal, IntPtr.Zero);
             if (handle.IsInvalid) {
-                throw new Win32Exception(StringTable.a(32775));
+                throw new Win32Exception(StringTable.Get(32775));
             }
             Codes.FileTimeInfo creationTime = default(Codes.FileTimeInfo);
             Codes.FileTimeInfo lastWriteTime = default(Codes.FileTimeInfo);
             if (!Codes.j(handle, ref creationTime, IntPtr.Zero, ref lastWriteTime)) {
                 handle.Close();
-                throw new Win32Exception(StringTable.a(32818));
+                throw new Win32Exception(StringTable.Get(32818));
             }
             DateTime result = DateTime.FromFileTime((long)lastWriteTime.b << 32 | lastWriteTime.a);
             handle.Close();
@@ -219,13 +219,13 @@ public static class FileSystemHelper
         if (normalized.Length >= MaxShortPathLength) {
             SafeFileHandle handle = Codes.h(ToWin32Path(normalized), GenericRead, FileShare.Read, IntPtr.Zero, FileMode.Open, FileAttributes.Normal, IntPtr.Zero);
             if (handle.IsInvalid) {
-                throw new Win32Exception(StringTable.a(32775));
+                throw new Win32Exception(StringTable.Get(32775));
             }
             Codes.FileTimeInfo creationTime = default(Codes.FileTimeInfo);
             Codes.FileTimeInfo lastWriteTime = default(Codes.FileTimeInfo);
             if (!Codes.j(handle, ref creationTime, IntPtr.Zero, ref lastWriteTime)) {
                 handle.Close();
-                throw new Win32Exception(StringTable.a(32818));
+                throw new Win32Exception(StringTable.Get(32818));
             }
             DateTime result = DateTime.FromFileTime((long)creationTime.b << 32 | creationTime.a);
             handle.Close();
@@ -335,7 +335,7 @@ public static class FileSystemHelper
             int index = result.LastIndexOf(':');
             while (index > driveColon) {
                 result = result.Remove(index, 1);
-                result = result.Insert(index, StringTable.a(33241));
+                result = result.Insert(index, StringTable.Get(33241));
                 index = result.LastIndexOf(':');
             }
         }

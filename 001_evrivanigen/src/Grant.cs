@@ -15,10 +15,10 @@ public class Grant {
 
     public static Grant FromXml(XmlNode node) {
         Grant grant = new Grant();
-        XmlElement granteeElement = node[StringTable.a(56208)];
+        XmlElement granteeElement = node[StringTable.Get(56208)];
         if (granteeElement != null)
             grant.Grantee = Grantee.FromXml(granteeElement);
-        XmlNode permissionNode = node[StringTable.a(56232)];
+        XmlNode permissionNode = node[StringTable.Get(56232)];
         if (permissionNode != null)
             grant.Permission = GrantPermissionConverter.FromName(permissionNode.InnerText);
         return grant;
@@ -26,12 +26,12 @@ public class Grant {
 
     public string ToXml() {
         StringBuilder builder = new StringBuilder();
-        builder.Append(StringTable.a(56227));
+        builder.Append(StringTable.Get(56227));
         Grantee grantee = Grantee;
         if (grantee != null)
             builder.Append(Grantee.ToXml());
-        builder.AppendFormat(StringTable.a(56251), (object)GrantPermissionConverter.ToName(Permission));
-        builder.Append(StringTable.a(56152));
+        builder.AppendFormat(StringTable.Get(56251), (object)GrantPermissionConverter.ToName(Permission));
+        builder.Append(StringTable.Get(56152));
         return builder.ToString();
     }
 }

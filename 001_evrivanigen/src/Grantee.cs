@@ -30,13 +30,13 @@ public class Grantee {
 
     public static Grantee FromXml(XmlNode node) {
         Grantee grantee = new Grantee();
-        XmlElement idElement = node[StringTable.a(55483)];
+        XmlElement idElement = node[StringTable.Get(55483)];
         if (idElement != null)
             grantee.Identifier = idElement.InnerText;
-        XmlNode uriNode = node[StringTable.a(55487)];
+        XmlNode uriNode = node[StringTable.Get(55487)];
         if (uriNode != null)
             grantee.Identifier = uriNode.InnerText;
-        XmlNode nameNode = node[StringTable.a(55474)];
+        XmlNode nameNode = node[StringTable.Get(55474)];
         if (nameNode != null)
             grantee.DisplayName = nameNode.InnerText;
         return grantee;
@@ -49,41 +49,41 @@ public class Grantee {
     }
 
     private string BuildUserGranteeXml() {
-        string pattern = StringTable.a(55374);
+        string pattern = StringTable.Get(55374);
         Regex regex = new Regex(pattern);
         string typeName, valueXml;
         if (regex.IsMatch(Identifier)) {
-            typeName = StringTable.a(55331);
-            valueXml = string.Format(StringTable.a(55753), (object)Identifier);
+            typeName = StringTable.Get(55331);
+            valueXml = string.Format(StringTable.Get(55753), (object)Identifier);
         } else {
-            typeName = StringTable.a(55786);
-            valueXml = string.Format(StringTable.a(55800), (object)Identifier);
+            typeName = StringTable.Get(55786);
+            valueXml = string.Format(StringTable.Get(55800), (object)Identifier);
         }
         StringBuilder builder = new StringBuilder();
         builder.Append(valueXml);
-        builder.Append(StringTable.a(55797));
-        builder.AppendFormat(StringTable.a(55680), (object)typeName);
+        builder.Append(StringTable.Get(55797));
+        builder.AppendFormat(StringTable.Get(55680), (object)typeName);
         return builder.ToString();
     }
 
     private string BuildTypedGranteeXml() {
         StringBuilder builder = new StringBuilder();
-        builder.AppendFormat(StringTable.a(55647), (object)Identifier);
-        builder.Append(StringTable.a(55797));
-        builder.Append(StringTable.a(55662));
+        builder.AppendFormat(StringTable.Get(55647), (object)Identifier);
+        builder.Append(StringTable.Get(55797));
+        builder.Append(StringTable.Get(55662));
         return builder.ToString();
     }
 
     private void DetectType(string value) {
-        if (value == StringTable.a(55615)) {
+        if (value == StringTable.Get(55615)) {
             this.GranteeType = 1;
-            this.DisplayName = StringTable.a(55896);
-        } else if (value == StringTable.a(56057)) {
+            this.DisplayName = StringTable.Get(55896);
+        } else if (value == StringTable.Get(56057)) {
             this.GranteeType = 2;
-            this.DisplayName = StringTable.a(55916);
-        } else if (value == StringTable.a(55977)) {
+            this.DisplayName = StringTable.Get(55916);
+        } else if (value == StringTable.Get(55977)) {
             this.GranteeType = 3;
-            this.DisplayName = StringTable.a(55910);
+            this.DisplayName = StringTable.Get(55910);
         } else {
             this.GranteeType = 0;
         }
@@ -91,16 +91,16 @@ public class Grantee {
 }
 
 public class GroupUriGrantee : Grantee {
-    public GroupUriGrantee() : base(StringTable.a(55615)) {
+    public GroupUriGrantee() : base(StringTable.Get(55615)) {
     }
 }
 
 public class EmailAddressGrantee : Grantee {
-    public EmailAddressGrantee() : base(StringTable.a(56057)) {
+    public EmailAddressGrantee() : base(StringTable.Get(56057)) {
     }
 }
 
 public class CanonicalUserGrantee : Grantee {
-    public CanonicalUserGrantee() : base(StringTable.a(55977)) {
+    public CanonicalUserGrantee() : base(StringTable.Get(55977)) {
     }
 }

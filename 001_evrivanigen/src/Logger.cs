@@ -42,7 +42,7 @@ public sealed class Logger
     {
         get
         {
-            string folder = Path.Combine(ServerSettings.GetDefaultPath(), StringTable.a(40622));
+            string folder = Path.Combine(ServerSettings.GetDefaultPath(), StringTable.Get(40622));
 
             if (!FileSystemHelper.DirectoryExists(folder))
             {
@@ -91,7 +91,7 @@ public sealed class Logger
 
         logFilePath = Path.Combine(LogFolder, Path.GetFileName(Process.GetCurrentProcess().ProcessName));
 
-        logFilePath += string.Format(StringTable.a(40611), DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day);
+        logFilePath += string.Format(StringTable.Get(40611), DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day);
 
         try
         {
@@ -212,41 +212,41 @@ public sealed class Logger
         {
             case 1:
                 {
-                    return StringTable.a(40526);
+                    return StringTable.Get(40526);
                 }
 
             default:
                 {
-                    return StringTable.a(40518);
+                    return StringTable.Get(40518);
                 }
 
             case 0:
                 {
-                    return StringTable.a(40512);
+                    return StringTable.Get(40512);
                 }
 
             case 2:
                 {
-                    return StringTable.a(40514);
+                    return StringTable.Get(40514);
                 }
 
             case 3:
                 {
-                    return StringTable.a(40516);
+                    return StringTable.Get(40516);
                 }
         }
     }
 
     public static string FormatEntry(LogEntry entry)
     {
-        return string.Format(StringTable.a(40536), LevelName(entry.Level), DateTime.Now.ToShortDateString(), DateTime.Now.Hour, DateTime.Now.Minute, DateTime.Now.Second, entry.Message);
+        return string.Format(StringTable.Get(40536), LevelName(entry.Level), DateTime.Now.ToShortDateString(), DateTime.Now.Hour, DateTime.Now.Minute, DateTime.Now.Second, entry.Message);
     }
 
     public static void OpenLogFile()
     {
-        string arguments = File.Exists(LogFilePath) ? string.Format(StringTable.a(40573), LogFilePath) : LogFolder;
+        string arguments = File.Exists(LogFilePath) ? string.Format(StringTable.Get(40573), LogFilePath) : LogFolder;
 
-        Process.Start(StringTable.a(40457), arguments);
+        Process.Start(StringTable.Get(40457), arguments);
     }
 
     public string ReadLog()

@@ -92,34 +92,34 @@ public class PagedFeedLoader : S3RequestBase
             this.IsExhausted = false;
             do
             {
-                base.Status = string.Format(StringTable.a(34642), this.Context.Name, this.Endpoint, this.pages.Count + 1);
+                base.Status = string.Format(StringTable.Get(34642), this.Context.Name, this.Endpoint, this.pages.Count + 1);
                 this.LogError(base.Status);
-                this.AddHeader(StringTable.a(34572), this.pageSize.ToString());
+                this.AddHeader(StringTable.Get(34572), this.pageSize.ToString());
                 if (!string.IsNullOrEmpty(this.Endpoint))
                 {
-                    this.AddHeader(StringTable.a(34565), this.Endpoint);
+                    this.AddHeader(StringTable.Get(34565), this.Endpoint);
                 }
                 else
                 {
-                    this.RemoveSignedHeader(StringTable.a(34565));
+                    this.RemoveSignedHeader(StringTable.Get(34565));
                 }
                 if (!string.IsNullOrEmpty(this.NextToken))
                 {
-                    this.AddHeader(StringTable.a(34588), this.NextToken);
+                    this.AddHeader(StringTable.Get(34588), this.NextToken);
                 }
                 else
                 {
-                    this.RemoveSignedHeader(StringTable.a(34588));
+                    this.RemoveSignedHeader(StringTable.Get(34588));
                 }
                 if (!string.IsNullOrEmpty(this.Filter))
                 {
-                    this.AddHeader(StringTable.a(34579), this.Filter);
+                    this.AddHeader(StringTable.Get(34579), this.Filter);
                 }
                 else
                 {
-                    this.RemoveSignedHeader(StringTable.a(34579));
+                    this.RemoveSignedHeader(StringTable.Get(34579));
                 }
-                using (WebResponse webResponse = this.GetValidatedResponse(base.GetRequest(StringTable.a(34775))))
+                using (WebResponse webResponse = this.GetValidatedResponse(base.GetRequest(StringTable.Get(34775))))
                 {
                     using (Stream responseStream = webResponse.GetResponseStream())
                     {
@@ -154,7 +154,7 @@ public class PagedFeedLoader : S3RequestBase
                 }
             }
             while (this.IsExhausted && !this.Stopped && this.pages.Count < this.maxResults);
-            this.LogError(string.Format(StringTable.a(34605), this.Context.Name, this.Endpoint, this.CurrentRecord.g.Length));
+            this.LogError(string.Format(StringTable.Get(34605), this.Context.Name, this.Endpoint, this.CurrentRecord.g.Length));
             return true;
         }
         return true;
@@ -163,44 +163,44 @@ public class PagedFeedLoader : S3RequestBase
     private void ParseHeader(XmlDocument document, ref PageRecord results)
     {
         XmlNode xmlNode;
-        if (document.DocumentElement[StringTable.a(35052)] != null)
+        if (document.DocumentElement[StringTable.Get(35052)] != null)
         {
-            xmlNode = document.DocumentElement[StringTable.a(35052)];
+            xmlNode = document.DocumentElement[StringTable.Get(35052)];
         }
         else
         {
             xmlNode = document.DocumentElement;
         }
-        XmlNode xmlNode2 = xmlNode[StringTable.a(40131)];
+        XmlNode xmlNode2 = xmlNode[StringTable.Get(40131)];
         if (xmlNode2 != null && !string.IsNullOrEmpty(xmlNode2.InnerText))
         {
             results.a = xmlNode2.InnerText;
         }
         else
         {
-            this.LogWarning(StringTable.a(35071));
+            this.LogWarning(StringTable.Get(35071));
         }
-        XmlNode xmlNode3 = xmlNode[StringTable.a(34960)];
+        XmlNode xmlNode3 = xmlNode[StringTable.Get(34960)];
         if (xmlNode3 != null && !string.IsNullOrEmpty(xmlNode3.InnerText))
         {
             results.b = xmlNode3.InnerText;
         }
-        XmlNode xmlNode4 = xmlNode[StringTable.a(34967)];
+        XmlNode xmlNode4 = xmlNode[StringTable.Get(34967)];
         if (xmlNode4 != null && !string.IsNullOrEmpty(xmlNode4.InnerText))
         {
             results.c = xmlNode4.InnerText;
         }
-        XmlNode xmlNode5 = xmlNode[StringTable.a(34978)];
+        XmlNode xmlNode5 = xmlNode[StringTable.Get(34978)];
         if (xmlNode5 != null && !string.IsNullOrEmpty(xmlNode5.InnerText))
         {
             results.d = int.Parse(xmlNode5.InnerText);
         }
-        XmlNode xmlNode6 = xmlNode[StringTable.a(35002)];
+        XmlNode xmlNode6 = xmlNode[StringTable.Get(35002)];
         if (xmlNode6 != null && !string.IsNullOrEmpty(xmlNode6.InnerText))
         {
             results.e = xmlNode6.InnerText;
         }
-        XmlNode xmlNode7 = xmlNode[StringTable.a(34996)];
+        XmlNode xmlNode7 = xmlNode[StringTable.Get(34996)];
         if (xmlNode7 != null && !string.IsNullOrEmpty(xmlNode7.InnerText))
         {
             results.f = bool.Parse(xmlNode7.InnerText);
@@ -211,9 +211,9 @@ public class PagedFeedLoader : S3RequestBase
     {
         List<ChildEntry> list = new List<ChildEntry>();
         XmlNode xmlNode;
-        if (document.DocumentElement[StringTable.a(35052)] != null)
+        if (document.DocumentElement[StringTable.Get(35052)] != null)
         {
-            xmlNode = document.DocumentElement[StringTable.a(35052)];
+            xmlNode = document.DocumentElement[StringTable.Get(35052)];
         }
         else
         {
@@ -221,7 +221,7 @@ public class PagedFeedLoader : S3RequestBase
         }
         foreach (XmlNode xmlNode2 in xmlNode.ChildNodes)
         {
-            if (StringTable.a(34880) == xmlNode2.Name && xmlNode2.HasChildNodes)
+            if (StringTable.Get(34880) == xmlNode2.Name && xmlNode2.HasChildNodes)
             {
                 foreach (XmlNode xmlNode3 in xmlNode2.ChildNodes)
                 {
@@ -231,7 +231,7 @@ public class PagedFeedLoader : S3RequestBase
         }
         foreach (XmlNode xmlNode4 in xmlNode.ChildNodes)
         {
-            if (StringTable.a(34911) == xmlNode4.Name)
+            if (StringTable.Get(34911) == xmlNode4.Name)
             {
                 ChildEntry item = ChildEntry.a(xmlNode4);
                 if (item.bj_)

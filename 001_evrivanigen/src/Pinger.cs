@@ -4,7 +4,7 @@ public class Pinger : S3RequestBase
 {
     protected override void AssignStatus()
     {
-        base.Status = string.Format(StringTable.a(34920), this.Context.Name);
+        base.Status = string.Format(StringTable.Get(34920), this.Context.Name);
     }
 
     public Pinger(StorageAccount account) : base(account)
@@ -20,11 +20,11 @@ public class Pinger : S3RequestBase
         }
         while (!this.Stopped)
         {
-            using (WebResponse webResponse = this.GetValidatedResponse(base.GetRequest(StringTable.a(34940))))
+            using (WebResponse webResponse = this.GetValidatedResponse(base.GetRequest(StringTable.Get(34940))))
             {
                 webResponse.Close();
             }
-            this.LogError(string.Format(StringTable.a(34928), this.Context.Name));
+            this.LogError(string.Format(StringTable.Get(34928), this.Context.Name));
             return true;
         }
         return true;

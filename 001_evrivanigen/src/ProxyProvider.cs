@@ -26,7 +26,7 @@ public static class ProxyProvider
                     }
                     else
                     {
-                        Logger.Instance.Warning(StringTable.a(38139));
+                        Logger.Instance.Warning(StringTable.Get(38139));
                         return null;
                     }
                 }
@@ -45,7 +45,7 @@ public static class ProxyProvider
 
             default:
                 {
-                    Logger.Instance.Warning(StringTable.a(37971));
+                    Logger.Instance.Warning(StringTable.Get(37971));
                     break;
                 }
         }

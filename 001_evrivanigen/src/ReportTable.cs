@@ -5,14 +5,14 @@ public class ReportTable
     public ReportTable(string name)
     {
         entries.Add(0, name);
-        entries.Add(1, StringTable.a(36973));
-        entries.Add(2, StringTable.a(36911));
-        entries.Add(3, StringTable.a(36878));
-        entries.Add(4, StringTable.a(36940));
+        entries.Add(1, StringTable.Get(36973));
+        entries.Add(2, StringTable.Get(36911));
+        entries.Add(3, StringTable.Get(36878));
+        entries.Add(4, StringTable.Get(36940));
         entries.Add(5, global::b.a(System.DateTime.Now.ToString()));
-        entries.Add(6, StringTable.a(37312));
-        entries.Add(7, StringTable.a(37035));
-        entries.Add(8, StringTable.a(37345));
+        entries.Add(6, StringTable.Get(37312));
+        entries.Add(7, StringTable.Get(37035));
+        entries.Add(8, StringTable.Get(37345));
     }
 
     public string GetEntry(int key)

@@ -27,7 +27,7 @@ public static class RequestSigner
         }
 
         // Build the canonical resource string.
-        StringBuilder queryStringBuilder = new StringBuilder();
+        StringBuilder canonicalResource = new StringBuilder();
 
         if (connectionOptions is S3CompatibleProvider)
         {
@@ -42,39 +42,39 @@ public static class RequestSigner
 
             if (!string.IsNullOrEmpty(endpointQueryStringParams))
             {
-                queryStringBuilder.AppendFormat("{0}", endpointQueryStringParams);
+                canonicalResource.AppendFormat("{0}", endpointQueryStringParams);
             }
         }
 
         if (!string.IsNullOrEmpty(resourcePrefix))
         {
-            queryStringBuilder.AppendFormat("/{0}", resourcePrefix);
+            canonicalResource.AppendFormat("/{0}", resourcePrefix);
         }
 
-        queryStringBuilder.AppendFormat("/{0}", UrlBuilder.UrlEncode(resourcePath));
+        canonicalResource.AppendFormat("/{0}", UrlBuilder.UrlEncode(resourcePath));
 
         // Sub-resource parameters that are part of the signed resource.
         List<string> signedParameters = new List<string>(new string[]
         {
-            StringTable.a(45434),
-            StringTable.a(35303),
-            StringTable.a(56983),
-            StringTable.a(56999),
-            StringTable.a(35700),
-            StringTable.a(56976),
-            StringTable.a(57012),
-            StringTable.a(44743),
-            StringTable.a(35599),
-            StringTable.a(36284),
-            StringTable.a(57077),
-            StringTable.a(57057),
-            StringTable.a(57084),
-            StringTable.a(43197),
-            StringTable.a(56985),
-            StringTable.a(56975),
-            StringTable.a(56920),
-            StringTable.a(56899),
-            StringTable.a(57007)
+            StringTable.Get(45434),
+            StringTable.Get(35303),
+            StringTable.Get(56983),
+            StringTable.Get(56999),
+            StringTable.Get(35700),
+            StringTable.Get(56976),
+            StringTable.Get(57012),
+            StringTable.Get(44743),
+            StringTable.Get(35599),
+            StringTable.Get(36284),
+            StringTable.Get(57077),
+            StringTable.Get(57057),
+            StringTable.Get(57084),
+            StringTable.Get(43197),
+            StringTable.Get(56985),
+            StringTable.Get(56975),
+            StringTable.Get(56920),
+            StringTable.Get(56899),
+            StringTable.Get(57007)
         });
         StringBuilder queryParameters = new StringBuilder();
 
@@ -86,34 +86,34 @@ public static class RequestSigner
 
                 if (signedParameters.Contains(parameterName))
                 {
-                    queryParameters.AppendFormat(StringTable.a(56912),
+                    queryParameters.AppendFormat(StringTable.Get(56912),
                         queryParameters.Length > 0 ? '&' : '?',
                         parameterName);
 
                     if (!string.IsNullOrEmpty(queryStringParameters[parameterName]))
                     {
-                        queryParameters.AppendFormat(StringTable.a(56919), queryStringParameters[parameterName]);
+                        queryParameters.AppendFormat(StringTable.Get(56919), queryStringParameters[parameterName]);
                     }
                 }
             }
         }
 
-        queryStringBuilder.Append(queryParameters);
+        canonicalResource.Append(queryParameters);
 
         // Construct the string to be signed.
-        StringBuilder resourceBuilder = new StringBuilder();
-        resourceBuilder.AppendFormat("{0}\n", httpMethod);
-        resourceBuilder.AppendFormat("{0}\n", contentMd5 == null ? "" : Convert.ToBase64String(contentMd5));
-        resourceBuilder.AppendFormat("{0}\n", contentType);
-        resourceBuilder.Append(StringTable.a(56929));
-        resourceBuilder.AppendFormat("{0}\n", headerParamValues.ToString().Trim('\n'));
-        resourceBuilder.Append(queryStringBuilder);
+        StringBuilder stringToSign = new StringBuilder();
+        stringToSign.AppendFormat("{0}\n", httpMethod);
+        stringToSign.AppendFormat("{0}\n", contentMd5 == null ? "" : Convert.ToBase64String(contentMd5));
+        stringToSign.AppendFormat("{0}\n", contentType);
+        stringToSign.Append(StringTable.Get(56929));
+        stringToSign.AppendFormat("{0}\n", headerParamValues.ToString().Trim('\n'));
+        stringToSign.Append(canonicalResource);
 
         Encoding encoding = new UTF8Encoding();
         HMACSHA1 signer = new HMACSHA1(encoding.GetBytes(connectionOptions.SecretKey));
-        string signature = Convert.ToBase64String(signer.ComputeHash(encoding.GetBytes(resourceBuilder.ToString().ToCharArray())));
+        string signature = Convert.ToBase64String(signer.ComputeHash(encoding.GetBytes(stringToSign.ToString().ToCharArray())));
 
-        return new FileTypeEntry(StringTable.a(38666),
+        return new FileTypeEntry(StringTable.Get(38666),
                                  string.Format("AWS {0}:{1}",
                                                connectionOptions.AccessKey,
                                                signature));

@@ -21,7 +21,7 @@ public class ResourceCache
     #region lastwritetime
     public void Clear()
     {
-        Logger.Instance.Info(StringTable.a(49294));
+        Logger.Instance.Info(StringTable.Get(49294));
         try
         {
             lock (LastWriteTimeList)
@@ -36,7 +36,7 @@ public class ResourceCache
         }
         catch (Exception Ex)
         {
-            Logger.Instance.Warning(StringTable.a(49301) + Ex.ToString());
+            Logger.Instance.Warning(StringTable.Get(49301) + Ex.ToString());
         }
     }
 
@@ -57,13 +57,13 @@ public class ResourceCache
         }
         catch (Exception Ex)
         {
-            Logger.Instance.Warning(StringTable.a(49378) + Ex.ToString());
+            Logger.Instance.Warning(StringTable.Get(49378) + Ex.ToString());
         }
     }
 
     public void Evict(StorageAccount Item)
     {
-        Logger.Instance.InfoFormat(StringTable.a(49328), Item.NormalizedLocation);
+        Logger.Instance.InfoFormat(StringTable.Get(49328), Item.NormalizedLocation);
         try
         {
             lock (this.Store)
@@ -80,7 +80,7 @@ public class ResourceCache
         }
         catch (Exception ex)
         {
-            Logger.Instance.Warning(StringTable.a(49232) + ex.ToString());
+            Logger.Instance.Warning(StringTable.Get(49232) + ex.ToString());
         }
     }
 
@@ -91,7 +91,7 @@ public class ResourceCache
     /// <param name="TargetItem"></param>
     public void Rename(StorageAccount SourceItem, StorageAccount TargetItem)
     {
-        Logger.Instance.InfoFormat2(StringTable.a(49264), SourceItem.NormalizedLocation, TargetItem.NormalizedLocation);
+        Logger.Instance.InfoFormat2(StringTable.Get(49264), SourceItem.NormalizedLocation, TargetItem.NormalizedLocation);
         try
         {
             lock (this.Store)
@@ -121,7 +121,7 @@ public class ResourceCache
         }
         catch (Exception ex)
         {
-            Logger.Instance.Warning(StringTable.a(49196) + ex.ToString());
+            Logger.Instance.Warning(StringTable.Get(49196) + ex.ToString());
         }
     }
 
@@ -132,7 +132,7 @@ public class ResourceCache
     /// <param name="Flags"></param>
     public void AddEntry(StorageAccount Item, uint Flags)
     {
-        Logger.Instance.InfoFormat(StringTable.a(49612), Item.NormalizedLocation);
+        Logger.Instance.InfoFormat(StringTable.Get(49612), Item.NormalizedLocation);
         try
         {
             lock (this.Store)
@@ -149,7 +149,7 @@ public class ResourceCache
         }
         catch (Exception ex)
         {
-            Logger.Instance.Warning(StringTable.a(49644) + ex.ToString());
+            Logger.Instance.Warning(StringTable.Get(49644) + ex.ToString());
         }
     }
 
@@ -160,7 +160,7 @@ public class ResourceCache
     /// <param name="Dt"></param>
     public void UpdateEntry(StorageAccount Item, CacheEntry Dt)
     {
-        Logger.Instance.Info(string.Format(StringTable.a(49548), (object)Item.NormalizedLocation, (object)Dt.Size, (object)Dt.Created, (object)Dt.Modified, (object)Dt.Accessed, (object)Dt.Flags));
+        Logger.Instance.Info(string.Format(StringTable.Get(49548), (object)Item.NormalizedLocation, (object)Dt.Size, (object)Dt.Created, (object)Dt.Modified, (object)Dt.Accessed, (object)Dt.Flags));
         try
         {
             string connectorFromConnectorId = FileSystemHelper.GetParentDirectory(Item.NormalizedLocation);
@@ -187,13 +187,13 @@ public class ResourceCache
         }
         catch (Exception ex)
         {
-            Logger.Instance.Warning(StringTable.a(49498) + ex.ToString());
+            Logger.Instance.Warning(StringTable.Get(49498) + ex.ToString());
         }
     }
 
     public EntryRegistry GetGroup(StorageAccount Item)
     {
-        Logger.Instance.InfoFormat(StringTable.a(49530), Item.NormalizedLocation);
+        Logger.Instance.InfoFormat(StringTable.Get(49530), Item.NormalizedLocation);
         try
         {
             lock (LastWriteTimeList)
@@ -204,14 +204,14 @@ public class ResourceCache
                 {
                     this.RemoveKey(Item.NormalizedLocation);
                     LastWriteTimeList.Add(Item.NormalizedLocation, new EntryRegistry());
-                    Logger.Instance.Info(StringTable.a(49363) + Item.NormalizedLocation);
+                    Logger.Instance.Info(StringTable.Get(49363) + Item.NormalizedLocation);
                 }
                 return LastWriteTimeList[Item.NormalizedLocation];
             }
         }
         catch (Exception ex)
         {
-            Logger.Instance.Warning(StringTable.a(49437) + ex.ToString());
+            Logger.Instance.Warning(StringTable.Get(49437) + ex.ToString());
         }
         return (EntryRegistry)null;
     }
@@ -223,7 +223,7 @@ public class ResourceCache
     /// <returns></returns>
     public CacheEntry FindEntry(StorageAccount Item)
     {
-        Logger.Instance.InfoFormat(StringTable.a(49456), Item.NormalizedLocation);
+        Logger.Instance.InfoFormat(StringTable.Get(49456), Item.NormalizedLocation);
         try
         {
             string connectorFromConnectorId = FileSystemHelper.GetParentDirectory(Item.NormalizedLocation);
@@ -233,7 +233,7 @@ public class ResourceCache
         }
         catch (Exception ex)
         {
-            Logger.Instance.Warning(StringTable.a(49873) + ex.ToString());
+            Logger.Instance.Warning(StringTable.Get(49873) + ex.ToString());
         }
         return (CacheEntry)null;
     }

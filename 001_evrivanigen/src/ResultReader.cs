@@ -14,12 +14,12 @@ public class ResultReader : S3RequestBase
 
     protected override void AssignStatus()
     {
-        base.Status = string.Format(StringTable.a(35294), this.Context.FullPath);
+        base.Status = string.Format(StringTable.Get(35294), this.Context.FullPath);
     }
 
     public ResultReader(StorageAccount account) : base(account)
     {
-        this.AddHeaderName(StringTable.a(35303));
+        this.AddHeaderName(StringTable.Get(35303));
         this.AssignStatus();
     }
 
@@ -34,10 +34,10 @@ public class ResultReader : S3RequestBase
             S3CompatibleProfile profile = this.Context.Credentials as S3CompatibleProfile;
             if (profile == null)
             {
-                this.result = StringTable.a(35312);
+                this.result = StringTable.Get(35312);
                 return true;
             }
-            using (WebResponse webResponse = this.GetValidatedResponse(base.GetRequest(StringTable.a(34775))))
+            using (WebResponse webResponse = this.GetValidatedResponse(base.GetRequest(StringTable.Get(34775))))
             {
                 using (Stream responseStream = webResponse.GetResponseStream())
                 {
@@ -51,13 +51,13 @@ public class ResultReader : S3RequestBase
             }
             if (string.IsNullOrEmpty(this.Items))
             {
-                this.result = StringTable.a(35208);
+                this.result = StringTable.Get(35208);
             }
-            if (StringTable.a(35202) == this.Items)
+            if (StringTable.Get(35202) == this.Items)
             {
-                this.result = StringTable.a(35205);
+                this.result = StringTable.Get(35205);
             }
-            this.FailWithStatus(string.Format(StringTable.a(35231), this.Context.FullPath));
+            this.FailWithStatus(string.Format(StringTable.Get(35231), this.Context.FullPath));
             return true;
         }
         return true;

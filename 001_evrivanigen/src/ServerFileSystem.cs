@@ -13,24 +13,24 @@ public class ServerFileSystem : FileSystemOperations
 
 			try
 			{
-				if (StringTable.a(56430) == path_.FileName)
+				if (StringTable.Get(56430) == path_.FileName)
 				{
 					uint.TryParse(path_.FilePath, out new_file_info.Flags);
 				}
-				else if (StringTable.a(56328) == path_.FileName)
+				else if (StringTable.Get(56328) == path_.FileName)
 				{
 					if (!is_create_time_first)
 						DateTime.TryParse(path_.FilePath, out new_file_info.Accessed);
 				}
-				else if (StringTable.a(56339) == path_.FileName)
+				else if (StringTable.Get(56339) == path_.FileName)
 				{
 					DateTime.TryParse(path_.FilePath, out new_file_info.Created);
 				}
-				else if (StringTable.a(56382) == path_.FileName)
+				else if (StringTable.Get(56382) == path_.FileName)
 				{
 					DateTime.TryParse(path_.FilePath, out new_file_info.Modified);
 				}
-				else if (StringTable.a(56794) == path_.FileName)
+				else if (StringTable.Get(56794) == path_.FileName)
 				{
 					is_create_time_first = true;
 					DateTime.TryParse(path_.FilePath, out new_file_info.Accessed);
@@ -38,7 +38,7 @@ public class ServerFileSystem : FileSystemOperations
 			}
 			catch (Exception ex)
 			{
-				Logger.Instance.Warning(StringTable.a(56806) + ex.ToString());
+				Logger.Instance.Warning(StringTable.Get(56806) + ex.ToString());
 			}
 		}
 	}
@@ -52,19 +52,19 @@ public class ServerFileSystem : FileSystemOperations
 			return tmp_result.ToArray();
 
 		if (DateTime.MinValue != info_.Created)
-			tmp_result.Add(new ExtensionInfo(StringTable.a(56339), DateFormatter.c(info_.Created)));
+			tmp_result.Add(new ExtensionInfo(StringTable.Get(56339), DateFormatter.c(info_.Created)));
 
 		if (DateTime.MinValue != info_.Modified)
-			tmp_result.Add(new ExtensionInfo(StringTable.a(56382), DateFormatter.c(info_.Modified)));
+			tmp_result.Add(new ExtensionInfo(StringTable.Get(56382), DateFormatter.c(info_.Modified)));
 
 		if (DateTime.MinValue != info_.Accessed)
 		{
-			tmp_result.Add(new ExtensionInfo(StringTable.a(56794), DateFormatter.c(info_.Accessed)));
-			tmp_result.Add(new ExtensionInfo(StringTable.a(56328), DateFormatter.c(info_.Accessed)));
+			tmp_result.Add(new ExtensionInfo(StringTable.Get(56794), DateFormatter.c(info_.Accessed)));
+			tmp_result.Add(new ExtensionInfo(StringTable.Get(56328), DateFormatter.c(info_.Accessed)));
 		}
 
 		if (0 != info_.Flags)
-			tmp_result.Add(new ExtensionInfo(StringTable.a(56430), info_.Flags.ToString()));
+			tmp_result.Add(new ExtensionInfo(StringTable.Get(56430), info_.Flags.ToString()));
 
 		return tmp_result.ToArray();
 	}
@@ -75,7 +75,7 @@ public class ServerFileSystem : FileSystemOperations
 		if (!OperationHelper.c(read))
 		{
 			now_info.IsLocked = true;
-			now_info.Label = read.ErrorCode + StringTable.a(39888) + read.ErrorMessage;
+			now_info.Label = read.ErrorCode + StringTable.Get(39888) + read.ErrorMessage;
 			return now_info;
 		}
 
@@ -99,13 +99,13 @@ public class ServerFileSystem : FileSystemOperations
 		if (!OperationHelper.c(read))
 		{
 			now_info.IsLocked = true;
-			now_info.Label = string.Concat(read.ErrorCode, StringTable.a(39888), read.ErrorMessage);
+			now_info.Label = string.Concat(read.ErrorCode, StringTable.Get(39888), read.ErrorMessage);
 			return now_info;
 		}
 
 		if (read.Items.Length <= 0)
 		{
-			Logger.Instance.Warning(StringTable.a(56720));
+			Logger.Instance.Warning(StringTable.Get(56720));
 			return now_info;
 		}
 
@@ -144,7 +144,7 @@ public class ServerFileSystem : FileSystemOperations
 		if (OperationHelper.c(request))
 			return 0;
 
-		if (StringTable.a(46722) == request.ErrorCode)
+		if (StringTable.Get(46722) == request.ErrorCode)
 			return 5;
 
 		return 31;
@@ -270,7 +270,7 @@ public class ServerFileSystem : FileSystemOperations
 
 		if (!is_ok)
 		{
-			if (StringTable.a(56764) == results.ErrorCode)
+			if (StringTable.Get(56764) == results.ErrorCode)
 				do_not_retry_read = true;
 		}
 
@@ -323,13 +323,13 @@ public class ServerFileSystem : FileSystemOperations
 		PagedFeedLoader read = new PagedFeedLoader(_old, null, 0, 0, null);
 		if (!OperationHelper.c(read))
 		{
-			Logger.Instance.Warning(StringTable.a(56655));
+			Logger.Instance.Warning(StringTable.Get(56655));
 			return false;
 		}
 
 		if (read.Items.Length <= 0)
 		{
-			Logger.Instance.Warning(StringTable.a(56701));
+			Logger.Instance.Warning(StringTable.Get(56701));
 			return false;
 		}
 
@@ -371,7 +371,7 @@ public class ServerFileSystem : FileSystemOperations
 		PagedFeedLoader read = new PagedFeedLoader(_path, null, 2, 1, null);
 		if (!OperationHelper.c(read))
 		{
-			Logger.Instance.Warning(StringTable.a(56621));
+			Logger.Instance.Warning(StringTable.Get(56621));
 			return false;
 		}
 

@@ -22,7 +22,7 @@ public static class SigningHelpers
         {
             string parameterValue = queryStringParameters[parameter];
 
-            queryStringBuilder.AppendFormat(StringTable.a(56959), parameter);
+            queryStringBuilder.AppendFormat(StringTable.Get(56959), parameter);
 
             if (!string.IsNullOrEmpty(parameterValue))
             {
@@ -51,7 +51,7 @@ public static class SigningHelpers
 
         foreach (string headerKey in headers.Keys)
         {
-            headerBuilder.Append(headerKey.ToLower() + StringTable.a(56841));
+            headerBuilder.Append(headerKey.ToLower() + StringTable.Get(56841));
         }
 
         return headerBuilder.ToString().Trim(';');
@@ -69,7 +69,7 @@ public static class SigningHelpers
 
     private static string BuildCredentialScope(DateTime dateTime, string region)
     {
-        return string.Format(StringTable.a(56843), DateFormatter.ToDateStamp(dateTime), region);
+        return string.Format(StringTable.Get(56843), DateFormatter.ToDateStamp(dateTime), region);
     }
 
     private static byte[] HmacSha256(byte[] key, byte[] data)
@@ -82,10 +82,10 @@ public static class SigningHelpers
         string dateStamp = DateFormatter.ToDateStamp(dateTime);
         ASCIIEncoding encoding = new ASCIIEncoding();
 
-        byte[] dateKey = HmacSha256(encoding.GetBytes(StringTable.a(56851) + secretKey), encoding.GetBytes(dateStamp));
+        byte[] dateKey = HmacSha256(encoding.GetBytes(StringTable.Get(56851) + secretKey), encoding.GetBytes(dateStamp));
         byte[] regionKey = HmacSha256(dateKey, encoding.GetBytes(region));
-        byte[] serviceKey = HmacSha256(regionKey, encoding.GetBytes(StringTable.a(56869)));
-        byte[] signingKey = HmacSha256(serviceKey, encoding.GetBytes(StringTable.a(56872)));
+        byte[] serviceKey = HmacSha256(regionKey, encoding.GetBytes(StringTable.Get(56869)));
+        byte[] signingKey = HmacSha256(serviceKey, encoding.GetBytes(StringTable.Get(56872)));
 
         return signingKey;
     }
@@ -96,10 +96,10 @@ public static class SigningHelpers
         string dateStamp = DateFormatter.ToDateStamp(dateTime);
         StringBuilder authorizationBuilder = new StringBuilder();
 
-        authorizationBuilder.Append(StringTable.a(56888));
-        authorizationBuilder.AppendFormat(StringTable.a(57290), accessKey, dateStamp, region);
-        authorizationBuilder.AppendFormat(StringTable.a(57329), BuildSignedHeaders(headers));
-        authorizationBuilder.AppendFormat(StringTable.a(57314), HexEncoder.ToHexString(signature));
+        authorizationBuilder.Append(StringTable.Get(56888));
+        authorizationBuilder.AppendFormat(StringTable.Get(57290), accessKey, dateStamp, region);
+        authorizationBuilder.AppendFormat(StringTable.Get(57329), BuildSignedHeaders(headers));
+        authorizationBuilder.AppendFormat(StringTable.Get(57314), HexEncoder.ToHexString(signature));
 
         return authorizationBuilder.ToString();
     }
@@ -112,7 +112,7 @@ public static class SigningHelpers
                                      SortedDictionary<string, string> headers, string payloadHash)
     {
         byte[] signature = ComputeSignature(connectionOptions, region, httpMethod, resourcePath, queryStringParameters, dateTime, headers, payloadHash);
-        return new FileTypeEntry(StringTable.a(38666), BuildAuthorization(dateTime, signature, connectionOptions.AccessKey, region, headers));
+        return new FileTypeEntry(StringTable.Get(38666), BuildAuthorization(dateTime, signature, connectionOptions.AccessKey, region, headers));
     }
 
     public static byte[] ComputeSignature(StorageProfile connectionOptions, string region, string httpMethod, string resourcePath,
@@ -120,17 +120,17 @@ public static class SigningHelpers
                                           SortedDictionary<string, string> headers, string payloadHash)
     {
         StringBuilder canonicalRequest = new StringBuilder();
-        canonicalRequest.Append(httpMethod + StringTable.a(56929));
-        canonicalRequest.Append(UrlBuilder.FolderSuffix + UrlBuilder.UrlEncode(resourcePath) + StringTable.a(56929));
-        canonicalRequest.Append(string.Join("&", queryStringParameters.Select(p => p.Key + "=" + p.Value)) + StringTable.a(56929));
-        canonicalRequest.Append(BuildCanonicalHeaders(headers) + StringTable.a(56929));
-        canonicalRequest.Append(BuildSignedHeaders(headers) + StringTable.a(56929));
+        canonicalRequest.Append(httpMethod + StringTable.Get(56929));
+        canonicalRequest.Append(UrlBuilder.FolderSuffix + UrlBuilder.UrlEncode(resourcePath) + StringTable.Get(56929));
+        canonicalRequest.Append(string.Join("&", queryStringParameters.Select(p => p.Key + "=" + p.Value)) + StringTable.Get(56929));
+        canonicalRequest.Append(BuildCanonicalHeaders(headers) + StringTable.Get(56929));
+        canonicalRequest.Append(BuildSignedHeaders(headers) + StringTable.Get(56929));
         canonicalRequest.Append(payloadHash);
 
         StringBuilder stringToSign = new StringBuilder();
-        stringToSign.Append(StringTable.a(57221));
-        stringToSign.Append(DateFormatter.ToIsoTimestamp(dateTime) + StringTable.a(56929));
-        stringToSign.Append(BuildCredentialScope(dateTime, region) + StringTable.a(56929));
+        stringToSign.Append(StringTable.Get(57221));
+        stringToSign.Append(DateFormatter.ToIsoTimestamp(dateTime) + StringTable.Get(56929));
+        stringToSign.Append(BuildCredentialScope(dateTime, region) + StringTable.Get(56929));
         stringToSign.Append(HashString(canonicalRequest.ToString()));
 
         byte[] signingKey = DeriveSigningKey(dateTime, connectionOptions.SecretKey, region);

@@ -11,7 +11,7 @@ public abstract class StorageProvider
     private string encryptedAccessKey;
     private string secretKey;
     private string encryptedSecretKey;
-    private static readonly string EncryptionKey = StringTable.a(50789);
+    private static readonly string EncryptionKey = StringTable.Get(50789);
 
     protected StorageProvider()
     {
@@ -187,7 +187,7 @@ public abstract class StorageProvider
             case StorageType.AmazonS3ViaIAMRole:
                 return new IamRoleS3Profile();
             default:
-                Logger.Instance.Warning(StringTable.a(50468) + type.ToString());
+                Logger.Instance.Warning(StringTable.Get(50468) + type.ToString());
                 return new AmazonS3Profile();
         }
     }
@@ -231,32 +231,32 @@ public abstract class StorageProvider
     public string ToConfigString()
     {
         StringBuilder builder = new StringBuilder();
-        builder.Append(StringTable.a(50916));
-        builder.AppendFormat(StringTable.a(50899), (int) this.StorageType);
-        builder.AppendFormat(StringTable.a(50841), this.encryptedAccessKey);
-        builder.AppendFormat(StringTable.a(50942), this.encryptedSecretKey);
+        builder.Append(StringTable.Get(50916));
+        builder.AppendFormat(StringTable.Get(50899), (int) this.StorageType);
+        builder.AppendFormat(StringTable.Get(50841), this.encryptedAccessKey);
+        builder.AppendFormat(StringTable.Get(50942), this.encryptedSecretKey);
         if (this.StorageType == StorageType.S3Compatible)
         {
-            builder.AppendFormat(StringTable.a(50852), SecurityElement.Escape(this.ApiEndpoint));
+            builder.AppendFormat(StringTable.Get(50852), SecurityElement.Escape(this.ApiEndpoint));
         }
-        builder.Append(StringTable.a(50765));
+        builder.Append(StringTable.Get(50765));
         return builder.ToString();
     }
 
     public static StorageProvider FromXml(XmlNode node)
     {
-        XmlElement element = node[StringTable.a(50776)];
+        XmlElement element = node[StringTable.Get(50776)];
         if (element == null)
         {
             return null;
         }
-        StorageType type = (StorageType) int.Parse(element[StringTable.a(40431)].InnerText);
+        StorageType type = (StorageType) int.Parse(element[StringTable.Get(40431)].InnerText);
         StorageProvider provider = Create(type);
-        provider.AccessKey = Crypto.Decrypt(element[StringTable.a(39989)].InnerText, EncryptionKey);
-        provider.SecretKey = Crypto.Decrypt(element[StringTable.a(40399)].InnerText, EncryptionKey);
-        if ((element[StringTable.a(50768)] != null) && (provider is S3CompatibleProfile))
+        provider.AccessKey = Crypto.Decrypt(element[StringTable.Get(39989)].InnerText, EncryptionKey);
+        provider.SecretKey = Crypto.Decrypt(element[StringTable.Get(40399)].InnerText, EncryptionKey);
+        if ((element[StringTable.Get(50768)] != null) && (provider is S3CompatibleProfile))
         {
-            ((S3CompatibleProfile) provider).ApiEndpoint = element[StringTable.a(50768)].InnerText;
+            ((S3CompatibleProfile) provider).ApiEndpoint = element[StringTable.Get(50768)].InnerText;
         }
         return provider;
     }
@@ -300,7 +300,7 @@ public abstract class StorageProvider
 
     public override string ToString()
     {
-        return string.Format(StringTable.a(50793), StorageTypeNames.GetName(this.StorageType), this.AccessKey, this.SecretKey);
+        return string.Format(StringTable.Get(50793), StorageTypeNames.GetName(this.StorageType), this.AccessKey, this.SecretKey);
     }
 
     private Dictionary<string, string> regionNames = new Dictionary<string, string>();

@@ -9,11 +9,11 @@ public static class StorageTypeNames
         names = new Dictionary<StorageType, string>();
         lock (names)
         {
-            names.Add(StorageType.AmazonS3, StringTable.a(50573));
-            names.Add(StorageType.S3Compatible, StringTable.a(50509));
-            names.Add(StorageType.AmazonChina, StringTable.a(50591));
-            names.Add(StorageType.AmazonGovCloud, StringTable.a(50594));
-            names.Add(StorageType.AmazonS3ViaIAMRole, StringTable.a(50515));
+            names.Add(StorageType.AmazonS3, StringTable.Get(50573));
+            names.Add(StorageType.S3Compatible, StringTable.Get(50509));
+            names.Add(StorageType.AmazonChina, StringTable.Get(50591));
+            names.Add(StorageType.AmazonGovCloud, StringTable.Get(50594));
+            names.Add(StorageType.AmazonS3ViaIAMRole, StringTable.Get(50515));
         }
     }
 
@@ -81,7 +81,7 @@ public static class StorageTypeNames
                     return type;
                 }
             }
-            Logger.Instance.Warning(StringTable.a(50545) + name);
+            Logger.Instance.Warning(StringTable.Get(50545) + name);
             return StorageType.Unknown;
         }
     }

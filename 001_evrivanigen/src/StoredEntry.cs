@@ -30,7 +30,7 @@ public class StoredEntry
             Status = item.Node.RemoteName;
             if (Priority == 6)
             {
-                Error = item.Node.ErrorCode + StringTable.a(50074) + item.Node.ErrorMessage;
+                Error = item.Node.ErrorCode + StringTable.Get(50074) + item.Node.ErrorMessage;
             }
         }
         Note = item.Label;
@@ -45,26 +45,26 @@ public class StoredEntry
         try
         {
             StringBuilder xml = new StringBuilder();
-            xml.Append(StringTable.a(50090));
+            xml.Append(StringTable.Get(50090));
             xml.Append(Identity.ToXmlVariant().Replace(Environment.NewLine, string.Empty));
             xml.Append(Payload.Serialize());
-            xml.AppendFormat(StringTable.a(50109), SecurityElement.Escape(Name));
-            xml.AppendFormat(StringTable.a(49991), Total);
-            xml.AppendFormat(StringTable.a(50004), Position);
-            xml.AppendFormat(StringTable.a(50077), Priority);
-            xml.AppendFormat(StringTable.a(49994), Elapsed);
-            xml.AppendFormat(StringTable.a(50094), SecurityElement.Escape(Status));
-            xml.AppendFormat(StringTable.a(50017), SecurityElement.Escape(Note));
+            xml.AppendFormat(StringTable.Get(50109), SecurityElement.Escape(Name));
+            xml.AppendFormat(StringTable.Get(49991), Total);
+            xml.AppendFormat(StringTable.Get(50004), Position);
+            xml.AppendFormat(StringTable.Get(50077), Priority);
+            xml.AppendFormat(StringTable.Get(49994), Elapsed);
+            xml.AppendFormat(StringTable.Get(50094), SecurityElement.Escape(Status));
+            xml.AppendFormat(StringTable.Get(50017), SecurityElement.Escape(Note));
             if (!string.IsNullOrEmpty(Error))
             {
-                xml.AppendFormat(StringTable.a(50032), SecurityElement.Escape(Error));
+                xml.AppendFormat(StringTable.Get(50032), SecurityElement.Escape(Error));
             }
-            xml.Append(StringTable.a(49933));
+            xml.Append(StringTable.Get(49933));
             return xml.ToString();
         }
         catch (XmlException e)
         {
-            FileLogger.Instance.Warn(StringTable.a(49922) + e.ToString());
+            FileLogger.Instance.Warn(StringTable.Get(49922) + e.ToString());
             throw;
         }
     }
@@ -79,22 +79,22 @@ public class StoredEntry
             StoredEntry state = new StoredEntry();
             state.Identity = StorageConnection.FromProtectedXmlNode(doc.DocumentElement);
             state.Payload = CacheEntry.Deserialize(doc.DocumentElement);
-            state.Name = doc.DocumentElement[StringTable.a(49978)].InnerText;
-            state.Total = long.Parse(doc.DocumentElement[StringTable.a(49981)].InnerText);
-            state.Position = long.Parse(doc.DocumentElement[StringTable.a(49966)].InnerText);
-            state.Priority = int.Parse(doc.DocumentElement[StringTable.a(49959)].InnerText);
-            state.Elapsed = long.Parse(doc.DocumentElement[StringTable.a(49953)].InnerText);
-            state.Status = doc.DocumentElement[StringTable.a(49968)].InnerText;
-            state.Note = doc.DocumentElement[StringTable.a(49962)].InnerText;
-            if (doc.DocumentElement[StringTable.a(49956)] != null)
+            state.Name = doc.DocumentElement[StringTable.Get(49978)].InnerText;
+            state.Total = long.Parse(doc.DocumentElement[StringTable.Get(49981)].InnerText);
+            state.Position = long.Parse(doc.DocumentElement[StringTable.Get(49966)].InnerText);
+            state.Priority = int.Parse(doc.DocumentElement[StringTable.Get(49959)].InnerText);
+            state.Elapsed = long.Parse(doc.DocumentElement[StringTable.Get(49953)].InnerText);
+            state.Status = doc.DocumentElement[StringTable.Get(49968)].InnerText;
+            state.Note = doc.DocumentElement[StringTable.Get(49962)].InnerText;
+            if (doc.DocumentElement[StringTable.Get(49956)] != null)
             {
-                state.Error = doc.DocumentElement[StringTable.a(49956)].InnerText;
+                state.Error = doc.DocumentElement[StringTable.Get(49956)].InnerText;
             }
             return state;
         }
         catch (XmlException e)
         {
-            FileLogger.Instance.Warn(StringTable.a(49972) + e.ToString() + xml);
+            FileLogger.Instance.Warn(StringTable.Get(49972) + e.ToString() + xml);
             throw;
         }
     }

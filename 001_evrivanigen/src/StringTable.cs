@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 
-// The string table of the joined 001 files (discovery.cs, status.cs, CloudFrontSigner.cs,
-// CloudfrontSignerV2.cs, DataStructures.cs): every id they look up, with its text.
+// The string table of the 001 files in the build: every id they look up, with its text.
 public static class StringTable
 {
     private static readonly Dictionary<int, string> strings = new Dictionary<int, string>
@@ -77,7 +76,7 @@ public static class StringTable
         { 57329, "SignedHeaders={0}, " },
     };
 
-    public static string a(int id)
+    public static string Get(int id)
     {
         return strings[id];
     }

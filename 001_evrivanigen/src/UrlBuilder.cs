@@ -87,7 +87,7 @@ public sealed class UrlBuilder
             {
                 if (encodeSlash)
                 {
-                    result.Append(StringTable.a(40454));
+                    result.Append(StringTable.Get(40454));
                 }
                 else
                 {
@@ -96,7 +96,7 @@ public sealed class UrlBuilder
             }
             else
             {
-                result.AppendFormat(StringTable.a(40474), current);
+                result.AppendFormat(StringTable.Get(40474), current);
             }
 
             index++;
@@ -108,12 +108,12 @@ public sealed class UrlBuilder
     static UrlBuilder()
     {
         string format;
-        RegionPathFormat = StringTable.a(40466);
-        DefaultValue = StringTable.a(40484);
-        TrailingSlash = StringTable.a(40487);
-        Separator = StringTable.a(40505);
-        PathFormat = format = StringTable.a(40507);
+        RegionPathFormat = StringTable.Get(40466);
+        DefaultValue = StringTable.Get(40484);
+        TrailingSlash = StringTable.Get(40487);
+        Separator = StringTable.Get(40505);
+        PathFormat = format = StringTable.Get(40507);
         NoRegionFormat = format;
-        VirtualHostFormat = StringTable.a(40905);
+        VirtualHostFormat = StringTable.Get(40905);
     }
 }

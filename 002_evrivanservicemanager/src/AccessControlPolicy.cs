@@ -20,7 +20,7 @@ public class AccessControlPolicy
 
     public static AccessControlPolicy FromXmlDocument(XmlDocument document)
     {
-        AccessControlPolicy settings = new AccessControlPolicy();
+        AccessControlPolicy policy = new AccessControlPolicy();
         List<Grant> grants = new List<Grant>();
 
         XmlNode policyNode = null;
@@ -41,7 +41,7 @@ public class AccessControlPolicy
         {
             if ("Owner" == child.Name)
             {
-                settings.Owner = Grantee.FromXml(child);
+                policy.Owner = Grantee.FromXml(child);
             }
             else if (ResourceLookup.GetString(8732) == child.Name)
             {
@@ -55,8 +55,8 @@ public class AccessControlPolicy
             }
         }
 
-        settings.Grants = grants.ToArray();
-        return settings;
+        policy.Grants = grants.ToArray();
+        return policy;
     }
 
     /// <summary>

@@ -14,8 +14,8 @@ public class ConfigEntry
         stringBuilder.Append("<header>");
         stringBuilder.AppendFormat("<bucket>{0}</bucket>", SecurityElement.Escape(NamePattern));
         stringBuilder.AppendFormat("<key>{0}</key>", SecurityElement.Escape(KeyPattern));
-        stringBuilder.AppendFormat("<name>{0}</name>", SecurityElement.Escape(HeaderEntry.Extension));
-        stringBuilder.AppendFormat("<value>{0}</value>", SecurityElement.Escape(HeaderEntry.Description));
+        stringBuilder.AppendFormat("<name>{0}</name>", SecurityElement.Escape(HeaderEntry.Name));
+        stringBuilder.AppendFormat("<value>{0}</value>", SecurityElement.Escape(HeaderEntry.Value));
         stringBuilder.Append("</header>");
         return stringBuilder.ToString();
     }

@@ -17,14 +17,14 @@ public static class DriveLetters
                 drives.Add(all_drives[i].Name.Trim('\\'));
             }
 
-            MountConfig[] rclones = EntryCache.Entries;
-            for (int i = 0; i < rclones.Length; ++i)
+            MountConfig[] configs = EntryCache.Entries;
+            for (int i = 0; i < configs.Length; ++i)
             {
-                MountConfig p = rclones[i];
+                MountConfig config = configs[i];
 
-                if (!drives.Contains(p.mountName))
+                if (!drives.Contains(config.mountName))
                 {
-                    drives.Add(p.mountName);
+                    drives.Add(config.mountName);
                 }
             }
 

@@ -26,10 +26,9 @@ public static class ElevationHelper
     public static bool RelaunchWithArgs(string[] args)
     {
         StringBuilder stringBuilder = new StringBuilder();
-        string[] array = args;
-        for (int i = 0; i < array.Length; i++)
+        for (int i = 0; i < args.Length; i++)
         {
-            string arg = array[i];
+            string arg = args[i];
             stringBuilder.AppendFormat(ResourceLookup.GetString(24814), Regex.Replace(Regex.Replace(arg, "(\\\\*)\"", "$1$1\\\""), "(\\\\+)\\z", "$1$1"));
         }
         return ElevationHelper.RelaunchElevated(stringBuilder.ToString().Trim());

@@ -5,11 +5,11 @@ using System.Linq;
 
 public class FileTypeEntry
 {
-    public string Extension;
-    public string Description;
-    private static readonly List<string> knownExtensions;
-    public static readonly string PrimaryTag;
-    public static readonly string SecondaryTag;
+    public string Name;
+    public string Value;
+    private static readonly List<string> knownNames;
+    public static readonly string ContentMd5Header;
+    public static readonly string Md5HexHeader;
     public static readonly string FallbackTag;
     public static readonly List<string> ExcludedNames;
     public static Dictionary<string, string[]> aliases;
@@ -18,14 +18,14 @@ public class FileTypeEntry
     {
         get
         {
-            return knownExtensions.Contains(Extension);
+            return knownNames.Contains(Name);
         }
     }
 
-    public FileTypeEntry(string extension, string description)
+    public FileTypeEntry(string name, string value)
     {
-        Extension = extension;
-        Description = description;
+        Name = name;
+        Value = value;
     }
 
     static public Dictionary<string, string[]> Aliases
@@ -73,7 +73,7 @@ public class FileTypeEntry
 
     static FileTypeEntry()
     {
-        knownExtensions = new List<string>(new string[36]
+        knownNames = new List<string>(new string[36]
         {
             ResourceLookup.GetString(24872),
             ResourceLookup.GetString(24895),
@@ -112,8 +112,8 @@ public class FileTypeEntry
             ResourceLookup.GetString(28160),
             ResourceLookup.GetString(28177)
         });
-        PrimaryTag = ResourceLookup.GetString(24904);
-        SecondaryTag = ResourceLookup.GetString(24924);
+        ContentMd5Header = ResourceLookup.GetString(24904);
+        Md5HexHeader = ResourceLookup.GetString(24924);
         FallbackTag = ResourceLookup.GetString(28451);
         ExcludedNames = new List<string>(new string[25]
         {

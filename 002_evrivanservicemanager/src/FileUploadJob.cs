@@ -102,7 +102,7 @@ public class FilePartUpload : TransferTask
                     if (ContentDigest == null || ContentDigest.Length != 16)
                         throw new Exception(ResourceLookup.GetString(29221));
                     if (!IsComplete && ContentDigest != null)
-                        SetHeader(FileTypeEntry.SecondaryTag, HexEncoder.ToHexString(ContentDigest));
+                        SetHeader(FileTypeEntry.Md5HexHeader, HexEncoder.ToHexString(ContentDigest));
                 }
                 catch (Exception ex)
                 {

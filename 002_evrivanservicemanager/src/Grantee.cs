@@ -16,7 +16,7 @@ public class Grantee
     /// </summary>
     public int GranteeKind;
 
-    private string value;
+    private string identifier;
 
     /// <summary>
     /// Display name of this grantee
@@ -28,10 +28,10 @@ public class Grantee
     /// </summary>
     public string Identifier
     {
-        get { return this.value; }
+        get { return this.identifier; }
         set
         {
-            this.value = value;
+            this.identifier = value;
             this.GetTypeFromACLValue(value);
         }
     }
@@ -51,25 +51,25 @@ public class Grantee
 
     public static Grantee FromXml(XmlNode item)
     {
-        Grantee settings = new Grantee();
+        Grantee grantee = new Grantee();
 
-        XmlElement setting = item["ID"];
-        if (setting != null)
+        XmlElement idElement = item["ID"];
+        if (idElement != null)
         {
-            settings.Identifier = setting.InnerText;
+            grantee.Identifier = idElement.InnerText;
         }
         XmlNode uriNode = item["URI"];
         if (uriNode != null)
         {
-            settings.Identifier = uriNode.InnerText;
+            grantee.Identifier = uriNode.InnerText;
         }
         XmlNode nameNode = item["DisplayName"];
         if (nameNode != null)
         {
-            settings.DisplayName = nameNode.InnerText;
+            grantee.DisplayName = nameNode.InnerText;
         }
 
-        return settings;
+        return grantee;
     }
 
     /// <summary>

@@ -36,15 +36,15 @@ public class HostnameValidator
             {
                 return false;
             }
-            bool flag = false;
-            int num = 0;
+            bool hasNonNumeric = false;
+            int dotCount = 0;
             char[] array = hostname.ToCharArray();
             for (int i = 0; i < array.Length; i++)
             {
                 char c = array[i];
                 if (HostnameValidator.IsLetter(c))
                 {
-                    flag = true;
+                    hasNonNumeric = true;
                 }
                 else if (!HostnameValidator.IsDigit(c) && '.' != c)
                 {
@@ -52,14 +52,14 @@ public class HostnameValidator
                     {
                         return false;
                     }
-                    flag = true;
+                    hasNonNumeric = true;
                 }
                 else if ('.' == c)
                 {
-                    num++;
+                    dotCount++;
                 }
             }
-            if (!flag && num == 3)
+            if (!hasNonNumeric && dotCount == 3)
             {
                 return false;
             }

@@ -122,8 +122,8 @@ public class HtmlBrowser : WebBrowser
             this.ReportMissing(ResourceLookup.GetString(25440) + id);
             return false;
         }
-        bool flag = string.Equals(ResourceLookup.GetString(25502), htmlElement.Style, StringComparison.InvariantCultureIgnoreCase);
-        this.SetElementVisible(id, flag);
-        return flag;
+        bool visible = string.Equals(ResourceLookup.GetString(25502), htmlElement.Style, StringComparison.InvariantCultureIgnoreCase);
+        this.SetElementVisible(id, visible);
+        return visible;
     }
 }

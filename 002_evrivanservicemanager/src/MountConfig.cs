@@ -16,24 +16,24 @@ public class MountConfig
     /// <summary>
     /// Менеджер локальных копий изменённых файлов
     /// </summary>
-    private CacheManager crypter;
+    private CacheManager uploadQueue;
     /// <summary>
     /// Менеджер локальных копий (создаётся при первом обращении)
     /// </summary>
-    public CacheManager MetadataCache {
+    public CacheManager UploadQueue {
         get {
-            lock (crypterSyncRoot) {
-                if (null == crypter) {
-                    crypter = new CacheManager(accountId);
+            lock (uploadQueueSyncRoot) {
+                if (null == uploadQueue) {
+                    uploadQueue = new CacheManager(accountId);
                 }
-                return crypter;
+                return uploadQueue;
             }
         }
     }
     /// <summary>
     /// Объект для синхронизации менеджера локальных копий
     /// </summary>
-    private object crypterSyncRoot = new object();
+    private object uploadQueueSyncRoot = new object();
     #endregion
     //
     #region Файловая система
@@ -98,7 +98,7 @@ public class MountConfig
     {
         get
         {
-            lock (storageSource)
+            lock (storageSyncRoot)
             {
                 if (null == storage)
                 {
@@ -122,7 +122,7 @@ public class MountConfig
         }
         private set
         {
-            lock (storageSource)
+            lock (storageSyncRoot)
             {
                 storage = value;
             }
@@ -131,7 +131,7 @@ public class MountConfig
     /// <summary>
     /// Объект для синхронизации источника
     /// </summary>
-    private object storageSource = new object();
+    private object storageSyncRoot = new object();
     private ResourceCache cache_;
     /// <summary>
     /// Список файлов и папок
@@ -191,7 +191,7 @@ public class MountConfig
         {
             List<string> pathList = new List<string>();
             //
-            foreach (StoredEntry e in MetadataCache.Store.LoadItems())
+            foreach (StoredEntry e in UploadQueue.Store.LoadItems())
             {
                 pathList.Add(e.Name);
             }
@@ -239,14 +239,14 @@ public class MountConfig
                         , ResourceLookup.GetString(10066)
                         , Environment.MachineName
                         , ResourceLookup.GetString(10066)
-                        , BucketName
+                        , VolumeLabel
                         );
             }
             FileLogger.Instance.Error(ResourceLookup.GetString(14273));
             return null;
         }
     }
-    public string BucketName
+    public string VolumeLabel
     {
         get {
             if (string.IsNullOrEmpty(m_label))
@@ -292,10 +292,10 @@ public class MountConfig
     /// <summary>
     /// Создает новый объект <see cref="MountConfig"/>
     /// </summary>
-    /// <param name="a">XML с настройками</param>
-    public MountConfig(string a)
+    /// <param name="config">XML с настройками</param>
+    public MountConfig(string config)
     {
-        LoadFromXml(a);
+        LoadFromXml(config);
     }
     /// <summary>
     /// Создает новый объект <see cref="MountConfig"/>
@@ -307,10 +307,10 @@ public class MountConfig
     /// <summary>
     /// Создает копию объекта <see cref="MountConfig"/> с новым идентификатором
     /// </summary>
-    /// <param name="pms">Исходный объект</param>
-    public MountConfig(MountConfig pms)
+    /// <param name="source">Исходный объект</param>
+    public MountConfig(MountConfig source)
     {
-        LoadFromXml(pms.SaveToXml());
+        LoadFromXml(source.SaveToXml());
         accountId = Guid.NewGuid().ToString();
     }
     /// <summary>
@@ -419,8 +419,8 @@ public class MountConfig
         //
         DeleteCachedFiles();
         //
-        MetadataCache.ItemChanged -= new CacheManager.ItemHandler(onItemChanged);
-        MetadataCache.ItemChanged += new CacheManager.ItemHandler(onItemChanged);
+        UploadQueue.ItemChanged -= new CacheManager.ItemHandler(onItemChanged);
+        UploadQueue.ItemChanged += new CacheManager.ItemHandler(onItemChanged);
         //
         FileSystem.StorageCharacteristics = (readOnly)
             ? CbFsStorageCharacteristics.scRemovableMedia | CbFsStorageCharacteristics.scReadOnlyDevice
@@ -469,7 +469,7 @@ public class MountConfig
         Storage = null;
         isStarted = false;
         //
-        MetadataCache.ItemChanged -= new CacheManager.ItemHandler(onItemChanged);
+        UploadQueue.ItemChanged -= new CacheManager.ItemHandler(onItemChanged);
         //
         DisableCaching();
     }
@@ -529,11 +529,11 @@ public class MountConfig
                     FileLogger.Instance.Debug(String.Format(ResourceLookup.GetString(2671), MountPoint, ex.ToString()));
                     // Скорее всего диск с такой меткой уже есть на данном компьютере. 
                     // Пробуем сделать метку уникальной и пробуем снова.
-                    if(BucketName.Length > 20)
+                    if(VolumeLabel.Length > 20)
                     {
-                        BucketName = BucketName.Remove(20);
+                        VolumeLabel = VolumeLabel.Remove(20);
                     }
-                    BucketName = BucketName + ResourceLookup.GetString(25341) + IdGenerator.NewShortId();
+                    VolumeLabel = VolumeLabel + ResourceLookup.GetString(25341) + IdGenerator.NewShortId();
                     try
                     {
                         FileSystem.AddMountingPoint(MountPoint, 262145 | ((sharedVolumeFlag) ? 8u : 0), null);
@@ -562,31 +562,31 @@ public class MountConfig
         CallbackFileSystem.GetModuleStatus(AppInfo.ConfigFileName, 2, ref running, ref versionHigh, ref versionLow, ref state);
         if (!running) return ResourceLookup.GetString(3580);
         //
-        string State;
+        string stateText;
         switch (state.currentState)
         {
-            case 5:  State = ResourceLookup.GetString(3529); break;
-            case 6:  State = ResourceLookup.GetString(3541); break;
-            case 7:  State = ResourceLookup.GetString(3490); break;
-            case 4:  State = ResourceLookup.GetString(3517); break;
-            case 2:  State = ResourceLookup.GetString(3509); break;
-            case 3:  State = ResourceLookup.GetString(3466); break;
-            case 1:  State = ResourceLookup.GetString(3459); break;
-            default: State = ResourceLookup.GetString(3483); break;
+            case 5:  stateText = ResourceLookup.GetString(3529); break;
+            case 6:  stateText = ResourceLookup.GetString(3541); break;
+            case 7:  stateText = ResourceLookup.GetString(3490); break;
+            case 4:  stateText = ResourceLookup.GetString(3517); break;
+            case 2:  stateText = ResourceLookup.GetString(3509); break;
+            case 3:  stateText = ResourceLookup.GetString(3466); break;
+            case 1:  stateText = ResourceLookup.GetString(3459); break;
+            default: stateText = ResourceLookup.GetString(3483); break;
         }
-        return String.Format(ResourceLookup.GetString(3430), versionHigh >> 16, versionHigh & 65535, versionLow >> 16, versionLow & 65535, State);
+        return String.Format(ResourceLookup.GetString(3430), versionHigh >> 16, versionHigh & 65535, versionLow >> 16, versionLow & 65535, stateText);
     }
-    private StorageConnection getStoragePath(string a)
+    private StorageConnection getStoragePath(string fileName)
     {
-        StorageConnection dfpp = new StorageConnection(profile);
+        StorageConnection path = new StorageConnection(profile);
         //
-        if (!dfpp.IsKeyMissing)
+        if (!path.IsKeyMissing)
         {
-            dfpp.Key = dfpp.Key + UrlBuilder.FolderSuffix;
+            path.Key = path.Key + UrlBuilder.FolderSuffix;
         }
-        dfpp.Key = dfpp.Key + a.Trim(UrlBuilder.PathDelimiter[0]);
-        if (dfpp.IsNameMissing) dfpp.SplitKey();
-        return dfpp;
+        path.Key = path.Key + fileName.Trim(UrlBuilder.PathDelimiter[0]);
+        if (path.IsNameMissing) path.SplitKey();
+        return path;
     }
     private CacheFile getFileContext(CbFsFileInfo fileInfo)
     {
@@ -600,7 +600,7 @@ public class MountConfig
     }
     private void onItemChanged(CacheFile file)
     {
-        if (5 == (int)((StorageRequest)file.Node).State)
+        if (TransferTask.JobStatus.Done == file.Node.State)
         {
             file.Entry.Position = file.Size;
             Cache.Update(file.Request, file.Entry);
@@ -635,7 +635,7 @@ public class MountConfig
             {
                 FileLogger.Instance.Info(String.Format(ResourceLookup.GetString(3308), getOriginatorProcessName(sender)));
             }
-            label = BucketName;
+            label = VolumeLabel;
         }
         catch (Exception e)
         {
@@ -651,7 +651,7 @@ public class MountConfig
             {
                 FileLogger.Instance.Info(String.Format(ResourceLookup.GetString(3281), getOriginatorProcessName(sender)));
             }
-            BucketName = label;
+            VolumeLabel = label;
         }
         catch (Exception e)
         {
@@ -679,7 +679,7 @@ public class MountConfig
     {
         try
         {
-            bool isDirectory = 0u != (fileAttributes & 16u);
+            bool isDirectory = 0u != (fileAttributes & (uint)FileAttributes.Directory);
             if (AppConfig.Current.LogLevel == 0)
             {
                 bool readAccess = 0u != (desiredAccess & 1179785u);
@@ -690,20 +690,20 @@ public class MountConfig
                     isDirectory ? ResourceLookup.GetString(4070) : ResourceLookup.GetString(3095),
                     fileName, readAccess, writeAccess, shareRead, shareWrite, getOriginatorProcessName(sender)));
             }
-            StorageConnection dfpp = getStoragePath(fileName);
-            CacheFile tagy = new CacheFile(dfpp, newTempFilePath(), fileAttributes);
-            int result = isDirectory ? Storage.CreateDirectory(dfpp) : Storage.CreateFile(dfpp);
+            StorageConnection path = getStoragePath(fileName);
+            CacheFile file = new CacheFile(path, newTempFilePath(), fileAttributes);
+            int result = isDirectory ? Storage.CreateDirectory(path) : Storage.CreateFile(path);
             if (0 != result)
             {
                 throw new ECBFSError((uint)result);
             }
-            Cache.Create(dfpp, fileAttributes);
+            Cache.Create(path, fileAttributes);
             if (!isDirectory)
             {
-                tagy.IsBusy = true;
-                File.Create(tagy.FilePath).Close();
+                file.IsBusy = true;
+                File.Create(file.FilePath).Close();
             }
-            fileInfo.UserContext = GCHandle.ToIntPtr(GCHandle.Alloc(tagy));
+            fileInfo.UserContext = GCHandle.ToIntPtr(GCHandle.Alloc(file));
         }
         catch (Exception e)
         {
@@ -715,8 +715,7 @@ public class MountConfig
     {
         try
         {
-            bool isD = fileName.Equals(ResourceLookup.GetString(26343));
-            if (isD)
+            if (fileName.Equals(ResourceLookup.GetString(26343)))
             {
                 return;
             }
@@ -731,10 +730,10 @@ public class MountConfig
                     fileName, readAccess, writeAccess, shareRead, shareWrite, getOriginatorProcessName(sender)));
             }
             //
-            StorageConnection dfpp = getStoragePath(fileName);
-            CacheFile tagy = new CacheFile(dfpp, newTempFilePath(), fileAttributes);
-            tagy.IsRemote = true;
-            fileInfo.UserContext = GCHandle.ToIntPtr(GCHandle.Alloc(tagy));
+            StorageConnection path = getStoragePath(fileName);
+            CacheFile file = new CacheFile(path, newTempFilePath(), fileAttributes);
+            file.IsRemote = true;
+            fileInfo.UserContext = GCHandle.ToIntPtr(GCHandle.Alloc(file));
         }
         catch (Exception e)
         {
@@ -749,25 +748,25 @@ public class MountConfig
             {
                 return;
             }
-            CacheFile tagy = getFileContext(fileInfo);
+            CacheFile file = getFileContext(fileInfo);
             if (AppConfig.Current.LogLevel == 0)
             {
-                FileLogger.Instance.Info(String.Format(ResourceLookup.GetString(3959), fileInfo.FileName, tagy.IsBusy, getOriginatorProcessName(sender)));
+                FileLogger.Instance.Info(String.Format(ResourceLookup.GetString(3959), fileInfo.FileName, file.IsBusy, getOriginatorProcessName(sender)));
             }
-            if (tagy.IsBusy)
+            if (file.IsBusy)
             {
-                mergeWrittenBlocks(tagy);
-                tagy.Stamp();
-                tagy.CloseStream();
-                MetadataCache.AddItem(tagy);
+                mergeWrittenBlocks(file);
+                file.Stamp();
+                file.CloseStream();
+                UploadQueue.AddItem(file);
             }
             else
             {
-                if (MetadataCache.FindItem(tagy.Request) == null)
+                if (UploadQueue.FindItem(file.Request) == null)
                 {
-                    Storage.PutWin32Attributes(tagy);
+                    Storage.PutWin32Attributes(file);
                 }
-                tagy.Release();
+                file.Release();
             }
             GCHandle.FromIntPtr(fileInfo.UserContext).Free();
             fileInfo.UserContext = IntPtr.Zero;
@@ -786,13 +785,13 @@ public class MountConfig
         if (!file.IsRemote) return;
         file.Stamp();
         string localPath = null;
-        CacheFile cached = MetadataCache.FindItem(file.Request);
+        CacheFile cached = UploadQueue.FindItem(file.Request);
         if (cached != null)
         {
             localPath = cached.FilePath;
             cached.CloseStream();
             cached.FilePath = newTempFilePath();
-            MetadataCache.RemoveItem(cached);
+            UploadQueue.RemoveItem(cached);
         }
         else
         {
@@ -854,36 +853,36 @@ public class MountConfig
     {
         try
         {
-            StorageConnection flp = getStoragePath(fileName);
+            StorageConnection path = getStoragePath(fileName);
             if (AppConfig.Current.LogLevel == 0)
             {
-                FileLogger.Instance.Info(String.Format(ResourceLookup.GetString(3812), flp.PrefixedPath, getOriginatorProcessName(sender)));
+                FileLogger.Instance.Info(String.Format(ResourceLookup.GetString(3812), path.PrefixedPath, getOriginatorProcessName(sender)));
             }
-            CacheEntry i = null;
+            CacheEntry info = null;
 
             if (metadataCacheEnabled)
             {
-                i = Cache.FindEntry(flp);
+                info = Cache.FindEntry(path);
             }
-            if (null != i)
+            if (null != info)
             {
                 FileLogger.Instance.Info(ResourceLookup.GetString(3778));
             }
             else
             {
-                i = Storage.GetFileInfo(flp);
-                if (null == i)
+                info = Storage.GetFileInfo(path);
+                if (null == info)
                 {
-                    i = new CacheEntry(fileName, false);
+                    info = new CacheEntry(fileName, false);
                 }
-                Cache.Update(flp, i);
+                Cache.Update(path, info);
                 FileLogger.Instance.Info(ResourceLookup.GetString(3772));
             }
-            if (i.Persistent)
+            if (info.Persistent)
             {
                 fileExists = true;
                 //
-                setupFileInfo(i, ref creationTime, ref lastAccessTime, ref lastWriteTime,
+                setupFileInfo(info, ref creationTime, ref lastAccessTime, ref lastWriteTime,
                     ref endOfFile, ref allocationSize, ref fileId, ref fileAttributes);
             }
         }
@@ -893,9 +892,9 @@ public class MountConfig
         }
     }
     /// <summary>
-    /// Перенос информации о файле из i в out-параметры
+    /// Перенос информации о файле из info в out-параметры
     /// </summary>
-    private void setupFileInfo(CacheEntry i,
+    private void setupFileInfo(CacheEntry info,
         ref DateTime creationTime,
         ref DateTime lastAccessTime,
         ref DateTime lastWriteTime,
@@ -904,13 +903,13 @@ public class MountConfig
         ref CBFS_LARGE_INTEGER fileId,
         ref uint attributes)
     {
-        creationTime = i.Created;
-        lastAccessTime = i.Accessed;
-        lastWriteTime = i.Expires;
-        endOfFile = i.Position;
+        creationTime = info.Created;
+        lastAccessTime = info.Accessed;
+        lastWriteTime = info.Expires;
+        endOfFile = info.Position;
         allocationSize = endOfFile;
         fileId.QuadPart = 0;
-        attributes = i.Flags;
+        attributes = info.Flags;
     }
     private void closeDirectoryEnumeration(CbFsDirectoryEnumerationInfo enumerationInfo)
     {
@@ -921,8 +920,8 @@ public class MountConfig
         GCHandle gc = GCHandle.FromIntPtr(enumerationInfo.UserContext);
         if (gc.IsAllocated)
         {
-            EntryCursor itrt = (EntryCursor)GCHandle.FromIntPtr(enumerationInfo.UserContext).Target;
-            itrt.Close();
+            EntryCursor cursor = (EntryCursor)GCHandle.FromIntPtr(enumerationInfo.UserContext).Target;
+            cursor.Close();
             GCHandle.FromIntPtr(enumerationInfo.UserContext).Free();
         }
         enumerationInfo.UserContext = IntPtr.Zero;
@@ -939,8 +938,8 @@ public class MountConfig
             {
                 closeDirectoryEnumeration(enumerationInfo);
             }
-            EntryStore itrs = new EntryStore();
-            EntryCursor itrt = new EntryCursor(new CacheEntry[0]);
+            EntryStore listing = new EntryStore();
+            EntryCursor cursor = new EntryCursor(new CacheEntry[0]);
             absPath = getStoragePath(directoryInfo.FileName);
             isNewIterator = IntPtr.Zero == enumerationInfo.UserContext;
 
@@ -954,24 +953,23 @@ public class MountConfig
                 //
                 if (directoryCacheEnabled)
                 {
-                    itrs = Cache.GetBucket(absPath);
+                    listing = Cache.GetBucket(absPath);
                 }
-                if (!itrs.IsReadOnly)
+                if (!listing.IsReadOnly)
                 {
-                    itrs = Storage.GetDirListing(absPath, itrs);
-                    itrs.IsReadOnly = true;
+                    listing = Storage.GetDirListing(absPath, listing);
+                    listing.IsReadOnly = true;
                 }
-                itrt = new EntryCursor(itrs.Snapshot);
-                enumerationInfo.UserContext = GCHandle.ToIntPtr(GCHandle.Alloc(itrt));
+                cursor = new EntryCursor(listing.Snapshot);
+                enumerationInfo.UserContext = GCHandle.ToIntPtr(GCHandle.Alloc(cursor));
             }
             else
             {
-                GCHandle tagf = GCHandle.FromIntPtr(enumerationInfo.UserContext);
-                itrt = (EntryCursor)tagf.Target;
+                cursor = (EntryCursor)GCHandle.FromIntPtr(enumerationInfo.UserContext).Target;
             }
             // continue until a file is found or there are no more files
             CacheEntry currentInfo = null;
-            while (null != (currentInfo = itrt.Next()))
+            while (null != (currentInfo = cursor.Next()))
             {
                 if ((!string.IsNullOrEmpty(mask)) && !new WildcardRegex(mask).IsMatch(currentInfo.Key))
                 {
@@ -995,19 +993,19 @@ public class MountConfig
                         Storage.GetWin32Attributes(win32Path, ref currentInfo);
                     }
                 }
-                CacheFile tagi = MetadataCache.FindItem(getStoragePath(directoryInfo.FileName + UrlBuilder.PathDelimiter + currentInfo.Key));
-                if (null != tagi)
+                CacheFile cached = UploadQueue.FindItem(getStoragePath(directoryInfo.FileName + UrlBuilder.PathDelimiter + currentInfo.Key));
+                if (null != cached)
                 {
-                    currentInfo.Position = tagi.Size;
+                    currentInfo.Position = cached.Size;
                 }
                 setupFileInfo(currentInfo, ref creationTime, ref lastAccessTime, ref lastWriteTime,
                     ref endOfFile, ref allocationSize, ref fileId, ref attributes);
                 fileName = currentInfo.Key;
             }
-            else if (isNewIterator && itrs.IsEnabled && !string.IsNullOrEmpty(itrs.Label))
+            else if (isNewIterator && listing.IsEnabled && !string.IsNullOrEmpty(listing.Label))
             {
                 fileFound = true;
-                fileName = itrs.Label;
+                fileName = listing.Label;
             }
             else
             {
@@ -1045,18 +1043,18 @@ public class MountConfig
             {
                 FileLogger.Instance.Info(String.Format(ResourceLookup.GetString(470), fileInfo.FileName, endOfFile, getOriginatorProcessName(sender)));
             }
-            CacheFile tagy = getFileContext(fileInfo);
-            Cache.Update(tagy.Request, new CacheEntry((string)null, 128u, DateTime.MinValue, endOfFile));
-            tagy.IsLoaded = true;
-            long len = tagy.Exists ? tagy.Size : -1;
-            tagy.Stream.Position = endOfFile;
-            tagy.Stream.SetLength(endOfFile);
-            tagy.Stream.Flush();
-            tagy.IsBusy = tagy.IsBusy || tagy.Size != len;
-            tagy.Stamp();
-            if (MetadataCache.FindItem(tagy.Request) != null)
+            CacheFile file = getFileContext(fileInfo);
+            Cache.Update(file.Request, new CacheEntry(null, 128u, DateTime.MinValue, endOfFile));
+            file.IsLoaded = true;
+            long len = file.Exists ? file.Size : -1;
+            file.Stream.Position = endOfFile;
+            file.Stream.SetLength(endOfFile);
+            file.Stream.Flush();
+            file.IsBusy = file.IsBusy || file.Size != len;
+            file.Stamp();
+            if (UploadQueue.FindItem(file.Request) != null)
             {
-                MetadataCache.RemoveByKey(tagy.Request);
+                UploadQueue.RemoveByKey(file.Request);
             }
         }
         catch (Exception e)
@@ -1078,11 +1076,11 @@ public class MountConfig
                     creationTime, lastAccessTime, lastWriteTime, attributes, getOriginatorProcessName(sender)));
             }
 
-            CacheFile tagy = getFileContext(fileInfo);
-            tagy.Entry.Position = -1L;
-            tagy.Entry.Merge(creationTime, lastAccessTime, lastWriteTime, attributes);
-            Cache.Update(getStoragePath(fileInfo.FileName), tagy.Entry);
-            CacheFile cached = MetadataCache.FindItem(tagy.Request);
+            CacheFile file = getFileContext(fileInfo);
+            file.Entry.Position = -1L;
+            file.Entry.Merge(creationTime, lastAccessTime, lastWriteTime, attributes);
+            Cache.Update(getStoragePath(fileInfo.FileName), file.Entry);
+            CacheFile cached = UploadQueue.FindItem(file.Request);
             if (cached != null)
             {
                 cached.Entry.Merge(creationTime, lastAccessTime, lastWriteTime, attributes);
@@ -1112,7 +1110,7 @@ public class MountConfig
     {
         try
         {
-            StorageConnection dfpp = getStoragePath(fileInfo.FileName);
+            StorageConnection path = getStoragePath(fileInfo.FileName);
             bool isDirectory = (0u != (fileInfo.Attributes & (uint)FileAttributes.Directory));
             if (AppConfig.Current.LogLevel == 0)
             {
@@ -1120,15 +1118,15 @@ public class MountConfig
                     (isDirectory) ? ResourceLookup.GetString(187) : ResourceLookup.GetString(168),
                     fileInfo.FileName, getOriginatorProcessName(sender)));
             }
-            int result = (isDirectory) ? Storage.DeleteDirectory(dfpp) : Storage.DeleteFile(dfpp);
+            int result = (isDirectory) ? Storage.DeleteDirectory(path) : Storage.DeleteFile(path);
             if (0 != result)
             {
                 throw new ECBFSError((uint)result);
             }
-            Cache.Invalidate(dfpp);
+            Cache.Invalidate(path);
             if (!isDirectory)
             {
-                MetadataCache.RemoveByKey(dfpp);
+                UploadQueue.RemoveByKey(path);
             }
         }
         catch (Exception e)
@@ -1147,7 +1145,7 @@ public class MountConfig
             {
                 FileLogger.Instance.Info(String.Format(ResourceLookup.GetString(111), oldPath.Key, newPath.Key, getOriginatorProcessName(sender)));
             }
-            if (new CacheEntry((string)null, fileInfo.Attributes, true).IsPinned)
+            if (new CacheEntry(null, fileInfo.Attributes, true).IsPinned)
             {
                 if (!Storage.RenameDirectory(oldPath, newPath))
                 {
@@ -1156,21 +1154,21 @@ public class MountConfig
                 Cache.Move(oldPath, newPath);
                 return;
             }
-            CacheFile tagy = MetadataCache.FindItem(oldPath);
-            if (tagy != null && !tagy.IsFolder)
+            CacheFile file = UploadQueue.FindItem(oldPath);
+            if (file != null && !file.IsFolder)
             {
-                tagy.Request = newPath;
-                if (tagy.HasNode)
+                file.Request = newPath;
+                if (file.HasNode)
                 {
-                    tagy.Node.context = newPath;
+                    file.Node.context = newPath;
                 }
                 Storage.DeleteFile(oldPath);
                 Cache.Move(oldPath, newPath);
                 return;
             }
-            if (tagy != null)
+            if (file != null)
             {
-                while (tagy.IsFolder)
+                while (file.IsFolder)
                 {
                     Thread.Sleep(1000);
                 }
@@ -1193,16 +1191,16 @@ public class MountConfig
         try
         {
             bytesRead = 0;
-            CacheFile tagy = getFileContext(fileInfo);
-            if (tagy.IsOpen)
+            CacheFile file = getFileContext(fileInfo);
+            if (file.IsOpen)
             {
                 return;
             }
-            if (MetadataCache.FindItem(tagy.Request) != null)
+            if (UploadQueue.FindItem(file.Request) != null)
             {
                 try
                 {
-                    using(FileStream src = PathUtil.OpenReadStream(MetadataCache.FindItem(tagy.Request).FilePath))
+                    using(FileStream src = PathUtil.OpenReadStream(UploadQueue.FindItem(file.Request).FilePath))
                     {
                         src.Seek(position, SeekOrigin.Begin);
                         bytesRead = src.Read(buffer, 0, bytesToRead);
@@ -1218,34 +1216,34 @@ public class MountConfig
                     throw;
                 }
             }
-            if (-1 == tagy.Offset)
+            if (-1 == file.Offset)
             {
                 // метадата
-                tagy.Offset = Storage.GetFileInfo(tagy.Request).Position;
+                file.Offset = Storage.GetFileInfo(file.Request).Position;
             }
-            if (position >= tagy.Offset)
+            if (position >= file.Offset)
             {
                 // конец файла
-                if (copyWrittenBlocks(buffer, position, bytesToRead, tagy))
+                if (copyWrittenBlocks(buffer, position, bytesToRead, file))
                 {
                     bytesRead = bytesToRead;
                 }
                 return;
             }
-            if (contentCacheEnabled && tagy.Offset <= contentCacheSizeMb * 1048576)
+            if (contentCacheEnabled && file.Offset <= contentCacheSizeMb * 1048576)
             {
-                bytesGot = Cache.Index.Read(tagy.Request, position, bytesToRead, ref buffer);
+                bytesGot = Cache.Index.Read(file.Request, position, bytesToRead, ref buffer);
                 if (bytesGot <= 0 && preloadSmallFiles)
                 {
-                    lock (tagy.Payload)
+                    lock (file.Payload)
                     {
-                        bytesGot = Cache.Index.Read(tagy.Request, position, bytesToRead, ref buffer);
-                        if (bytesGot <= 0 && tagy.Offset <= maxCachedFileSizeMb * 1048576)
+                        bytesGot = Cache.Index.Read(file.Request, position, bytesToRead, ref buffer);
+                        if (bytesGot <= 0 && file.Offset <= maxCachedFileSizeMb * 1048576)
                         {
-                            tempName = Cache.Index.GetEntryPath(tagy.Request, 0);
-                            if (Storage.DownloadFile(tagy.Request, tempName))
+                            tempName = Cache.Index.GetEntryPath(file.Request, 0);
+                            if (Storage.DownloadFile(file.Request, tempName))
                             {
-                                bytesGot = Cache.Index.Read(tagy.Request, position, bytesToRead, ref buffer);
+                                bytesGot = Cache.Index.Read(file.Request, position, bytesToRead, ref buffer);
                                 Cache.Index.Trim();
                             }
                         }
@@ -1255,32 +1253,32 @@ public class MountConfig
                 {
                     bytesRead = bytesGot;
                     // присоединяем записанные блоки
-                    if (copyWrittenBlocks(buffer, position, bytesToRead, tagy))
+                    if (copyWrittenBlocks(buffer, position, bytesToRead, file))
                     {
                         bytesRead = bytesToRead;
                     }
                     return;
                 }
             }
-            if (tagy.Session != null)
+            if (file.Session != null)
             {
-                if (!tagy.Session.IsAt(position))
+                if (!file.Session.IsAt(position))
                 {
-                    tagy.Session.Close();
-                    tagy.Session = null;
+                    file.Session.Close();
+                    file.Session = null;
                 }
             }
 
-            if (Storage.ReadFile(tagy.Request, position, buffer, bytesToRead, ref bytesRead, ref tagy.IsOpen, ref tagy.Session))
+            if (Storage.ReadFile(file.Request, position, buffer, bytesToRead, ref bytesRead, ref file.IsOpen, ref file.Session))
             {
-                tagy.Session.Advance(position, bytesRead);
+                file.Session.Advance(position, bytesRead);
                 if (contentCacheEnabled)
                 {
-                    Cache.Index.Write(tagy.Request, position, buffer);
+                    Cache.Index.Write(file.Request, position, buffer);
                 }
             }
             // присоединяем записанные блоки
-            if (copyWrittenBlocks(buffer, position, bytesToRead, tagy))
+            if (copyWrittenBlocks(buffer, position, bytesToRead, file))
             {
                 bytesRead = bytesToRead;
             }
@@ -1291,14 +1289,14 @@ public class MountConfig
             throw;
         }
     }
-    private bool copyWrittenBlocks(byte[] a, long position, int count, CacheFile file)
+    private bool copyWrittenBlocks(byte[] buffer, long position, int count, CacheFile file)
     {
         bool copiedDataFlag = false;
-        if ((file.Exists) || (MetadataCache.FindItem(file.Request) != null))
+        if ((file.Exists) || (UploadQueue.FindItem(file.Request) != null))
         {
             try
             {
-                using (FileStream fso = PathUtil.OpenReadStream((file.Exists) ? file.FilePath : MetadataCache.FindItem(file.Request).FilePath))
+                using (FileStream fso = PathUtil.OpenReadStream((file.Exists) ? file.FilePath : UploadQueue.FindItem(file.Request).FilePath))
                 {
                     foreach (ExpiryStamp blk in file.Ranges)
                     {
@@ -1332,7 +1330,7 @@ public class MountConfig
                         if(tReadLen > 0)
                         {
                             fso.Seek(tPos, SeekOrigin.Begin);
-                            fso.Read(a, tChunkBegin, tReadLen);
+                            fso.Read(buffer, tChunkBegin, tReadLen);
 
                             copiedDataFlag = true;
                         }
@@ -1352,15 +1350,15 @@ public class MountConfig
     {
         try
         {
-            CacheFile tagy = getFileContext(fileInfo);
-            tagy.Stamp();
-            tagy.Stream.Seek(position, SeekOrigin.Begin);
-            long start = tagy.Stream.Position;
-            tagy.Stream.Write(buffer, 0, bytesToWrite);
-            bytesWritten = (int)(tagy.Stream.Position - start);
-            tagy.Stream.Flush();
-            tagy.Ranges.Add(new ExpiryStamp(position, bytesWritten));
-            tagy.IsBusy = bytesWritten == bytesToWrite;
+            CacheFile file = getFileContext(fileInfo);
+            file.Stamp();
+            file.Stream.Seek(position, SeekOrigin.Begin);
+            long start = file.Stream.Position;
+            file.Stream.Write(buffer, 0, bytesToWrite);
+            bytesWritten = (int)(file.Stream.Position - start);
+            file.Stream.Flush();
+            file.Ranges.Add(new ExpiryStamp(position, bytesWritten));
+            file.IsBusy = bytesWritten == bytesToWrite;
         }
         catch (Exception e)
         {
@@ -1377,14 +1375,14 @@ public class MountConfig
                 FileLogger.Instance.Info(String.Format(ResourceLookup.GetString(984), fileName, getOriginatorProcessName(sender)));
             }
             //
-            StorageConnection dfpp = getStoragePath(fileName);
+            StorageConnection path = getStoragePath(fileName);
             //
             if (directoryCacheEnabled)
             {
-                EntryStore d = Cache.GetBucket(dfpp);
-                if (d.IsReadOnly)
+                EntryStore listing = Cache.GetBucket(path);
+                if (listing.IsReadOnly)
                 {
-                    CacheEntry[] entries = d.Snapshot;
+                    CacheEntry[] entries = listing.Snapshot;
                     for (int i = 0; i < entries.Length; ++i)
                     {
                         if (entries[i].Persistent)
@@ -1396,7 +1394,7 @@ public class MountConfig
                     return;
                 }
             }
-            isEmpty = Storage.IsDirectoryEmpty(dfpp);
+            isEmpty = Storage.IsDirectoryEmpty(path);
         }
         catch (Exception e)
         {
@@ -1406,6 +1404,6 @@ public class MountConfig
     }
     public override string ToString()
     {
-        return String.Format(ResourceLookup.GetString(25193), BucketName, mountName);
+        return String.Format(ResourceLookup.GetString(25193), VolumeLabel, mountName);
     }
 }

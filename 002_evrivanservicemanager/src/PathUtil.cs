@@ -8,7 +8,6 @@ using Microsoft.Win32.SafeHandles;
 
 public static class PathUtil
 {
-	private static readonly string longPathPrefix = @"\\?\";
 
 	public static string CombinePaths(string path1, string path2)
 	{
@@ -17,9 +16,9 @@ public static class PathUtil
 		string fullpath = NormalizePath(trimmed + System.IO.Path.DirectorySeparatorChar + path2);
 		fullpath = fullpath.TrimEnd(System.IO.Path.DirectorySeparatorChar);
 
-		if (HasLongPathPrefix(path1) && false == fullpath.StartsWith(longPathPrefix))
+		if (HasLongPathPrefix(path1) && false == fullpath.StartsWith(NativeFileApi.LongPathPrefix))
 		{
-			fullpath = fullpath.Insert(0, longPathPrefix);
+			fullpath = fullpath.Insert(0, NativeFileApi.LongPathPrefix);
 		}
 
 		return fullpath;
@@ -101,7 +100,7 @@ public static class PathUtil
 		if (path.Length >= 248)
 		{
 			int attributes = NativeFileApi.GetFileAttributes(normalizeUncLeadingPath(path));
-			return attributes >= 0 && (attributes & 16) == 0;
+			return attributes >= 0 && (attributes & (int)FileAttributes.Directory) == 0;
 		}
 
 		return File.Exists(path);
@@ -114,7 +113,7 @@ public static class PathUtil
 		if (path.Length >= 248)
 		{
 			int attributes = NativeFileApi.GetFileAttributes(normalizeUncLeadingPath(path));
-			return attributes >= 0 && (attributes & 16) != 0;
+			return attributes >= 0 && (attributes & (int)FileAttributes.Directory) != 0;
 		}
 
 		return Directory.Exists(path);
@@ -149,7 +148,7 @@ public static class PathUtil
 
 	public static bool HasLongPathPrefix(string path)
 	{
-		return path.StartsWith(longPathPrefix);
+		return path.StartsWith(NativeFileApi.LongPathPrefix);
 	}
 
 	public static bool IsFullyQualified(string path)
@@ -249,18 +248,18 @@ public static class PathUtil
 
 		while (path.Length >= 248)
 		{
-			SafeFileHandle ret = NativeFileApi.CreateFile(normalizeUncLeadingPath(path), 0x80000000, FileShare.Read, IntPtr.Zero, FileMode.Open, FileAttributes.Normal, IntPtr.Zero);
-			if (ret.IsInvalid)
+			SafeFileHandle handle = NativeFileApi.CreateFile(normalizeUncLeadingPath(path), 0x80000000, FileShare.Read, IntPtr.Zero, FileMode.Open, FileAttributes.Normal, IntPtr.Zero);
+			if (handle.IsInvalid)
 			{
 				throw new Win32Exception(ResourceLookup.GetString(31012));
 			}
 			long length = 0;
-			if (false == NativeFileApi.GetFileSizeEx(ret, out length))
+			if (false == NativeFileApi.GetFileSizeEx(handle, out length))
 			{
-				ret.Close();
+				handle.Close();
 				throw new Win32Exception(ResourceLookup.GetString(31024));
 			}
-			ret.Close();
+			handle.Close();
 			return length;
 		}
 
@@ -273,20 +272,20 @@ public static class PathUtil
 
 		while (path.Length >= 248)
 		{
-			SafeFileHandle ret = NativeFileApi.CreateFile(normalizeUncLeadingPath(path), 0x80000000, FileShare.Read, IntPtr.Zero, FileMode.Open, FileAttributes.Normal, IntPtr.Zero);
-			if (ret.IsInvalid)
+			SafeFileHandle handle = NativeFileApi.CreateFile(normalizeUncLeadingPath(path), 0x80000000, FileShare.Read, IntPtr.Zero, FileMode.Open, FileAttributes.Normal, IntPtr.Zero);
+			if (handle.IsInvalid)
 			{
 				throw new Win32Exception(ResourceLookup.GetString(31012));
 			}
 			NativeFileApi.FileTime creation = new NativeFileApi.FileTime();
 			NativeFileApi.FileTime lastWrite = new NativeFileApi.FileTime();
-			if (false == NativeFileApi.GetFileTime(ret, ref creation, IntPtr.Zero, ref lastWrite))
+			if (false == NativeFileApi.GetFileTime(handle, ref creation, IntPtr.Zero, ref lastWrite))
 			{
-				ret.Close();
+				handle.Close();
 				throw new Win32Exception(ResourceLookup.GetString(31003));
 			}
-			DateTime modified = DateTime.FromFileTime(((long)lastWrite.HighDateTime) << 32 | (uint)lastWrite.LowDateTime);
-			ret.Close();
+			DateTime modified = DateTime.FromFileTime(((long)lastWrite.HighDateTime) << 32 | lastWrite.LowDateTime);
+			handle.Close();
 			return modified;
 		}
 
@@ -299,20 +298,20 @@ public static class PathUtil
 
 		while (path.Length >= 248)
 		{
-			SafeFileHandle ret = NativeFileApi.CreateFile(normalizeUncLeadingPath(path), 0x80000000, FileShare.Read, IntPtr.Zero, FileMode.Open, FileAttributes.Normal, IntPtr.Zero);
-			if (ret.IsInvalid)
+			SafeFileHandle handle = NativeFileApi.CreateFile(normalizeUncLeadingPath(path), 0x80000000, FileShare.Read, IntPtr.Zero, FileMode.Open, FileAttributes.Normal, IntPtr.Zero);
+			if (handle.IsInvalid)
 			{
 				throw new Win32Exception(ResourceLookup.GetString(31012));
 			}
 			NativeFileApi.FileTime creation = new NativeFileApi.FileTime();
 			NativeFileApi.FileTime lastWrite = new NativeFileApi.FileTime();
-			if (false == NativeFileApi.GetFileTime(ret, ref creation, IntPtr.Zero, ref lastWrite))
+			if (false == NativeFileApi.GetFileTime(handle, ref creation, IntPtr.Zero, ref lastWrite))
 			{
-				ret.Close();
+				handle.Close();
 				throw new Win32Exception(ResourceLookup.GetString(31003));
 			}
-			DateTime created = DateTime.FromFileTime(((long)creation.HighDateTime) << 32 | (uint)creation.LowDateTime);
-			ret.Close();
+			DateTime created = DateTime.FromFileTime(((long)creation.HighDateTime) << 32 | creation.LowDateTime);
+			handle.Close();
 			return created;
 		}
 
@@ -439,34 +438,34 @@ public static class PathUtil
 		}
 	}
 
-	public static void MoveFile(string paramFrom, string paramTo)
+	public static void MoveFile(string source, string destination)
 	{
-		if (FileExists(paramTo))
+		if (FileExists(destination))
 		{
-			DeleteFileWithRetry(paramTo);
+			DeleteFileWithRetry(destination);
 		}
 
-		string path2 = NormalizePath(paramFrom);
-		string path = NormalizePath(paramTo);
+		string sourcePath = NormalizePath(source);
+		string destinationPath = NormalizePath(destination);
 
-		if (path2.Length < 248 && path.Length < 248)
+		if (sourcePath.Length < 248 && destinationPath.Length < 248)
 		{
 			try
 			{
-				File.Move(path2, path);
+				File.Move(sourcePath, destinationPath);
 			}
 			catch (IOException)
 			{
-				if (FileExists(paramTo))
+				if (FileExists(destination))
 				{
-					DeleteFileWithRetry(paramTo);
+					DeleteFileWithRetry(destination);
 				}
-				File.Move(path2, path);
+				File.Move(sourcePath, destinationPath);
 			}
 			return;
 		}
 
-		if (false == NativeFileApi.MoveFile(normalizeUncLeadingPath(path2), normalizeUncLeadingPath(path)))
+		if (false == NativeFileApi.MoveFile(normalizeUncLeadingPath(sourcePath), normalizeUncLeadingPath(destinationPath)))
 		{
 			throw new Win32Exception();
 		}
@@ -476,7 +475,7 @@ public static class PathUtil
 	{
 		string normpath = normalizeSeparators(path);
 
-		int driveColon = HasLongPathPrefix(normpath) ? longPathPrefix.Length + 1 : 1;
+		int driveColon = HasLongPathPrefix(normpath) ? NativeFileApi.LongPathPrefix.Length + 1 : 1;
 		if (normpath.Length > 2 && normpath.LastIndexOf(':') > driveColon)
 		{
 			int index = normpath.LastIndexOf(':');

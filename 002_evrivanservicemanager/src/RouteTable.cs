@@ -55,7 +55,7 @@ public class RouteTable
 
     private void AddDefaultEntries()
     {
-        this.entries.Add(new IntegerSet(this.Context));
+        this.entries.Add(new IntegerSet(this.Owner));
         this.entries.Add(new IntegerSet(new AuthenticatedUsersGrantee()));
         this.entries.Add(new IntegerSet(new AllUsersGrantee()));
         this.entries.Add(new IntegerSet(new LogDeliveryGrantee()));
@@ -64,7 +64,7 @@ public class RouteTable
     public RouteTable(AccessControlPolicy policy)
     {
         this.policy = policy;
-        this.Context = policy.Owner;
+        this.Owner = policy.Owner;
         this.AddDefaultEntries();
         Grant[] grants = policy.Grants;
         for (int i = 0; i < grants.Length; i++)
@@ -75,14 +75,14 @@ public class RouteTable
 
     public RouteTable(Grantee grantee)
     {
-        this.Context = grantee;
+        this.Owner = grantee;
         this.AddDefaultEntries();
     }
 
     public AccessControlPolicy BuildDocument()
     {
         AccessControlPolicy document = new AccessControlPolicy();
-        document.Owner = this.Context;
+        document.Owner = this.Owner;
         List<Grant> list = new List<Grant>();
         foreach (IntegerSet entry in this.entries)
         {
@@ -125,8 +125,8 @@ public class RouteTable
 
     public string Describe()
     {
-        string kindTwoText = string.Empty;
-        string kindOneText = string.Empty;
+        string allUsersText = string.Empty;
+        string authenticatedUsersText = string.Empty;
         using (List<IntegerSet>.Enumerator enumerator = this.entries.GetEnumerator())
         {
             while (enumerator.MoveNext())
@@ -139,28 +139,28 @@ public class RouteTable
                         int permission = enumerator2.Current;
                         if (2 == entry.Owner.GranteeKind)
                         {
-                            kindTwoText = kindTwoText + GrantPermissionConverter.ToGrantPermissionName(permission) + ResourceLookup.GetString(18427);
+                            allUsersText = allUsersText + GrantPermissionConverter.ToGrantPermissionName(permission) + ResourceLookup.GetString(18427);
                         }
                         if (1 == entry.Owner.GranteeKind)
                         {
-                            kindOneText = kindOneText + GrantPermissionConverter.ToGrantPermissionName(permission) + ResourceLookup.GetString(18427);
+                            authenticatedUsersText = authenticatedUsersText + GrantPermissionConverter.ToGrantPermissionName(permission) + ResourceLookup.GetString(18427);
                         }
                     }
                 }
             }
         }
         string result = string.Empty;
-        if (!string.IsNullOrEmpty(kindTwoText))
+        if (!string.IsNullOrEmpty(allUsersText))
         {
-            result = result + ResourceLookup.GetString(18425) + kindTwoText;
+            result = result + ResourceLookup.GetString(18425) + allUsersText;
         }
         if (!string.IsNullOrEmpty(result))
         {
             result += ResourceLookup.GetString(26814);
         }
-        if (!string.IsNullOrEmpty(kindOneText))
+        if (!string.IsNullOrEmpty(authenticatedUsersText))
         {
-            result = result + ResourceLookup.GetString(18380) + kindOneText;
+            result = result + ResourceLookup.GetString(18380) + authenticatedUsersText;
         }
         return result;
     }
@@ -195,12 +195,12 @@ public class RouteTable
 
     public bool IsSameAs(Grantee grantee)
     {
-        return this.Context.Identifier == grantee.Identifier;
+        return this.Owner.Identifier == grantee.Identifier;
     }
 
     private AccessControlPolicy policy;
 
-    public Grantee Context = new Grantee();
+    public Grantee Owner = new Grantee();
 
     private List<IntegerSet> entries = new List<IntegerSet>();
 }

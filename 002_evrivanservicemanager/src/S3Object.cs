@@ -22,56 +22,56 @@ public class S3Object
     /// </summary>
     public static S3Object FromXml(XmlNode item)
     {
-        S3Object settings = new S3Object(item["Key"].InnerText);
+        S3Object result = new S3Object(item["Key"].InnerText);
             
-        XmlElement setting = item["ETag"];
-        if (setting != null)
+        XmlElement etag = item["ETag"];
+        if (etag != null)
         {
-            settings.ETag = setting.InnerText;
+            result.ETag = etag.InnerText;
         }
     
         XmlNode last_modified = item["LastModified"];
         if (last_modified != null)
         {
             if (!string.IsNullOrEmpty(last_modified.InnerText))
-                settings.LastModified = DateTime.Parse(last_modified.InnerText);
+                result.LastModified = DateTime.Parse(last_modified.InnerText);
         }
 
         XmlNode size = item["Size"];
         if (size != null)
         {
             if (!string.IsNullOrEmpty(size.InnerText))
-                settings.Size = System.Convert.ToInt64(size.InnerText);
+                result.Size = System.Convert.ToInt64(size.InnerText);
         }
 
         XmlNode access = item["cachedaccess"]; 
         if (access != null)
         {
-            settings.Permission = ObjectPermissionConverter.ParseObjectPermission(access.InnerText);
+            result.Permission = ObjectPermissionConverter.ParseObjectPermission(access.InnerText);
         }
 
         XmlNode owner = item["Owner"];
         if (owner != null)
         {
-            settings.Owner = Grantee.FromXml(owner);
+            result.Owner = Grantee.FromXml(owner);
         }
 
-        return settings;
+        return result;
     }
     
     /// <summary>
     /// function for serialization
     /// </summary>
     /// <returns>serialized string</returns>
-    public string ToXml()
+    public string ToJson()
     {
-        StringBuilder xmlString = new StringBuilder();
-        xmlString.Append("{");
-        xmlString.AppendFormat(@"""prefix"":""{0}"", ", Key.Replace("\\", "\\\\").Replace("\"", "\\\""));
-        xmlString.AppendFormat(@"""size"":""{0}"", ", Size.ToString());
-        xmlString.AppendFormat(@"""cachedaccess"":""{0}""", ObjectPermissionConverter.ToObjectPermissionName(Permission));
-        xmlString.Append("}");
-        return xmlString.ToString();
+        StringBuilder json = new StringBuilder();
+        json.Append("{");
+        json.AppendFormat(@"""prefix"":""{0}"", ", Key.Replace("\\", "\\\\").Replace("\"", "\\\""));
+        json.AppendFormat(@"""size"":""{0}"", ", Size.ToString());
+        json.AppendFormat(@"""cachedaccess"":""{0}""", ObjectPermissionConverter.ToObjectPermissionName(Permission));
+        json.Append("}");
+        return json.ToString();
     }
 
     /// <summary>

@@ -77,7 +77,7 @@ public static class ServiceCommands
     {
         foreach (MountConfig config in EntryCache.Entries)
         {
-            RemoteLogger.LogLines(config.accountId, config.MetadataCache.Store.ReadAllItemTexts());
+            RemoteLogger.LogLines(config.accountId, config.UploadQueue.Store.ReadAllItemTexts());
         }
     }
     public static void ApplySettings(string settings)

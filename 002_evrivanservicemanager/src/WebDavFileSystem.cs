@@ -14,34 +14,34 @@ public class WebDavFileSystem : FileSystemBase
         {
             try
             {
-                if (ResourceLookup.GetString(9551) == attr.Extension)
+                if (ResourceLookup.GetString(9551) == attr.Name)
                 {
-                    uint.TryParse(attr.Description, out _info.Flags);
+                    uint.TryParse(attr.Value, out _info.Flags);
                     continue;
                 }
 
-                if (ResourceLookup.GetString(9557) == attr.Extension && false == modifiedFound)
+                if (ResourceLookup.GetString(9557) == attr.Name && false == modifiedFound)
                 {
-                    DateTime.TryParse(attr.Description, out _info.Expires);
+                    DateTime.TryParse(attr.Value, out _info.Expires);
                     continue;
                 }
 
-                if (ResourceLookup.GetString(9528) == attr.Extension)
+                if (ResourceLookup.GetString(9528) == attr.Name)
                 {
-                    DateTime.TryParse(attr.Description, out _info.Created);
+                    DateTime.TryParse(attr.Value, out _info.Created);
                     continue;
                 }
 
-                if (ResourceLookup.GetString(9503) == attr.Extension)
+                if (ResourceLookup.GetString(9503) == attr.Name)
                 {
-                    DateTime.TryParse(attr.Description, out _info.Accessed);
+                    DateTime.TryParse(attr.Value, out _info.Accessed);
                     continue;
                 }
 
-                if (ResourceLookup.GetString(9443) == attr.Extension)
+                if (ResourceLookup.GetString(9443) == attr.Name)
                 {
                     modifiedFound = true;
-                    DateTime.TryParse(attr.Description, out _info.Expires);
+                    DateTime.TryParse(attr.Value, out _info.Expires);
                     continue;
                 }
             } catch(Exception ex)

@@ -16,19 +16,18 @@ public static class ZipHelper
 
     private static void AddDirectory(string directory, string entryFolder, ZipOutputStream zipStream)
     {
-        byte[] array = new byte[4096];
+        byte[] buffer = new byte[4096];
         string[] files = Directory.GetFiles(directory);
-        string[] array2 = files;
-        for (int i = 0; i < array2.Length; i++)
+        for (int i = 0; i < files.Length; i++)
         {
-            string file = array2[i];
+            string file = files[i];
             zipStream.PutNextEntry(new ZipEntry(entryFolder + UrlBuilder.PathDelimiter + Path.GetFileName(file)));
             using (FileStream fileStream = File.Open(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
-                int num;
-                while ((num = fileStream.Read(array, 0, array.Length)) > 0)
+                int bytesRead;
+                while ((bytesRead = fileStream.Read(buffer, 0, buffer.Length)) > 0)
                 {
-                    zipStream.Write(array, 0, num);
+                    zipStream.Write(buffer, 0, bytesRead);
                 }
             }
         }
