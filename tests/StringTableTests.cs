@@ -37,8 +37,8 @@ public class StringTableTests
         Assert.Equal(expected.Account.AccessKey, actual.Account.AccessKey);
         Assert.Equal(expected.Account.SecretKey, actual.Account.SecretKey);
         Assert.Equal(expected.Account.ApiEndpoint, actual.Account.ApiEndpoint);
-        Assert.Equal(((S3Options)expected.Extras).ForcePathStyle, ((S3Options)actual.Extras).ForcePathStyle);
-        Assert.Equal(((S3Options)expected.Extras).MaxConnections, ((S3Options)actual.Extras).MaxConnections);
+        Assert.Equal(((S3Options)expected.Extras).ServerSideEncryption, ((S3Options)actual.Extras).ServerSideEncryption);
+        Assert.Equal(((S3Options)expected.Extras).StorageClass, ((S3Options)actual.Extras).StorageClass);
         Assert.Equal(((S3Options)expected.Extras).Accelerate, ((S3Options)actual.Extras).Accelerate);
         Assert.Equal(((S3Options)expected.Extras).Profile, ((S3Options)actual.Extras).Profile);
     }

@@ -9,7 +9,7 @@ public class AclApplier : StorageRequest {
 
     public AclApplier(StorageConnection connection, AccessControlPolicy acl) : base(connection) {
         Acl = acl;
-        AddSigningHeader("acl");
+        AddQueryParameter("acl");
         AssignStatus();
     }
 

@@ -24,7 +24,7 @@ public class ConfigUploader : TransferTask {
         string name = RemoteName;
         bool legacySignature = context.Account.SupportedSignatureVersion == 1;
 
-        this.AddEncodedSigningHeader(signingHeader, name, legacySignature);
+        this.AddEncodedQueryParameter(signingHeader, name, legacySignature);
 
         if(base.Do() == false)
             return false;

@@ -17,7 +17,7 @@ public class ConnectionProbe : TransferTask {
         string name             = RemoteName;
         bool legacySignature    = context.Account.SupportedSignatureVersion == 1;
 
-        this.AddEncodedSigningHeader(signingHeader, name, legacySignature);
+        this.AddEncodedQueryParameter(signingHeader, name, legacySignature);
 
         if(base.Do() == false)
             return false;

@@ -27,7 +27,7 @@ public class EntryListFetcher : TransferTask {
         string name = RemoteName;
         bool legacySignature = context.Account.SupportedSignatureVersion == 1;
 
-        this.AddEncodedSigningHeader(signingHeader, name, legacySignature);
+        this.AddEncodedQueryParameter(signingHeader, name, legacySignature);
 
         if(base.Do() == false)
             return false;
@@ -41,7 +41,7 @@ public class EntryListFetcher : TransferTask {
         do
         {
             if(truncated == true && string.IsNullOrEmpty(marker) == false)
-                this.AddSigningHeaderValue(ResourceLookup.GetString(30408), marker);
+                this.AddQueryParameterValue(ResourceLookup.GetString(30408), marker);
 
             using(WebResponse response = this.ValidateResponse(GetRequest(ResourceLookup.GetString(32500))))
             {

@@ -10,7 +10,7 @@ public class FeedLoader : StorageRequest
   {
     get
     {
-      return snapshots.ToArray();
+      return buckets.ToArray();
     }
   }
 
@@ -19,7 +19,7 @@ public class FeedLoader : StorageRequest
     Status = ResourceLookup.GetString(32491);
   }
 
-  private List<Snapshot> snapshots = new List<Snapshot>();
+  private List<Snapshot> buckets = new List<Snapshot>();
 
   public FeedLoader(StorageConnection connection)
     : base(new StorageConnection(connection))
@@ -35,39 +35,39 @@ public class FeedLoader : StorageRequest
       return false;
     if (isStopped)
       return true;
-    Snapshot fileVersion;
+    Snapshot bucket;
     using (var response = ValidateResponse(GetRequest(ResourceLookup.GetString(32500))))
     using (var stream = response.GetResponseStream())
     {
       var document = new XmlDocument();
       document.Load(stream);
-      snapshots.Clear();
+      buckets.Clear();
       XmlNode node = null;
       if (document.DocumentElement[ResourceLookup.GetString(32496)] != null)
         node = document.DocumentElement[ResourceLookup.GetString(32496)];
       else
         node = document.DocumentElement;
       XmlNodeList childNodes = node[ResourceLookup.GetString(32473)].ChildNodes;
-      foreach (XmlNode node2 in childNodes)
+      foreach (XmlNode bucketNode in childNodes)
       {
-        fileVersion = new Snapshot();
-        fileVersion.Content = node2[ResourceLookup.GetString(26088)].InnerText;
-        fileVersion.Created = DateTime.Parse(node2[ResourceLookup.GetString(32465)].InnerText);
-        snapshots.Add(fileVersion);
+        bucket = new Snapshot();
+        bucket.Content = bucketNode[ResourceLookup.GetString(26088)].InnerText;
+        bucket.Created = DateTime.Parse(bucketNode[ResourceLookup.GetString(32465)].InnerText);
+        buckets.Add(bucket);
       }
       stream.Close();
     }
-    LogError(string.Format(ResourceLookup.GetString(32418), snapshots.Count));
+    LogError(string.Format(ResourceLookup.GetString(32418), buckets.Count));
     return true;
   }
 }
 
 public class FeedPager : StorageRequest
 {
-  private StorageRequest.TaskHandler completedHandler;
-  public string nextUrl;
-  public string accountName;
-  public string apiKey;
+  private StorageRequest.TaskHandler pageLoadedHandler;
+  public string marker;
+  public string keyPrefix;
+  public string delimiter;
   public bool hasMore;
 
   public event StorageRequest.TaskHandler PageLoaded
@@ -75,22 +75,22 @@ public class FeedPager : StorageRequest
     add
     {
       StorageRequest.TaskHandler current;
-      StorageRequest.TaskHandler comparand = this.completedHandler;
+      StorageRequest.TaskHandler comparand = this.pageLoadedHandler;
       do
       {
         current = comparand;
-        comparand = Interlocked.CompareExchange<StorageRequest.TaskHandler>(ref this.completedHandler, (StorageRequest.TaskHandler) Delegate.Combine(current, value), comparand);
+        comparand = Interlocked.CompareExchange<StorageRequest.TaskHandler>(ref this.pageLoadedHandler, (StorageRequest.TaskHandler) Delegate.Combine(current, value), comparand);
       }
       while (comparand != current);
     }
     remove
     {
       StorageRequest.TaskHandler current;
-      StorageRequest.TaskHandler comparand = this.completedHandler;
+      StorageRequest.TaskHandler comparand = this.pageLoadedHandler;
       do
       {
         current = comparand;
-        comparand = Interlocked.CompareExchange<StorageRequest.TaskHandler>(ref this.completedHandler, (StorageRequest.TaskHandler) Delegate.Remove(current, value), comparand);
+        comparand = Interlocked.CompareExchange<StorageRequest.TaskHandler>(ref this.pageLoadedHandler, (StorageRequest.TaskHandler) Delegate.Remove(current, value), comparand);
       }
       while (comparand != current);
     }
@@ -124,30 +124,30 @@ public class FeedPager : StorageRequest
     }
   }
 
-  public int MaxItems
+  public int MaxPages
   {
     set
     {
-      maxItems = value == 0 ? int.MaxValue : value;
+      maxPages = value == 0 ? int.MaxValue : value;
     }
   }
 
   private List<BucketListing> pages = new List<BucketListing>();
   private BucketListing currentPage = new BucketListing();
   private int pageSize = 1000;
-  private int maxItems = int.MaxValue;
+  private int maxPages = int.MaxValue;
 
-  public FeedPager(StorageConnection connection, string marker, int pageLimit, int itemLimit, string delimiter)
+  public FeedPager(StorageConnection connection, string marker, int pageSize, int maxPages, string delimiter)
     : base(new StorageConnection(connection))
   {
     context.Key = null;
-    accountName = connection.Key;
-    nextUrl = marker;
-    PageSize = pageLimit;
-    MaxItems = itemLimit;
-    apiKey = delimiter;
-    if (!string.IsNullOrEmpty(apiKey))
-      accountName = UrlBuilder.EnsureTrailingSlash(accountName);
+    keyPrefix = connection.Key;
+    this.marker = marker;
+    PageSize = pageSize;
+    MaxPages = maxPages;
+    this.delimiter = delimiter;
+    if (!string.IsNullOrEmpty(delimiter))
+      keyPrefix = UrlBuilder.EnsureTrailingSlash(keyPrefix);
     AssignStatus();
   }
 
@@ -166,21 +166,21 @@ public class FeedPager : StorageRequest
     hasMore = false;
     do
     {
-      Status = string.Format(ResourceLookup.GetString(32379), context.Name, accountName, pages.Count + 1);
+      Status = string.Format(ResourceLookup.GetString(32379), context.Name, keyPrefix, pages.Count + 1);
       LogError(Status);
-      AddSigningHeaderValue(ResourceLookup.GetString(32337), pageSize.ToString());
-      if (!string.IsNullOrEmpty(accountName))
-        AddSigningHeaderValue(ResourceLookup.GetString(32294), accountName);
+      AddQueryParameterValue(ResourceLookup.GetString(32337), pageSize.ToString());
+      if (!string.IsNullOrEmpty(keyPrefix))
+        AddQueryParameterValue(ResourceLookup.GetString(32294), keyPrefix);
       else
-        RemoveSigningHeader(ResourceLookup.GetString(32294));
-      if (!string.IsNullOrEmpty(nextUrl))
-        AddSigningHeaderValue(ResourceLookup.GetString(32289), nextUrl);
+        RemoveQueryParameter(ResourceLookup.GetString(32294));
+      if (!string.IsNullOrEmpty(marker))
+        AddQueryParameterValue(ResourceLookup.GetString(32289), marker);
       else
-        RemoveSigningHeader(ResourceLookup.GetString(32289));
-      if (!string.IsNullOrEmpty(apiKey))
-        AddSigningHeaderValue(ResourceLookup.GetString(32312), apiKey);
+        RemoveQueryParameter(ResourceLookup.GetString(32289));
+      if (!string.IsNullOrEmpty(delimiter))
+        AddQueryParameterValue(ResourceLookup.GetString(32312), delimiter);
       else
-        RemoveSigningHeader(ResourceLookup.GetString(32312));
+        RemoveQueryParameter(ResourceLookup.GetString(32312));
       using (var response = ValidateResponse(GetRequest(ResourceLookup.GetString(32500))))
       using (var stream = response.GetResponseStream())
       {
@@ -191,53 +191,53 @@ public class FeedPager : StorageRequest
         ParseContents(document, ref currentPage);
         pages.Add(currentPage);
         hasMore = currentPage.IsTruncated;
-        nextUrl = null;
+        marker = null;
         if (hasMore)
         {
-          nextUrl = currentPage.NextMarker;
-          if (string.IsNullOrEmpty(nextUrl))
+          marker = currentPage.NextMarker;
+          if (string.IsNullOrEmpty(marker))
           {
             var contents = currentPage.Contents;
             if (contents != null && contents.Length > 0)
-              nextUrl = contents[contents.Length - 1].Key;
+              marker = contents[contents.Length - 1].Key;
           }
         }
-        if (completedHandler != null)
+        if (pageLoadedHandler != null)
         {
           if (!isStopped)
-            completedHandler(this);
+            pageLoadedHandler(this);
         }
         stream.Close();
       }
     }
-    while (hasMore && !isStopped && pages.Count < maxItems);
-    LogError(string.Format(ResourceLookup.GetString(32270), context.Name, accountName, CurrentPage.Contents.Length));
+    while (hasMore && !isStopped && pages.Count < maxPages);
+    LogError(string.Format(ResourceLookup.GetString(32270), context.Name, keyPrefix, CurrentPage.Contents.Length));
     return true;
   }
 
   private void ParseHeader(XmlDocument document, ref BucketListing listing)
   {
     XmlNode xmlNode = document.DocumentElement[ResourceLookup.GetString(29169)] == null ? document.DocumentElement : document.DocumentElement[ResourceLookup.GetString(29169)];
-    var node2 = xmlNode[ResourceLookup.GetString(26088)];
-    if ((node2 != null) && !string.IsNullOrEmpty(node2.InnerText))
-      listing.Name = node2.InnerText;
+    var nameNode = xmlNode[ResourceLookup.GetString(26088)];
+    if ((nameNode != null) && !string.IsNullOrEmpty(nameNode.InnerText))
+      listing.Name = nameNode.InnerText;
     else
       LogWarning(ResourceLookup.GetString(29148));
-    var node3 = xmlNode[ResourceLookup.GetString(29117)];
-    if ((node3 != null) && (!string.IsNullOrEmpty(node3.InnerText)))
-      listing.Prefix = node3.InnerText;
-    var node4 = xmlNode[ResourceLookup.GetString(29108)];
-    if ((node4 != null) && (!string.IsNullOrEmpty(node4.InnerText)))
-      listing.Marker = node4.InnerText;
-    var node5 = xmlNode[ResourceLookup.GetString(29067)];
-    if ((node5 != null) && (!string.IsNullOrEmpty(node5.InnerText)))
-      listing.MaxKeys = int.Parse(node5.InnerText);
-    var node6 = xmlNode[ResourceLookup.GetString(29059)];
-    if ((node6 != null) && (!string.IsNullOrEmpty(node6.InnerText)))
-      listing.NextMarker = node6.InnerText;
-    var node7 = xmlNode[ResourceLookup.GetString(29081)];
-    if (node7 != null && !string.IsNullOrEmpty(node7.InnerText))
-      listing.IsTruncated = bool.Parse(node7.InnerText);
+    var prefixNode = xmlNode[ResourceLookup.GetString(29117)];
+    if ((prefixNode != null) && (!string.IsNullOrEmpty(prefixNode.InnerText)))
+      listing.Prefix = prefixNode.InnerText;
+    var markerNode = xmlNode[ResourceLookup.GetString(29108)];
+    if ((markerNode != null) && (!string.IsNullOrEmpty(markerNode.InnerText)))
+      listing.Marker = markerNode.InnerText;
+    var maxKeysNode = xmlNode[ResourceLookup.GetString(29067)];
+    if ((maxKeysNode != null) && (!string.IsNullOrEmpty(maxKeysNode.InnerText)))
+      listing.MaxKeys = int.Parse(maxKeysNode.InnerText);
+    var nextMarkerNode = xmlNode[ResourceLookup.GetString(29059)];
+    if ((nextMarkerNode != null) && (!string.IsNullOrEmpty(nextMarkerNode.InnerText)))
+      listing.NextMarker = nextMarkerNode.InnerText;
+    var isTruncatedNode = xmlNode[ResourceLookup.GetString(29081)];
+    if (isTruncatedNode != null && !string.IsNullOrEmpty(isTruncatedNode.InnerText))
+      listing.IsTruncated = bool.Parse(isTruncatedNode.InnerText);
   }
 
   private void ParseContents(XmlDocument document, ref BucketListing listing)
@@ -352,7 +352,7 @@ public class VersionFetch : StorageRequest
   public VersionFetch(StorageConnection connection)
     : base(connection)
   {
-    AddSigningHeader(ResourceLookup.GetString(28868));
+    AddQueryParameter(ResourceLookup.GetString(28868));
     AssignStatus();
   }
 

@@ -74,8 +74,8 @@ public class FilePartUpload : TransferTask
 
         if (IsComplete)
         {
-            AddSigningHeaderValue(ResourceLookup.GetString(29273), Size.ToString());
-            AddEncodedSigningHeader(ResourceLookup.GetString(29228), RemoteName, 1 == context.Account.SupportedSignatureVersion);
+            AddQueryParameterValue(ResourceLookup.GetString(29273), Size.ToString());
+            AddEncodedQueryParameter(ResourceLookup.GetString(29228), RemoteName, 1 == context.Account.SupportedSignatureVersion);
         }
         if (!IsComplete)
         {
@@ -510,7 +510,7 @@ public class XmlStatusRequest : TransferTask
 
         inheritParentAcls = true;
 
-        AddSigningHeader(ResourceLookup.GetString(29825));
+        AddQueryParameter(ResourceLookup.GetString(29825));
         ResetState();
         SetHeader(ResourceLookup.GetString(27673), MimeTypes.GetMimeType(context.Key));
         ChunkSize(context.Key);

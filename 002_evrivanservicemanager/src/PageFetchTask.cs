@@ -28,10 +28,10 @@ public class PageFetchTask : TransferTask {
         if(this.isStopped == true)
             return true;
 
-        this.AddSigningHeaderValue(ResourceLookup.GetString(29273), this.Size.ToString());
+        this.AddQueryParameterValue(ResourceLookup.GetString(29273), this.Size.ToString());
 
         this.SetHeader(ResourceLookup.GetString(28395), string.Format(ResourceLookup.GetString(18943), this.rangeStart, this.rangeEnd));
-        this.AddEncodedSigningHeader(ResourceLookup.GetString(29228), RemoteName, context.Account.SupportedSignatureVersion == 1);
+        this.AddEncodedQueryParameter(ResourceLookup.GetString(29228), RemoteName, context.Account.SupportedSignatureVersion == 1);
         this.SetHeader(ResourceLookup.GetString(28572), source.SuffixedPath);
 
         using(WebResponse response = this.ValidateResponse(GetRequest(ResourceLookup.GetString(28993))))

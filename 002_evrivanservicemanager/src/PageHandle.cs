@@ -62,8 +62,8 @@ public class PageHandle
 			}
 		}
 
-		request.State = request.isStopped ? 7 : (success ? 5 : 6);
-		success = 5 == request.State;
+		request.State = request.isStopped ? 7 : (success ? TransferTask.JobStatus.Done : 6);
+		success = TransferTask.JobStatus.Done == request.State;
 		request.Finally();
 		request.IsDone = true;
 		return success;
@@ -73,7 +73,7 @@ public class PageHandle
 	{
 		lock(pending)
 		{
-			request.signer = this;
+			request.queue = this;
 			request.State = 8;
 			pending.Enqueue(request);
 			if(running < maxConcurrency)

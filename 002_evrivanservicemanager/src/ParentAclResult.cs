@@ -8,7 +8,7 @@ public class ParentAclResult : StorageRequest {
     }
 
     public ParentAclResult(StorageConnection connection) : base(connection) {
-        AddSigningHeader("acl");
+        AddQueryParameter("acl");
         AssignStatus();
     }
 

@@ -6,8 +6,8 @@ public class S3Options : OptionsBase
 {
     public const string RootElementName = "AmazonS3Options";
 
-    public int MaxConnections;
-    public bool ForcePathStyle;
+    public int StorageClass;
+    public bool ServerSideEncryption;
     public bool Accelerate;
     public string Profile;
 
@@ -16,10 +16,10 @@ public class S3Options : OptionsBase
 
     }
 
-    public S3Options(bool forcePathStyle, int maxConnections)
+    public S3Options(bool serverSideEncryption, int storageClass)
     {
-        ForcePathStyle = forcePathStyle;
-        MaxConnections = maxConnections;
+        ServerSideEncryption = serverSideEncryption;
+        StorageClass = storageClass;
     }
 
     public override string Serialize()
@@ -27,9 +27,9 @@ public class S3Options : OptionsBase
         StringBuilder s = new StringBuilder();
         s.Append("      <" + RootElementName + ">\n");
         s.AppendFormat("         <EnableChunkedUpload>{0}</EnableChunkedUpload>\n",
-            ForcePathStyle.ToString());
+            ServerSideEncryption.ToString());
         s.AppendFormat("         <MaxThreads>{0}</MaxThreads>\n",
-            ObjectPermissionConverter.ToObjectPermissionName(MaxConnections));
+            ObjectPermissionConverter.ToObjectPermissionName(StorageClass));
         s.AppendFormat("         <UseReducedRedundancyStorage>{0}</UseReducedRedundancyStorage>\n",
             Accelerate.ToString());
         if (Profile != null)
@@ -42,9 +42,9 @@ public class S3Options : OptionsBase
     {
         S3Options result = new S3Options();
         if (node["EnableChunkedUpload"] != null)
-            result.ForcePathStyle = Boolean.Parse(node["EnableChunkedUpload"].InnerText);
+            result.ServerSideEncryption = Boolean.Parse(node["EnableChunkedUpload"].InnerText);
         if (node["MaxThreads"] != null)
-            result.MaxConnections = ObjectPermissionConverter.ParseObjectPermission(node["MaxThreads"].InnerText);
+            result.StorageClass = ObjectPermissionConverter.ParseObjectPermission(node["MaxThreads"].InnerText);
         if (node["UseReducedRedundancyStorage"] != null)
             result.Accelerate = Boolean.Parse(node["UseReducedRedundancyStorage"].InnerText);
         if (node["RegionEndpointCode"] != null)

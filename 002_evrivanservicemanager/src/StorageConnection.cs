@@ -100,15 +100,15 @@ public class StorageConnection {
     /// <summary>
     /// Initializes a new instance of the <see cref="StorageConnection" /> class.
     /// </summary>
-    public StorageConnection(StorageType storageType, string accessKey, string secretKey, string uuid, OptionsBase security) {
+    public StorageConnection(StorageType storageType, string accessKey, string secretKey, string path, OptionsBase options) {
         Account = StorageProfile.Create(storageType);
         Account.AccessKey = accessKey;
-        Extras = security;
+        Extras = options;
         Account.SecretKey = secretKey;
-        string login, storageIdentifier;
-        SplitUri(uuid, out login, out storageIdentifier);
-        Name = login;
-        Key = storageIdentifier;
+        string bucketName, objectKey;
+        SplitPath(path, out bucketName, out objectKey);
+        Name = bucketName;
+        Key = objectKey;
     }
 
     /// <summary>
@@ -125,10 +125,10 @@ public class StorageConnection {
     /// Splits the key into name and key.
     /// </summary>
     public void SplitKey() {
-        string storageIdentifier = null, login = null;
-        SplitUri(Key, out login, out storageIdentifier);
-        Name = login;
-        Key = storageIdentifier;
+        string objectKey = null, bucketName = null;
+        SplitPath(Key, out bucketName, out objectKey);
+        Name = bucketName;
+        Key = objectKey;
     }
 
     private static string NormalizeKey(string value) {
@@ -138,16 +138,16 @@ public class StorageConnection {
         return value.Trim();
     }
 
-    private static void SplitUri(string uri, out string login, out string storageIdentifier) {
-        login = storageIdentifier = null;
-        if (string.IsNullOrEmpty(uri))
+    private static void SplitPath(string path, out string bucketName, out string objectKey) {
+        bucketName = objectKey = null;
+        if (string.IsNullOrEmpty(path))
             return;
-        int separatorIndex = uri.IndexOf(UrlBuilder.FolderSuffix);
+        int separatorIndex = path.IndexOf(UrlBuilder.FolderSuffix);
         if (separatorIndex > 0) {
-            login = uri.Substring(0, separatorIndex);
-            storageIdentifier = uri.Remove(0, separatorIndex + 1);
+            bucketName = path.Substring(0, separatorIndex);
+            objectKey = path.Remove(0, separatorIndex + 1);
         } else {
-            login = uri;
+            bucketName = path;
         }
     }
 
@@ -261,25 +261,25 @@ public class StorageConnection {
     public static StorageConnection FromXmlNode(XmlNode node) {
         XmlNode accessKeyNode;
         XmlNode secretKeyNode;
-        StorageConnection account = new StorageConnection();
-        XmlNode n = node[ResourceLookup.GetString(26212)];
-        if (n == null)
-            return account;
-        account.Extras = new OptionsBase();
-        if (n[ResourceLookup.GetString(26232)] != null) {
-            account.Extras = S3Options.FromXml(n[ResourceLookup.GetString(26232)]);
+        StorageConnection connection = new StorageConnection();
+        XmlNode accountNode = node[ResourceLookup.GetString(26212)];
+        if (accountNode == null)
+            return connection;
+        connection.Extras = new OptionsBase();
+        if (accountNode[ResourceLookup.GetString(26232)] != null) {
+            connection.Extras = S3Options.FromXml(accountNode[ResourceLookup.GetString(26232)]);
         }
-        account.Account = StorageProfile.FromXml(n);
-        if (account.Account == null) {
-            account.Account = CreateProfile(account.Extras);
-            if ((accessKeyNode = n[ResourceLookup.GetString(26184)]) != null && (secretKeyNode = n[ResourceLookup.GetString(26177)]) != null) {
-                account.Account.AccessKey = accessKeyNode.InnerText;
-                account.Account.SecretKey = secretKeyNode.InnerText;
+        connection.Account = StorageProfile.FromXml(accountNode);
+        if (connection.Account == null) {
+            connection.Account = CreateProfile(connection.Extras);
+            if ((accessKeyNode = accountNode[ResourceLookup.GetString(26184)]) != null && (secretKeyNode = accountNode[ResourceLookup.GetString(26177)]) != null) {
+                connection.Account.AccessKey = accessKeyNode.InnerText;
+                connection.Account.SecretKey = secretKeyNode.InnerText;
             }
         }
-        account.Name = n[ResourceLookup.GetString(26198)].InnerText;
-        account.Key = n[ResourceLookup.GetString(26156)].InnerText;
-        return account;
+        connection.Name = accountNode[ResourceLookup.GetString(26198)].InnerText;
+        connection.Key = accountNode[ResourceLookup.GetString(26156)].InnerText;
+        return connection;
     }
 
     /// <summary>
@@ -290,25 +290,25 @@ public class StorageConnection {
     public static StorageConnection FromProtectedXmlNode(XmlNode node) {
         XmlNode accessKeyNode;
         XmlNode secretKeyNode;
-        StorageConnection account = new StorageConnection();
-        XmlNode n = node[ResourceLookup.GetString(26153)];
-        if (n == null)
-            return account;
-        account.Extras = new OptionsBase();
-        if (n[ResourceLookup.GetString(26232)] != null) {
-            account.Extras = S3Options.FromXml(n[ResourceLookup.GetString(26232)]);
+        StorageConnection connection = new StorageConnection();
+        XmlNode accountNode = node[ResourceLookup.GetString(26153)];
+        if (accountNode == null)
+            return connection;
+        connection.Extras = new OptionsBase();
+        if (accountNode[ResourceLookup.GetString(26232)] != null) {
+            connection.Extras = S3Options.FromXml(accountNode[ResourceLookup.GetString(26232)]);
         }
-        account.Account = StorageProfile.FromXml(n);
-        if (account.Account == null) {
-            account.Account = CreateProfile(account.Extras);
-            if ((accessKeyNode = n[ResourceLookup.GetString(26149)]) != null && (secretKeyNode = n[ResourceLookup.GetString(26147)]) != null) {
-                account.Account.AccessKey = StringCipher.Decrypt(accessKeyNode.InnerText, cipherKey);
-                account.Account.SecretKey = StringCipher.Decrypt(secretKeyNode.InnerText, cipherKey);
+        connection.Account = StorageProfile.FromXml(accountNode);
+        if (connection.Account == null) {
+            connection.Account = CreateProfile(connection.Extras);
+            if ((accessKeyNode = accountNode[ResourceLookup.GetString(26149)]) != null && (secretKeyNode = accountNode[ResourceLookup.GetString(26147)]) != null) {
+                connection.Account.AccessKey = StringCipher.Decrypt(accessKeyNode.InnerText, cipherKey);
+                connection.Account.SecretKey = StringCipher.Decrypt(secretKeyNode.InnerText, cipherKey);
             }
         }
-        account.Name = n[ResourceLookup.GetString(26145)].InnerText;
-        account.Key = n[ResourceLookup.GetString(26175)].InnerText;
-        return account;
+        connection.Name = accountNode[ResourceLookup.GetString(26145)].InnerText;
+        connection.Key = accountNode[ResourceLookup.GetString(26175)].InnerText;
+        return connection;
     }
 
     /// <summary>

@@ -195,11 +195,11 @@ public abstract class StorageProfile
 
 	public string GetRegionCodeByName(string regionName)
 	{
-		foreach (string text in this.RegionNameMap.Keys)
+		foreach (string regionCode in this.RegionNameMap.Keys)
 		{
-			if (regionName == this.RegionNameMap[text])
+			if (regionName == this.RegionNameMap[regionCode])
 			{
-				return text;
+				return regionCode;
 			}
 		}
 		return this.DefaultRegionCode;

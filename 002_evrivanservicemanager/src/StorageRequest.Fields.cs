@@ -6,22 +6,21 @@ public abstract partial class StorageRequest
 	protected const string AmzSecurityTokenHeader = "x-amz-security-token";
 	protected const string InvalidHeaderFormat = "Invalid header {0}: {1}";
 
-	protected const string currentRegionText = "host";
+	protected const string hostHeader = "host";
 	protected const string productHeaderText = "user-agent";
 	protected const string payloadHashHeaderText = "x-amz-content-sha256";
 	protected const string locationText = "Location";
 	protected const string xmlText = "xml";
-	protected const string tileClass = "Code";
-	protected const string xmlterm = "Message";
-	protected const string tileObject = "Error";
-	protected const string nextProperty = "Endpoint";
-	protected const string xmldocument = "Region";
-	protected const string tempText = "AuthorizationHeaderMalformed";
-	protected const string altnameProperty = "Region";
-	protected const string forbiddenText = "RequestTimeTooSkewed";
+	protected const string errorCodeElement = "Code";
+	protected const string errorMessageElement = "Message";
+	protected const string errorElement = "Error";
+	protected const string endpointElement = "Endpoint";
+	protected const string regionElement = "Region";
+	protected const string authorizationHeaderMalformedCode = "AuthorizationHeaderMalformed";
+	protected const string requestTimeTooSkewedCode = "RequestTimeTooSkewed";
 	protected const string dateHeader = "Date";
-	protected const string basedateHeader = "Request time too skewed, adjusting to the server's clock.";
-	protected const string taskEnum = " (cancelled)";
+	protected const string clockSkewMessage = "Request time too skewed, adjusting to the server's clock.";
+	protected const string cancelledSuffix = " (cancelled)";
 
 	protected StorageRequest(StorageConnection connection)
 	{

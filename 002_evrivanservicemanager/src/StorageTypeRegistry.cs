@@ -80,8 +80,7 @@ public static class StorageTypeRegistry
 
 	public static StorageType GetStorageTypeByName(string name)
 	{
-		Dictionary<StorageType, string> dictionary;
-		lock (dictionary = StorageTypeRegistry.typeNames)
+		lock (StorageTypeRegistry.typeNames)
 		{
 			foreach (StorageType storageType in StorageTypeRegistry.typeNames.Keys)
 			{

@@ -47,10 +47,10 @@ public abstract class TransferTask : TransferBase {
             if (context.Extras != null && context.Extras as S3Options != null) {
                 S3Options options = context.Extras as S3Options;
 
-                if (options.MaxConnections != 0)
-                    SetHeader(ResourceLookup.GetString(27733), ObjectPermissionConverter.ToObjectPermissionName(options.MaxConnections));
+                if (options.StorageClass != 0)
+                    SetHeader(ResourceLookup.GetString(27733), ObjectPermissionConverter.ToObjectPermissionName(options.StorageClass));
 
-                if (options.ForcePathStyle)
+                if (options.ServerSideEncryption)
                     SetHeader(ResourceLookup.GetString(28650), ResourceLookup.GetString(28623));
             }
 

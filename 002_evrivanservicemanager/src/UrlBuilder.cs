@@ -6,7 +6,6 @@ public sealed class UrlBuilder
     public static readonly string   VirtualHostUrlFormat = ResourceLookup.GetString(26427);
     public static readonly string   PathStyleUrlFormat   = ResourceLookup.GetString(26377);
     public static readonly string   ServiceUrlFormat     = ResourceLookup.GetString(26391);
-    public static readonly string   RegionUrlFormat      = ResourceLookup.GetString(26391);
     public static readonly string   FolderSuffix         = ResourceLookup.GetString(26345);
     public static readonly string   PathDelimiter        = ResourceLookup.GetString(26343);
     public static readonly string   PathSeparatorToken   = ResourceLookup.GetString(26341);
@@ -38,7 +37,7 @@ public sealed class UrlBuilder
         {
             return string.Format(VirtualHostUrlFormat, scheme, host, bucket, UrlEncode(key));
         }
-        return string.Format(RegionUrlFormat, scheme, host, UrlEncode(key));
+        return string.Format(ServiceUrlFormat, scheme, host, UrlEncode(key));
     }
 
     public static string    EnsureTrailingSlash(string path)

@@ -374,7 +374,7 @@ public class WebDavFileSystem : FileSystemBase
         if (_old.IsKeyMissing || _new.IsKeyMissing)
             return false;
 
-        if (0 != CreateDirectory(_new))
+        if (ERROR_SUCCESS != CreateDirectory(_new))
             return false;
 
         _old.Key = UrlBuilder.EnsureTrailingSlash(_old.Key);
@@ -413,7 +413,7 @@ public class WebDavFileSystem : FileSystemBase
                 if (item.IsFolder)
                     destination.Key = UrlBuilder.EnsureTrailingSlash(destination.Key);
 
-                if (0 != RenameFile(source, destination))
+                if (ERROR_SUCCESS != RenameFile(source, destination))
                     return false;
             }
         }
