@@ -65,10 +65,10 @@ public class CacheTests : IClassFixture<MotoServer>
         // the bucket goes away before the queue starts (3 s after the close): the upload fails and stays in the store
         Assert.Equal(0, fs.DeleteFile(moto.Connect("restart-bucket/r.txt")));
         Assert.Equal(0, fs.DeleteDirectory(moto.Connect("restart-bucket")));
-        for (int i = 0; i < 300 && !drive.UploadQueue.Store.LoadItems().Any(e => e.Priority == 6); i++)
+        for (int i = 0; i < 300 && !drive.UploadQueue.Store.LoadItems().Any(e => e.State == 6); i++)
             Thread.Sleep(100);
         StoredEntry failed = drive.UploadQueue.Store.LoadItems().Single();
-        Assert.Equal(6, failed.Priority);
+        Assert.Equal(6, failed.State);
         drive.Stop();
         Assert.Equal(0, fs.CreateDirectory(moto.Connect("restart-bucket")));
 
@@ -77,7 +77,7 @@ public class CacheTests : IClassFixture<MotoServer>
         Assert.False(restarted.cachePolicy.Enabled);
         Assert.Equal(5, restarted.cachePolicy.MaxAgeSeconds);
         StoredEntry pending = restarted.UploadQueue.Store.LoadItems().Single();
-        Assert.Equal(failed.Name, pending.Name);
+        Assert.Equal(failed.LocalPath, pending.LocalPath);
         Assert.Equal("restart-bucket", pending.Identity.Name);
         // the service sends the store one entry a line (pipe code 17601)
         Assert.DoesNotContain("\n", restarted.UploadQueue.Store.ReadAllItemTexts().Single());

@@ -59,7 +59,7 @@ public class DriveTests : IClassFixture<MotoServer>
     {
         ManualResetEvent uploaded = new ManualResetEvent(false);
         TransferTask upload = null;
-        CacheManager.ItemHandler handler = delegate (CacheFile item) { upload = item.Node; uploaded.Set(); };
+        CacheManager.ItemHandler handler = delegate (CacheFile item) { upload = item.Upload; uploaded.Set(); };
         drive.UploadQueue.ItemChanged += handler;
         steps();
         Assert.True(uploaded.WaitOne(60000));

@@ -63,7 +63,7 @@ public class WebDavFileSystemTests : IClassFixture<MotoServer>
 
         CacheEntry file = fs.GetFileInfo(moto.Connect("info-bucket/docs/a.txt"));
         Assert.Equal(128u, file.Flags);
-        Assert.Equal(5, file.Position);
+        Assert.Equal(5, file.Size);
         Assert.Equal(16u, fs.GetFileInfo(moto.Connect("info-bucket/docs")).Flags); // a folder without a marker object
         Assert.Equal(16u, fs.GetFileInfo(moto.Connect("info-bucket")).Flags);
         Assert.Null(fs.GetFileInfo(moto.Connect("info-bucket/missing")));
@@ -105,7 +105,7 @@ public class WebDavFileSystemTests : IClassFixture<MotoServer>
 
         CacheEntry file = fs.GetFileInfo(moto.Connect("create-bucket/new.txt"));
         Assert.Equal(128u, file.Flags);
-        Assert.Equal(0, file.Position);
+        Assert.Equal(0, file.Size);
     }
 
     [Fact]
@@ -128,7 +128,7 @@ public class WebDavFileSystemTests : IClassFixture<MotoServer>
         Put("rename-bucket/a.txt", "data");
         Assert.Equal(0, fs.RenameFile(moto.Connect("rename-bucket/a.txt"), moto.Connect("rename-bucket/b.txt")));
         Assert.Null(fs.GetFileInfo(moto.Connect("rename-bucket/a.txt")));
-        Assert.Equal(4, fs.GetFileInfo(moto.Connect("rename-bucket/b.txt")).Position);
+        Assert.Equal(4, fs.GetFileInfo(moto.Connect("rename-bucket/b.txt")).Size);
 
         Assert.Equal(0, fs.CreateDirectory(moto.Connect("rename-bucket/old")));
         Put("rename-bucket/old/x.txt", "x");
@@ -136,7 +136,7 @@ public class WebDavFileSystemTests : IClassFixture<MotoServer>
         Assert.True(fs.RenameDirectory(moto.Connect("rename-bucket/old"), moto.Connect("rename-bucket/new")));
         Assert.Equal(new[] { "b.txt", "new" }, List("rename-bucket"));
         Assert.Equal(new[] { "sub", "x.txt" }, List("rename-bucket/new"));
-        Assert.Equal(2, fs.GetFileInfo(moto.Connect("rename-bucket/new/sub/y.txt")).Position);
+        Assert.Equal(2, fs.GetFileInfo(moto.Connect("rename-bucket/new/sub/y.txt")).Size);
     }
 
     [Fact]
@@ -167,7 +167,7 @@ public class WebDavFileSystemTests : IClassFixture<MotoServer>
 
         CacheEntry info = new CacheEntry("a.txt", 0u, DateTime.MinValue, 0);
         Assert.True(fs.GetWin32Attributes(moto.Connect("attr-bucket/a.txt"), ref info));
-        Assert.Equal(new object[] { 33u, created, modified }, new object[] { info.Flags, info.Created, info.Expires });
-        Assert.Equal(3, fs.GetFileInfo(moto.Connect("attr-bucket/a.txt")).Position);
+        Assert.Equal(new object[] { 33u, created, modified }, new object[] { info.Flags, info.Created, info.Modified });
+        Assert.Equal(3, fs.GetFileInfo(moto.Connect("attr-bucket/a.txt")).Size);
     }
 }

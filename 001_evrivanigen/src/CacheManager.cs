@@ -9,14 +9,14 @@ public class CacheManager
     public event ItemHandler ItemChanged;
 
     private Thread monitorThread;
-    private string storePath;
+    private string accountId;
     public ItemFileStore Store;
     private List<CacheFile> items = new List<CacheFile>();
 
-    public CacheManager(string path)
+    public CacheManager(string id)
     {
-        storePath = path;
-        Store = new ItemFileStore(storePath);
+        accountId = id;
+        Store = new ItemFileStore(accountId);
         try
         {
             Load();
@@ -50,13 +50,13 @@ public class CacheManager
         Store.SaveItem(item);
     }
 
-    public CacheFile FindItem(StorageConnection account)
+    public CacheFile FindItem(StorageConnection connection)
     {
         lock (items)
         {
             foreach (CacheFile item in items)
             {
-                if (item.Request == account)
+                if (item.Request == connection)
                     return item;
             }
             return null;
@@ -67,7 +67,7 @@ public class CacheManager
     {
         if (item == null)
             return;
-        if (item.HasNode && !item.IsFile && ItemChanged != null)
+        if (item.HasUpload && !item.IsQueued && ItemChanged != null)
         {
             ItemChanged(item);
         }
@@ -84,31 +84,30 @@ public class CacheManager
         for (int i = 0; i < records.Length; i++)
         {
             StoredEntry record = records[i];
-            CacheFile item = new CacheFile(record.Identity, record.Name, 128u);
-            item.IsBusy = true;
-            item.Name = record.Status;
-            item.Label = record.Note;
-            item.Entry = record.Payload;
+            CacheFile item = new CacheFile(record.Identity, record.LocalPath, 128u);
+            item.IsModified = true;
+            item.RemoteName = record.RemoteName;
+            item.Label = record.Label;
+            item.Entry = record.Entry;
             AddItem(item);
         }
     }
 
-    public void RemoveByKey(StorageConnection account)
+    public void RemoveByKey(StorageConnection connection)
     {
-        RemoveItem(FindItem(account));
+        RemoveItem(FindItem(connection));
     }
 
     public void RemoveItem(CacheFile item)
     {
         if (item == null)
             return;
-        if (item.HasNode)
+        if (item.HasUpload)
         {
-            TransferTask state = item.Node;
-            state.Stop();
-            if (!string.IsNullOrEmpty(item.Node.RemoteName))
+            item.Upload.Stop();
+            if (!string.IsNullOrEmpty(item.Upload.RemoteName))
             {
-                PageHandle.Execute(new ConnectionProbe(item.Request, item.Node.RemoteName));
+                PageHandle.Execute(new ConnectionProbe(item.Request, item.Upload.RemoteName));
             }
         }
         item.DeleteFile();
@@ -121,25 +120,25 @@ public class CacheManager
         {
             foreach (CacheFile item in items)
             {
-                if (item.HasNode)
+                if (item.HasUpload)
                 {
-                    item.Node.Stop();
+                    item.Upload.Stop();
                 }
                 Store.SaveItem(item);
             }
         }
     }
 
-    public void CheckEnabled()
+    public void ResumeAll()
     {
         List<CacheFile> pending = new List<CacheFile>();
         lock (items)
         {
             foreach (CacheFile item in items)
             {
-                if (item.HasNode)
+                if (item.HasUpload)
                 {
-                    int state = ((StorageRequest)item.Node).State;
+                    int state = item.Upload.State;
                     if (state == 7 || state == 6)
                     {
                         pending.Add(item);
@@ -149,12 +148,12 @@ public class CacheManager
         }
         foreach (CacheFile item in pending)
         {
-            ((StorageRequest)item.Node).Reset();
-            CodeTable.Scheduler.Pending.Enqueue(item.Node);
+            ((StorageRequest)item.Upload).Reset();
+            CodeTable.Scheduler.Pending.Enqueue(item.Upload);
         }
     }
 
-    public void CopyItems()
+    public void RemoveAll()
     {
         lock (items)
         {
@@ -167,14 +166,14 @@ public class CacheManager
         }
     }
 
-    public void RetireAll()
+    public void RetryFailed()
     {
         List<CacheFile> failed = new List<CacheFile>();
         lock (items)
         {
             foreach (CacheFile item in items)
             {
-                if (item.HasNode && ((StorageRequest)item.Node).State == 6)
+                if (item.HasUpload && item.Upload.State == 6)
                 {
                     failed.Add(item);
                 }
@@ -182,20 +181,20 @@ public class CacheManager
         }
         foreach (CacheFile item in failed)
         {
-            item.Node = null;
+            item.Upload = null;
             DropItem(item);
             AddItem(item);
         }
     }
 
-    public void Restart()
+    public void RemoveFailed()
     {
         List<CacheFile> failed = new List<CacheFile>();
         lock (items)
         {
             foreach (CacheFile item in items)
             {
-                if (item.HasNode && ((StorageRequest)item.Node).State == 6)
+                if (item.HasUpload && item.Upload.State == 6)
                 {
                     failed.Add(item);
                 }
@@ -220,22 +219,22 @@ public class CacheManager
                     {
                         if (Environment.TickCount - item.LastAccessTick < 3000)
                             continue;
-                        if (!item.IsBusy)
+                        if (!item.IsModified)
                             continue;
-                        if (item.HasNode)
+                        if (item.HasUpload)
                         {
                             try
                             {
-                                if (item.Node is FileUploadJob && item.Node.ChildrenSnapshot != null)
+                                if (item.Upload is FileUploadJob && item.Upload.ChildrenSnapshot != null)
                                 {
-                                    item.Node.BytesDone = 0L;
-                                    item.Node.BytesTotal = ((FileUploadJob)item.Node).ChildBytes;
-                                    TransferTask[] children = item.Node.ChildrenSnapshot;
+                                    item.Upload.BytesDone = 0L;
+                                    item.Upload.BytesTotal = item.Upload.ChildBytes;
+                                    TransferTask[] children = item.Upload.ChildrenSnapshot;
                                     for (int i = 0; i < children.Length; i++)
                                     {
                                         FilePartUpload child = (FilePartUpload)children[i];
-                                        item.Node.BytesTotal += child.BytesTotal;
-                                        item.Node.BytesDone += child.BytesDone;
+                                        item.Upload.BytesTotal += child.BytesTotal;
+                                        item.Upload.BytesDone += child.BytesDone;
                                     }
                                 }
                                 Store.SaveItem(item);
@@ -250,16 +249,16 @@ public class CacheManager
                         {
                             if (item.ExceedsLimit)
                             {
-                                item.Node = new FileUploadJob(item.Request, item.FilePath);
-                                item.Node.RemoteName = item.Name;
-                                item.Node.Completed += new StorageRequest.TaskHandler(OnTaskCompleted);
+                                item.Upload = new FileUploadJob(item.Request, item.FilePath);
+                                item.Upload.RemoteName = item.RemoteName;
+                                item.Upload.Completed += new StorageRequest.TaskHandler(OnTaskCompleted);
                             }
                             else
                             {
-                                item.Node = new FilePartUpload(item.Request, item.FilePath);
-                                ((StorageRequest)item.Node).Completed += new StorageRequest.TaskHandler(OnTaskCompleted);
+                                item.Upload = new FilePartUpload(item.Request, item.FilePath);
+                                ((StorageRequest)item.Upload).Completed += new StorageRequest.TaskHandler(OnTaskCompleted);
                             }
-                            CodeTable.Scheduler.Pending.Enqueue(item.Node);
+                            CodeTable.Scheduler.Pending.Enqueue(item.Upload);
                             Store.SaveItem(item);
                         }
                         catch (Exception ex)
@@ -268,7 +267,7 @@ public class CacheManager
                         }
                     }
                 }
-                RemoteLogger.LogLines(storePath, Store.ReadAllItemTexts());
+                RemoteLogger.LogLines(accountId, Store.ReadAllItemTexts());
             }
             catch (Exception e)
             {
@@ -284,7 +283,7 @@ public class CacheManager
             return;
         if (task.State == 6 || task.State == 7)
         {
-            (task as TransferBase).BytesDone = 0L;
+            task.BytesDone = 0L;
             Store.SaveItem(item);
             return;
         }

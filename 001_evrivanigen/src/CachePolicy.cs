@@ -68,7 +68,7 @@ public class CachePolicy
         return new CachePolicy(true, 60);
     }
 
-    public string Describe()
+    public string ToXml()
     {
         return string.Format("<{0}><{1}>{2}</{1}><{3}>{4}</{3}></{0}>", StringTable.Get(57239), StringTable.Get(57248), myEnabled, StringTable.Get(57272), myTimeToLiveSeconds);
     }

@@ -6,34 +6,34 @@ using System.Xml;
 public class StoredEntry
 {
     public StorageConnection Identity;
-    public CacheEntry Payload;
-    public string Name;
+    public CacheEntry Entry;
+    public string LocalPath;
     public long Total;
     public long Position;
-    public int Priority;
-    public long Elapsed;
-    public string Status;
-    public string Note;
+    public int State;
+    public long BytesDone;
+    public string RemoteName;
+    public string Label;
     public string Error;
 
     public StoredEntry(CacheFile item)
     {
         Identity = item.Request;
-        Payload = item.Entry;
-        Name = item.FilePath;
-        if (item.HasNode)
+        Entry = item.Entry;
+        LocalPath = item.FilePath;
+        if (item.HasUpload)
         {
-            Total = item.Node.BytesRemaining;
-            Position = item.Node.BytesTotal;
-            Priority = ((StorageRequest)item.Node).State;
-            Elapsed = item.Node.BytesDone;
-            Status = item.Node.RemoteName;
-            if (Priority == 6)
+            Total = item.Upload.BytesRemaining;
+            Position = item.Upload.BytesTotal;
+            State = item.Upload.State;
+            BytesDone = item.Upload.BytesDone;
+            RemoteName = item.Upload.RemoteName;
+            if (State == 6)
             {
-                Error = item.Node.ErrorCode + StringTable.Get(50074) + item.Node.ErrorMessage;
+                Error = item.Upload.ErrorCode + StringTable.Get(50074) + item.Upload.ErrorMessage;
             }
         }
-        Note = item.Label;
+        Label = item.Label;
     }
 
     private StoredEntry()
@@ -47,14 +47,14 @@ public class StoredEntry
             StringBuilder xml = new StringBuilder();
             xml.Append(StringTable.Get(50090));
             xml.Append(Identity.ToXmlVariant().Replace(Environment.NewLine, string.Empty));
-            xml.Append(Payload.Serialize());
-            xml.AppendFormat(StringTable.Get(50109), SecurityElement.Escape(Name));
+            xml.Append(Entry.Serialize());
+            xml.AppendFormat(StringTable.Get(50109), SecurityElement.Escape(LocalPath));
             xml.AppendFormat(StringTable.Get(49991), Total);
             xml.AppendFormat(StringTable.Get(50004), Position);
-            xml.AppendFormat(StringTable.Get(50077), Priority);
-            xml.AppendFormat(StringTable.Get(49994), Elapsed);
-            xml.AppendFormat(StringTable.Get(50094), SecurityElement.Escape(Status));
-            xml.AppendFormat(StringTable.Get(50017), SecurityElement.Escape(Note));
+            xml.AppendFormat(StringTable.Get(50077), State);
+            xml.AppendFormat(StringTable.Get(49994), BytesDone);
+            xml.AppendFormat(StringTable.Get(50094), SecurityElement.Escape(RemoteName));
+            xml.AppendFormat(StringTable.Get(50017), SecurityElement.Escape(Label));
             if (!string.IsNullOrEmpty(Error))
             {
                 xml.AppendFormat(StringTable.Get(50032), SecurityElement.Escape(Error));
@@ -76,21 +76,21 @@ public class StoredEntry
             XmlDocument doc = new XmlDocument();
             doc.XmlResolver = null;
             doc.LoadXml(xml);
-            StoredEntry state = new StoredEntry();
-            state.Identity = StorageConnection.FromProtectedXmlNode(doc.DocumentElement);
-            state.Payload = CacheEntry.Deserialize(doc.DocumentElement);
-            state.Name = doc.DocumentElement[StringTable.Get(49978)].InnerText;
-            state.Total = long.Parse(doc.DocumentElement[StringTable.Get(49981)].InnerText);
-            state.Position = long.Parse(doc.DocumentElement[StringTable.Get(49966)].InnerText);
-            state.Priority = int.Parse(doc.DocumentElement[StringTable.Get(49959)].InnerText);
-            state.Elapsed = long.Parse(doc.DocumentElement[StringTable.Get(49953)].InnerText);
-            state.Status = doc.DocumentElement[StringTable.Get(49968)].InnerText;
-            state.Note = doc.DocumentElement[StringTable.Get(49962)].InnerText;
+            StoredEntry entry = new StoredEntry();
+            entry.Identity = StorageConnection.FromProtectedXmlNode(doc.DocumentElement);
+            entry.Entry = CacheEntry.Deserialize(doc.DocumentElement);
+            entry.LocalPath = doc.DocumentElement[StringTable.Get(49978)].InnerText;
+            entry.Total = long.Parse(doc.DocumentElement[StringTable.Get(49981)].InnerText);
+            entry.Position = long.Parse(doc.DocumentElement[StringTable.Get(49966)].InnerText);
+            entry.State = int.Parse(doc.DocumentElement[StringTable.Get(49959)].InnerText);
+            entry.BytesDone = long.Parse(doc.DocumentElement[StringTable.Get(49953)].InnerText);
+            entry.RemoteName = doc.DocumentElement[StringTable.Get(49968)].InnerText;
+            entry.Label = doc.DocumentElement[StringTable.Get(49962)].InnerText;
             if (doc.DocumentElement[StringTable.Get(49956)] != null)
             {
-                state.Error = doc.DocumentElement[StringTable.Get(49956)].InnerText;
+                entry.Error = doc.DocumentElement[StringTable.Get(49956)].InnerText;
             }
-            return state;
+            return entry;
         }
         catch (XmlException e)
         {

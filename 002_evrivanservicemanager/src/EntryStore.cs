@@ -5,13 +5,13 @@ public class EntryStore
 {
    private Dictionary<string, CacheEntry> entries = new Dictionary<string, CacheEntry>();
 
-   public bool IsEnabled;
+   public bool HasError;
 
-   public string Label;
+   public string ErrorText;
 
    public DateTime CreatedAt = DateTime.Now;
 
-   public bool IsReadOnly;
+   public bool IsComplete;
 
    public CacheEntry[] Snapshot
    {
@@ -38,7 +38,7 @@ public class EntryStore
          }
 
          CacheEntry existing = this.entries[entry.Key];
-         if (!entry.IsPinned && existing.IsPinned)
+         if (!entry.IsDirectory && existing.IsDirectory)
          {
             return;
          }

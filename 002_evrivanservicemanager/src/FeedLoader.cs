@@ -51,7 +51,7 @@ public class FeedLoader : StorageRequest
       foreach (XmlNode bucketNode in childNodes)
       {
         bucket = new Snapshot();
-        bucket.Content = bucketNode[ResourceLookup.GetString(26088)].InnerText;
+        bucket.Name = bucketNode[ResourceLookup.GetString(26088)].InnerText;
         bucket.Created = DateTime.Parse(bucketNode[ResourceLookup.GetString(32465)].InnerText);
         buckets.Add(bucket);
       }

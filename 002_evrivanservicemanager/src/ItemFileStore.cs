@@ -7,13 +7,13 @@ public class ItemFileStore
 {
 	private string GetStorageDirectory(string name)
 	{
-		string text2 = Path.Combine(AppConfig.GetConfigDirectory(), "AddonApplicationInfo");
-		string text = Path.Combine(text2, name);
-		if (!PathUtil.DirectoryExists(text))
+		string root = Path.Combine(AppConfig.GetConfigDirectory(), "AddonApplicationInfo");
+		string path = Path.Combine(root, name);
+		if (!PathUtil.DirectoryExists(path))
 		{
-			PathUtil.EnsureDirectoryExists(text);
+			PathUtil.EnsureDirectoryExists(path);
 		}
-		return text;
+		return path;
 	}
 
 	private string GetItemPath(CacheFile item)
@@ -79,60 +79,60 @@ public class ItemFileStore
 
 	public StoredEntry[] LoadItems()
 	{
-		StoredEntry[] array2;
+		StoredEntry[] items;
 		object value;
 		System.Threading.Monitor.Enter(value = this.syncRoot);
 		try
 		{
 			List<StoredEntry> list = new List<StoredEntry>();
-			string[] array = this.ReadAllItemTexts();
-			for (int i = 0; i < array.Length; i++)
+			string[] texts = this.ReadAllItemTexts();
+			for (int i = 0; i < texts.Length; i++)
 			{
 				try
 				{
-					list.Add(StoredEntry.FromXml(array[i]));
+					list.Add(StoredEntry.FromXml(texts[i]));
 				}
 				catch (Exception ex)
 				{
 					FileLogger.Instance.Warn(Resources.msgUnableToReadPersistentApplicationInfoObject + ex);
 				}
 			}
-			array2 = list.ToArray();
+			items = list.ToArray();
 		}
 		finally
 		{
 			System.Threading.Monitor.Exit(value);
 		}
-		return array2;
+		return items;
 	}
 
 	public string[] ReadAllItemTexts()
 	{
-		string[] array2;
+		string[] texts;
 		object value;
 		System.Threading.Monitor.Enter(value = this.syncRoot);
 		try
 		{
 			List<string> list = new List<string>();
-			string[] array = Directory.GetFiles(this.directory, "*.application-info");
-			for (int i = 0; i < array.Length; i++)
+			string[] files = Directory.GetFiles(this.directory, "*.application-info");
+			for (int i = 0; i < files.Length; i++)
 			{
 				try
 				{
-					list.Add(File.ReadAllText(array[i]));
+					list.Add(File.ReadAllText(files[i]));
 				}
 				catch (Exception ex)
 				{
 					FileLogger.Instance.Warn(Resources.msgUnableToReadPersistentApplicationInfoObject + ex);
 				}
 			}
-			array2 = list.ToArray();
+			texts = list.ToArray();
 		}
 		finally
 		{
 			System.Threading.Monitor.Exit(value);
 		}
-		return array2;
+		return texts;
 	}
 
 	private object syncRoot = new object();

@@ -193,7 +193,7 @@ public class MountConfig
             //
             foreach (StoredEntry e in UploadQueue.Store.LoadItems())
             {
-                pathList.Add(e.Name);
+                pathList.Add(e.LocalPath);
             }
             //
             string[] pathsToFiles = Directory.GetFiles(DownloadFolder);
@@ -405,7 +405,7 @@ public class MountConfig
         sb.AppendFormat(ResourceLookup.GetString(2272), preloadSmallFiles.ToString());
         sb.AppendFormat(ResourceLookup.GetString(2355), maxCachedFileSizeMb.ToString());
         sb.AppendFormat(ResourceLookup.GetString(2971), cacheBlockSize.ToString());
-        sb.Append(cachePolicy.Describe());
+        sb.Append(cachePolicy.ToXml());
         //
         sb.Append(ResourceLookup.GetString(2053));
         return sb.ToString();
@@ -600,11 +600,11 @@ public class MountConfig
     }
     private void onItemChanged(CacheFile file)
     {
-        if (TransferTask.JobStatus.Done == file.Node.State)
+        if (TransferTask.JobStatus.Done == file.Upload.State)
         {
-            file.Entry.Position = file.Size;
+            file.Entry.Size = file.Size;
             Cache.Update(file.Request, file.Entry);
-            if (!file.Node.isStopped)
+            if (!file.Upload.isStopped)
             {
                 Storage.PutWin32Attributes(file);
             }
@@ -700,7 +700,7 @@ public class MountConfig
             Cache.Create(path, fileAttributes);
             if (!isDirectory)
             {
-                file.IsBusy = true;
+                file.IsModified = true;
                 File.Create(file.FilePath).Close();
             }
             fileInfo.UserContext = GCHandle.ToIntPtr(GCHandle.Alloc(file));
@@ -751,9 +751,9 @@ public class MountConfig
             CacheFile file = getFileContext(fileInfo);
             if (AppConfig.Current.LogLevel == 0)
             {
-                FileLogger.Instance.Info(String.Format(ResourceLookup.GetString(3959), fileInfo.FileName, file.IsBusy, getOriginatorProcessName(sender)));
+                FileLogger.Instance.Info(String.Format(ResourceLookup.GetString(3959), fileInfo.FileName, file.IsModified, getOriginatorProcessName(sender)));
             }
-            if (file.IsBusy)
+            if (file.IsModified)
             {
                 mergeWrittenBlocks(file);
                 file.Stamp();
@@ -800,7 +800,7 @@ public class MountConfig
             Storage.DownloadFile(file.Request, localPath);
         }
         FileStream target = new FileStream(localPath, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
-        if (file.IsLoaded)
+        if (file.IsResized)
         {
             target.Position = file.Stream.Length;
             target.SetLength(file.Stream.Length);
@@ -808,16 +808,16 @@ public class MountConfig
         }
         foreach (ExpiryStamp block in file.Ranges)
         {
-            byte[] data = new byte[block.Attempts];
-            file.Stream.Seek(block.Ticks, SeekOrigin.Begin);
-            int read = file.Stream.Read(data, 0, block.Attempts);
-            if (block.Attempts != read)
+            byte[] data = new byte[block.Length];
+            file.Stream.Seek(block.Offset, SeekOrigin.Begin);
+            int read = file.Stream.Read(data, 0, block.Length);
+            if (block.Length != read)
             {
                 FileLogger.Instance.Error(ResourceLookup.GetString(3850));
                 target.Close();
                 return;
             }
-            target.Seek(block.Ticks, SeekOrigin.Begin);
+            target.Seek(block.Offset, SeekOrigin.Begin);
             target.Write(data, 0, read);
             target.Flush();
         }
@@ -835,18 +835,18 @@ public class MountConfig
         if (0L == file.Size) return false;
         CacheEntry info = Storage.GetFileInfo(file.Request);
         if (info == null) return false;
-        if (0L == info.Position) return false;
-        if (file.Size != info.Position) return true;
+        if (0L == info.Size) return false;
+        if (file.Size != info.Size) return true;
         long covered = 0L;
         foreach (ExpiryStamp block in file.Ranges)
         {
-            if (covered != block.Ticks)
+            if (covered != block.Offset)
             {
                 return true;
             }
-            covered += block.Attempts;
+            covered += block.Length;
         }
-        return covered != info.Position;
+        return covered != info.Size;
     }
     private void on_GetFileInfo(CallbackFileSystem sender, string fileName, ref bool fileExists, ref DateTime creationTime, ref DateTime lastAccessTime,
        ref DateTime lastWriteTime, ref long endOfFile, ref long allocationSize, ref CBFS_LARGE_INTEGER fileId, ref uint fileAttributes, ref string shortFileName, ref string realFileName)
@@ -878,7 +878,7 @@ public class MountConfig
                 Cache.Update(path, info);
                 FileLogger.Instance.Info(ResourceLookup.GetString(3772));
             }
-            if (info.Persistent)
+            if (info.Exists)
             {
                 fileExists = true;
                 //
@@ -905,8 +905,8 @@ public class MountConfig
     {
         creationTime = info.Created;
         lastAccessTime = info.Accessed;
-        lastWriteTime = info.Expires;
-        endOfFile = info.Position;
+        lastWriteTime = info.Modified;
+        endOfFile = info.Size;
         allocationSize = endOfFile;
         fileId.QuadPart = 0;
         attributes = info.Flags;
@@ -953,12 +953,12 @@ public class MountConfig
                 //
                 if (directoryCacheEnabled)
                 {
-                    listing = Cache.GetBucket(absPath);
+                    listing = Cache.GetListing(absPath);
                 }
-                if (!listing.IsReadOnly)
+                if (!listing.IsComplete)
                 {
                     listing = Storage.GetDirListing(absPath, listing);
-                    listing.IsReadOnly = true;
+                    listing.IsComplete = true;
                 }
                 cursor = new EntryCursor(listing.Snapshot);
                 enumerationInfo.UserContext = GCHandle.ToIntPtr(GCHandle.Alloc(cursor));
@@ -976,7 +976,7 @@ public class MountConfig
                     currentInfo = null;
                     continue;
                 }
-                if (currentInfo.Persistent)
+                if (currentInfo.Exists)
                 {
                     break;
                 }
@@ -986,7 +986,7 @@ public class MountConfig
             {
                 if (skipHiddenEntries)
                 {
-                    if (!currentInfo.IsLocked)
+                    if (!currentInfo.AttributesLoaded)
                     {
                         StorageConnection win32Path = new StorageConnection(absPath);
                         win32Path.Key = win32Path.Key + UrlBuilder.FolderSuffix + currentInfo.Key;
@@ -996,16 +996,16 @@ public class MountConfig
                 CacheFile cached = UploadQueue.FindItem(getStoragePath(directoryInfo.FileName + UrlBuilder.PathDelimiter + currentInfo.Key));
                 if (null != cached)
                 {
-                    currentInfo.Position = cached.Size;
+                    currentInfo.Size = cached.Size;
                 }
                 setupFileInfo(currentInfo, ref creationTime, ref lastAccessTime, ref lastWriteTime,
                     ref endOfFile, ref allocationSize, ref fileId, ref attributes);
                 fileName = currentInfo.Key;
             }
-            else if (isNewIterator && listing.IsEnabled && !string.IsNullOrEmpty(listing.Label))
+            else if (isNewIterator && listing.HasError && !string.IsNullOrEmpty(listing.ErrorText))
             {
                 fileFound = true;
-                fileName = listing.Label;
+                fileName = listing.ErrorText;
             }
             else
             {
@@ -1045,12 +1045,12 @@ public class MountConfig
             }
             CacheFile file = getFileContext(fileInfo);
             Cache.Update(file.Request, new CacheEntry(null, 128u, DateTime.MinValue, endOfFile));
-            file.IsLoaded = true;
+            file.IsResized = true;
             long len = file.Exists ? file.Size : -1;
             file.Stream.Position = endOfFile;
             file.Stream.SetLength(endOfFile);
             file.Stream.Flush();
-            file.IsBusy = file.IsBusy || file.Size != len;
+            file.IsModified = file.IsModified || file.Size != len;
             file.Stamp();
             if (UploadQueue.FindItem(file.Request) != null)
             {
@@ -1077,7 +1077,7 @@ public class MountConfig
             }
 
             CacheFile file = getFileContext(fileInfo);
-            file.Entry.Position = -1L;
+            file.Entry.Size = -1L;
             file.Entry.Merge(creationTime, lastAccessTime, lastWriteTime, attributes);
             Cache.Update(getStoragePath(fileInfo.FileName), file.Entry);
             CacheFile cached = UploadQueue.FindItem(file.Request);
@@ -1145,7 +1145,7 @@ public class MountConfig
             {
                 FileLogger.Instance.Info(String.Format(ResourceLookup.GetString(111), oldPath.Key, newPath.Key, getOriginatorProcessName(sender)));
             }
-            if (new CacheEntry(null, fileInfo.Attributes, true).IsPinned)
+            if (new CacheEntry(null, fileInfo.Attributes, true).IsDirectory)
             {
                 if (!Storage.RenameDirectory(oldPath, newPath))
                 {
@@ -1155,12 +1155,12 @@ public class MountConfig
                 return;
             }
             CacheFile file = UploadQueue.FindItem(oldPath);
-            if (file != null && !file.IsFolder)
+            if (file != null && !file.IsRunning)
             {
                 file.Request = newPath;
-                if (file.HasNode)
+                if (file.HasUpload)
                 {
-                    file.Node.context = newPath;
+                    file.Upload.context = newPath;
                 }
                 Storage.DeleteFile(oldPath);
                 Cache.Move(oldPath, newPath);
@@ -1168,7 +1168,7 @@ public class MountConfig
             }
             if (file != null)
             {
-                while (file.IsFolder)
+                while (file.IsRunning)
                 {
                     Thread.Sleep(1000);
                 }
@@ -1192,7 +1192,7 @@ public class MountConfig
         {
             bytesRead = 0;
             CacheFile file = getFileContext(fileInfo);
-            if (file.IsOpen)
+            if (file.DoNotRetryRead)
             {
                 return;
             }
@@ -1216,12 +1216,12 @@ public class MountConfig
                     throw;
                 }
             }
-            if (-1 == file.Offset)
+            if (-1 == file.RemoteSize)
             {
                 // метадата
-                file.Offset = Storage.GetFileInfo(file.Request).Position;
+                file.RemoteSize = Storage.GetFileInfo(file.Request).Size;
             }
-            if (position >= file.Offset)
+            if (position >= file.RemoteSize)
             {
                 // конец файла
                 if (copyWrittenBlocks(buffer, position, bytesToRead, file))
@@ -1230,15 +1230,15 @@ public class MountConfig
                 }
                 return;
             }
-            if (contentCacheEnabled && file.Offset <= contentCacheSizeMb * 1048576)
+            if (contentCacheEnabled && file.RemoteSize <= contentCacheSizeMb * 1048576)
             {
                 bytesGot = Cache.Index.Read(file.Request, position, bytesToRead, ref buffer);
                 if (bytesGot <= 0 && preloadSmallFiles)
                 {
-                    lock (file.Payload)
+                    lock (file.SyncRoot)
                     {
                         bytesGot = Cache.Index.Read(file.Request, position, bytesToRead, ref buffer);
-                        if (bytesGot <= 0 && file.Offset <= maxCachedFileSizeMb * 1048576)
+                        if (bytesGot <= 0 && file.RemoteSize <= maxCachedFileSizeMb * 1048576)
                         {
                             tempName = Cache.Index.GetEntryPath(file.Request, 0);
                             if (Storage.DownloadFile(file.Request, tempName))
@@ -1269,7 +1269,7 @@ public class MountConfig
                 }
             }
 
-            if (Storage.ReadFile(file.Request, position, buffer, bytesToRead, ref bytesRead, ref file.IsOpen, ref file.Session))
+            if (Storage.ReadFile(file.Request, position, buffer, bytesToRead, ref bytesRead, ref file.DoNotRetryRead, ref file.Session))
             {
                 file.Session.Advance(position, bytesRead);
                 if (contentCacheEnabled)
@@ -1303,25 +1303,25 @@ public class MountConfig
                         long tPos = 0;
                         int tReadLen = 0;
                         int tChunkBegin = 0;
-                        if ((blk.Ticks >= position) && (blk.Ticks + blk.Attempts < position + count))
+                        if ((blk.Offset >= position) && (blk.Offset + blk.Length < position + count))
                         {
-                            tPos = blk.Ticks;
-                            tReadLen = blk.Attempts;
-                            tChunkBegin = (int)(blk.Ticks - position);
+                            tPos = blk.Offset;
+                            tReadLen = blk.Length;
+                            tChunkBegin = (int)(blk.Offset - position);
                         }
-                        if ((blk.Ticks <= position) && (blk.Ticks + blk.Attempts > position))
+                        if ((blk.Offset <= position) && (blk.Offset + blk.Length > position))
                         {
                             tPos = position;
-                            tReadLen = (int)(blk.Ticks + blk.Attempts - position);
+                            tReadLen = (int)(blk.Offset + blk.Length - position);
                             tChunkBegin = 0;
                         }
-                        if ((blk.Ticks >= position) && (position + count > blk.Ticks) && (position + count <= blk.Ticks + blk.Attempts))
+                        if ((blk.Offset >= position) && (position + count > blk.Offset) && (position + count <= blk.Offset + blk.Length))
                         {
-                            tPos = blk.Ticks;
-                            tReadLen = (int)(position + count - blk.Ticks);
-                            tChunkBegin = (int)(blk.Ticks - position);
+                            tPos = blk.Offset;
+                            tReadLen = (int)(position + count - blk.Offset);
+                            tChunkBegin = (int)(blk.Offset - position);
                         }
-                        if ((blk.Ticks <= position) && (position + count < blk.Ticks + blk.Attempts))
+                        if ((blk.Offset <= position) && (position + count < blk.Offset + blk.Length))
                         {
                             tPos = position;
                             tReadLen = count;
@@ -1358,7 +1358,7 @@ public class MountConfig
             bytesWritten = (int)(file.Stream.Position - start);
             file.Stream.Flush();
             file.Ranges.Add(new ExpiryStamp(position, bytesWritten));
-            file.IsBusy = bytesWritten == bytesToWrite;
+            file.IsModified = bytesWritten == bytesToWrite;
         }
         catch (Exception e)
         {
@@ -1379,13 +1379,13 @@ public class MountConfig
             //
             if (directoryCacheEnabled)
             {
-                EntryStore listing = Cache.GetBucket(path);
-                if (listing.IsReadOnly)
+                EntryStore listing = Cache.GetListing(path);
+                if (listing.IsComplete)
                 {
                     CacheEntry[] entries = listing.Snapshot;
                     for (int i = 0; i < entries.Length; ++i)
                     {
-                        if (entries[i].Persistent)
+                        if (entries[i].Exists)
                         {
                             isEmpty = false; return;
                         }

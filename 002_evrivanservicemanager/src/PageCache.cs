@@ -117,14 +117,14 @@ public class PageCache
             }
          }
 
-         string text;
+         string path;
          long position;
-         if (!this.FindCoveringEntry(connection, offset, length, out text, out position))
+         if (!this.FindCoveringEntry(connection, offset, length, out path, out position))
          {
             return 0;
          }
 
-         using (FileStream fileStream = File.OpenRead(text))
+         using (FileStream fileStream = File.OpenRead(path))
          {
             fileStream.Seek(position, SeekOrigin.Begin);
             return fileStream.Read(buffer, 0, length);

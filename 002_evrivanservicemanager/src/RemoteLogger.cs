@@ -298,7 +298,7 @@ public class RemoteLogger : LoggerBase
         StringBuilder builder = new StringBuilder();
         foreach (Snapshot snapshot in snapshots)
         {
-            builder.AppendLine(snapshot.Content);
+            builder.AppendLine(snapshot.Name);
         }
         WriteMessage(ResourceLookup.GetString(17685), new XmlEnvelope(builder.ToString()).ToXml());
     }

@@ -9,16 +9,15 @@ public class ResourceCache
 {
 	public PageCache Index;
 	private CachePolicy cachePolicy;
-	private void RemoveBucket(string key)
+	private void RemoveListing(string key)
 	{
 		try
 		{
-			object obj2 = buckets;
-			lock (obj2)
+			lock (listings)
 			{
-				if (buckets.ContainsKey(key))
+				if (listings.ContainsKey(key))
 				{
-					buckets.Remove(key);
+					listings.Remove(key);
 				}
 			}
 		}
@@ -27,24 +26,22 @@ public class ResourceCache
 			FileLogger.Instance.Warn(ResourceLookup.GetString(14795) + ex.ToString());
 		}
 	}
-	private Dictionary<string, EntryStore> buckets = new Dictionary<string, EntryStore>();
-	public ResourceCache(CachePolicy policy, string s, long d)
+	private Dictionary<string, EntryStore> listings = new Dictionary<string, EntryStore>();
+	public ResourceCache(CachePolicy policy, string folderName, long maxSizeMegabytes)
 	{
 		cachePolicy = policy;
-		Index = new PageCache(policy, s, d);
+		Index = new PageCache(policy, folderName, maxSizeMegabytes);
 	}
 	public void Clear()
 	{
 		FileLogger.Instance.Info(ResourceLookup.GetString(14767));
 		try
 		{
-			object obj = buckets;
-			lock (obj)
+			lock (listings)
 			{
-				buckets.Clear();
+				listings.Clear();
 			}
-			object obj2 = Index;
-			lock (obj2)
+			lock (Index)
 			{
 				Index.Clear();
 			}
@@ -61,22 +58,20 @@ public class ResourceCache
 		try
 		{
 			string key;
-			object obj = Index;
-			lock (obj)
+			lock (Index)
 			{
 				Index.RemoveKey(connection);
 			}
 			key = PathUtil.GetParentDirectory(connection.PrefixedPath);
 			path = PathUtil.GetFileName(connection.PrefixedPath);
-			this.RemoveBucket(connection.PrefixedPath);
-			object obj2 = buckets;
-			lock (obj2)
+			this.RemoveListing(connection.PrefixedPath);
+			lock (listings)
 			{
-				if (!buckets.ContainsKey(key))
+				if (!listings.ContainsKey(key))
 				{
 					return;
 				}
-				buckets[key].Delete(path);
+				listings[key].Delete(path);
 			}
 		}
 		catch (Exception ex)
@@ -86,43 +81,41 @@ public class ResourceCache
 	}
 	public void Move(StorageConnection source, StorageConnection target)
 	{
-		string oldpath = default(string), path = default(string), oldkey = default(string);
+		string oldpath = default(string), newpath = default(string), newkey = default(string);
 		FileLogger.Instance.InfoFormat2(ResourceLookup.GetString(14685), source.PrefixedPath, target.PrefixedPath);
 		try
 		{
 			string key;
-			CacheEntry f;
-			object obj = Index;
-			lock (obj)
+			CacheEntry entry;
+			lock (Index)
 			{
 				Index.RemoveKey(source);
 				Index.RemoveKey(target);
 			}
 			key = PathUtil.GetParentDirectory(source.PrefixedPath);
-			path = PathUtil.GetFileName(target.PrefixedPath);
-			oldkey = PathUtil.GetParentDirectory(target.PrefixedPath);
+			newpath = PathUtil.GetFileName(target.PrefixedPath);
+			newkey = PathUtil.GetParentDirectory(target.PrefixedPath);
 			oldpath = PathUtil.GetFileName(source.PrefixedPath);
-			this.RemoveBucket(source.PrefixedPath);
-			this.RemoveBucket(target.PrefixedPath);
-			object obj2 = buckets;
-			lock (obj2)
+			this.RemoveListing(source.PrefixedPath);
+			this.RemoveListing(target.PrefixedPath);
+			lock (listings)
 			{
-				if (!buckets.ContainsKey(key))
+				if (!listings.ContainsKey(key))
 				{
 					return;
 				}
-				f = buckets[key].GetIfValid(oldpath, cachePolicy);
-				if (null == f)
+				entry = listings[key].GetIfValid(oldpath, cachePolicy);
+				if (null == entry)
 				{
 					return;
 				}
-				buckets[key].Delete(oldpath);
-				f.Key = path;
-				if (!buckets.ContainsKey(oldkey))
+				listings[key].Delete(oldpath);
+				entry.Key = newpath;
+				if (!listings.ContainsKey(newkey))
 				{
-					buckets.Add(oldkey, new EntryStore());
+					listings.Add(newkey, new EntryStore());
 				}
-				buckets[oldkey].Put(f);
+				listings[newkey].Put(entry);
 			}
 		}
 		catch (Exception ex)
@@ -130,30 +123,28 @@ public class ResourceCache
 			FileLogger.Instance.Warn(ResourceLookup.GetString(14641) + ex.ToString());
 		}
 	}
-	public void Create(StorageConnection connection, uint cflag)
+	public void Create(StorageConnection connection, uint flags)
 	{
 		string path = default(string);
-		CacheEntry foldermeta = default(CacheEntry);
+		CacheEntry entry = default(CacheEntry);
 		FileLogger.Instance.InfoFormat(ResourceLookup.GetString(14609), connection.PrefixedPath);
 		try
 		{
 			string key;
-			object obj = Index;
-			lock (obj)
+			lock (Index)
 			{
 				Index.RemoveKey(connection);
 			}
 			key = PathUtil.GetParentDirectory(connection.PrefixedPath);
 			path = PathUtil.GetFileName(connection.PrefixedPath);
-			foldermeta = new CacheEntry(path, cflag, true);
-			object obj2 = buckets;
-			lock (obj2)
+			entry = new CacheEntry(path, flags, true);
+			lock (listings)
 			{
-				if (!buckets.ContainsKey(key))
+				if (!listings.ContainsKey(key))
 				{
-					buckets.Add(key, new EntryStore());
+					listings.Add(key, new EntryStore());
 				}
-				buckets[key].Put(foldermeta);
+				listings[key].Put(entry);
 			}
 		}
 		catch (Exception ex)
@@ -161,46 +152,45 @@ public class ResourceCache
 			FileLogger.Instance.Warn(ResourceLookup.GetString(14577) + ex.ToString());
 		}
 	}
-	public void Update(StorageConnection connection, CacheEntry m)
+	public void Update(StorageConnection connection, CacheEntry changes)
 	{
-		FileLogger.Instance.Info(string.Format(ResourceLookup.GetString(14545), connection.PrefixedPath, m.Position, m.Created, m.Accessed, m.Expires, m.Flags));
+		FileLogger.Instance.Info(string.Format(ResourceLookup.GetString(14545), connection.PrefixedPath, changes.Size, changes.Created, changes.Accessed, changes.Modified, changes.Flags));
 		try
 		{
 			string key = PathUtil.GetParentDirectory(connection.PrefixedPath);
 			string path = PathUtil.GetFileName(connection.PrefixedPath);
-			object obj = buckets;
-			lock (obj)
+			lock (listings)
 			{
-				if (!buckets.ContainsKey(key))
+				if (!listings.ContainsKey(key))
 				{
-					buckets.Add(key, new EntryStore());
+					listings.Add(key, new EntryStore());
 				}
-				CacheEntry n = buckets[key].Find(path);
-				if (null == n)
+				CacheEntry entry = listings[key].Find(path);
+				if (null == entry)
 				{
-					n = new CacheEntry(path, m.Flags, m.Persistent);
+					entry = new CacheEntry(path, changes.Flags, changes.Exists);
 				}
-				if (-1 != m.Position)
+				if (-1 != changes.Size)
 				{
-					n.Position = m.Position;
+					entry.Size = changes.Size;
 				}
-				if (DateTime.MinValue != m.Created)
+				if (DateTime.MinValue != changes.Created)
 				{
-					n.Created = m.Created;
+					entry.Created = changes.Created;
 				}
-				if (DateTime.MinValue != m.Accessed)
+				if (DateTime.MinValue != changes.Accessed)
 				{
-					n.Accessed = m.Accessed;
+					entry.Accessed = changes.Accessed;
 				}
-				if (DateTime.MinValue != m.Expires)
+				if (DateTime.MinValue != changes.Modified)
 				{
-					n.Expires = m.Expires;
+					entry.Modified = changes.Modified;
 				}
-				if (m.Flags != 0)
+				if (changes.Flags != 0)
 				{
-					n.Flags = m.Flags;
+					entry.Flags = changes.Flags;
 				}
-				buckets[key].Put(n);
+				listings[key].Put(entry);
 			}
 		}
 		catch (Exception ex)
@@ -208,25 +198,24 @@ public class ResourceCache
 			FileLogger.Instance.Warn(ResourceLookup.GetString(14435) + ex.ToString());
 		}
 	}
-	public EntryStore GetBucket(StorageConnection connection)
+	public EntryStore GetListing(StorageConnection connection)
 	{
 		FileLogger.Instance.InfoFormat(ResourceLookup.GetString(14403), connection.PrefixedPath);
 		try
 		{
-			object obj = buckets;
-			lock (obj)
+			lock (listings)
 			{
-				if (!buckets.ContainsKey(connection.PrefixedPath))
+				if (!listings.ContainsKey(connection.PrefixedPath))
 				{
-					buckets.Add(connection.PrefixedPath, new EntryStore());
+					listings.Add(connection.PrefixedPath, new EntryStore());
 				}
-				if (!cachePolicy.IsFresh(buckets[connection.PrefixedPath].CreatedAt))
+				if (!cachePolicy.IsFresh(listings[connection.PrefixedPath].CreatedAt))
 				{
-					this.RemoveBucket(connection.PrefixedPath);
-					buckets.Add(connection.PrefixedPath, new EntryStore());
+					this.RemoveListing(connection.PrefixedPath);
+					listings.Add(connection.PrefixedPath, new EntryStore());
 					FileLogger.Instance.Info(ResourceLookup.GetString(14840) + connection.PrefixedPath);
 				}
-				return buckets[connection.PrefixedPath];
+				return listings[connection.PrefixedPath];
 			}
 		}
 		catch (Exception ex)
@@ -242,15 +231,13 @@ public class ResourceCache
 		{
 			string keypath = PathUtil.GetParentDirectory(connection.PrefixedPath);
 			string path = PathUtil.GetFileName(connection.PrefixedPath);
-			object obj = buckets;
-			lock (obj)
+			lock (listings)
 			{
-				if (!buckets.ContainsKey(keypath))
+				if (!listings.ContainsKey(keypath))
 				{
 					return null;
 				}
-				CacheEntry meta1 = buckets[keypath].GetIfValid(path, cachePolicy);
-				return meta1;
+				return listings[keypath].GetIfValid(path, cachePolicy);
 			}
 		}
 		catch (Exception ex)
@@ -289,45 +276,45 @@ public class EntryCursor
 public partial class CacheEntry
 {
 	public string Key;
-	public long Position;
+	public long Size;
 	public uint Flags;
-	public bool IsLocked;
+	public bool AttributesLoaded;
 	public DateTime Created = DateTime.MinValue;
 	public DateTime Accessed = DateTime.MinValue;
-	public DateTime Expires = DateTime.MinValue;
+	public DateTime Modified = DateTime.MinValue;
 	public DateTime LastTouched = DateTime.Now;
-	public bool Persistent = true;
-	public CacheEntry(string key, uint flags, DateTime expires, long position)
+	public bool Exists = true;
+	public CacheEntry(string key, uint flags, DateTime modified, long size)
 	{
 		Key = key;
-		Position = position;
+		Size = size;
 		Flags = flags;
-		Expires = expires;
+		Modified = modified;
 	}
-	public CacheEntry(string s, bool opened)
+	public CacheEntry(string key, bool exists)
 	{
-		Key = s;
-		Persistent = opened;
+		Key = key;
+		Exists = exists;
 	}
-	public CacheEntry(string key, uint flags, bool persistent)
+	public CacheEntry(string key, uint flags, bool exists)
 	{
 		Key = key;
 		Flags = flags;
-		Persistent = persistent;
+		Exists = exists;
 	}
-	public void Merge(DateTime c, DateTime m, DateTime l, uint flags)
+	public void Merge(DateTime creationTime, DateTime lastAccessTime, DateTime lastWriteTime, uint flags)
 	{
-		if (c > DateTime.MinValue)
+		if (creationTime > DateTime.MinValue)
 		{
-			Created = c;
+			Created = creationTime;
 		}
-		if (m > DateTime.MinValue)
+		if (lastAccessTime > DateTime.MinValue)
 		{
-			Accessed = m;
+			Accessed = lastAccessTime;
 		}
-		if (l > DateTime.MinValue)
+		if (lastWriteTime > DateTime.MinValue)
 		{
-			Expires = l;
+			Modified = lastWriteTime;
 		}
 		if (flags > 0)
 		{
@@ -338,7 +325,7 @@ public partial class CacheEntry
 	{
 		LastTouched = DateTime.Now;
 	}
-	public bool IsPinned
+	public bool IsDirectory
 	{
 		get
 		{
@@ -359,9 +346,9 @@ public partial class CacheEntry
 			{
 				result.AppendFormat(ResourceLookup.GetString(15270), Accessed.ToBinary());
 			}
-			if (Expires > DateTime.MinValue)
+			if (Modified > DateTime.MinValue)
 			{
-				result.AppendFormat(ResourceLookup.GetString(15289), Expires.ToBinary());
+				result.AppendFormat(ResourceLookup.GetString(15289), Modified.ToBinary());
 			}
 			if (Flags > 0)
 			{
@@ -380,34 +367,33 @@ public partial class CacheEntry
 	{
 		try
 		{
-			XmlElement e = n[ResourceLookup.GetString(15222)];
-			CacheEntry met = new CacheEntry(null, 0, true);
-			XmlNode sn = e;
-			if (null == sn)
+			XmlElement meta = n[ResourceLookup.GetString(15222)];
+			CacheEntry entry = new CacheEntry(null, 0, true);
+			if (null == meta)
 			{
-				return met;
+				return entry;
 			}
-			XmlElement c = sn[ResourceLookup.GetString(15218)];
+			XmlElement c = meta[ResourceLookup.GetString(15218)];
 			if (null != c)
 			{
-				met.Created = DateTime.FromBinary(Int64.Parse(sn[ResourceLookup.GetString(15218)].InnerText));
+				entry.Created = DateTime.FromBinary(Int64.Parse(meta[ResourceLookup.GetString(15218)].InnerText));
 			}
-			c = sn[ResourceLookup.GetString(15217)];
+			c = meta[ResourceLookup.GetString(15217)];
 			if (null != c)
 			{
-				met.Accessed = DateTime.FromBinary(Int64.Parse(sn[ResourceLookup.GetString(15217)].InnerText));
+				entry.Accessed = DateTime.FromBinary(Int64.Parse(meta[ResourceLookup.GetString(15217)].InnerText));
 			}
-			c = sn[ResourceLookup.GetString(15181)];
+			c = meta[ResourceLookup.GetString(15181)];
 			if (null != c)
 			{
-				met.Expires = DateTime.FromBinary(Int64.Parse(sn[ResourceLookup.GetString(15181)].InnerText));
+				entry.Modified = DateTime.FromBinary(Int64.Parse(meta[ResourceLookup.GetString(15181)].InnerText));
 			}
-			c = sn[ResourceLookup.GetString(15177)];
+			c = meta[ResourceLookup.GetString(15177)];
 			if (null != c)
 			{
-				met.Flags = UInt32.Parse(sn[ResourceLookup.GetString(15177)].InnerText);
+				entry.Flags = UInt32.Parse(meta[ResourceLookup.GetString(15177)].InnerText);
 			}
-			return met;
+			return entry;
 		}
 		catch (XmlException ex)
 		{
@@ -417,28 +403,28 @@ public partial class CacheEntry
 	}
 	public override string ToString()
 	{
-		return String.Format(ResourceLookup.GetString(15141), Key, Position, Created, Accessed, Expires, Flags);
+		return String.Format(ResourceLookup.GetString(15141), Key, Size, Created, Accessed, Modified, Flags);
 	}
 }
 public struct ExpiryStamp
 {
-	public long Ticks;
-	public int Attempts;
+	public long Offset;
+	public int Length;
 	public ExpiryStamp(long position, int length)
 	{
-		Ticks = position;
-		Attempts = length;
+		Offset = position;
+		Length = length;
 	}
 }
 public class CacheFile
 {
 	public CacheEntry Entry;
-	public uint Revision;
+	public uint Attributes;
 	public StorageConnection Request;
-	public long Offset;
+	public long RemoteSize;
 	public DownloadSession Session;
 	public int LastAccessTick;
-	protected string Label2;
+	protected string label;
 	public bool IsRemote;
 	public List<ExpiryStamp> Ranges;
 	string filePath;
@@ -446,9 +432,9 @@ public class CacheFile
 	{
 		Request = request;
 		FilePath = filePath;
-		Revision = attributes;
+		Attributes = attributes;
 		Entry = new CacheEntry(request.Key, attributes, true);
-		Offset = -1L;
+		RemoteSize = -1L;
 		Ranges = new List<ExpiryStamp>();
 		Label = Path.GetFileName(filePath);
 	}
@@ -456,11 +442,11 @@ public class CacheFile
 	{
 		get
 		{
-			return Label2;
+			return label;
 		}
 		set
 		{
-			Label2 = value;
+			label = value;
 		}
 	}
 	public string FilePath
@@ -505,7 +491,7 @@ public class CacheFile
 			return !String.IsNullOrEmpty(filePath) && File.Exists(filePath);
 		}
 	}
-	public bool IsBusy = false;
+	public bool IsModified = false;
 	public bool ExceedsLimit
 	{
 		get
@@ -513,27 +499,27 @@ public class CacheFile
 			return (AppConfig.Current.MultipartUpload.BoolValue && AppConfig.Current.MultipartThreshold.LongValue < Size);
 		}
 	}
-	public bool IsLoaded = false;
-	public TransferTask Node = null;
-	public bool HasNode
+	public bool IsResized = false;
+	public TransferTask Upload = null;
+	public bool HasUpload
 	{
 		get
 		{
-			return !(null == Node);
+			return !(null == Upload);
 		}
 	}
-	public bool IsFolder
+	public bool IsRunning
 	{
 		get
 		{
-			return (null != Node && 9 == ((StorageRequest)Node).State);
+			return (null != Upload && 9 == Upload.State);
 		}
 	}
-	public bool IsFile
+	public bool IsQueued
 	{
 		get
 		{
-			return (null != Node && 8 == ((StorageRequest)Node).State);
+			return (null != Upload && 8 == Upload.State);
 		}
 	}
 	public long Size
@@ -555,9 +541,9 @@ public class CacheFile
 			return -1;
 		}
 	}
-	public string Name = null;
-	public bool IsOpen = false;
-	public object Payload = new object();
+	public string RemoteName = null;
+	public bool DoNotRetryRead = false;
+	public object SyncRoot = new object();
 	public void DeleteFile()
 	{
 		while (null != fileStream)
@@ -584,7 +570,7 @@ public class CacheFile
 				Session.Close();
 			}
 			this.DeleteFile();
-			Label2 = null;
+			label = null;
 			if (null != fileStream)
 			{
 				fileStream.Close();
@@ -592,7 +578,7 @@ public class CacheFile
 			}
 			Ranges.Clear();
 			Ranges = null;
-			Node = null;
+			Upload = null;
 		}
 		catch (Exception ex)
 		{
@@ -619,10 +605,10 @@ public class DownloadSession
 	{
 		instanceId = System.Threading.Interlocked.Increment(ref instanceCounter);
 	}
-	public static DownloadSession Open(Stream s, int l)
+	public static DownloadSession Open(Stream stream, int maxBytesPerSecond)
 	{
 		DownloadSession session = new DownloadSession();
-		session.source = new ByteSource(s, (long)l);
+		session.source = new ByteSource(stream, maxBytesPerSecond);
 		return session;
 	}
 	public ByteSource Source

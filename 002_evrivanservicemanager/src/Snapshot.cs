@@ -2,6 +2,6 @@ using System;
 
 public class Snapshot
 {
-	public string Content;
+	public string Name;
 	public DateTime Created;
 }

@@ -22,7 +22,7 @@ public class WebDavFileSystem : FileSystemBase
 
                 if (ResourceLookup.GetString(9557) == attr.Name && false == modifiedFound)
                 {
-                    DateTime.TryParse(attr.Value, out _info.Expires);
+                    DateTime.TryParse(attr.Value, out _info.Modified);
                     continue;
                 }
 
@@ -41,7 +41,7 @@ public class WebDavFileSystem : FileSystemBase
                 if (ResourceLookup.GetString(9443) == attr.Name)
                 {
                     modifiedFound = true;
-                    DateTime.TryParse(attr.Value, out _info.Expires);
+                    DateTime.TryParse(attr.Value, out _info.Modified);
                     continue;
                 }
             } catch(Exception ex)
@@ -65,10 +65,10 @@ public class WebDavFileSystem : FileSystemBase
         if (DateTime.MinValue != _info.Accessed)
             attrs.Add(new FileTypeEntry(ResourceLookup.GetString(9503), DateFormatter.Format(_info.Accessed)));
 
-        if (DateTime.MinValue != _info.Expires)
+        if (DateTime.MinValue != _info.Modified)
         {
-            attrs.Add(new FileTypeEntry(ResourceLookup.GetString(9443), DateFormatter.Format(_info.Expires)));
-            attrs.Add(new FileTypeEntry(ResourceLookup.GetString(9557), DateFormatter.Format(_info.Expires)));
+            attrs.Add(new FileTypeEntry(ResourceLookup.GetString(9443), DateFormatter.Format(_info.Modified)));
+            attrs.Add(new FileTypeEntry(ResourceLookup.GetString(9557), DateFormatter.Format(_info.Modified)));
         }
 
         if (0 != _info.Flags)
@@ -89,16 +89,16 @@ public class WebDavFileSystem : FileSystemBase
 
         if (false == PageHandle.Execute(loader))
         {
-            _dir_listing.IsEnabled = true;
-            _dir_listing.Label = loader.ErrorCode + ResourceLookup.GetString(25341) + loader.ErrorMessage;
+            _dir_listing.HasError = true;
+            _dir_listing.ErrorText = loader.ErrorCode + ResourceLookup.GetString(25341) + loader.ErrorMessage;
             return _dir_listing;
         }
 
         foreach (Snapshot bucket in loader.Completed)
         {
-            CacheEntry entry = new CacheEntry(bucket.Content, 16u, true);
+            CacheEntry entry = new CacheEntry(bucket.Name, 16u, true);
             entry.Flags = 16u;
-            entry.Expires = bucket.Created;
+            entry.Modified = bucket.Created;
             _dir_listing.Put(entry);
         }
 
@@ -117,8 +117,8 @@ public class WebDavFileSystem : FileSystemBase
 
         if (false == PageHandle.Execute(pager))
         {
-            _dir_listing.IsEnabled = true;
-            _dir_listing.Label = string.Concat(pager.ErrorCode, ResourceLookup.GetString(25341), pager.ErrorMessage);
+            _dir_listing.HasError = true;
+            _dir_listing.ErrorText = string.Concat(pager.ErrorCode, ResourceLookup.GetString(25341), pager.ErrorMessage);
             return _dir_listing;
         }
 
@@ -143,7 +143,7 @@ public class WebDavFileSystem : FileSystemBase
                 {
                     CacheEntry dir = new CacheEntry(name.Trim(new char[] { '/' }), 16u, true);
                     dir.Flags = 16u;
-                    dir.Expires = DateTime.Now;
+                    dir.Modified = DateTime.Now;
                     _dir_listing.Put(dir);
                     continue;
                 }
@@ -218,7 +218,7 @@ public class WebDavFileSystem : FileSystemBase
         if (_path.IsKeyMissing)
             return true;
 
-        if (_info.IsPinned)
+        if (_info.IsDirectory)
             _path.Key = UrlBuilder.EnsureTrailingSlash(_path.Key);
 
         HeaderFetchTask headers = new HeaderFetchTask(_path);
@@ -227,7 +227,7 @@ public class WebDavFileSystem : FileSystemBase
 
         write_to_info(headers.Headers2, ref _info);
 
-        _info.IsLocked = true;
+        _info.AttributesLoaded = true;
 
         return true;
     }
@@ -247,7 +247,7 @@ public class WebDavFileSystem : FileSystemBase
         if (_ctx.Request.IsKeyMissing)
             return false;
 
-        if (new CacheEntry((string)null, _ctx.Revision, true).IsPinned)
+        if (new CacheEntry(null, _ctx.Attributes, true).IsDirectory)
             _ctx.Request.Key = UrlBuilder.EnsureTrailingSlash(_ctx.Request.Key);
 
         return PageHandle.Execute(new PutAttributesRequest(_ctx.Request, attrs));
