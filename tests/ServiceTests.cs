@@ -62,10 +62,10 @@ public class ServiceTests : IClassFixture<MotoServer>
     {
         HostClient.SettingsReceived = settings => replies.Add(settings);
         HostClient.DrivesReceived = drives => replies.Add(drives);
-        HostClient.ReportReceived = HostClient.ResultReceived = HostClient.StateReceived = message => replies.Add(message);
+        HostClient.BucketListReceived = HostClient.BucketAccessReceived = HostClient.BucketCreatedReceived = message => replies.Add(message);
         // every drive also reports its uploads each second (CacheManager's monitor): apart from the other replies
         HostClient.UploadsReceived = (id, entries) => uploads.Add(id + " " + entries.Length);
-        HostClient.ParameterReceived = text => replies.Add(text);
+        HostClient.DriverStatusReceived = text => replies.Add(text);
         HostClient.RegistrationReceived = (registered, state) => replies.Add(registered);
         HostClient.StatusReceived = flag => replies.Add(flag);
         HostClient.DaysLeftReceived = days => replies.Add(days);
@@ -75,29 +75,29 @@ public class ServiceTests : IClassFixture<MotoServer>
             // the first request connects
             Assert.IsType<AppConfig>(Ask(HostClient.SendSettingsRequest));
             // settings text applied and saved (moto serves plain http)
-            HostClient.SendUpload("<Variables><UseHttps Value=\"False\" /></Variables>");
-            HostClient.SendDelete("<Variables><ProxyHost Value=\"proxy.test\" /></Variables>");
+            HostClient.SendSettingsText("<Variables><UseHttps Value=\"False\" /></Variables>");
+            HostClient.SendProxySettings("<Variables><ProxyHost Value=\"proxy.test\" /></Variables>");
             AppConfig settings = (AppConfig)Ask(HostClient.SendSettingsRequest);
             Assert.False(settings.UseHttps.BoolValue);
             Assert.Equal("proxy.test", settings.ProxyHost.Value);
-            HostClient.SendDelete("<Variables><ProxyHost Value=\"\" /></Variables>");
+            HostClient.SendProxySettings("<Variables><ProxyHost Value=\"\" /></Variables>");
 
             // a bucket is created, listed with the account's buckets and found accessible
             MountConfig drive = Drive("pipe-bucket", "K:");
-            Assert.False(((XmlEnvelope)Ask(() => HostClient.SendDriveCheck(drive))).HasContent);
-            Assert.Contains("pipe-bucket", (string[])((XmlEnvelope)Ask(() => HostClient.SendDrive(drive))).Tag);
-            Assert.True((bool)((XmlEnvelope)Ask(() => HostClient.SendAction(drive.profile))).Tag);
+            Assert.False(((XmlEnvelope)Ask(() => HostClient.SendCreateBucketRequest(drive))).HasError);
+            Assert.Contains("pipe-bucket", (string[])((XmlEnvelope)Ask(() => HostClient.SendListBucketsRequest(drive))).Tag);
+            Assert.True((bool)((XmlEnvelope)Ask(() => HostClient.SendCheckBucketRequest(drive.profile))).Tag);
 
             // the drive is added, its pending uploads reported (none), and removed
-            Assert.Contains((MountConfig[])Ask(() => HostClient.SendDriveInfo(drive)), d => d.accountId == drive.accountId);
-            HostClient.SendLogout();
+            Assert.Contains((MountConfig[])Ask(() => HostClient.SendAddDrive(drive)), d => d.accountId == drive.accountId);
+            HostClient.SendUploadsRequest();
             string report;
             while (uploads.TryTake(out report, 20000) && report != drive.accountId + " 0")
             {
             }
             Assert.Equal(drive.accountId + " 0", report);
-            Assert.DoesNotContain((MountConfig[])Ask(() => HostClient.SendKey(drive.accountId)), d => d.accountId == drive.accountId);
-            Assert.StartsWith("CBFS driver", (string)Ask(HostClient.SendRefresh));
+            Assert.DoesNotContain((MountConfig[])Ask(() => HostClient.SendRemoveDrive(drive.accountId)), d => d.accountId == drive.accountId);
+            Assert.StartsWith("CBFS driver", (string)Ask(HostClient.SendDriverStatusRequest));
 
             // no licence or registration: every such command answers "not registered" (no days, no key taken)
             Assert.False((bool)Ask(() => HostClient.SendNote("KEY-123")));
@@ -109,16 +109,16 @@ public class ServiceTests : IClassFixture<MotoServer>
 
             // RemoteLogger's own answers: the version, the free drive letters, the header rules, and a client's log
             // line, which comes back as the service logs it
-            HostClient.MessageReceived = text => replies.Add(text);
-            HostClient.ItemsReceived = letters => replies.Add(letters);
+            HostClient.VersionReceived = text => replies.Add(text);
+            HostClient.FreeLettersReceived = letters => replies.Add(letters);
             HostClient.HeadersReceived = headers => replies.Add(headers);
             HostClient.LogEntryReceived = entry => { if (entry.Message.Contains("forwarded line")) replies.Add(entry.Message); };
-            Assert.Equal(VersionInfo.Current, Ask(HostClient.SendQueryState));
-            Assert.Contains("K:", (string[])Ask(HostClient.SendStop));
+            Assert.Equal(VersionInfo.Current, Ask(HostClient.SendVersionRequest));
+            Assert.Contains("K:", (string[])Ask(HostClient.SendFreeLettersRequest));
             HostClient.SendHeaders(new[] { new ConfigEntry { NamePattern = "pipe-*", KeyPattern = "*", HeaderEntry = new FileTypeEntry("x-amz-meta-team", "blue") } });
-            Assert.Equal("blue", ((ConfigEntry[])Ask(HostClient.SendOpen))[0].HeaderEntry.Value);
+            Assert.Equal("blue", ((ConfigEntry[])Ask(HostClient.SendHeadersRequest))[0].HeaderEntry.Value);
             HostClient.SendHeaders(new ConfigEntry[0]);
-            Assert.Contains("forwarded line", (string)Ask(() => HostClient.SendPath("forwarded line")));
+            Assert.Contains("forwarded line", (string)Ask(() => HostClient.SendDebugLog("forwarded line")));
         }
         finally
         {

@@ -16,7 +16,7 @@ public class SettingsTests
         settings.WriteToDisk();
 
         // the pipe: a copy read from the XML equals the settings field for field
-        AppConfig copy = AppConfig.b(settings.Serialize());
+        AppConfig copy = AppConfig.FromXml(settings.Serialize());
         foreach (FieldInfo field in typeof(AppConfig).GetFields())
         {
             Assert.Equal(((SettingNode)field.GetValue(settings)).Value, ((SettingNode)field.GetValue(copy)).Value);
@@ -44,7 +44,7 @@ public class SettingsTests
     [MethodImpl(MethodImplOptions.NoInlining)]
     private static void ChangeACopy(AppConfig settings)
     {
-        AppConfig.b(settings.Serialize()).AccountName = "changed in a copy";
+        AppConfig.FromXml(settings.Serialize()).AccountName = "changed in a copy";
     }
 
     private static void ReadSettings()

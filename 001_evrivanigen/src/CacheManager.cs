@@ -267,7 +267,7 @@ public class CacheManager
                         }
                     }
                 }
-                RemoteLogger.LogLines(accountId, Store.ReadAllItemTexts());
+                RemoteLogger.SendUploadList(accountId, Store.ReadAllItemTexts());
             }
             catch (Exception e)
             {

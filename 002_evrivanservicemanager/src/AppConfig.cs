@@ -36,7 +36,7 @@ public class AppConfig : SettingsBase
     }
 
     // A copy read from the XML of Serialize(). It has no file: it neither reads nor writes the disk.
-    public static AppConfig b(string xml)
+    public static AppConfig FromXml(string xml)
     {
         AppConfig settings = new AppConfig(null);
         settings.Deserialize(xml);
@@ -58,15 +58,6 @@ public class AppConfig : SettingsBase
         get { return AccountNameSetting.Value; }
         set { AccountNameSetting.Value = value; }
     }
-
-    // The transfer settings are nodes of this object like the others; these groups name them.
-    public AppConfig Transfer { get { return this; } }
-
-    public AppConfig Download { get { return this; } }
-
-    public AppConfig Package { get { return this; } }
-
-    public AppConfig Upload { get { return this; } }
 
     public bool VerifyMd5 { get { return VerifyMd5Setting.BoolValue; } }
 

@@ -9,7 +9,7 @@ public class CrashReporter
 {
     public delegate void ErrorReportHandler(string error_report);
     private static ErrorReportHandler Report;
-    public static event ErrorReportHandler gotReport
+    public static event ErrorReportHandler ErrorReported
     {
         [MethodImpl(MethodImplOptions.Synchronized)]
         add
@@ -29,12 +29,12 @@ public class CrashReporter
     {
         get
         {
-            string box = Path.Combine(FileLogger.LogFolder, "Reports");
-            if (!PathUtil.DirectoryExists(box))
+            string folder = Path.Combine(FileLogger.LogFolder, "Reports");
+            if (!PathUtil.DirectoryExists(folder))
             {
-                PathUtil.EnsureDirectoryExists(box);
+                PathUtil.EnsureDirectoryExists(folder);
             }
-            return box;
+            return folder;
         }
     }
     public static string CrashLogFilePath
@@ -92,12 +92,10 @@ public class CrashReporter
         try
         {
             bool repeated = false;
-            string[] x = Directory.GetFiles(CrashReporter.CrashLogFolder);
-            string filename;
-            for (int i = 0; i < x.Length; i++)
+            string[] files = Directory.GetFiles(CrashReporter.CrashLogFolder);
+            for (int i = 0; i < files.Length; i++)
             {
-                filename = x[i];
-                if (builder.ToString() == File.ReadAllText(filename))
+                if (builder.ToString() == File.ReadAllText(files[i]))
                 {
                     repeated = true;
                     break;
@@ -119,7 +117,7 @@ public class CrashReporter
                     FileLogger.Instance.Error(builder.ToString());
                     break;
                 case true:
-                    HostClient.SendName(builder.ToString());
+                    HostClient.SendWarningLog(builder.ToString());
                     break;
             }
         }

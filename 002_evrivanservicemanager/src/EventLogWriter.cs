@@ -13,8 +13,7 @@ public static class EventLogWriter
         try
         {
 
-            bool exist = EventLog.SourceExists(EventSourceName);
-            if (!exist)
+            if (!EventLog.SourceExists(EventSourceName))
             {
                 EventLog.CreateEventSource(EventSourceName, EventSourceName);
             }

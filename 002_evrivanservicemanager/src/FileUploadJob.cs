@@ -87,7 +87,7 @@ public class FilePartUpload : TransferTask
 
         if (BytesRemaining > 0)
         {
-            if (AppConfig.Current.Transfer.VerifyMd5)
+            if (AppConfig.Current.VerifyMd5)
             {
                 IsCancelled = true;
                 try

@@ -82,7 +82,7 @@ public class AppInfo
     public static int MaxRetries = 30;
     public static string ConfigFileName = ResourceLookup.GetString(27312);
     private static string userName = ResourceLookup.GetString(27245);
-    public static string supportEmail = ResourceLookup.GetString(27300);
+    private static string supportEmail = ResourceLookup.GetString(27300);
 
     public static string PlatformLabel
     {

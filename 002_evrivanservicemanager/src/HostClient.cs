@@ -8,9 +8,9 @@ public class HostClient : LoggerBase
 
     private const int LevelInfo = 1;
 
-    private const int LevelError = 2;
+    private const int LevelWarn = 2;
 
-    private const int LevelFatal = 3;
+    private const int LevelError = 3;
 
     public delegate void LogEntryHandler(FileLogger.LogEntry entry);
 
@@ -26,13 +26,13 @@ public class HostClient : LoggerBase
 
     public delegate void ParameterHandler(string parameter);
 
-    public static ParameterHandler ParameterReceived;
+    public static ParameterHandler DriverStatusReceived;
 
     public static ParameterHandler TextReceived;
 
     public static ParameterHandler TokenReceived;
 
-    public static ParameterHandler MessageReceived;
+    public static ParameterHandler VersionReceived;
 
     public delegate void RegistrationHandler(bool registered, int key_state);
 
@@ -50,15 +50,15 @@ public class HostClient : LoggerBase
 
     public delegate void ItemsHandler(string[] items);
 
-    public static ItemsHandler ItemsReceived;
+    public static ItemsHandler FreeLettersReceived;
 
     public delegate void ReportHandler(XmlEnvelope msg);
 
-    public static ReportHandler ReportReceived;
+    public static ReportHandler BucketListReceived;
 
-    public static ReportHandler ResultReceived;
+    public static ReportHandler BucketAccessReceived;
 
-    public static ReportHandler StateReceived;
+    public static ReportHandler BucketCreatedReceived;
 
     public delegate void UploadsHandler(String drive_id, StoredEntry[] uploads);
 
@@ -98,7 +98,7 @@ public class HostClient : LoggerBase
         }
         catch (Exception ex)
         {
-            RaiseLogEntry(new FileLogger.LogEntry(LevelError, ResourceLookup.GetString(17575) + ex.ToString()));
+            RaiseLogEntry(new FileLogger.LogEntry(LevelWarn, ResourceLookup.GetString(17575) + ex.ToString()));
         }
     }
 
@@ -106,19 +106,18 @@ public class HostClient : LoggerBase
     {
         try
         {
-            Encoding encoding = new UTF8Encoding();
-            String s = encoding.GetString(data);
+            String message = new UTF8Encoding().GetString(data);
 
-            if (s.Length < ResourceLookup.GetString(17182).Length)
+            if (message.Length < ResourceLookup.GetString(17182).Length)
             {
-                FileLogger.Instance.Warn(ResourceLookup.GetString(17536) + s);
+                FileLogger.Instance.Warn(ResourceLookup.GetString(17536) + message);
                 return;
             }
 
-            String command = s.Substring(0, 12);
-            String ss = s.Substring(12);
+            String command = message.Substring(0, 12);
+            String ss = message.Substring(12);
             String[] sss;
-            List<String> srl;
+            List<String> letters;
             XmlEnvelope msg;
 
             if (command == ResourceLookup.GetString(17612))
@@ -131,7 +130,7 @@ public class HostClient : LoggerBase
             }
             else if (command == ResourceLookup.GetString(17825))
             {
-                if (MessageReceived != null) MessageReceived(ss);
+                if (VersionReceived != null) VersionReceived(ss);
             }
             else if (command == ResourceLookup.GetString(17748))
             {
@@ -147,11 +146,11 @@ public class HostClient : LoggerBase
             }
             else if (command == ResourceLookup.GetString(17119))
             {
-                if (ParameterReceived != null) ParameterReceived(ss);
+                if (DriverStatusReceived != null) DriverStatusReceived(ss);
             }
             else if (command == ResourceLookup.GetString(17842))
             {
-                if (SettingsReceived != null) SettingsReceived(AppConfig.b(ss));
+                if (SettingsReceived != null) SettingsReceived(AppConfig.FromXml(ss));
             }
             else if (command == ResourceLookup.GetString(17722))
             {
@@ -175,67 +174,67 @@ public class HostClient : LoggerBase
             }
             else if (command == ResourceLookup.GetString(17261))
             {
-                RaiseLogEntry(new FileLogger.LogEntry(LevelError, ss));
+                RaiseLogEntry(new FileLogger.LogEntry(LevelWarn, ss));
             }
             else if (command == ResourceLookup.GetString(17278))
             {
-                RaiseLogEntry(new FileLogger.LogEntry(LevelFatal, ss));
+                RaiseLogEntry(new FileLogger.LogEntry(LevelError, ss));
             }
             else if (command == ResourceLookup.GetString(17799))
             {
-                if (ItemsReceived != null)
+                if (FreeLettersReceived != null)
                 {
-                    srl = new List<String>();
+                    letters = new List<String>();
 
-                    foreach (String s4 in ss.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
+                    foreach (String letter in ss.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
                     {
-                        srl.Add(s4);
+                        letters.Add(letter);
                     }
 
-                    ItemsReceived(srl.ToArray());
+                    FreeLettersReceived(letters.ToArray());
                 }
             }
             else if (command == ResourceLookup.GetString(17685))
             {
-                if (ReportReceived != null)
+                if (BucketListReceived != null)
                 {
                     msg = XmlEnvelope.ParseXml(ss);
-                    if (msg.HasContent)
+                    if (msg.HasError)
                     {
-                        ReportReceived(msg);
+                        BucketListReceived(msg);
                         return;
                     }
 
                     List<String> vals = new List<String>();
-                    foreach (String s5 in msg.Id.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
+                    foreach (String line in msg.Id.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
                     {
-                        vals.Add(s5);
+                        vals.Add(line);
                     }
 
                     msg.Tag = vals.ToArray();
-                    ReportReceived(msg);
+                    BucketListReceived(msg);
                 }
             }
             else if (command == ResourceLookup.GetString(17638))
             {
-                if (ResultReceived != null)
+                if (BucketAccessReceived != null)
                 {
                     msg = XmlEnvelope.ParseXml(ss);
-                    if (msg.HasContent)
+                    if (msg.HasError)
                     {
-                        ResultReceived(msg);
+                        BucketAccessReceived(msg);
                         return;
                     }
 
                     msg.Tag = Boolean.Parse(msg.Id);
-                    ResultReceived(msg);
+                    BucketAccessReceived(msg);
                 }
             }
             else if (command == ResourceLookup.GetString(17659))
             {
-                if (StateReceived != null)
+                if (BucketCreatedReceived != null)
                 {
-                    StateReceived(XmlEnvelope.ParseXml(ss));
+                    BucketCreatedReceived(XmlEnvelope.ParseXml(ss));
                 }
             }
             else if (command == ResourceLookup.GetString(17601))
@@ -276,12 +275,12 @@ public class HostClient : LoggerBase
             }
             else
             {
-                RaiseLogEntry(new FileLogger.LogEntry(LevelError, ResourceLookup.GetString(17526) + s));
+                RaiseLogEntry(new FileLogger.LogEntry(LevelWarn, ResourceLookup.GetString(17526) + message));
             }
         }
         catch (Exception ex)
         {
-            RaiseLogEntry(new FileLogger.LogEntry(LevelError, ResourceLookup.GetString(17453) + ex.ToString()));
+            RaiseLogEntry(new FileLogger.LogEntry(LevelWarn, ResourceLookup.GetString(17453) + ex.ToString()));
         }
     }
 
@@ -292,29 +291,28 @@ public class HostClient : LoggerBase
             Connect();
             if (pipe != null && pipe.IsConnected)
             {
-                byte[] bda = new UTF8Encoding().GetBytes(command + payload);
-                pipe.Send(bda);
+                pipe.Send(new UTF8Encoding().GetBytes(command + payload));
                 System.Threading.Thread.Sleep(1);
                 return;
             }
         }
         catch (Exception ex)
         {
-            RaiseLogEntry(new FileLogger.LogEntry(LevelError, ResourceLookup.GetString(17414) + ex.ToString()));
+            RaiseLogEntry(new FileLogger.LogEntry(LevelWarn, ResourceLookup.GetString(17414) + ex.ToString()));
         }
     }
 
-    public static void SendHeartbeat()
+    public static void SendDrivesRequest()
     {
         Send(ResourceLookup.GetString(17171), null);
     }
 
-    public static void SendRefresh()
+    public static void SendDriverStatusRequest()
     {
         Send(ResourceLookup.GetString(17182), null);
     }
 
-    public static void SendQueryState()
+    public static void SendVersionRequest()
     {
         Send(ResourceLookup.GetString(17124), null);
     }
@@ -344,12 +342,12 @@ public class HostClient : LoggerBase
         Send(ResourceLookup.GetString(17035), settings.Serialize());
     }
 
-    public static void SendPath(String text)
+    public static void SendDebugLog(String text)
     {
         Send(ResourceLookup.GetString(17287), text);
     }
 
-    public static void SendName(String text)
+    public static void SendWarningLog(String text)
     {
         Send(ResourceLookup.GetString(17261), text);
     }
@@ -364,57 +362,57 @@ public class HostClient : LoggerBase
         Send(ResourceLookup.GetString(17061), new XmlEnvelope(first) { Status = second, Path = third, Description = fourth }.ToXml());
     }
 
-    public static void SendStop()
+    public static void SendFreeLettersRequest()
     {
         Send(ResourceLookup.GetString(17052), null);
     }
 
-    public static void SendDrive(MountConfig drive)
+    public static void SendListBucketsRequest(MountConfig drive)
     {
         Send(ResourceLookup.GetString(17041), drive.SaveToXml());
     }
 
-    public static void SendAction(StorageConnection connection)
+    public static void SendCheckBucketRequest(StorageConnection connection)
     {
         Send(ResourceLookup.GetString(16994), connection.ToXml());
     }
 
-    public static void SendDriveCheck(MountConfig drive)
+    public static void SendCreateBucketRequest(MountConfig drive)
     {
         Send(ResourceLookup.GetString(17015), drive.SaveToXml());
     }
 
-    public static void SendDriveInfo(MountConfig drive)
+    public static void SendAddDrive(MountConfig drive)
     {
         Send(ResourceLookup.GetString(16968), drive.SaveToXml());
     }
 
-    public static void SendDriveRemove(MountConfig drive)
+    public static void SendUpdateDrive(MountConfig drive)
     {
         Send(ResourceLookup.GetString(16989), drive.SaveToXml());
     }
 
-    public static void SendKey(String text)
+    public static void SendRemoveDrive(String text)
     {
         Send(ResourceLookup.GetString(16942), text);
     }
 
-    public static void SendValue(String text)
+    public static void SendMountDrive(String text)
     {
         Send(ResourceLookup.GetString(16931), text);
     }
 
-    public static void SendTag(String text)
+    public static void SendUnmountDrive(String text)
     {
         Send(ResourceLookup.GetString(16948), text);
     }
 
-    public static void SendLogout()
+    public static void SendUploadsRequest()
     {
         Send(ResourceLookup.GetString(16905), null);
     }
 
-    public static void SendOpen()
+    public static void SendHeadersRequest()
     {
         Send(ResourceLookup.GetString(16922), null);
     }
@@ -424,22 +422,22 @@ public class HostClient : LoggerBase
         Send(ResourceLookup.GetString(17903), ConfigStore.Serialize(headers));
     }
 
-    public static void SendUpload(String text)
+    public static void SendSettingsText(String text)
     {
         Send(ResourceLookup.GetString(17888), text);
     }
 
-    public static void SendDownload(String text)
+    public static void SendCacheSettings(String text)
     {
         Send(ResourceLookup.GetString(17909), text);
     }
 
-    public static void SendDelete(String text)
+    public static void SendProxySettings(String text)
     {
         Send(ResourceLookup.GetString(17862), text);
     }
 
-    public static void SendRename(String text)
+    public static void SendLogSettings(String text)
     {
         Send(ResourceLookup.GetString(17883), text);
     }

@@ -24,7 +24,7 @@ internal sealed class Program
 			}
 			else if (ResourceLookup.GetString(759) == args[0])
 			{
-				MountDrive(args[1].ToUpper());
+				RemoveDrive(args[1].ToUpper());
 			}
 			else if (ResourceLookup.GetString(752) == args[0])
 			{
@@ -32,7 +32,7 @@ internal sealed class Program
 			}
 			else if (ResourceLookup.GetString(714) == args[0])
 			{
-				Logout();
+				RequestUploads();
 			}
 			else if (ResourceLookup.GetString(706) == args[0] || ResourceLookup.GetString(720) == args[0])
 			{
@@ -112,8 +112,7 @@ internal sealed class Program
 
 	private static void ConnectToService()
 	{
-		ServiceControllerStatus status = new ServiceController(ServiceSettings.ServiceName).Status;
-		if (status != ServiceControllerStatus.Running)
+		if (new ServiceController(ServiceSettings.ServiceName).Status != ServiceControllerStatus.Running)
 		{
 			Console.WriteLine(ServiceSettings.ServiceName + ResourceLookup.GetString(1741));
 			Environment.Exit(1);
@@ -128,7 +127,7 @@ internal sealed class Program
 		MountConfig config = new MountConfig();
 		config.profile = new StorageConnection(StorageType.AmazonS3, args[1], args[2], args[3], null);
 		config.mountName = char.ToUpper(args[4][0]) + ResourceLookup.GetString(19594);
-		HostClient.SendDriveInfo(config);
+		HostClient.SendAddDrive(config);
 	}
 
 	private static void AddCompatibleDrive(string[] args)
@@ -138,17 +137,17 @@ internal sealed class Program
 		config.profile = new StorageConnection(StorageType.S3Compatible, args[2], args[3], args[4], null);
 		(config.profile.Account as S3CompatibleProvider).ApiEndpoint = args[1];
 		config.mountName = char.ToUpper(args[5][0]) + ResourceLookup.GetString(19594);
-		HostClient.SendDriveInfo(config);
+		HostClient.SendAddDrive(config);
 	}
 
-	private static void MountDrive(string letter)
+	private static void RemoveDrive(string letter)
 	{
 		StartHandler handler = new StartHandler();
 		handler.Letter = letter;
 		ConnectToService();
 		handler.Completed = false;
 		HostClient.DrivesReceived += handler.Handle;
-		HostClient.SendHeartbeat();
+		HostClient.SendDrivesRequest();
 		while (!handler.Completed)
 		{
 			Thread.Sleep(100);
@@ -161,17 +160,17 @@ internal sealed class Program
 		ConnectToService();
 		reporter.Reported = false;
 		HostClient.DrivesReceived += reporter.Report;
-		HostClient.SendHeartbeat();
+		HostClient.SendDrivesRequest();
 		while (!reporter.Reported)
 		{
 			Thread.Sleep(100);
 		}
 	}
 
-	private static void Logout()
+	private static void RequestUploads()
 	{
 		ConnectToService();
-		HostClient.SendLogout();
+		HostClient.SendUploadsRequest();
 	}
 
 	private static void SetAccount(string accountName)
@@ -218,7 +217,7 @@ internal sealed class Program
 			{
 				if (this.Letter[0] == config.mountName[0])
 				{
-					HostClient.SendKey(config.accountId);
+					HostClient.SendRemoveDrive(config.accountId);
 					break;
 				}
 			}

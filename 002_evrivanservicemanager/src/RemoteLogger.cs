@@ -8,7 +8,7 @@ public class RemoteLogger : LoggerBase
     private static MessageChannel channel;
     private static Dictionary<string, int> commandIndexes;
 
-    public static void DispatchCommands(FileLogger.LogEntry[] entries)
+    public static void ForwardLogEntries(FileLogger.LogEntry[] entries)
     {
         foreach (FileLogger.LogEntry entry in entries)
         {
@@ -48,8 +48,8 @@ public class RemoteLogger : LoggerBase
         }
         channel.DataReceived -= OnDataReceived;
         channel.DataReceived += OnDataReceived;
-        FileLogger.Instance.EntriesReady -= DispatchCommands;
-        FileLogger.Instance.EntriesReady += DispatchCommands;
+        FileLogger.Instance.EntriesReady -= ForwardLogEntries;
+        FileLogger.Instance.EntriesReady += ForwardLogEntries;
     }
     public static void WriteMessage(string command, string content)
     {
@@ -131,7 +131,7 @@ public class RemoteLogger : LoggerBase
                     break;
 
                 case 2:
-                    LogStatus();
+                    SendDrives();
                     break;
 
                 case 3:
@@ -167,7 +167,7 @@ public class RemoteLogger : LoggerBase
                     break;
 
                 case 11:
-                    ((SettingsBase)AppConfig.Current).Deserialize(argument);
+                    AppConfig.Current.Deserialize(argument);
                     AppConfig.Current.WriteToDisk();
                     break;
 
@@ -181,32 +181,30 @@ public class RemoteLogger : LoggerBase
                     break;
 
                 case 13:
-                    MountConfig profileConfig = new MountConfig(argument);
-                    ServiceCommands.ApplyProfile(profileConfig.profile);
+                    ServiceCommands.ListBuckets(new MountConfig(argument).profile);
                     break;
 
                 case 14:
-                    ServiceCommands.ApplyConnection(StorageConnection.FromXml(argument));
+                    ServiceCommands.CheckBucket(StorageConnection.FromXml(argument));
                     break;
 
                 case 15:
-                    MountConfig removedConfig = new MountConfig(argument);
-                    ServiceCommands.RemoveProfile(removedConfig.profile);
+                    ServiceCommands.CreateBucket(new MountConfig(argument).profile);
                     break;
 
                 case 16:
                     ServiceCommands.AddMount(new MountConfig(argument));
-                    LogStatus();
+                    SendDrives();
                     break;
 
                 case 17:
                     ServiceCommands.UpdateMount(new MountConfig(argument));
-                    LogStatus();
+                    SendDrives();
                     break;
 
                 case 18:
                     ServiceCommands.RemoveMount(argument);
-                    LogStatus();
+                    SendDrives();
                     break;
 
                 case 19:
@@ -218,7 +216,7 @@ public class RemoteLogger : LoggerBase
                     break;
 
                 case 21:
-                    ServiceCommands.SendMounts();
+                    ServiceCommands.SendUploads();
                     break;
 
                 case 22:
@@ -271,7 +269,7 @@ public class RemoteLogger : LoggerBase
     {
         WriteMessage(ResourceLookup.GetString(17705), flag.ToString());
     }
-    public static void LogText(string text)
+    public static void SendDriverStatus(string text)
     {
         WriteMessage(ResourceLookup.GetString(17119), text);
     }
@@ -287,7 +285,7 @@ public class RemoteLogger : LoggerBase
     {
         WriteMessage(ResourceLookup.GetString(17664), flag.ToString());
     }
-    public static void SendRecord(FeedLoader loader)
+    public static void SendBucketList(FeedLoader loader)
     {
         if (loader.State != 5)
         {
@@ -302,7 +300,7 @@ public class RemoteLogger : LoggerBase
         }
         WriteMessage(ResourceLookup.GetString(17685), new XmlEnvelope(builder.ToString()).ToXml());
     }
-    public static void LogState(ServiceCheck check)
+    public static void SendBucketAccess(ServiceCheck check)
     {
         if (check.State != 5)
         {
@@ -311,7 +309,7 @@ public class RemoteLogger : LoggerBase
         }
         WriteMessage(ResourceLookup.GetString(17638), new XmlEnvelope(check.Completed.ToString()).ToXml());
     }
-    public static void LogNotice(ConnectivityCheck check)
+    public static void SendBucketCreated(ConnectivityCheck check)
     {
         if (check.State != 5)
         {
@@ -320,11 +318,11 @@ public class RemoteLogger : LoggerBase
         }
         WriteMessage(ResourceLookup.GetString(17659), new XmlEnvelope(string.Empty).ToXml());
     }
-    public static void LogStatus()
+    public static void SendDrives()
     {
         WriteMessage(ResourceLookup.GetString(17612), EntryCache.Serialize());
     }
-    public static void LogLines(string header, string[] lines)
+    public static void SendUploadList(string header, string[] lines)
     {
         StringBuilder builder = new StringBuilder();
         builder.AppendLine(header);

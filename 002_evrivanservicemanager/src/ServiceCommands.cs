@@ -8,7 +8,7 @@ public static class ServiceCommands
 
     public static void SendStatus()
     {
-        RemoteLogger.LogText(MountConfig.GetDriverStatus());
+        RemoteLogger.SendDriverStatus(MountConfig.GetDriverStatus());
     }
     public static void ApplyStatus(string text)
     {
@@ -30,23 +30,23 @@ public static class ServiceCommands
     {
         RemoteLogger.LogFlagWithText(false, NotRegistered);
     }
-    public static void ApplyProfile(StorageConnection connection)
+    public static void ListBuckets(StorageConnection connection)
     {
         FeedLoader loader = new FeedLoader(connection);
         PageHandle.Execute(loader);
-        RemoteLogger.SendRecord(loader);
+        RemoteLogger.SendBucketList(loader);
     }
-    public static void ApplyConnection(StorageConnection connection)
+    public static void CheckBucket(StorageConnection connection)
     {
         ServiceCheck check = new ServiceCheck(connection);
         PageHandle.Execute(check);
-        RemoteLogger.LogState(check);
+        RemoteLogger.SendBucketAccess(check);
     }
-    public static void RemoveProfile(StorageConnection connection)
+    public static void CreateBucket(StorageConnection connection)
     {
         ConnectivityCheck check = new ConnectivityCheck(connection);
         PageHandle.Execute(check);
-        RemoteLogger.LogNotice(check);
+        RemoteLogger.SendBucketCreated(check);
     }
     public static void AddMount(MountConfig config)
     {
@@ -73,16 +73,16 @@ public static class ServiceCommands
     {
         EntryCache.Find(accountId).Stop();
     }
-    public static void SendMounts()
+    public static void SendUploads()
     {
         foreach (MountConfig config in EntryCache.Entries)
         {
-            RemoteLogger.LogLines(config.accountId, config.UploadQueue.Store.ReadAllItemTexts());
+            RemoteLogger.SendUploadList(config.accountId, config.UploadQueue.Store.ReadAllItemTexts());
         }
     }
     public static void ApplySettings(string settings)
     {
-        ((SettingsBase)AppConfig.Current).Deserialize(settings);
+        AppConfig.Current.Deserialize(settings);
         AppConfig.Current.WriteToDisk();
     }
     public static void ApplyCacheSettings(string settings)

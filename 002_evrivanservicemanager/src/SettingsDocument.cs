@@ -22,7 +22,7 @@ public class SettingsDocument
                 document.Entries.Add(new MountConfig(value.OuterXml));
             }
         }
-        document.Title = xmlDocument.DocumentElement["Version"].InnerText;
+        document.Version = xmlDocument.DocumentElement["Version"].InnerText;
         return document;
     }
 
@@ -41,7 +41,7 @@ public class SettingsDocument
             stringBuilder.Append(item.SaveToXml());
         }
         stringBuilder.AppendFormat("</{0}>", DomainsElement);
-        stringBuilder.Append("<Version>" + Title + "</Version>");
+        stringBuilder.Append("<Version>" + Version + "</Version>");
         stringBuilder.Append("</DomainConfigurations>");
         File.WriteAllText(path, StringCipher.Encrypt(stringBuilder.ToString(), FileKey));
     }
@@ -49,7 +49,7 @@ public class SettingsDocument
     #endregion Methods
 
     // Others
-    public string Title;
+    public string Version;
     public List<MountConfig> Entries = new List<MountConfig>();
     private static string FileKey = "GsW0e1rDQR6L5MBi";
     private static string DomainsElement = "SecurityDomains";

@@ -13,18 +13,17 @@ public static class StringCipher
             return null;
         RijndaelManaged rijndaelManaged = new RijndaelManaged();
         byte[] bytes = Encoding.Unicode.GetBytes(plainText);
-        byte[] bytes2 = Encoding.ASCII.GetBytes(passPhrase.Length.ToString());
-        PasswordDeriveBytes passwordDeriveBytes = new PasswordDeriveBytes(passPhrase, bytes2);
+        byte[] salt = Encoding.ASCII.GetBytes(passPhrase.Length.ToString());
+        PasswordDeriveBytes passwordDeriveBytes = new PasswordDeriveBytes(passPhrase, salt);
         ICryptoTransform transform = rijndaelManaged.CreateEncryptor(passwordDeriveBytes.GetBytes(32), passwordDeriveBytes.GetBytes(16));
         MemoryStream memoryStream = new MemoryStream();
         CryptoStream cryptoStream = new CryptoStream(memoryStream, transform, CryptoStreamMode.Write);
         cryptoStream.Write(bytes, 0, bytes.Length);
         cryptoStream.FlushFinalBlock();
-        byte[] array = memoryStream.ToArray();
+        byte[] cipherBytes = memoryStream.ToArray();
         memoryStream.Close();
         cryptoStream.Close();
-        string text = Convert.ToBase64String(array);
-        return text;
+        return Convert.ToBase64String(cipherBytes);
     }
 
     public static string Decrypt(string cipherText, string passPhrase)
@@ -32,17 +31,17 @@ public static class StringCipher
         if (string.IsNullOrEmpty(cipherText) || string.IsNullOrEmpty(passPhrase))
             return null;
         RijndaelManaged rijndaelManaged = new RijndaelManaged();
-        byte[] array = Convert.FromBase64String(cipherText);
-        byte[] bytes = Encoding.ASCII.GetBytes(passPhrase.Length.ToString());
-        PasswordDeriveBytes passwordDeriveBytes = new PasswordDeriveBytes(passPhrase, bytes);
+        byte[] cipherBytes = Convert.FromBase64String(cipherText);
+        byte[] salt = Encoding.ASCII.GetBytes(passPhrase.Length.ToString());
+        PasswordDeriveBytes passwordDeriveBytes = new PasswordDeriveBytes(passPhrase, salt);
         ICryptoTransform transform = rijndaelManaged.CreateDecryptor(passwordDeriveBytes.GetBytes(32), passwordDeriveBytes.GetBytes(16));
-        MemoryStream memoryStream = new MemoryStream(array);
+        MemoryStream memoryStream = new MemoryStream(cipherBytes);
         CryptoStream cryptoStream = new CryptoStream(memoryStream, transform, CryptoStreamMode.Read);
-        byte[] array2 = new byte[array.Length];
-        int num = 0;
+        byte[] plainBytes = new byte[cipherBytes.Length];
+        int count = 0;
         try
         {
-            num = cryptoStream.Read(array2, 0, array2.Length);
+            count = cryptoStream.Read(plainBytes, 0, plainBytes.Length);
             cryptoStream.Close();
         }
         catch (CryptographicException)
@@ -52,10 +51,9 @@ public static class StringCipher
         {
             memoryStream.Close();
         }
-        if (num == 0)
+        if (count == 0)
             return null;
-        string text = Encoding.Unicode.GetString(array2, 0, num);
-        return text;
+        return Encoding.Unicode.GetString(plainBytes, 0, count);
     }
 
     #endregion Methods

@@ -17,7 +17,7 @@ public abstract class TransferBase : StorageRequest {
 
     #region FUNCTIONS
 
-    protected int BufferSize { get { return global::AppConfig.Current.Download.OverridePackageSize ? global::AppConfig.Current.Package.PackageSize * 1024 : 0; } }
+    protected int BufferSize { get { return global::AppConfig.Current.OverridePackageSize ? global::AppConfig.Current.PackageSize * 1024 : 0; } }
 
     #region TIMERS
 

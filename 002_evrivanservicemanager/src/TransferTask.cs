@@ -75,10 +75,10 @@ public abstract class TransferTask : TransferBase {
 
     public long PartSize {
         get {
-            long parts = BytesRemaining / global::AppConfig.Current.Upload.PartSize;
+            long parts = BytesRemaining / global::AppConfig.Current.PartSize;
 
             if (parts < 10000)
-                return global::AppConfig.Current.Upload.PartSize;
+                return global::AppConfig.Current.PartSize;
 
             return 536870912;
         }

@@ -10,7 +10,7 @@ public class XmlEnvelope
     public string Path;
     public string Description;
     public object Tag;
-    public bool HasContent
+    public bool HasError
     {
         get
         {
