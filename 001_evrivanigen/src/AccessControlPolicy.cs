@@ -15,8 +15,7 @@ public class AccessControlPolicy {
         List<Grant> grants;
         AccessControlPolicy policy = new AccessControlPolicy();
         XmlNode root;
-        XmlElement policyElement = document.DocumentElement[StringTable.Get(56145)];
-        if (policyElement != null)
+        if (document.DocumentElement[StringTable.Get(56145)] != null)
             root = document.DocumentElement[StringTable.Get(56145)][StringTable.Get(56182)];
         else if (document.DocumentElement[StringTable.Get(56090)] != null)
             root = document.DocumentElement[StringTable.Get(56090)][StringTable.Get(56182)];
@@ -39,16 +38,14 @@ public class AccessControlPolicy {
     public string ToXml() {
         StringBuilder builder = new StringBuilder();
         builder.Append(StringTable.Get(56519));
-        Grantee owner = Owner;
-        if (owner != null) {
+        if (Owner != null) {
             builder.Append(StringTable.Get(56477));
-            builder.AppendFormat(StringTable.Get(55800), (object)Owner.Identifier);
+            builder.AppendFormat(StringTable.Get(55800), Owner.Identifier);
             builder.Append(StringTable.Get(56469));
         }
         builder.Append(StringTable.Get(56494));
         if (Grants != null) {
-            Grant[] grants = Grants;
-            foreach (Grant grant in grants)
+            foreach (Grant grant in Grants)
                 builder.Append(grant.ToXml());
         }
         builder.Append(StringTable.Get(56498));

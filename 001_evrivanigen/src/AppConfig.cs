@@ -42,19 +42,6 @@ public class AppConfig
         }
     }
 
-    public static string LogFolder
-    {
-        get
-        {
-            return ReportFolder;
-        }
-
-        set
-        {
-            ReportFolder = value;
-        }
-    }
-
     public static string ProductIdentity
     {
         get

@@ -1,6 +1,6 @@
 public class AvailabilityChecker : S3RequestBase
 {
-    public bool Items
+    public bool IsAvailable
     {
         get
         {
@@ -27,7 +27,7 @@ public class AvailabilityChecker : S3RequestBase
         while (!this.Stopped)
         {
             PagedFeedLoader loader = new PagedFeedLoader(this.Context, null, 1, 1, UrlBuilder.TrailingSlash);
-            this.available = OperationHelper.c(loader);
+            this.available = OperationHelper.Execute(loader);
             this.LogError(string.Format(StringTable.Get(34875), this.Context.FullPath, (!this.available) ? StringTable.Get(35272) : StringTable.Get(35271)));
             return true;
         }

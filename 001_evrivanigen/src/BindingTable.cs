@@ -106,10 +106,9 @@ public class BindingTable
         Grant[] rules = accessPolicy.Grants;
         this.Root = accessPolicy.Owner;
         this.AddDefaultGrantees();
-        Grant[] array = rules;
-        for (int i = 0; i < array.Length; i++)
+        for (int i = 0; i < rules.Length; i++)
         {
-            Grant rule = array[i];
+            Grant rule = rules[i];
             this.Upsert(rule);
         }
     }

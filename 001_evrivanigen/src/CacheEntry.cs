@@ -56,7 +56,7 @@ public partial class CacheEntry
     }
 
 
-    public bool IsPinned
+    public bool IsDirectory
     {
         get
         {
@@ -119,7 +119,7 @@ public partial class CacheEntry
 
     public override string ToString()
     {
-        return string.Format(StringTable.Get(49688), (object)Key, (object)Size, (object)Created, (object)this.Modified, (object)this.Accessed, (object)Flags);
+        return string.Format(StringTable.Get(49688), Key, Size, Created, this.Modified, this.Accessed, Flags);
     }
 
 }
@@ -129,9 +129,9 @@ public struct FileRange
     public long Offset;
     public int Length;
 
-    public FileRange(long _t, int _b)
+    public FileRange(long offset, int length)
     {
-        Offset = _t;
-        Length = _b;
+        Offset = offset;
+        Length = length;
     }
 }

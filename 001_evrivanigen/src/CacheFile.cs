@@ -6,7 +6,7 @@ using System.Windows.Forms;
 public class CacheFile
 {
     public CacheEntry Entry;
-    public uint Hash;
+    public uint Attributes;
     public StorageAccount Request;
     public long Position;
     public DownloadSession Session;
@@ -14,7 +14,7 @@ public class CacheFile
     protected string label;
     public bool IsReserved;
     public List<FileRange> Segments;
-    private string FileName;
+    private string filePath;
     private System.IO.FileStream fileStream;
     public bool IsFrozen;
     public bool IsClosed;
@@ -44,12 +44,12 @@ public class CacheFile
     {
         get
         {
-            return FileName;
+            return filePath;
         }
 
         set
         {
-            FileName = value;
+            filePath = value;
         }
     }
 
@@ -74,7 +74,7 @@ public class CacheFile
         if (this.fileStream != null)
         {
             this.fileStream.Close();
-            this.fileStream = (FileStream)null;
+            this.fileStream = null;
         }
     }
 
@@ -82,15 +82,15 @@ public class CacheFile
     {
         get
         {
-            return !string.IsNullOrEmpty(FileName) && System.IO.File.Exists(FileName);
+            return !string.IsNullOrEmpty(filePath) && System.IO.File.Exists(filePath);
         }
     }
 
-    public bool IsWithinLimit
+    public bool ExceedsLimit
     {
         get
         {
-            return ServerSettings.Instance.KeepAlive.w_ && FileSize > ServerSettings.Instance.MaxFileSize.v_;
+            return ServerSettings.Instance.KeepAlive.BoolValue && FileSize > ServerSettings.Instance.MaxFileSize.LongValue;
         }
     }
 
@@ -106,7 +106,7 @@ public class CacheFile
     {
         get
         {
-            return State != null && 9 == ((S3RequestBase)State).State;
+            return State != null && 9 == State.State;
         }
     }
 
@@ -114,7 +114,7 @@ public class CacheFile
     {
         get
         {
-            return State != null && 8 == ((S3RequestBase)State).State;
+            return State != null && 8 == State.State;
         }
     }
 
@@ -129,7 +129,7 @@ public class CacheFile
             {
                 try
                 {
-                    return new FileInfo(this.FileName).Length;
+                    return new FileInfo(this.filePath).Length;
                 }
                 catch (Exception ex)
                 {
@@ -152,7 +152,7 @@ public class CacheFile
         {
             try
             {
-                File.Delete(this.FileName);
+                File.Delete(this.filePath);
             }
             catch
             {
@@ -167,12 +167,12 @@ public class CacheFile
             if (this.Session != null)
                 this.Session.CloseResponse();
             this.RemoveFile();
-            this.label = (string)null;
+            this.label = null;
             if (this.Segments != null)
                 this.Segments.Clear();
-            this.Segments = (List<FileRange>)null;
+            this.Segments = null;
             this.CloseStream();
-            this.State = (EntryState)null;
+            this.State = null;
         }
         catch (Exception ex)
         {

@@ -10,7 +10,7 @@ public static class ClipboardHelper
 		}
 		catch
 		{
-			string text = Codes.ag()?.ProcessName ?? "Another Application";
+			string text = Codes.GetClipboardOwner()?.ProcessName ?? "Another Application";
 			MessageBox.Show($"Clipboard access is blocked by {text}");
 		}
 	}

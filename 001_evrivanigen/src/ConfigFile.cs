@@ -6,9 +6,9 @@ using System.Xml;
 public class ConfigFile
 {
     public List<DriveItem> Entries = new List<DriveItem>();
-    public string RootText;
+    public string Version;
 
-    private static string code = "CONFIG_ENCRYPTION_PASSWORD";
+    private static string password = "CONFIG_ENCRYPTION_PASSWORD";
     private static string settingsElement = "Settings";
 
     public ConfigFile()
@@ -17,44 +17,44 @@ public class ConfigFile
 
     public static ConfigFile Load(string path)
     {
-        ConfigFile s = new ConfigFile();
+        ConfigFile file = new ConfigFile();
 
-        XmlNode ch;
-        XmlDocument d = new XmlDocument();
-        d.LoadXml(Crypto.Decrypt(File.ReadAllText(path), code));
+        XmlNode settingsNode;
+        XmlDocument document = new XmlDocument();
+        document.LoadXml(Crypto.Decrypt(File.ReadAllText(path), password));
 
-        ch = d.DocumentElement[settingsElement];
+        settingsNode = document.DocumentElement[settingsElement];
 
-        if (ch != null)
+        if (settingsNode != null)
         {
-            if (ch.HasChildNodes)
+            if (settingsNode.HasChildNodes)
             {
-                foreach (XmlNode c in ch.ChildNodes)
-                    s.Entries.Add(new DriveItem(c.OuterXml));
+                foreach (XmlNode child in settingsNode.ChildNodes)
+                    file.Entries.Add(new DriveItem(child.OuterXml));
             }
         }
 
-        s.RootText = d.DocumentElement["Version"].InnerText;
+        file.Version = document.DocumentElement["Version"].InnerText;
 
-        return s;
+        return file;
     }
 
     public void Save(string path)
     {
 
-        StringBuilder b = new StringBuilder();
+        StringBuilder builder = new StringBuilder();
 
-        b.Append("<?xml version=\"1.0\" encoding=\"utf-8\" ?>\r\n<Configuration>\r\n");
-        b.AppendFormat("<{0}>\r\n", settingsElement);
-        foreach (DriveItem s in Entries)
-            b.Append(s.e());
+        builder.Append("<?xml version=\"1.0\" encoding=\"utf-8\" ?>\r\n<Configuration>\r\n");
+        builder.AppendFormat("<{0}>\r\n", settingsElement);
+        foreach (DriveItem entry in Entries)
+            builder.Append(entry.SaveToXml());
 
-        b.AppendFormat("</{0}>\r\n", settingsElement);
-        b.AppendFormat("<Version>{0}</Version>\r\n", RootText);
-        b.Append("</Configuration>");
+        builder.AppendFormat("</{0}>\r\n", settingsElement);
+        builder.AppendFormat("<Version>{0}</Version>\r\n", Version);
+        builder.Append("</Configuration>");
 
 
-        File.WriteAllText(path, Crypto.Encrypt(b.ToString(), code));
+        File.WriteAllText(path, Crypto.Encrypt(builder.ToString(), password));
 
     }
 }

@@ -25,7 +25,7 @@ public class DiskCache
 
     private string GetAccountDirectory(StorageAccount account)
     {
-        return Path.Combine(CacheRoot, global::b.a(account.NormalizedLocation));
+        return Path.Combine(CacheRoot, HashHelper.ComputeMd5Hex(account.NormalizedLocation));
     }
 
     public string PagePath(StorageAccount account, long offset)

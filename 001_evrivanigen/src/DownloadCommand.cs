@@ -6,12 +6,12 @@ public class DownloadCommand : TransferJob
 {
     protected override void AssignStatus()
     {
-        Status = string.Format("Downloading {0} to {1}", Context.FullPath, BucketName);
+        Status = string.Format("Downloading {0} to {1}", Context.FullPath, LocalPath);
     }
 
     public DownloadCommand(StorageAccount account, string localPath) : base(account)
     {
-        BucketName = localPath;
+        LocalPath = localPath;
         AssignStatus();
     }
 
@@ -35,7 +35,7 @@ public class DownloadCommand : TransferJob
             LogWarning(ErrorMessage);
             return false;
         }
-        string directory = FileSystemHelper.GetParentDirectory(BucketName);
+        string directory = FileSystemHelper.GetParentDirectory(LocalPath);
         if (!FileSystemHelper.DirectoryExists(directory))
         {
             FileSystemHelper.CreateDirectoryPath(directory);
@@ -46,7 +46,7 @@ public class DownloadCommand : TransferJob
         {
             using (BoundedStream input = new BoundedStream(response.GetResponseStream(), (long)RateLimitBytes))
             {
-                using (FileStream output = FileSystemHelper.CreateWriteStream(BucketName))
+                using (FileStream output = FileSystemHelper.CreateWriteStream(LocalPath))
                 {
                     output.SetLength(0L);
                     CopyStreams(input, output);
@@ -82,7 +82,7 @@ public class DownloadCommand : TransferJob
         bool result;
         try
         {
-            DirectoryInfo directory = new DirectoryInfo(BucketName);
+            DirectoryInfo directory = new DirectoryInfo(LocalPath);
             do
             {
                 if (directory.Exists && (directory.Attributes & FileAttributes.ReparsePoint) != 0)
@@ -92,12 +92,12 @@ public class DownloadCommand : TransferJob
                 directory = directory.Parent;
             }
             while (directory.Parent != null);
-            DriveInfo drive = new DriveInfo(BucketName.Substring(0, 1));
+            DriveInfo drive = new DriveInfo(LocalPath.Substring(0, 1));
             result = drive.AvailableFreeSpace > BytesTotal;
         }
         catch (Exception ex)
         {
-            LogWarning(string.Format("Unable to check free space for {0}: {1}", BucketName, ex.ToString()));
+            LogWarning(string.Format("Unable to check free space for {0}: {1}", LocalPath, ex.ToString()));
             result = true;
         }
         return result;

@@ -24,11 +24,11 @@ public class DownloadSession
         sessionId = Interlocked.Increment(ref counter);
     }
 
-    public static DownloadSession Create(System.IO.Stream fs, int pr)
+    public static DownloadSession Create(System.IO.Stream stream, int maxBytesPerSecond)
     {
-        DownloadSession _sn = new DownloadSession();
-        _sn.reader = new BoundedStream(fs, (long)pr);
-        return _sn;
+        DownloadSession session = new DownloadSession();
+        session.reader = new BoundedStream(stream, (long)maxBytesPerSecond);
+        return session;
     }
 
     /// <summary>
@@ -66,7 +66,7 @@ public class DownloadSession
                 stream.Dispose();
             }
             response.Close();
-            response = (System.Net.WebResponse)null;
+            response = null;
         }
         catch (Exception ex)
         {

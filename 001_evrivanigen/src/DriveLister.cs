@@ -15,13 +15,13 @@ public static class DriveLister
 				DriveInfo driveInfo = drives[i];
 				list.Add(driveInfo.Name.Trim('\\'));
 			}
-			DriveItem[] cn_ = DriveSource.cn_;
-			for (int j = 0; j < cn_.Length; j++)
+			DriveItem[] entries = DriveSource.Entries;
+			for (int j = 0; j < entries.Length; j++)
 			{
-				DriveItem driveItem = cn_[j];
-				if (!list.Contains(driveItem.ru))
+				DriveItem driveItem = entries[j];
+				if (!list.Contains(driveItem.mountName))
 				{
-					list.Add(driveItem.ru);
+					list.Add(driveItem.mountName);
 				}
 			}
 			List<string> list2 = new List<string>();

@@ -33,16 +33,15 @@ public static class ElevationHelper
 		return ElevationHelper.RestartElevated(stringBuilder.ToString().Trim());
 	}
 
-	public static bool RestartElevated(string include)
+	public static bool RestartElevated(string arguments)
 	{
-		bool isAdministrator = ElevationHelper.IsAdministrator;
-		if (isAdministrator)
+		if (ElevationHelper.IsAdministrator)
 		{
 			return true;
 		}
 		ProcessStartInfo startInfo = new ProcessStartInfo(Application.ExecutablePath);
 		startInfo.Verb = "runas";
-		startInfo.Arguments = include;
+		startInfo.Arguments = arguments;
 		try
 		{
 			Process.Start(startInfo);

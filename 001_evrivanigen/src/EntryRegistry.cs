@@ -30,7 +30,7 @@ public class EntryRegistry
             if (items.ContainsKey(entry.Key))
             {
                 CacheEntry existing = items[entry.Key];
-                if (!entry.IsPinned && existing.IsPinned)
+                if (!entry.IsDirectory && existing.IsDirectory)
                 {
                     return;
                 }

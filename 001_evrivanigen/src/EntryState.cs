@@ -6,7 +6,7 @@ public abstract class EntryState : TransferJob
     private const int DoneState = 5;
 
     protected bool isActive;
-    public long bytesTotal;
+    public long childBytes;
     public string fileName;
     public long Length;
     public long Position;
@@ -19,7 +19,7 @@ public abstract class EntryState : TransferJob
     {
     }
 
-    protected void ProcessArgument(string path)
+    protected void SetFileNameHeader(string path)
     {
         string extension = FileSystemHelper.GetExtension(path);
         if (!extension.Equals(".extension1", StringComparison.InvariantCultureIgnoreCase)
@@ -36,18 +36,18 @@ public abstract class EntryState : TransferJob
         SetHeader("<header>", string.Format("{0}", UrlBuilder.UrlEncode(name)));
     }
 
-    protected new void ResetState2()
+    protected void ApplyUploadHeaders()
     {
         try
         {
             if (Context.Details != null && Context.Details as S3Options != null)
             {
                 S3Options options = Context.Details as S3Options;
-                if (options.RetryCount != 0)
+                if (options.StorageClass != 0)
                 {
-                    SetHeader("<acl-header>", AclPermissionConverter.ToName(options.RetryCount));
+                    SetHeader("<acl-header>", AclPermissionConverter.ToName(options.StorageClass));
                 }
-                if ((Context.Details as S3Options).Enabled)
+                if ((Context.Details as S3Options).ServerSideEncryption)
                 {
                     SetHeader("<encryption-header>", "<encryption-value>");
                 }
@@ -69,7 +69,7 @@ public abstract class EntryState : TransferJob
         }
     }
 
-    public new long Items
+    public long PartSize
     {
         get
         {
@@ -101,14 +101,14 @@ public abstract class EntryState : TransferJob
         }
     }
 
-    protected void Resume(S3RequestBase request)
+    protected void OnChildFinished(S3RequestBase request)
     {
         if (request.State != DoneState)
         {
             return;
         }
         request.BytesSent = 0L;
-        bytesTotal += request.BytesTotal;
+        childBytes += request.BytesTotal;
         EntryState entry = request as EntryState;
         lock (owner)
         {
@@ -118,13 +118,13 @@ public abstract class EntryState : TransferJob
                 return;
             }
         }
-        ResetState();
+        CompleteUpload();
     }
 
-    protected new bool ResetState()
+    protected bool CompleteUpload()
     {
         BitOps request = new BitOps(Context, fileName, owner.UploadId);
-        ((S3RequestBase)request).Items = base.Items;
+        ((S3RequestBase)request).Acl = base.Acl;
         request.inheritAclsEnabled = true;
         request.parentAclsFound = false;
         request.aclsApplied = aclsApplied;
@@ -145,13 +145,13 @@ public abstract class EntryState : TransferJob
     public override void Stop()
     {
         base.Stop();
-        BytesReceived = 0L;
+        BytesPerSecond = 0L;
         lock (children)
         {
             foreach (EntryState child in children)
             {
                 child.Stop();
-                child.BytesReceived = 0L;
+                child.BytesPerSecond = 0L;
             }
         }
     }

@@ -81,7 +81,7 @@ public class ErrorReporter
         {
             if (System.Environment.UserInteractive)
             {
-                ch.n(report.ToString());
+                HostClient.SendWarningLog(report.ToString());
             }
             else
             {
@@ -93,7 +93,7 @@ public class ErrorReporter
             EventLogWriter.WriteEventLog(ex.ToString());
         }
 
-        report.AppendFormat(StringTable.Get(38113), v.k(false));
+        report.AppendFormat(StringTable.Get(38113), Client.IsDownloaded(false));
 
         var handler = ErrorReported;
         if (handler != null)

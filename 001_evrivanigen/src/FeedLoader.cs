@@ -57,8 +57,8 @@ public class FeedLoader : S3RequestBase
                     {
                         this.items.Add(new FeedItem
                         {
-                            b = DateTime.Parse(xmlNode[StringTable.Get(34700)].InnerText),
-                            a = xmlNode[StringTable.Get(40131)].InnerText
+                            Created = DateTime.Parse(xmlNode[StringTable.Get(34700)].InnerText),
+                            Name = xmlNode[StringTable.Get(40131)].InnerText
                         });
                     }
                     responseStream.Close();

@@ -8,8 +8,7 @@ public class FileBackedStore
 
     private string GetStoreDirectory(string name)
     {
-        string s = Path.Combine(ServerSettings.GetDefaultPath(), StringTable.Get(50277));
-        string path = Path.Combine(s, name);
+        string path = Path.Combine(Path.Combine(ServerSettings.GetDefaultPath(), StringTable.Get(50277)), name);
         if (!FileSystemHelper.DirectoryExists(path))
         {
             FileSystemHelper.CreateDirectoryPath(path);

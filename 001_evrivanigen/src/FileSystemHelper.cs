@@ -46,13 +46,13 @@ public static class FileSystemHelper
             if (DirectoryExists(path)) {
                 return true;
             }
-            if (Constants(path)) {
+            if (CreateDirectory(path)) {
                 return true;
             }
             int index = path.LastIndexOf(Path.DirectorySeparatorChar);
             if (index > 0) {
                 string parent = path.Substring(0, index);
-                created = CreateDirectoryPath(parent) ? Constants(path) : false;
+                created = CreateDirectoryPath(parent) ? CreateDirectory(path) : false;
             }
         } catch (IOException ex) {
             Logger.Instance.Error(StringTable.Get(33023) + ex.ToString());
@@ -61,7 +61,7 @@ public static class FileSystemHelper
         return created;
     }
 
-    public static bool Constants(string path) {
+    public static bool CreateDirectory(string path) {
         string normalized = NormalizePath(path);
         if (DirectoryExists(normalized)) {
             return true;
@@ -100,7 +100,7 @@ public static class FileSystemHelper
         } catch (ArgumentException) {
             return false;
         } catch (Exception ex) {
-            Logger.Instance.Warning(string.Concat((object)StringTable.Get(32914), (object)ex));
+            Logger.Instance.Warning(string.Concat(StringTable.Get(32914), ex));
             return false;
         }
     }

@@ -27,10 +27,9 @@ public class Grant {
     public string ToXml() {
         StringBuilder builder = new StringBuilder();
         builder.Append(StringTable.Get(56227));
-        Grantee grantee = Grantee;
-        if (grantee != null)
+        if (Grantee != null)
             builder.Append(Grantee.ToXml());
-        builder.AppendFormat(StringTable.Get(56251), (object)GrantPermissionConverter.ToName(Permission));
+        builder.AppendFormat(StringTable.Get(56251), GrantPermissionConverter.ToName(Permission));
         builder.Append(StringTable.Get(56152));
         return builder.ToString();
     }

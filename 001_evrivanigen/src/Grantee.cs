@@ -49,26 +49,25 @@ public class Grantee {
     }
 
     private string BuildUserGranteeXml() {
-        string pattern = StringTable.Get(55374);
-        Regex regex = new Regex(pattern);
+        Regex regex = new Regex(StringTable.Get(55374));
         string typeName, valueXml;
         if (regex.IsMatch(Identifier)) {
             typeName = StringTable.Get(55331);
-            valueXml = string.Format(StringTable.Get(55753), (object)Identifier);
+            valueXml = string.Format(StringTable.Get(55753), Identifier);
         } else {
             typeName = StringTable.Get(55786);
-            valueXml = string.Format(StringTable.Get(55800), (object)Identifier);
+            valueXml = string.Format(StringTable.Get(55800), Identifier);
         }
         StringBuilder builder = new StringBuilder();
         builder.Append(valueXml);
         builder.Append(StringTable.Get(55797));
-        builder.AppendFormat(StringTable.Get(55680), (object)typeName);
+        builder.AppendFormat(StringTable.Get(55680), typeName);
         return builder.ToString();
     }
 
     private string BuildTypedGranteeXml() {
         StringBuilder builder = new StringBuilder();
-        builder.AppendFormat(StringTable.Get(55647), (object)Identifier);
+        builder.AppendFormat(StringTable.Get(55647), Identifier);
         builder.Append(StringTable.Get(55797));
         builder.Append(StringTable.Get(55662));
         return builder.ToString();

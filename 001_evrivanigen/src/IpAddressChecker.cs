@@ -13,9 +13,7 @@ public static class IpAddressChecker
 			}
 			else
 			{
-				Uri uri = new Uri("http://" + host);
-				UriHostNameType hostNameType = uri.HostNameType;
-				switch (hostNameType)
+				switch (new Uri("http://" + host).HostNameType)
 				{
 				case UriHostNameType.IPv4:
 					result = true;

@@ -3,30 +3,30 @@ using System.Collections.Generic;
 
 public class ItemCursor
 {
-    private int _i = -1;
-    private List<CacheEntry> _l = new List<CacheEntry>();
+    private int position = -1;
+    private List<CacheEntry> entries = new List<CacheEntry>();
 
     private ItemCursor()
     {
     }
 
-    public ItemCursor(CacheEntry[] _dt)
+    public ItemCursor(CacheEntry[] items)
     {
-        _i = 0;
-        _l.AddRange(_dt);
+        position = 0;
+        entries.AddRange(items);
     }
 
     public CacheEntry Next()
     {
-        if (_i >= _l.Count)
+        if (position >= entries.Count)
             return null;
 
-        return _l[_i++];
+        return entries[position++];
     }
 
     public void Release()
     {
-        _l.Clear();
-        _l = null;
+        entries.Clear();
+        entries = null;
     }
 }

@@ -8,8 +8,8 @@ public class LiteralRegex : Regex
 	{
 	}
 
-	public LiteralRegex(string pattern, RegexOptions f)
-		: base(LiteralRegex.BuildPattern(pattern), f)
+	public LiteralRegex(string pattern, RegexOptions options)
+		: base(LiteralRegex.BuildPattern(pattern), options)
 	{
 	}
 

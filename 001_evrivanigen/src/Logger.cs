@@ -146,7 +146,7 @@ public sealed class Logger
     {
         try
         {
-            if (!ServerSettings.Instance.Enabled.w_)
+            if (!ServerSettings.Instance.Enabled.BoolValue)
             {
                 return;
             }

@@ -23,27 +23,27 @@ public class NullSafeStringComparer : IComparer<string>
 			{
 				return 0;
 			}
-			int num = Math.Max(x.Length, y.Length);
-			int num2 = 0;
-			while (num2 < num)
+			int length = Math.Max(x.Length, y.Length);
+			int i = 0;
+			while (i < length)
 			{
-				if (num2 >= x.Length)
+				if (i >= x.Length)
 				{
 					return -1;
 				}
-				if (num2 >= y.Length)
+				if (i >= y.Length)
 				{
 					return 1;
 				}
-				if (x[num2] > y[num2])
+				if (x[i] > y[i])
 				{
 					return 1;
 				}
-				if (y[num2] > x[num2])
+				if (y[i] > x[i])
 				{
 					return -1;
 				}
-				num2++;
+				i++;
 			}
 			return 0;
 		}

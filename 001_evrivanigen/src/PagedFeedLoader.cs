@@ -36,7 +36,7 @@ public class PagedFeedLoader : S3RequestBase
         }
     }
 
-    public int CodeMap
+    public int MaxResults
     {
         set
         {
@@ -57,28 +57,28 @@ public class PagedFeedLoader : S3RequestBase
 
     private int maxResults = int.MaxValue;
 
-    public PagedFeedLoader(StorageAccount account, string text, int resultsPerPage, int resultMax, string label) : base(new StorageAccount(account))
+    public PagedFeedLoader(StorageAccount account, string marker, int resultsPerPage, int resultMax, string delimiter) : base(new StorageAccount(account))
     {
         this.Context.Path = null;
-        this.NextToken = text;
-        this.Endpoint = account.Path;
-        this.Filter = label;
+        this.NextToken = marker;
+        this.Prefix = account.Path;
+        this.Delimiter = delimiter;
         this.PageSize = resultsPerPage;
-        this.CodeMap = resultMax;
-        if (!string.IsNullOrEmpty(this.Filter))
+        this.MaxResults = resultMax;
+        if (!string.IsNullOrEmpty(this.Delimiter))
         {
-            this.Endpoint = UrlBuilder.EnsureTrailingSlash(this.Endpoint);
+            this.Prefix = UrlBuilder.EnsureTrailingSlash(this.Prefix);
         }
         this.AssignStatus();
     }
 
     public string NextToken;
 
-    public string Endpoint;
+    public string Prefix;
 
-    public string Filter;
+    public string Delimiter;
 
-    public bool IsExhausted;
+    public bool IsTruncated;
 
     public override bool Do()
     {
@@ -89,35 +89,35 @@ public class PagedFeedLoader : S3RequestBase
         while (!this.Stopped)
         {
             this.pages.Clear();
-            this.IsExhausted = false;
+            this.IsTruncated = false;
             do
             {
-                base.Status = string.Format(StringTable.Get(34642), this.Context.Name, this.Endpoint, this.pages.Count + 1);
+                base.Status = string.Format(StringTable.Get(34642), this.Context.Name, this.Prefix, this.pages.Count + 1);
                 this.LogError(base.Status);
-                this.AddHeader(StringTable.Get(34572), this.pageSize.ToString());
-                if (!string.IsNullOrEmpty(this.Endpoint))
+                this.AddQueryParameterValue(StringTable.Get(34572), this.pageSize.ToString());
+                if (!string.IsNullOrEmpty(this.Prefix))
                 {
-                    this.AddHeader(StringTable.Get(34565), this.Endpoint);
+                    this.AddQueryParameterValue(StringTable.Get(34565), this.Prefix);
                 }
                 else
                 {
-                    this.RemoveSignedHeader(StringTable.Get(34565));
+                    this.RemoveQueryParameter(StringTable.Get(34565));
                 }
                 if (!string.IsNullOrEmpty(this.NextToken))
                 {
-                    this.AddHeader(StringTable.Get(34588), this.NextToken);
+                    this.AddQueryParameterValue(StringTable.Get(34588), this.NextToken);
                 }
                 else
                 {
-                    this.RemoveSignedHeader(StringTable.Get(34588));
+                    this.RemoveQueryParameter(StringTable.Get(34588));
                 }
-                if (!string.IsNullOrEmpty(this.Filter))
+                if (!string.IsNullOrEmpty(this.Delimiter))
                 {
-                    this.AddHeader(StringTable.Get(34579), this.Filter);
+                    this.AddQueryParameterValue(StringTable.Get(34579), this.Delimiter);
                 }
                 else
                 {
-                    this.RemoveSignedHeader(StringTable.Get(34579));
+                    this.RemoveQueryParameter(StringTable.Get(34579));
                 }
                 using (WebResponse webResponse = this.GetValidatedResponse(base.GetRequest(StringTable.Get(34775))))
                 {
@@ -130,9 +130,9 @@ public class PagedFeedLoader : S3RequestBase
                         this.ParseHeader(xmlDocument, ref this.currentRecord);
                         this.ParseEntries(xmlDocument, ref this.currentRecord);
                         this.pages.Add(this.currentRecord);
-                        this.IsExhausted = this.currentRecord.f;
+                        this.IsTruncated = this.currentRecord.f;
                         this.NextToken = null;
-                        if (this.IsExhausted)
+                        if (this.IsTruncated)
                         {
                             this.NextToken = this.currentRecord.c;
                             if (string.IsNullOrEmpty(this.NextToken))
@@ -153,8 +153,8 @@ public class PagedFeedLoader : S3RequestBase
                     webResponse.Close();
                 }
             }
-            while (this.IsExhausted && !this.Stopped && this.pages.Count < this.maxResults);
-            this.LogError(string.Format(StringTable.Get(34605), this.Context.Name, this.Endpoint, this.CurrentRecord.g.Length));
+            while (this.IsTruncated && !this.Stopped && this.pages.Count < this.maxResults);
+            this.LogError(string.Format(StringTable.Get(34605), this.Context.Name, this.Prefix, this.CurrentRecord.g.Length));
             return true;
         }
         return true;

@@ -33,13 +33,13 @@ public static class ProxyProvider
 
             case 2: // Custom proxy
                 {
-                    var customProxy = new System.Net.WebProxy(ServerSettings.Instance.Domain.a, ServerSettings.Instance.Port.u_);
-                    if (!ServerSettings.Instance.AllowRemote.w_ || string.IsNullOrEmpty(ServerSettings.Instance.Username.a))
+                    var customProxy = new System.Net.WebProxy(ServerSettings.Instance.Domain.Value, ServerSettings.Instance.Port.IntValue);
+                    if (!ServerSettings.Instance.AllowRemote.BoolValue || string.IsNullOrEmpty(ServerSettings.Instance.Username.Value))
                     {
                         return customProxy;
                     }
 
-                    customProxy.Credentials = new System.Net.NetworkCredential(ServerSettings.Instance.Username.a, ServerSettings.Instance.Password.a, ServerSettings.Instance.Token.a);
+                    customProxy.Credentials = new System.Net.NetworkCredential(ServerSettings.Instance.Username.Value, ServerSettings.Instance.Password.Value, ServerSettings.Instance.Token.Value);
                     return customProxy;
                 }
 

@@ -9,7 +9,7 @@ public class ReportTable
         entries.Add(2, StringTable.Get(36911));
         entries.Add(3, StringTable.Get(36878));
         entries.Add(4, StringTable.Get(36940));
-        entries.Add(5, global::b.a(System.DateTime.Now.ToString()));
+        entries.Add(5, HashHelper.ComputeMd5Hex(System.DateTime.Now.ToString()));
         entries.Add(6, StringTable.Get(37312));
         entries.Add(7, StringTable.Get(37035));
         entries.Add(8, StringTable.Get(37345));

@@ -7,14 +7,14 @@ public class ResourceCache
 
     public DiskCache Store;
     private Dictionary<String, EntryRegistry> LastWriteTimeList;
-    private ExpiryPolicy Driver;
+    private ExpiryPolicy Policy;
 
     #endregion
 
-    public ResourceCache(ExpiryPolicy _driver, String connectorId, long Handle)
+    public ResourceCache(ExpiryPolicy policy, String folderName, long maxSizeMegabytes)
     {
-        Driver = _driver;
-        Store = new DiskCache(_driver, connectorId, Handle);
+        Policy = policy;
+        Store = new DiskCache(policy, folderName, maxSizeMegabytes);
         LastWriteTimeList = new Dictionary<string, EntryRegistry>();
     }
 
@@ -99,24 +99,24 @@ public class ResourceCache
                 this.Store.RemoveEntry(SourceItem);
                 this.Store.RemoveEntry(TargetItem);
             }
-            string connectorFromConnectorId = FileSystemHelper.GetParentDirectory(SourceItem.NormalizedLocation);
-            string CleanIdFromId2 = FileSystemHelper.GetFileName(SourceItem.NormalizedLocation);
-            string ConnectorFromConnectorId2 = FileSystemHelper.GetParentDirectory(TargetItem.NormalizedLocation);
+            string sourceParent = FileSystemHelper.GetParentDirectory(SourceItem.NormalizedLocation);
+            string sourceName = FileSystemHelper.GetFileName(SourceItem.NormalizedLocation);
+            string targetParent = FileSystemHelper.GetParentDirectory(TargetItem.NormalizedLocation);
             string NewName = FileSystemHelper.GetFileName(TargetItem.NormalizedLocation);
             this.RemoveKey(SourceItem.NormalizedLocation);
             this.RemoveKey(TargetItem.NormalizedLocation);
             lock (LastWriteTimeList)
             {
-                if (!LastWriteTimeList.ContainsKey(connectorFromConnectorId))
+                if (!LastWriteTimeList.ContainsKey(sourceParent))
                     return;
-                CacheEntry dateTimeByName = LastWriteTimeList[connectorFromConnectorId].GetChecked(CleanIdFromId2, Driver);
-                if (dateTimeByName == null)
+                CacheEntry entry = LastWriteTimeList[sourceParent].GetChecked(sourceName, Policy);
+                if (entry == null)
                     return;
-                LastWriteTimeList[connectorFromConnectorId].Discard(CleanIdFromId2);
-                dateTimeByName.Key = NewName;
-                if (!LastWriteTimeList.ContainsKey(ConnectorFromConnectorId2))
-                    LastWriteTimeList.Add(ConnectorFromConnectorId2, new EntryRegistry());
-                LastWriteTimeList[ConnectorFromConnectorId2].Store(dateTimeByName);
+                LastWriteTimeList[sourceParent].Discard(sourceName);
+                entry.Key = NewName;
+                if (!LastWriteTimeList.ContainsKey(targetParent))
+                    LastWriteTimeList.Add(targetParent, new EntryRegistry());
+                LastWriteTimeList[targetParent].Store(entry);
             }
         }
         catch (Exception ex)
@@ -137,14 +137,14 @@ public class ResourceCache
         {
             lock (this.Store)
                 this.Store.RemoveEntry(Item);
-            string connectorFromConnectorId = FileSystemHelper.GetParentDirectory(Item.NormalizedLocation);
-            string cleanIdFromId = FileSystemHelper.GetFileName(Item.NormalizedLocation);
-            CacheEntry SourceDt = new CacheEntry(cleanIdFromId, Flags, true);
+            string parentPath = FileSystemHelper.GetParentDirectory(Item.NormalizedLocation);
+            string fileName = FileSystemHelper.GetFileName(Item.NormalizedLocation);
+            CacheEntry entry = new CacheEntry(fileName, Flags, true);
             lock (LastWriteTimeList)
             {
-                if (!LastWriteTimeList.ContainsKey(connectorFromConnectorId))
-                    LastWriteTimeList.Add(connectorFromConnectorId, new EntryRegistry());
-                LastWriteTimeList[connectorFromConnectorId].Store(SourceDt);
+                if (!LastWriteTimeList.ContainsKey(parentPath))
+                    LastWriteTimeList.Add(parentPath, new EntryRegistry());
+                LastWriteTimeList[parentPath].Store(entry);
             }
         }
         catch (Exception ex)
@@ -160,29 +160,29 @@ public class ResourceCache
     /// <param name="Dt"></param>
     public void UpdateEntry(StorageAccount Item, CacheEntry Dt)
     {
-        Logger.Instance.Info(string.Format(StringTable.Get(49548), (object)Item.NormalizedLocation, (object)Dt.Size, (object)Dt.Created, (object)Dt.Modified, (object)Dt.Accessed, (object)Dt.Flags));
+        Logger.Instance.Info(string.Format(StringTable.Get(49548), Item.NormalizedLocation, Dt.Size, Dt.Created, Dt.Modified, Dt.Accessed, Dt.Flags));
         try
         {
-            string connectorFromConnectorId = FileSystemHelper.GetParentDirectory(Item.NormalizedLocation);
-            string cleanIdFromId = FileSystemHelper.GetFileName(Item.NormalizedLocation);
+            string parentPath = FileSystemHelper.GetParentDirectory(Item.NormalizedLocation);
+            string fileName = FileSystemHelper.GetFileName(Item.NormalizedLocation);
             lock (this.LastWriteTimeList)
             {
-                if (!this.LastWriteTimeList.ContainsKey(connectorFromConnectorId))
-                    this.LastWriteTimeList.Add(connectorFromConnectorId, new EntryRegistry());
-                CacheEntry dateTimeByName = this.LastWriteTimeList[connectorFromConnectorId].Find(cleanIdFromId);
-                if (dateTimeByName == null)
-                    dateTimeByName = new CacheEntry(cleanIdFromId, Dt.Flags, Dt.IsDurable);
+                if (!this.LastWriteTimeList.ContainsKey(parentPath))
+                    this.LastWriteTimeList.Add(parentPath, new EntryRegistry());
+                CacheEntry entry = this.LastWriteTimeList[parentPath].Find(fileName);
+                if (entry == null)
+                    entry = new CacheEntry(fileName, Dt.Flags, Dt.IsDurable);
                 if (-1L != Dt.Size)
-                    dateTimeByName.Size = Dt.Size;
+                    entry.Size = Dt.Size;
                 if (DateTime.MinValue != Dt.Created)
-                    dateTimeByName.Created = Dt.Created;
+                    entry.Created = Dt.Created;
                 if (DateTime.MinValue != Dt.Modified)
-                    dateTimeByName.Modified = Dt.Modified;
+                    entry.Modified = Dt.Modified;
                 if (DateTime.MinValue != Dt.Accessed)
-                    dateTimeByName.Accessed = Dt.Accessed;
+                    entry.Accessed = Dt.Accessed;
                 if (Dt.Flags != 0U)
-                    dateTimeByName.Flags = Dt.Flags;
-                this.LastWriteTimeList[connectorFromConnectorId].Store(dateTimeByName);
+                    entry.Flags = Dt.Flags;
+                this.LastWriteTimeList[parentPath].Store(entry);
             }
         }
         catch (Exception ex)
@@ -200,7 +200,7 @@ public class ResourceCache
             {
                 if (!LastWriteTimeList.ContainsKey(Item.NormalizedLocation))
                     LastWriteTimeList.Add(Item.NormalizedLocation, new EntryRegistry());
-                if (!Driver.IsFresh(LastWriteTimeList[Item.NormalizedLocation].CreatedAt))
+                if (!Policy.IsFresh(LastWriteTimeList[Item.NormalizedLocation].CreatedAt))
                 {
                     this.RemoveKey(Item.NormalizedLocation);
                     LastWriteTimeList.Add(Item.NormalizedLocation, new EntryRegistry());
@@ -213,7 +213,7 @@ public class ResourceCache
         {
             Logger.Instance.Warning(StringTable.Get(49437) + ex.ToString());
         }
-        return (EntryRegistry)null;
+        return null;
     }
 
     /// <summary>
@@ -226,16 +226,16 @@ public class ResourceCache
         Logger.Instance.InfoFormat(StringTable.Get(49456), Item.NormalizedLocation);
         try
         {
-            string connectorFromConnectorId = FileSystemHelper.GetParentDirectory(Item.NormalizedLocation);
-            string cleanIdFromId = FileSystemHelper.GetFileName(Item.NormalizedLocation);
+            string parentPath = FileSystemHelper.GetParentDirectory(Item.NormalizedLocation);
+            string fileName = FileSystemHelper.GetFileName(Item.NormalizedLocation);
             lock (this.LastWriteTimeList)
-                return this.LastWriteTimeList.ContainsKey(connectorFromConnectorId) ? this.LastWriteTimeList[connectorFromConnectorId].GetChecked(cleanIdFromId, this.Driver) : (CacheEntry)null;
+                return this.LastWriteTimeList.ContainsKey(parentPath) ? this.LastWriteTimeList[parentPath].GetChecked(fileName, this.Policy) : null;
         }
         catch (Exception ex)
         {
             Logger.Instance.Warning(StringTable.Get(49873) + ex.ToString());
         }
-        return (CacheEntry)null;
+        return null;
     }
     #endregion
 }

@@ -4,11 +4,11 @@ using System.Xml;
 
 public class ResultReader : S3RequestBase
 {
-    public string Items
+    public string Region
     {
         get
         {
-            return this.result;
+            return this.region;
         }
     }
 
@@ -19,7 +19,7 @@ public class ResultReader : S3RequestBase
 
     public ResultReader(StorageAccount account) : base(account)
     {
-        this.AddHeaderName(StringTable.Get(35303));
+        this.AddQueryParameter(StringTable.Get(35303));
         this.AssignStatus();
     }
 
@@ -31,10 +31,9 @@ public class ResultReader : S3RequestBase
         }
         while (!this.Stopped)
         {
-            S3CompatibleProfile profile = this.Context.Credentials as S3CompatibleProfile;
-            if (profile == null)
+            if (this.Context.Credentials as S3CompatibleProfile == null)
             {
-                this.result = StringTable.Get(35312);
+                this.region = StringTable.Get(35312);
                 return true;
             }
             using (WebResponse webResponse = this.GetValidatedResponse(base.GetRequest(StringTable.Get(34775))))
@@ -44,18 +43,18 @@ public class ResultReader : S3RequestBase
                     XmlDocument xmlDocument = new XmlDocument();
                     xmlDocument.XmlResolver = null;
                     xmlDocument.Load(responseStream);
-                    this.result = xmlDocument.DocumentElement.InnerText;
+                    this.region = xmlDocument.DocumentElement.InnerText;
                     responseStream.Close();
                 }
                 webResponse.Close();
             }
-            if (string.IsNullOrEmpty(this.Items))
+            if (string.IsNullOrEmpty(this.Region))
             {
-                this.result = StringTable.Get(35208);
+                this.region = StringTable.Get(35208);
             }
-            if (StringTable.Get(35202) == this.Items)
+            if (StringTable.Get(35202) == this.Region)
             {
-                this.result = StringTable.Get(35205);
+                this.region = StringTable.Get(35205);
             }
             this.FailWithStatus(string.Format(StringTable.Get(35231), this.Context.FullPath));
             return true;
@@ -63,5 +62,5 @@ public class ResultReader : S3RequestBase
         return true;
     }
 
-    private string result;
+    private string region;
 }

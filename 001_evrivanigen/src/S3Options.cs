@@ -7,17 +7,17 @@ public class S3Options : SerializableOptions
 {
     public const string TypeName = "AmazonS3Options";
 
-    public int RetryCount;
-    public bool Enabled;
+    public int StorageClass;
+    public bool ServerSideEncryption;
     public bool Encrypted;
     public string RegionCode;
 
     public S3Options() { }
 
-    public S3Options(bool enabled, int retryCount)
+    public S3Options(bool serverSideEncryption, int storageClass)
     {
-        this.Enabled = enabled;
-        this.RetryCount = retryCount;
+        this.ServerSideEncryption = serverSideEncryption;
+        this.StorageClass = storageClass;
     }
 
     public override string Serialize()
@@ -25,8 +25,8 @@ public class S3Options : SerializableOptions
         var result = new StringBuilder();
 
         result.Append("<" + TypeName + ">");
-        result.AppendFormat("<" + StorageProvider.UseVersionCheckingElement + ">{0}</" + StorageProvider.UseVersionCheckingElement + ">", this.Enabled.ToString());
-        result.AppendFormat("<" + StorageProvider.OperationsIntervalElement + ">{0}</" + StorageProvider.OperationsIntervalElement + ">", AclPermissionConverter.ToName(this.RetryCount));
+        result.AppendFormat("<" + StorageProvider.UseVersionCheckingElement + ">{0}</" + StorageProvider.UseVersionCheckingElement + ">", this.ServerSideEncryption.ToString());
+        result.AppendFormat("<" + StorageProvider.OperationsIntervalElement + ">{0}</" + StorageProvider.OperationsIntervalElement + ">", AclPermissionConverter.ToName(this.StorageClass));
         result.AppendFormat("<UseReducedRedundancyStorage>{0}</UseReducedRedundancyStorage>", this.Encrypted.ToString());
         if (this.RegionCode != null)
         {
@@ -45,13 +45,13 @@ public class S3Options : SerializableOptions
         var opn = node[StorageProvider.UseVersionCheckingElement];
         if (opn != null)
         {
-            result.Enabled = Boolean.Parse(node[StorageProvider.UseVersionCheckingElement].InnerText);
+            result.ServerSideEncryption = Boolean.Parse(node[StorageProvider.UseVersionCheckingElement].InnerText);
         }
 
         opn = node[StorageProvider.OperationsIntervalElement];
         if (opn != null)
         {
-            result.RetryCount = AclPermissionConverter.FromName(node[StorageProvider.OperationsIntervalElement].InnerText);
+            result.StorageClass = AclPermissionConverter.FromName(node[StorageProvider.OperationsIntervalElement].InnerText);
         }
 
         var rrs = node["UseReducedRedundancyStorage"];

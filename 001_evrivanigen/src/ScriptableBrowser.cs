@@ -21,8 +21,7 @@ public class ScriptableBrowser : WebBrowser
 		catch
 		{
 		}
-		bool flag = htmlElement == null;
-		if (flag)
+		if (htmlElement == null)
 		{
 			this.ReportError("!InnerText [No element found with the id of " + elementId);
 		}
@@ -42,8 +41,7 @@ public class ScriptableBrowser : WebBrowser
 		catch
 		{
 		}
-		bool flag = htmlElement == null;
-		if (flag)
+		if (htmlElement == null)
 		{
 			this.ReportError("!InnerHTML [No element found with the id of " + elementId);
 		}
@@ -63,15 +61,14 @@ public class ScriptableBrowser : WebBrowser
 		catch
 		{
 		}
-		bool flag = htmlElement == null;
-		if (flag)
+		if (htmlElement == null)
 		{
 			this.ReportError("!? [No element found with the id of " + elementId);
 		}
 		return htmlElement?.InnerHtml;
 	}
 
-	public void SetValueAttribute(string elementId, string selector)
+	public void SetInnerHtmlFromSelector(string elementId, string selector)
 	{
 		HtmlElement htmlElement = null;
 		try
@@ -81,8 +78,7 @@ public class ScriptableBrowser : WebBrowser
 		catch
 		{
 		}
-		bool flag = htmlElement == null;
-		if (flag)
+		if (htmlElement == null)
 		{
 			this.ReportError("!QuerySelector [No element found with the id of " + elementId);
 		}
@@ -103,15 +99,13 @@ public class ScriptableBrowser : WebBrowser
 		catch
 		{
 		}
-		bool flag = htmlElement == null;
-		if (flag)
+		if (htmlElement == null)
 		{
 			this.ReportError("!ToggleElementVisibility [No element found with the id of " + elementId);
 		}
 		else
 		{
-			bool flag2 = string.Equals("display:none", htmlElement.Style, StringComparison.InvariantCultureIgnoreCase);
-			if (flag2 != !visible)
+			if (string.Equals("display:none", htmlElement.Style, StringComparison.InvariantCultureIgnoreCase) != !visible)
 			{
 				htmlElement.Style = (visible ? "display:block" : "display:none");
 			}
@@ -128,9 +122,8 @@ public class ScriptableBrowser : WebBrowser
 		catch
 		{
 		}
-		bool flag = htmlElement == null;
 		bool result;
-		if (flag)
+		if (htmlElement == null)
 		{
 			this.ReportError("!ToggleElementVisibility [No element found with the id of " + elementId);
 			result = false;

@@ -3,37 +3,36 @@ using System.Collections.Generic;
 
 public class ServerFileSystem : FileSystemOperations
 {
-	private void modify_slash(ExtensionInfo[] arr_path, ref CacheEntry new_file_info)
+	private void write_to_info(ExtensionInfo[] arr_path, ref CacheEntry new_file_info)
 	{
-		ExtensionInfo[] arr_path_ = arr_path;
 		int x = 0; bool is_create_time_first = false;
-		for (; x < arr_path_.Length; ++x)
+		for (; x < arr_path.Length; ++x)
 		{
-			ExtensionInfo path_ = arr_path_[x];
+			ExtensionInfo path_ = arr_path[x];
 
 			try
 			{
-				if (StringTable.Get(56430) == path_.FileName)
+				if (StringTable.Get(56430) == path_.Name)
 				{
-					uint.TryParse(path_.FilePath, out new_file_info.Flags);
+					uint.TryParse(path_.Value, out new_file_info.Flags);
 				}
-				else if (StringTable.Get(56328) == path_.FileName)
+				else if (StringTable.Get(56328) == path_.Name)
 				{
 					if (!is_create_time_first)
-						DateTime.TryParse(path_.FilePath, out new_file_info.Accessed);
+						DateTime.TryParse(path_.Value, out new_file_info.Accessed);
 				}
-				else if (StringTable.Get(56339) == path_.FileName)
+				else if (StringTable.Get(56339) == path_.Name)
 				{
-					DateTime.TryParse(path_.FilePath, out new_file_info.Created);
+					DateTime.TryParse(path_.Value, out new_file_info.Created);
 				}
-				else if (StringTable.Get(56382) == path_.FileName)
+				else if (StringTable.Get(56382) == path_.Name)
 				{
-					DateTime.TryParse(path_.FilePath, out new_file_info.Modified);
+					DateTime.TryParse(path_.Value, out new_file_info.Modified);
 				}
-				else if (StringTable.Get(56794) == path_.FileName)
+				else if (StringTable.Get(56794) == path_.Name)
 				{
 					is_create_time_first = true;
-					DateTime.TryParse(path_.FilePath, out new_file_info.Accessed);
+					DateTime.TryParse(path_.Value, out new_file_info.Accessed);
 				}
 			}
 			catch (Exception ex)
@@ -43,36 +42,35 @@ public class ServerFileSystem : FileSystemOperations
 		}
 	}
 
-	private ExtensionInfo[] extend_rest_path(CacheEntry info)
+	private ExtensionInfo[] fileAttributes_from_info(CacheEntry info)
 	{
 		List<ExtensionInfo> tmp_result = new List<ExtensionInfo>();
 
-		CacheEntry info_ = info;
-		if (null == info_)
+		if (null == info)
 			return tmp_result.ToArray();
 
-		if (DateTime.MinValue != info_.Created)
-			tmp_result.Add(new ExtensionInfo(StringTable.Get(56339), DateFormatter.c(info_.Created)));
+		if (DateTime.MinValue != info.Created)
+			tmp_result.Add(new ExtensionInfo(StringTable.Get(56339), DateFormatter.Format(info.Created)));
 
-		if (DateTime.MinValue != info_.Modified)
-			tmp_result.Add(new ExtensionInfo(StringTable.Get(56382), DateFormatter.c(info_.Modified)));
+		if (DateTime.MinValue != info.Modified)
+			tmp_result.Add(new ExtensionInfo(StringTable.Get(56382), DateFormatter.Format(info.Modified)));
 
-		if (DateTime.MinValue != info_.Accessed)
+		if (DateTime.MinValue != info.Accessed)
 		{
-			tmp_result.Add(new ExtensionInfo(StringTable.Get(56794), DateFormatter.c(info_.Accessed)));
-			tmp_result.Add(new ExtensionInfo(StringTable.Get(56328), DateFormatter.c(info_.Accessed)));
+			tmp_result.Add(new ExtensionInfo(StringTable.Get(56794), DateFormatter.Format(info.Accessed)));
+			tmp_result.Add(new ExtensionInfo(StringTable.Get(56328), DateFormatter.Format(info.Accessed)));
 		}
 
-		if (0 != info_.Flags)
-			tmp_result.Add(new ExtensionInfo(StringTable.Get(56430), info_.Flags.ToString()));
+		if (0 != info.Flags)
+			tmp_result.Add(new ExtensionInfo(StringTable.Get(56430), info.Flags.ToString()));
 
 		return tmp_result.ToArray();
 	}
 
-	private EntryRegistry original_to_create_info(StorageAccount _path, EntryRegistry now_info)
+	private EntryRegistry list_buckets(StorageAccount _path, EntryRegistry now_info)
 	{
 		FeedLoader read = new FeedLoader(_path);
-		if (!OperationHelper.c(read))
+		if (!OperationHelper.Execute(read))
 		{
 			now_info.IsLocked = true;
 			now_info.Label = read.ErrorCode + StringTable.Get(39888) + read.ErrorMessage;
@@ -84,19 +82,19 @@ public class ServerFileSystem : FileSystemOperations
 		{
 			FeedItem value = values[x];
 
-			CacheEntry entry = new CacheEntry(value.a, 16u, true);
+			CacheEntry entry = new CacheEntry(value.Name, 16u, true);
 			entry.Flags = 16u;
-			entry.Accessed = value.b;
+			entry.Accessed = value.Created;
 			now_info.Store(entry);
 		}
 
 		return now_info;
 	}
 
-	private EntryRegistry data_to_create_info(StorageAccount _path, EntryRegistry now_info)
+	private EntryRegistry list_objects(StorageAccount _path, EntryRegistry now_info)
 	{
 		PagedFeedLoader read = new PagedFeedLoader(_path, null, 0, 0, UrlBuilder.TrailingSlash);
-		if (!OperationHelper.c(read))
+		if (!OperationHelper.Execute(read))
 		{
 			now_info.IsLocked = true;
 			now_info.Label = string.Concat(read.ErrorCode, StringTable.Get(39888), read.ErrorMessage);
@@ -139,9 +137,9 @@ public class ServerFileSystem : FileSystemOperations
 		return now_info;
 	}
 
-	private int directory_to_entry(S3RequestBase request)
+	private int map_result(S3RequestBase request)
 	{
-		if (OperationHelper.c(request))
+		if (OperationHelper.Execute(request))
 			return 0;
 
 		if (StringTable.Get(46722) == request.ErrorCode)
@@ -156,18 +154,18 @@ public class ServerFileSystem : FileSystemOperations
 			return null;
 
 		PathDescriptor path = new PathDescriptor(_path);
-		if (OperationHelper.c(path))
+		if (OperationHelper.Execute(path))
 		{
 			if (_path.IsPathEmpty)
 				return new CacheEntry(_path.Name, 16u, true);
 
 			CacheEntry post_file_info = new CacheEntry(_path.Path, 128u, path.a, path.BytesTotal);
-			modify_slash(path.b, ref post_file_info);
+			write_to_info(path.b, ref post_file_info);
 			return post_file_info;
 		}
 
 		PagedFeedLoader read = new PagedFeedLoader(_path, null, 8, 1, UrlBuilder.TrailingSlash);
-		if (!OperationHelper.c(read))
+		if (!OperationHelper.Execute(read))
 			return null;
 
 		if (read.Items.Length <= 0 || read.Items[0].g.Length <= 0)
@@ -199,14 +197,14 @@ public class ServerFileSystem : FileSystemOperations
 		if (_path.IsPathEmpty)
 			return true;
 
-		if (_info.IsPinned)
+		if (_info.IsDirectory)
 			_path.Path = UrlBuilder.EnsureTrailingSlash(_path.Path);
 
 		PathDescriptor path = new PathDescriptor(_path);
-		if (!OperationHelper.c(path))
+		if (!OperationHelper.Execute(path))
 			return false;
 
-		modify_slash(path.b, ref _info);
+		write_to_info(path.b, ref _info);
 		_info.Shared = true;
 
 		return true;
@@ -214,38 +212,38 @@ public class ServerFileSystem : FileSystemOperations
 
 	public override bool PutWin32Attributes(CacheFile _ctx)
 	{
-		ExtensionInfo[] attributes = extend_rest_path(_ctx.Entry);
+		ExtensionInfo[] attributes = fileAttributes_from_info(_ctx.Entry);
 		if (attributes.Length < 1)
 			return true;
 
 		if (_ctx.Request.IsPathEmpty)
 			return false;
 
-		if (new CacheEntry((string)null, _ctx.Hash, true).IsPinned)
+		if (new CacheEntry((string)null, _ctx.Attributes, true).IsDirectory)
 			_ctx.Request.Path = UrlBuilder.EnsureTrailingSlash(_ctx.Request.Path);
 
-		return OperationHelper.c(new ResponseCommand(_ctx.Request, attributes));
+		return OperationHelper.Execute(new ResponseCommand(_ctx.Request, attributes));
 	}
 
 	public override int CreateFile(StorageAccount _path)
 	{
 		if (_path.IsPathEmpty) return 31;
 
-		return directory_to_entry(new CreateFileCommand(_path));
+		return map_result(new CreateFileCommand(_path));
 	}
 
 	public override bool DownloadFile(StorageAccount _path, string _local)
 	{
 		if (_path.IsPathEmpty) return false;
 
-		return OperationHelper.c(new DownloadCommand(_path, _local));
+		return OperationHelper.Execute(new DownloadCommand(_path, _local));
 	}
 
 	public override int DeleteFile(StorageAccount _path)
 	{
 		if (_path.IsPathEmpty) return 31;
 
-		return directory_to_entry(new DeleteFileCommand(_path));
+		return map_result(new DeleteFileCommand(_path));
 	}
 
 	public override int RenameFile(StorageAccount _old, StorageAccount _new)
@@ -253,7 +251,7 @@ public class ServerFileSystem : FileSystemOperations
 		if (_old.IsPathEmpty || _new.IsPathEmpty)
 			return 31;
 
-		return directory_to_entry(new RenameFileCommand(_old, _new));
+		return map_result(new RenameFileCommand(_old, _new));
 	}
 
 	public override bool ReadFile(StorageAccount _path, long _position, byte[] _buffer, int _bytes_to_read, ref int _bytes_was_read, ref bool do_not_retry_read, ref DownloadSession _response)
@@ -265,7 +263,7 @@ public class ServerFileSystem : FileSystemOperations
 		}
 
 		ReadCommand results = new ReadCommand(_path, _position, _bytes_to_read, _buffer, _response);
-		bool is_ok = OperationHelper.c(results);
+		bool is_ok = OperationHelper.Execute(results);
 		_bytes_was_read = results.au_;
 
 		if (!is_ok)
@@ -282,31 +280,31 @@ public class ServerFileSystem : FileSystemOperations
 	public override EntryRegistry GetDirListing(StorageAccount _path, EntryRegistry _dir_listing)
 	{
 		if (_path.IsNameEmpty)
-			return original_to_create_info(_path, _dir_listing);
+			return list_buckets(_path, _dir_listing);
 		else
-			return data_to_create_info(_path, _dir_listing);
+			return list_objects(_path, _dir_listing);
 	}
 
 	public override int CreateDirectory(StorageAccount _path)
 	{
 		if (!_path.IsPathEmpty)
-			return directory_to_entry(new CreateDirectoryCommand(_path));
+			return map_result(new CreateDirectoryCommand(_path));
 
 		if (!HostNameValidator.IsValidHostName(_path.Name))
 			return 31;
 
-		return directory_to_entry(new Pinger(_path));
+		return map_result(new Pinger(_path));
 	}
 
 	public override int DeleteDirectory(StorageAccount _path)
 	{
 		if (!_path.IsPathEmpty)
-			return directory_to_entry(new RemoveDirectoryCommand(_path));
+			return map_result(new RemoveDirectoryCommand(_path));
 
 		if (!HostNameValidator.IsValidHostName(_path.Name))
 			return 31;
 
-		return directory_to_entry(new DeleteFileCommand(_path));
+		return map_result(new DeleteFileCommand(_path));
 	}
 
 	public override bool RenameDirectory(StorageAccount _old, StorageAccount _new)
@@ -321,7 +319,7 @@ public class ServerFileSystem : FileSystemOperations
 		DeleteFile(_old);
 
 		PagedFeedLoader read = new PagedFeedLoader(_old, null, 0, 0, null);
-		if (!OperationHelper.c(read))
+		if (!OperationHelper.Execute(read))
 		{
 			Logger.Instance.Warning(StringTable.Get(56655));
 			return false;
@@ -369,7 +367,7 @@ public class ServerFileSystem : FileSystemOperations
 		}
 
 		PagedFeedLoader read = new PagedFeedLoader(_path, null, 2, 1, null);
-		if (!OperationHelper.c(read))
+		if (!OperationHelper.Execute(read))
 		{
 			Logger.Instance.Warning(StringTable.Get(56621));
 			return false;

@@ -34,7 +34,7 @@ public abstract class SettingsBase
         }
 
         if (!FileSystemHelper.DirectoryExists(path))
-            FileSystemHelper.Constants(path);
+            FileSystemHelper.CreateDirectory(path);
 
         return path;
     }

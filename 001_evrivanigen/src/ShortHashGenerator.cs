@@ -2,6 +2,6 @@ public static class ShortHashGenerator
 {
 	public static string ShortHash(string path)
 	{
-		return HashHelper.f(path).Substring(0, 8);
+		return HashHelper.ComputeMd5Hex(path).Substring(0, 8);
 	}
 }

@@ -1,57 +1,57 @@
 using evrivan_lib;
 using System.Xml;
 public class StorageAccount {
-    private string ik;
-    private string il;
-    private string im;
-    private string io;
+    private string name;
+    private string path;
+    private string normalizedLocation;
+    private string fullPath;
     public string Name {
         get {
-            return ik ;
+            return name ;
         }
         set {
-            ik = string.IsNullOrEmpty (value) ? value : value.Trim();
+            name = string.IsNullOrEmpty (value) ? value : value.Trim();
 
-            NormalizedLocation     = ik + UrlBuilder.Separator + il;
-            FullPath = ik + UrlBuilder.TrailingSlash + il;
+            NormalizedLocation     = name + UrlBuilder.Separator + path;
+            FullPath = name + UrlBuilder.TrailingSlash + path;
         }
     }
     public string Path {
         get {
-            return il ;
+            return path ;
         }
         set {
-            il = NormalizePath (value);
+            path = NormalizePath (value);
 
-            NormalizedLocation     = ik + UrlBuilder.Separator + il;
-            FullPath = ik + UrlBuilder.TrailingSlash + il;
+            NormalizedLocation     = name + UrlBuilder.Separator + path;
+            FullPath = name + UrlBuilder.TrailingSlash + path;
         }
     }
     public string NormalizedLocation {
         get {
-            return im ;
+            return normalizedLocation ;
         }
         private set {
-            im = value ;
+            normalizedLocation = value ;
             if (!string.IsNullOrEmpty (value)) {
-                im = im.Replace (UrlBuilder.TrailingSlash, UrlBuilder.Separator);
-                im = im.Trim (UrlBuilder.Separator[0]);
+                normalizedLocation = normalizedLocation.Replace (UrlBuilder.TrailingSlash, UrlBuilder.Separator);
+                normalizedLocation = normalizedLocation.Trim (UrlBuilder.Separator[0]);
             }
         }
     }
     public string FullPath {
         get {
-            return io ;
+            return fullPath ;
         }
         private set {
-            io = value ;
+            fullPath = value ;
             if (!string.IsNullOrEmpty (value)) {
-                bool endsWithSlash = io.EndsWith (UrlBuilder.TrailingSlash);
-                io = io.Replace (UrlBuilder.Separator, UrlBuilder.TrailingSlash);
-                io = io.Trim (UrlBuilder.TrailingSlash[0]);
+                bool endsWithSlash = fullPath.EndsWith (UrlBuilder.TrailingSlash);
+                fullPath = fullPath.Replace (UrlBuilder.Separator, UrlBuilder.TrailingSlash);
+                fullPath = fullPath.Trim (UrlBuilder.TrailingSlash[0]);
 
                 if (endsWithSlash)
-                    io = UrlBuilder.EnsureTrailingSlash (io);
+                    fullPath = UrlBuilder.EnsureTrailingSlash (fullPath);
             }
         }
     }
@@ -72,7 +72,7 @@ public class StorageAccount {
 
     private StorageAccount() { }
 
-    private static readonly string ih = "default";
+    private static readonly string cipherKey = "default";
 
     public StorageAccount(StorageType type, string accessKey, string secretKey, string location, SerializableOptions options) {
         this.Credentials = StorageProvider.Create (type);
@@ -153,7 +153,7 @@ public class StorageAccount {
 
     public string ToXml() {
         System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder ();
-        _ = stringBuilder.Append (Strings.Settings_SaveEntrySetBegin);
+        stringBuilder.Append (Strings.Settings_SaveEntrySetBegin);
         stringBuilder.Append (this.Credentials.ToConfigString());
         stringBuilder.AppendFormat (Strings.Settings_SaveEntryDisplayID, System.Security.SecurityElement.Escape (this.Name));
         stringBuilder.AppendFormat (Strings.Settings_SaveEntryDisplayNS, System.Security.SecurityElement.Escape (this.Path));
@@ -166,14 +166,14 @@ public class StorageAccount {
 
     public string ToLegacyXml() {
         System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder ();
-        _ = stringBuilder.Append ("      <entry>\n");
+        stringBuilder.Append ("      <entry>\n");
         stringBuilder.Append (this.Credentials.ToConfigString());
         stringBuilder.AppendFormat ("        <identity>{0}</identity>\n", System.Security.SecurityElement.Escape (this.Name));
         stringBuilder.AppendFormat ("        <namespace>{0}</namespace>\n", System.Security.SecurityElement.Escape (this.Path));
         if (this.Details != null) {
             stringBuilder.Append (this.Details.Serialize());
         }
-        _ = stringBuilder.Append ("      </entry>\n");
+        stringBuilder.Append ("      </entry>\n");
         return stringBuilder.ToString();
     }
 
@@ -225,8 +225,8 @@ public class StorageAccount {
             XmlNode accessKeyNode = keyNode [Strings.Settings_AccessKeyEntryKeyID];
             XmlNode secretKeyNode = keyNode [Strings.Settings_AccessKeyEntrySecretKey];
             if (accessKeyNode != null && secretKeyNode != null) {
-                ret.Credentials.AccessKey = Crypto.Decrypt (accessKeyNode.InnerText, ih);
-                ret.Credentials.SecretKey = Crypto.Decrypt (secretKeyNode.InnerText, ih);
+                ret.Credentials.AccessKey = Crypto.Decrypt (accessKeyNode.InnerText, cipherKey);
+                ret.Credentials.SecretKey = Crypto.Decrypt (secretKeyNode.InnerText, cipherKey);
             }
         }
         ret.Name = keyNode [Strings.Settings_AccessKeyEntryIdentity].InnerText;

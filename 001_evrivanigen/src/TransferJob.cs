@@ -43,19 +43,19 @@ public abstract class TransferJob : S3RequestBase
 
     protected void UpdateAverage()
     {
-        BytesReceived = BytesSent / counter++;
+        BytesPerSecond = BytesSent / counter++;
     }
 
-    protected void ResetState2()
+    protected void ResetProgress()
     {
         counter = 1L;
         BytesSent = 0L;
-        BytesReceived = 0L;
+        BytesPerSecond = 0L;
     }
 
     protected void CopyStreams(Stream source, Stream destination)
     {
-        ResetState2();
+        ResetProgress();
         if (Stopped)
         {
             return;
@@ -93,7 +93,7 @@ public abstract class TransferJob : S3RequestBase
             }
         }
         while (!Stopped);
-        ResetState2();
+        ResetProgress();
         Timer.Enabled = false;
         BytesSent = BytesTotal;
     }
@@ -108,7 +108,7 @@ public abstract class TransferJob : S3RequestBase
     {
         lock (syncRoot)
         {
-            ResetState2();
+            ResetProgress();
             Timer.Enabled = true;
             int emptyReads = 0;
             try
@@ -151,7 +151,7 @@ public abstract class TransferJob : S3RequestBase
             }
             finally
             {
-                ResetState2();
+                ResetProgress();
                 Timer.Enabled = false;
                 if (stream != null)
                 {
@@ -165,7 +165,7 @@ public abstract class TransferJob : S3RequestBase
     {
         lock (syncRoot)
         {
-            ResetState2();
+            ResetProgress();
             Timer.Enabled = true;
             try
             {
@@ -208,7 +208,7 @@ public abstract class TransferJob : S3RequestBase
             }
             finally
             {
-                ResetState2();
+                ResetProgress();
                 Timer.Enabled = false;
                 if (stream != null)
                 {

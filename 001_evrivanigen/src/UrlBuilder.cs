@@ -3,44 +3,43 @@ using System.Text;
 
 public sealed class UrlBuilder
 {
-    public static readonly string RegionPathFormat;
-    public static readonly string VirtualHostFormat;
-    public static readonly string PathFormat;
-    public static readonly string NoRegionFormat;
+    public static readonly string VirtualHostUrlFormat;
+    public static readonly string PathStyleUrlFormat;
+    public static readonly string ServiceUrlFormat;
     public static readonly string TrailingSlash;
     public static readonly string Separator;
     public static readonly string DefaultValue;
 
     public static string BuildUrl(StorageProvider provider, string endpoint, string bucketName, string key, bool option)
     {
-        return BuildHostUrl(provider, ServerSettings.Instance.EnableLogging.w_ ? Uri.UriSchemeHttps : Uri.UriSchemeHttp, endpoint, bucketName, key, option);
+        return BuildHostUrl(provider, ServerSettings.Instance.EnableLogging.BoolValue ? Uri.UriSchemeHttps : Uri.UriSchemeHttp, endpoint, bucketName, key, option);
     }
 
     public static string BuildHostUrl(StorageProvider provider, string scheme, string endpoint, string bucketName, string key, bool option)
     {
         if (string.IsNullOrEmpty(bucketName))
         {
-            return string.Format(PathFormat, scheme, endpoint, UrlEncode(key));
+            return string.Format(ServiceUrlFormat, scheme, endpoint, UrlEncode(key));
         }
 
         if (bucketName.ToLower() != bucketName)
         {
-            return string.Format(VirtualHostFormat, scheme, endpoint, bucketName, UrlEncode(key));
+            return string.Format(PathStyleUrlFormat, scheme, endpoint, bucketName, UrlEncode(key));
         }
 
-        string host = Hashing.a(bucketName, endpoint);
+        string host = Hashing.GetBucketHost(bucketName, endpoint);
 
         if (IpAddressChecker.IsIpAddress(host) || !provider.VirtualHostedPathStyleSupported)
         {
-            return string.Format(VirtualHostFormat, scheme, host, bucketName, UrlEncode(key));
+            return string.Format(PathStyleUrlFormat, scheme, host, bucketName, UrlEncode(key));
         }
 
         if (endpoint == host)
         {
-            return string.Format(RegionPathFormat, scheme, host, bucketName, UrlEncode(key));
+            return string.Format(VirtualHostUrlFormat, scheme, host, bucketName, UrlEncode(key));
         }
 
-        return string.Format(NoRegionFormat, scheme, host, UrlEncode(key));
+        return string.Format(ServiceUrlFormat, scheme, host, UrlEncode(key));
     }
 
     public static string EnsureTrailingSlash(string path)
@@ -107,13 +106,11 @@ public sealed class UrlBuilder
 
     static UrlBuilder()
     {
-        string format;
-        RegionPathFormat = StringTable.Get(40466);
+        VirtualHostUrlFormat = StringTable.Get(40466);
         DefaultValue = StringTable.Get(40484);
         TrailingSlash = StringTable.Get(40487);
         Separator = StringTable.Get(40505);
-        PathFormat = format = StringTable.Get(40507);
-        NoRegionFormat = format;
-        VirtualHostFormat = StringTable.Get(40905);
+        ServiceUrlFormat = StringTable.Get(40507);
+        PathStyleUrlFormat = StringTable.Get(40905);
     }
 }

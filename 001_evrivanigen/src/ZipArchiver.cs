@@ -19,26 +19,26 @@ public static class ZipArchiver
 
 	private static void AddDirectory(string path, string entryFolder, ZipOutputStream zos)
 	{
-		byte[] array = new byte[4096];
+		byte[] buffer = new byte[4096];
 		string[] files = Directory.GetFiles(path);
-		for (int num = 0; num < files.Length; num++)
+		for (int i = 0; i < files.Length; i++)
 		{
-			string text = files[num];
-			zos.PutNextEntry(new ZipEntry(entryFolder + UrlBuilder.Separator + Path.GetFileName(text)));
-			using (FileStream fileStream = File.Open(text, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+			string file = files[i];
+			zos.PutNextEntry(new ZipEntry(entryFolder + UrlBuilder.Separator + Path.GetFileName(file)));
+			using (FileStream fileStream = File.Open(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
 			{
-				int num2;
-				while ((num2 = fileStream.Read(array, 0, array.Length)) > 0)
+				int bytesRead;
+				while ((bytesRead = fileStream.Read(buffer, 0, buffer.Length)) > 0)
 				{
-					zos.Write(array, 0, num2);
+					zos.Write(buffer, 0, bytesRead);
 				}
 			}
 		}
 		string[] directories = Directory.GetDirectories(path);
-		for (int num = 0; num < directories.Length; num++)
+		for (int i = 0; i < directories.Length; i++)
 		{
-			string path2 = directories[num];
-			ZipArchiver.AddDirectory(path2, entryFolder + UrlBuilder.Separator + Path.GetFileName(path2), zos);
+			string subDirectory = directories[i];
+			ZipArchiver.AddDirectory(subDirectory, entryFolder + UrlBuilder.Separator + Path.GetFileName(subDirectory), zos);
 		}
 	}
 }
