@@ -99,7 +99,7 @@ public class CacheTests : IClassFixture<MotoServer>
         string local = Path.GetTempFileName();
         File.WriteAllText(local, "whole");
         FileUploadJob resumed = new FileUploadJob(moto.Connect("restart-bucket/whole.txt"), local);
-        resumed.RemoteName = "unknown-upload-id";
+        resumed.UploadId = "unknown-upload-id";
         Assert.True(PageHandle.Execute(resumed));
         File.Delete(local);
     }

@@ -296,8 +296,8 @@ public class DriveTests : IClassFixture<MotoServer>
             Write(drive, "\\a.txt", Encoding.ASCII.GetBytes("a"));
             Write(drive, "\\a.bin", Encoding.ASCII.GetBytes("a"));
             drive.Stop();
-            Assert.Contains(Head("header-bucket/a.txt").Headers2, h => h.Name.ToLower() == "cache-control" && h.Value == "max-age=60");
-            Assert.DoesNotContain(Head("header-bucket/a.bin").Headers2, h => h.Name.ToLower() == "cache-control");
+            Assert.Contains(Head("header-bucket/a.txt").ResponseHeaders, h => h.Name.ToLower() == "cache-control" && h.Value == "max-age=60");
+            Assert.DoesNotContain(Head("header-bucket/a.bin").ResponseHeaders, h => h.Name.ToLower() == "cache-control");
         }
         finally
         {

@@ -90,7 +90,7 @@ public class WebDavFileSystemTests : IClassFixture<MotoServer>
         // a download whose object is shorter than the size it was told fails instead of waiting for more
         string local = Path.GetTempFileName();
         HttpDownload download = new HttpDownload(path, local);
-        download.BytesRemaining = 32;
+        download.TotalBytes = 32;
         Task<bool> downloaded = Task.Run(() => PageHandle.Execute(download));
         Assert.True(downloaded.Wait(20000));
         Assert.False(downloaded.Result);

@@ -86,7 +86,7 @@ public class CacheManager
             StoredEntry record = records[i];
             CacheFile item = new CacheFile(record.Identity, record.LocalPath, 128u);
             item.IsModified = true;
-            item.RemoteName = record.RemoteName;
+            item.UploadId = record.UploadId;
             item.Label = record.Label;
             item.Entry = record.Entry;
             AddItem(item);
@@ -105,9 +105,9 @@ public class CacheManager
         if (item.HasUpload)
         {
             item.Upload.Stop();
-            if (!string.IsNullOrEmpty(item.Upload.RemoteName))
+            if (!string.IsNullOrEmpty(item.Upload.UploadId))
             {
-                PageHandle.Execute(new ConnectionProbe(item.Request, item.Upload.RemoteName));
+                PageHandle.Execute(new ConnectionProbe(item.Request, item.Upload.UploadId));
             }
         }
         item.DeleteFile();
@@ -227,14 +227,14 @@ public class CacheManager
                             {
                                 if (item.Upload is FileUploadJob && item.Upload.ChildrenSnapshot != null)
                                 {
-                                    item.Upload.BytesDone = 0L;
-                                    item.Upload.BytesTotal = item.Upload.ChildBytes;
+                                    item.Upload.BytesPerSecond = 0L;
+                                    item.Upload.BytesTransferred = item.Upload.ChildBytes;
                                     TransferTask[] children = item.Upload.ChildrenSnapshot;
                                     for (int i = 0; i < children.Length; i++)
                                     {
                                         FilePartUpload child = (FilePartUpload)children[i];
-                                        item.Upload.BytesTotal += child.BytesTotal;
-                                        item.Upload.BytesDone += child.BytesDone;
+                                        item.Upload.BytesTransferred += child.BytesTransferred;
+                                        item.Upload.BytesPerSecond += child.BytesPerSecond;
                                     }
                                 }
                                 Store.SaveItem(item);
@@ -250,7 +250,7 @@ public class CacheManager
                             if (item.ExceedsLimit)
                             {
                                 item.Upload = new FileUploadJob(item.Request, item.FilePath);
-                                item.Upload.RemoteName = item.RemoteName;
+                                item.Upload.UploadId = item.UploadId;
                                 item.Upload.Completed += new StorageRequest.TaskHandler(OnTaskCompleted);
                             }
                             else
@@ -283,7 +283,7 @@ public class CacheManager
             return;
         if (task.State == 6 || task.State == 7)
         {
-            task.BytesDone = 0L;
+            task.BytesPerSecond = 0L;
             Store.SaveItem(item);
             return;
         }

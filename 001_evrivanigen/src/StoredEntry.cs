@@ -8,11 +8,11 @@ public class StoredEntry
     public StorageConnection Identity;
     public CacheEntry Entry;
     public string LocalPath;
-    public long Total;
-    public long Position;
+    public long TotalBytes;
+    public long BytesTransferred;
     public int State;
-    public long BytesDone;
-    public string RemoteName;
+    public long BytesPerSecond;
+    public string UploadId;
     public string Label;
     public string Error;
 
@@ -23,11 +23,11 @@ public class StoredEntry
         LocalPath = item.FilePath;
         if (item.HasUpload)
         {
-            Total = item.Upload.BytesRemaining;
-            Position = item.Upload.BytesTotal;
+            TotalBytes = item.Upload.TotalBytes;
+            BytesTransferred = item.Upload.BytesTransferred;
             State = item.Upload.State;
-            BytesDone = item.Upload.BytesDone;
-            RemoteName = item.Upload.RemoteName;
+            BytesPerSecond = item.Upload.BytesPerSecond;
+            UploadId = item.Upload.UploadId;
             if (State == 6)
             {
                 Error = item.Upload.ErrorCode + StringTable.Get(50074) + item.Upload.ErrorMessage;
@@ -49,11 +49,11 @@ public class StoredEntry
             xml.Append(Identity.ToXmlVariant().Replace(Environment.NewLine, string.Empty));
             xml.Append(Entry.Serialize());
             xml.AppendFormat(StringTable.Get(50109), SecurityElement.Escape(LocalPath));
-            xml.AppendFormat(StringTable.Get(49991), Total);
-            xml.AppendFormat(StringTable.Get(50004), Position);
+            xml.AppendFormat(StringTable.Get(49991), TotalBytes);
+            xml.AppendFormat(StringTable.Get(50004), BytesTransferred);
             xml.AppendFormat(StringTable.Get(50077), State);
-            xml.AppendFormat(StringTable.Get(49994), BytesDone);
-            xml.AppendFormat(StringTable.Get(50094), SecurityElement.Escape(RemoteName));
+            xml.AppendFormat(StringTable.Get(49994), BytesPerSecond);
+            xml.AppendFormat(StringTable.Get(50094), SecurityElement.Escape(UploadId));
             xml.AppendFormat(StringTable.Get(50017), SecurityElement.Escape(Label));
             if (!string.IsNullOrEmpty(Error))
             {
@@ -80,11 +80,11 @@ public class StoredEntry
             entry.Identity = StorageConnection.FromProtectedXmlNode(doc.DocumentElement);
             entry.Entry = CacheEntry.Deserialize(doc.DocumentElement);
             entry.LocalPath = doc.DocumentElement[StringTable.Get(49978)].InnerText;
-            entry.Total = long.Parse(doc.DocumentElement[StringTable.Get(49981)].InnerText);
-            entry.Position = long.Parse(doc.DocumentElement[StringTable.Get(49966)].InnerText);
+            entry.TotalBytes = long.Parse(doc.DocumentElement[StringTable.Get(49981)].InnerText);
+            entry.BytesTransferred = long.Parse(doc.DocumentElement[StringTable.Get(49966)].InnerText);
             entry.State = int.Parse(doc.DocumentElement[StringTable.Get(49959)].InnerText);
-            entry.BytesDone = long.Parse(doc.DocumentElement[StringTable.Get(49953)].InnerText);
-            entry.RemoteName = doc.DocumentElement[StringTable.Get(49968)].InnerText;
+            entry.BytesPerSecond = long.Parse(doc.DocumentElement[StringTable.Get(49953)].InnerText);
+            entry.UploadId = doc.DocumentElement[StringTable.Get(49968)].InnerText;
             entry.Label = doc.DocumentElement[StringTable.Get(49962)].InnerText;
             if (doc.DocumentElement[StringTable.Get(49956)] != null)
             {

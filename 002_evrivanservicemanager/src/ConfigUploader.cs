@@ -11,8 +11,8 @@ public class ConfigUploader : TransferTask {
 
     private SortedDictionary<long, string> parts;
 
-    public ConfigUploader(StorageConnection connection, string remoteName, SortedDictionary<long, string> parts) : base(connection) {
-        RemoteName = remoteName;
+    public ConfigUploader(StorageConnection connection, string uploadId, SortedDictionary<long, string> parts) : base(connection) {
+        UploadId = uploadId;
         this.parts = parts;
     }
 
@@ -20,11 +20,7 @@ public class ConfigUploader : TransferTask {
         HttpWebRequest request = null;
         XmlNode resultNode = null;
 
-        string signingHeader = ResourceLookup.GetString(29228);
-        string name = RemoteName;
-        bool legacySignature = context.Account.SupportedSignatureVersion == 1;
-
-        this.AddEncodedQueryParameter(signingHeader, name, legacySignature);
+        this.AddEncodedQueryParameter(ResourceLookup.GetString(29228), UploadId, context.Account.SupportedSignatureVersion == 1);
 
         if(base.Do() == false)
             return false;
@@ -44,7 +40,7 @@ public class ConfigUploader : TransferTask {
             requestStream.Dispose();
         }
 
-        string resultName = null;
+        string eTag = null;
 
         using(WebResponse response = this.ValidateResponse(request))
         {
@@ -58,10 +54,10 @@ public class ConfigUploader : TransferTask {
                 
                 if(resultNode != null)
                 {
-                    XmlNode nameNode = resultNode[ResourceLookup.GetString(25030)];
+                    XmlNode eTagNode = resultNode[ResourceLookup.GetString(25030)];
 
-                    if(nameNode != null)
-                        resultName = nameNode.InnerText;
+                    if(eTagNode != null)
+                        eTag = eTagNode.InnerText;
                 }
 
                 responseStream.Close();
@@ -71,7 +67,7 @@ public class ConfigUploader : TransferTask {
             response.Close();
         }
 
-        this.FailWithStatus(string.Format(ResourceLookup.GetString(30629), context.Name, context.Key, resultName));
+        this.FailWithStatus(string.Format(ResourceLookup.GetString(30629), context.Name, context.Key, eTag));
 
         return true;
     }

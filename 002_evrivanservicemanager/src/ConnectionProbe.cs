@@ -7,17 +7,13 @@ public class ConnectionProbe : TransferTask {
     }
 
 
-    public ConnectionProbe(StorageConnection connection, string remoteName) : base(connection) {
-        RemoteName = remoteName;
+    public ConnectionProbe(StorageConnection connection, string uploadId) : base(connection) {
+        UploadId = uploadId;
         AssignStatus();
     }
 
     public override bool Do() {
-        string signingHeader    = ResourceLookup.GetString(29228);
-        string name             = RemoteName;
-        bool legacySignature    = context.Account.SupportedSignatureVersion == 1;
-
-        this.AddEncodedQueryParameter(signingHeader, name, legacySignature);
+        this.AddEncodedQueryParameter(ResourceLookup.GetString(29228), UploadId, context.Account.SupportedSignatureVersion == 1);
 
         if(base.Do() == false)
             return false;

@@ -5,29 +5,25 @@ using System.Net;
 using System.Xml;
 
 public class EntryListFetcher : TransferTask {
-    public ListEntry[] Completed {
+    public ListEntry[] ListedParts {
         get {
             return entries.ToArray();
         }
     }
 
     protected override void AssignStatus() {
-        Status = string.Format(ResourceLookup.GetString(30480), RemoteName);
+        Status = string.Format(ResourceLookup.GetString(30480), UploadId);
     }
 
     private List<ListEntry> entries = new List<ListEntry>();
 
-    public EntryListFetcher(StorageConnection connection, string remoteName) : base(connection) {
-        RemoteName = remoteName;
+    public EntryListFetcher(StorageConnection connection, string uploadId) : base(connection) {
+        UploadId = uploadId;
         AssignStatus();
     }
 
     public override bool Do() {
-        string signingHeader = ResourceLookup.GetString(29228);
-        string name = RemoteName;
-        bool legacySignature = context.Account.SupportedSignatureVersion == 1;
-
-        this.AddEncodedQueryParameter(signingHeader, name, legacySignature);
+        this.AddEncodedQueryParameter(ResourceLookup.GetString(29228), UploadId, context.Account.SupportedSignatureVersion == 1);
 
         if(base.Do() == false)
             return false;
@@ -62,10 +58,10 @@ public class EntryListFetcher : TransferTask {
                         {
                             ListEntry entry = new ListEntry();
 
-                            entry.Name      = node[ResourceLookup.GetString(25030)].InnerText;
-                            entry.Id        = int.Parse(node[ResourceLookup.GetString(30397)].InnerText);
-                            entry.Timestamp = DateTime.Parse(node[ResourceLookup.GetString(30384)].InnerText);
-                            entry.Size      = long.Parse(node[ResourceLookup.GetString(30341)].InnerText);
+                            entry.ETag         = node[ResourceLookup.GetString(25030)].InnerText;
+                            entry.PartNumber   = int.Parse(node[ResourceLookup.GetString(30397)].InnerText);
+                            entry.LastModified = DateTime.Parse(node[ResourceLookup.GetString(30384)].InnerText);
+                            entry.Size         = long.Parse(node[ResourceLookup.GetString(30341)].InnerText);
 
                             entries.Add(entry);
                         }
@@ -80,16 +76,16 @@ public class EntryListFetcher : TransferTask {
         }
         while(truncated == true);
 
-        this.LogError(string.Format(ResourceLookup.GetString(30366), entries.Count, RemoteName));
+        this.LogError(string.Format(ResourceLookup.GetString(30366), entries.Count, UploadId));
 
         return true;
     }
 
     public class ListEntry {
-        public int Id;
-        public string Name;
+        public int PartNumber;
+        public string ETag;
         public long Size;
 
-        public DateTime Timestamp = DateTime.MinValue;
+        public DateTime LastModified = DateTime.MinValue;
     }
 }

@@ -6,7 +6,7 @@ using System.Xml;
 
 public class FeedLoader : StorageRequest
 {
-  public new Snapshot[] Completed
+  public Snapshot[] Buckets
   {
     get
     {
@@ -96,7 +96,7 @@ public class FeedPager : StorageRequest
     }
   }
 
-  public new BucketListing[] Completed
+  public BucketListing[] Pages
   {
     get
     {
@@ -300,7 +300,7 @@ public class ServiceCheck : StorageRequest
 {
   private bool isAvailable;
 
-  public new bool Completed
+  public bool IsAvailable
   {
     get
     {
@@ -334,13 +334,13 @@ public class ServiceCheck : StorageRequest
 
 public class VersionFetch : StorageRequest
 {
-  private string version;
+  private string region;
 
-  public new string Completed
+  public string Region
   {
     get
     {
-      return version;
+      return region;
     }
   }
 
@@ -364,7 +364,7 @@ public class VersionFetch : StorageRequest
       return true;
     if (context.Account as S3CompatibleProvider != null)
     {
-      version = ResourceLookup.GetString(28893);
+      region = ResourceLookup.GetString(28893);
       return true;
     }
     using (var response = ValidateResponse(GetRequest(ResourceLookup.GetString(32500))))
@@ -372,14 +372,14 @@ public class VersionFetch : StorageRequest
     {
       var document = new XmlDocument();
       document.Load(stream);
-      version = document.DocumentElement.InnerText;
+      region = document.DocumentElement.InnerText;
       stream.Close();
     }
-    if (string.IsNullOrEmpty(Completed))
-      version = ResourceLookup.GetString(28885);
-    if (ResourceLookup.GetString(28843) == Completed)
+    if (string.IsNullOrEmpty(Region))
+      region = ResourceLookup.GetString(28885);
+    if (ResourceLookup.GetString(28843) == Region)
     {
-      version = ResourceLookup.GetString(28838);
+      region = ResourceLookup.GetString(28838);
     }
     FailWithStatus(string.Format(ResourceLookup.GetString(28860), context.SuffixedPath));
     return true;

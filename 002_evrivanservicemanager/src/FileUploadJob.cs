@@ -13,19 +13,19 @@ public class FilePartUpload : TransferTask
 
     protected override void AssignStatus()
     {
-        if (!IsComplete)
-            Status = String.Format(ResourceLookup.GetString(29497), BucketName, context.SuffixedPath);
+        if (!IsPart)
+            Status = String.Format(ResourceLookup.GetString(29497), LocalPath, context.SuffixedPath);
         else
-            Status = String.Format(ResourceLookup.GetString(29442), Size, Offset, BucketName, context.SuffixedPath);
+            Status = String.Format(ResourceLookup.GetString(29442), PartNumber, PartCount, LocalPath, context.SuffixedPath);
     }
 
-    public FilePartUpload(StorageConnection owner, String localPath)
-        : base(owner)
+    public FilePartUpload(StorageConnection connection, String localPath)
+        : base(connection)
     {
-        BucketName = localPath;
+        LocalPath = localPath;
         try
         {
-            BytesRemaining = PathUtil.GetFileSize(localPath);
+            TotalBytes = PathUtil.GetFileSize(localPath);
         }
         catch
         {
@@ -33,19 +33,18 @@ public class FilePartUpload : TransferTask
         AssignStatus();
     }
 
-    public FilePartUpload(StorageConnection owner, String localPath, long pos, long length)
-        : base(owner)
+    public FilePartUpload(StorageConnection connection, String localPath, long pos, long length)
+        : base(connection)
     {
-        BucketName = localPath;
+        LocalPath = localPath;
         this.position = pos;
-        BytesRemaining = length;
+        TotalBytes = length;
         AssignStatus();
     }
 
     public override bool Do()
     {
-        bool ok = base.Do();
-        if (!ok)
+        if (!base.Do())
         {
             return false;
         }
@@ -54,54 +53,54 @@ public class FilePartUpload : TransferTask
             return true;
         }
 
-        inheritParentAcls = !IsComplete;
-        if (!IsComplete)
+        inheritParentAcls = !IsPart;
+        if (!IsPart)
         {
-            BytesRemaining = PathUtil.GetFileSize(BucketName);
+            TotalBytes = PathUtil.GetFileSize(LocalPath);
         }
-        if (BytesRemaining >= MaxObjectSize)
+        if (TotalBytes >= MaxObjectSize)
         {
             ErrorCode = ResourceLookup.GetString(29437);
             ErrorMessage = ResourceLookup.GetString(29389);
-            LogWarning(string.Format(ResourceLookup.GetString(29323), BucketName));
+            LogWarning(string.Format(ResourceLookup.GetString(29323), LocalPath));
             return false;
         }
 
-        if (-1 == BytesRemaining && !IsComplete)
+        if (-1 == TotalBytes && !IsPart)
         {
-            BytesRemaining = this.fileStream.Length;
+            TotalBytes = this.fileStream.Length;
         }
 
-        if (IsComplete)
+        if (IsPart)
         {
-            AddQueryParameterValue(ResourceLookup.GetString(29273), Size.ToString());
-            AddEncodedQueryParameter(ResourceLookup.GetString(29228), RemoteName, 1 == context.Account.SupportedSignatureVersion);
+            AddQueryParameterValue(ResourceLookup.GetString(29273), PartNumber.ToString());
+            AddEncodedQueryParameter(ResourceLookup.GetString(29228), UploadId, 1 == context.Account.SupportedSignatureVersion);
         }
-        if (!IsComplete)
+        if (!IsPart)
         {
-            ResetState();
-            ChunkSize(BucketName);
+            ApplyUploadHeaders();
+            SetContentDisposition(LocalPath);
         }
 
-        string remoteHash = ResourceLookup.GetString(32045);
+        string payloadHash = ResourceLookup.GetString(32045);
 
-        if (BytesRemaining > 0)
+        if (TotalBytes > 0)
         {
             if (AppConfig.Current.VerifyMd5)
             {
-                IsCancelled = true;
+                IsHashing = true;
                 try
                 {
-                    using (FileStream stream = PathUtil.OpenReadStream(BucketName))
+                    using (FileStream stream = PathUtil.OpenReadStream(LocalPath))
                     {
                         stream.Position = this.position;
-                        ContentDigest = ComputeMd5(stream, BytesRemaining);
+                        ContentDigest = ComputeMd5(stream, TotalBytes);
                         stream.Close();
                         stream.Dispose();
                     }
                     if (ContentDigest == null || ContentDigest.Length != 16)
                         throw new Exception(ResourceLookup.GetString(29221));
-                    if (!IsComplete && ContentDigest != null)
+                    if (!IsPart && ContentDigest != null)
                         SetHeader(FileTypeEntry.Md5HexHeader, HexEncoder.ToHexString(ContentDigest));
                 }
                 catch (Exception ex)
@@ -112,7 +111,7 @@ public class FilePartUpload : TransferTask
                 }
                 finally
                 {
-                    IsCancelled = false;
+                    IsHashing = false;
                 }
             }
             if (isStopped)
@@ -120,13 +119,13 @@ public class FilePartUpload : TransferTask
 
             if (1 == context.Account.SupportedSignatureVersion)
             {
-                IsCancelled = true;
+                IsHashing = true;
                 try
                 {
-                    using (FileStream stream = PathUtil.OpenReadStream(BucketName))
+                    using (FileStream stream = PathUtil.OpenReadStream(LocalPath))
                     {
                         stream.Position = this.position;
-                        remoteHash = HexEncoder.ToHexString(ComputeSha256(stream, BytesRemaining));
+                        payloadHash = HexEncoder.ToHexString(ComputeSha256(stream, TotalBytes));
                         stream.Close();
                         stream.Dispose();
                     }
@@ -139,7 +138,7 @@ public class FilePartUpload : TransferTask
                 }
                 finally
                 {
-                    IsCancelled = false;
+                    IsHashing = false;
                 }
             }
 
@@ -149,33 +148,33 @@ public class FilePartUpload : TransferTask
 
         try
         {
-            if (!IsComplete)
+            if (!IsPart)
             {
                 SetHeader(ResourceLookup.GetString(27673), MimeTypes.GetMimeType(context.Key));
             }
 
-            HttpWebRequest request = GetRequest(ResourceLookup.GetString(28993), remoteHash);
+            HttpWebRequest request = GetRequest(ResourceLookup.GetString(28993), payloadHash);
             request.Timeout = -1;
-            request.ContentLength = BytesRemaining;
-            using (FileStream stream = PathUtil.OpenReadStream(BucketName))
+            request.ContentLength = TotalBytes;
+            using (FileStream stream = PathUtil.OpenReadStream(LocalPath))
             {
                 stream.Position = this.position;
 
-                using (ByteSource po = new ByteSource(request.GetRequestStream(), (long)BufferSize))
+                using (ByteSource requestStream = new ByteSource(request.GetRequestStream(), MaxBytesPerSecond))
                 {
-                    if (!IsComplete)
+                    if (!IsPart)
                     {
                         if (stream.CanSeek)
                         {
-                            if (stream.Length != BytesRemaining)
+                            if (stream.Length != TotalBytes)
                             {
                                 throw new TransferBase.OperationException();
                             }
                         }
                     }
-                    CopyStreams(stream, po);
-                    po.Close();
-                    po.Dispose();
+                    CopyStreams(stream, requestStream);
+                    requestStream.Close();
+                    requestStream.Dispose();
                 }
                 stream.Close();
                 stream.Dispose();
@@ -188,19 +187,19 @@ public class FilePartUpload : TransferTask
 
             using (WebResponse response = ValidateResponse(request))
             {
-                LocalPath = response.Headers[ResourceLookup.GetString(25030)];
+                ETag = response.Headers[ResourceLookup.GetString(25030)];
                 response.Close();
             }
         }
         catch (TransferBase.OperationException)
         {
-            BytesRemaining = -1; // force another try
+            TotalBytes = -1; // force another try
             ErrorCode = ResourceLookup.GetString(29437);
             ErrorMessage = ResourceLookup.GetString(30142);
             throw;
         }
 
-        LogError(string.Format(ResourceLookup.GetString(30052), (IsComplete ? string.Format(ResourceLookup.GetString(30017), Size, Offset) : ""), BucketName, context.SuffixedPath));
+        LogError(string.Format(ResourceLookup.GetString(30052), (IsPart ? string.Format(ResourceLookup.GetString(30017), PartNumber, PartCount) : ""), LocalPath, context.SuffixedPath));
         return true;
     }
 }
@@ -218,12 +217,12 @@ public class ChunkReader : TransferBase
         // Do nothing
     }
 
-    public ChunkReader(StorageConnection owner,
+    public ChunkReader(StorageConnection connection,
                              long from,
                              int howMany,
                              byte[] buffer,
                              DownloadSession session)
-        : base(owner)
+        : base(connection)
     {
         this.from = from;
         this.count = howMany;
@@ -245,8 +244,7 @@ public class ChunkReader : TransferBase
 
     public override bool Do()
     {
-        bool ok = base.Do();
-        if (!ok)
+        if (!base.Do())
         {
             return false;
         }
@@ -260,7 +258,7 @@ public class ChunkReader : TransferBase
             // open a ranged GET from the position on; the session keeps its stream for the next sequential reads
             HttpWebRequest request = GetRequest(ResourceLookup.GetString(32500));
             request.AddRange(this.from);
-            this.session = DownloadSession.Open(ValidateResponse(request).GetResponseStream(), BufferSize);
+            this.session = DownloadSession.Open(ValidateResponse(request).GetResponseStream(), MaxBytesPerSecond);
         }
 
         this.bytesRead = 0;
@@ -289,11 +287,11 @@ public class PartRegistry
     private long remaining;
     private SortedDictionary<long, string> entries = new SortedDictionary<long, string>();
 
-    public PartRegistry(long bunchesNeeded)
+    public PartRegistry(long partCount)
     {
         lock (entries)
         {
-            remaining = bunchesNeeded;
+            remaining = partCount;
         }
     }
 
@@ -318,7 +316,7 @@ public class PartRegistry
         }
     }
 
-    public bool ContainsOffset(long partNumber)
+    public bool ContainsPart(long partNumber)
     {
         lock (entries)
         {
@@ -343,16 +341,16 @@ public class FileUploadJob : TransferTask
 {
     protected override void AssignStatus()
     {
-        Status = String.Format(ResourceLookup.GetString(29497), BucketName, context.SuffixedPath);
+        Status = String.Format(ResourceLookup.GetString(29497), LocalPath, context.SuffixedPath);
     }
 
-    public FileUploadJob(StorageConnection owner, String localPath)
-        : base(owner)
+    public FileUploadJob(StorageConnection connection, String localPath)
+        : base(connection)
     {
-        BucketName = localPath;
+        LocalPath = localPath;
         try
         {
-            this.BytesRemaining = new FileInfo(BucketName).Length;
+            this.TotalBytes = new FileInfo(LocalPath).Length;
         }
         catch (Exception ex)
         {
@@ -363,8 +361,7 @@ public class FileUploadJob : TransferTask
 
     public override bool Do()
     {
-        bool ok = base.Do();
-        if (!ok)
+        if (!base.Do())
         {
             return false;
         }
@@ -373,83 +370,83 @@ public class FileUploadJob : TransferTask
             return true;
         }
 
-        long bunchSize = PartSize;
+        long partSize = PartSize;
 
-        this.Offset = this.BytesRemaining / bunchSize;
-        if (this.BytesRemaining % bunchSize > 0)
+        this.PartCount = this.TotalBytes / partSize;
+        if (this.TotalBytes % partSize > 0)
         {
-            this.Offset++;
+            this.PartCount++;
         }
 
-        this.Owner = new PartRegistry(this.Offset);
+        this.Parts = new PartRegistry(this.PartCount);
         lock (Children)
             this.Children = new List<TransferTask>();
 
-        if (string.IsNullOrEmpty(RemoteName))
+        if (string.IsNullOrEmpty(UploadId))
         {
-            XmlStatusRequest cbo = new XmlStatusRequest(context);
-            cbo.Acl = Acl;
-            cbo.BucketName = BucketName;
-            if (!PageHandle.Execute(cbo))
+            XmlStatusRequest request = new XmlStatusRequest(context);
+            request.Acl = Acl;
+            request.LocalPath = LocalPath;
+            if (!PageHandle.Execute(request))
             {
-                ErrorCode = cbo.ErrorCode;
-                ErrorMessage = cbo.ErrorMessage;
+                ErrorCode = request.ErrorCode;
+                ErrorMessage = request.ErrorMessage;
                 return false;
             }
 
-            RemoteName = cbo.RemoteName;
-            aclsApplied = cbo.aclsApplied;
+            UploadId = request.UploadId;
+            aclsApplied = request.aclsApplied;
         }
         else
         {
-            EntryListFetcher cpo = new EntryListFetcher(context, RemoteName);
+            EntryListFetcher fetcher = new EntryListFetcher(context, UploadId);
             try
             {
-                if (!PageHandle.Execute(cpo))
+                if (!PageHandle.Execute(fetcher))
                 {
-                    if (MatchesRemoteSize(cpo.ErrorCode))
+                    if (MatchesRemoteSize(fetcher.ErrorCode))
                         return true;
 
-                    ErrorCode = cpo.ErrorCode;
-                    ErrorMessage = cpo.ErrorMessage;
+                    ErrorCode = fetcher.ErrorCode;
+                    ErrorMessage = fetcher.ErrorMessage;
                     return false;
                 }
             }
             catch (Exception ex)
             {
                 LogWarning(ex.ToString());
-                return MatchesRemoteSize(cpo.ErrorCode);
+                return MatchesRemoteSize(fetcher.ErrorCode);
             }
 
             ChildBytes = 0;
-            foreach (EntryListFetcher.ListEntry part in cpo.Completed)
+            foreach (EntryListFetcher.ListEntry part in fetcher.ListedParts)
             {
-                lock (this.Owner)
-                    this.Owner.TryAddEntry(this, part.Id, part.Name);
+                lock (this.Parts)
+                    this.Parts.TryAddEntry(this, part.PartNumber, part.ETag);
                 ChildBytes += part.Size;
             }
         }
 
-        for (int pageNumber = 1; pageNumber <= this.Offset; pageNumber++)
+        for (int pageNumber = 1; pageNumber <= this.PartCount; pageNumber++)
         {
             if (isStopped)
             {
                 break;
             }
 
-            if (this.Owner.ContainsOffset(pageNumber))
+            if (this.Parts.ContainsPart(pageNumber))
             {
                 continue;
             }
 
-            long pageStart = (pageNumber - 1) * bunchSize;
-            long pageFileLen = (pageNumber == this.Offset) ?
-                (this.BytesRemaining - (pageNumber - 1) * bunchSize) : bunchSize;
+            long pageStart = (pageNumber - 1) * partSize;
+            long pageFileLen = (pageNumber == this.PartCount) ?
+                (this.TotalBytes - (pageNumber - 1) * partSize) : partSize;
 
-            FilePartUpload tCurrentPage = new FilePartUpload(context, BucketName, pageStart, pageFileLen);
-            tCurrentPage.Size = pageNumber;
-            tCurrentPage.RemoteName = RemoteName;
-            tCurrentPage.Offset = this.Offset;
+            FilePartUpload tCurrentPage = new FilePartUpload(context, LocalPath, pageStart, pageFileLen);
+            tCurrentPage.PartNumber = pageNumber;
+            tCurrentPage.UploadId = UploadId;
+            tCurrentPage.PartCount = this.PartCount;
             ((StorageRequest)tCurrentPage).Completed += new StorageRequest.TaskHandler(OnChildFinished);
 
             CodeTable.Scheduler.Pending.Enqueue(tCurrentPage);
@@ -458,8 +455,8 @@ public class FileUploadJob : TransferTask
                 Children.Add(tCurrentPage);
         }
 
-        if (this.Owner.IsComplete)
-            return Reset();
+        if (this.Parts.IsComplete)
+            return CompleteUpload();
 
         return true;
     }
@@ -479,7 +476,7 @@ public class FileUploadJob : TransferTask
         if (!PageHandle.Execute(head))
             return false;
 
-        return head.BytesRemaining == BytesRemaining;
+        return head.TotalBytes == TotalBytes;
     }
 }
 
@@ -490,16 +487,15 @@ public class XmlStatusRequest : TransferTask
         Status = String.Format(ResourceLookup.GetString(29861), context.SuffixedPath);
     }
 
-    public XmlStatusRequest(StorageConnection owner)
-        : base(owner)
+    public XmlStatusRequest(StorageConnection connection)
+        : base(connection)
     {
         AssignStatus();
     }
 
     public override bool Do()
     {
-        bool ok = base.Do();
-        if (!ok)
+        if (!base.Do())
         {
             return false;
         }
@@ -511,9 +507,9 @@ public class XmlStatusRequest : TransferTask
         inheritParentAcls = true;
 
         AddQueryParameter(ResourceLookup.GetString(29825));
-        ResetState();
+        ApplyUploadHeaders();
         SetHeader(ResourceLookup.GetString(27673), MimeTypes.GetMimeType(context.Key));
-        ChunkSize(context.Key);
+        SetContentDisposition(context.Key);
 
         using (WebResponse response = ValidateResponse(GetRequest(ResourceLookup.GetString(29849))))
         {
@@ -525,7 +521,7 @@ public class XmlStatusRequest : TransferTask
                 XmlNode root = doc[ResourceLookup.GetString(29842)];
                 if (root != null)
                 {
-                    RemoteName = root[ResourceLookup.GetString(29812)].InnerText;
+                    UploadId = root[ResourceLookup.GetString(29812)].InnerText;
                 }
                 else
                 {

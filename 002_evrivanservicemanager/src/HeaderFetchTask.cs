@@ -16,13 +16,13 @@ public class HeaderFetchTask : StorageRequest {
         AssignStatus();
     }
 
-    public DateTime Completed {
+    public DateTime LastModified {
         get {
             return lastModified;
         }
     }
 
-    public FileTypeEntry[] Headers2 {
+    public FileTypeEntry[] ResponseHeaders {
         get {
             return headerEntries.ToArray();
         }
@@ -35,13 +35,13 @@ public class HeaderFetchTask : StorageRequest {
         if(this.isStopped == true)
             return true;
         
-        BytesRemaining = 0 - 1L;
+        TotalBytes = -1;
 
         lastModified = DateTime.MinValue;
 
         using(WebResponse response = this.ValidateResponse(GetRequest(ResourceLookup.GetString(18837))))
         {
-            BytesRemaining = response.ContentLength;
+            TotalBytes = response.ContentLength;
 
             if(response.Headers[ResourceLookup.GetString(28488)] != null)
                 this.lastModified = DateTime.Parse(response.Headers[ResourceLookup.GetString(28488)]);

@@ -5,11 +5,11 @@ using System.Net;
 public class HttpDownload : TransferBase {
 
     protected override void AssignStatus() {
-        Status = string.Format(ResourceLookup.GetString(29624), context.SuffixedPath, BucketName);
+        Status = string.Format(ResourceLookup.GetString(29624), context.SuffixedPath, LocalPath);
     }
 
     public HttpDownload(StorageConnection connection, string localFile) : base(connection) {
-        BucketName = localFile;
+        LocalPath = localFile;
         AssignStatus();
     }
 
@@ -29,7 +29,7 @@ public class HttpDownload : TransferBase {
             return false;
         }
 
-        string folder = PathUtil.GetParentDirectory(BucketName);
+        string folder = PathUtil.GetParentDirectory(LocalPath);
 
         if (!PathUtil.DirectoryExists(folder))
             PathUtil.EnsureDirectoryExists(folder);
@@ -38,8 +38,8 @@ public class HttpDownload : TransferBase {
         request.Timeout = -1;
 
         using (WebResponse response = ValidateResponse(request)) {
-            using (ByteSource source = new ByteSource(response.GetResponseStream(), BufferSize)) {
-                using (FileStream file = PathUtil.CreateWriteStream(BucketName)) {
+            using (ByteSource source = new ByteSource(response.GetResponseStream(), MaxBytesPerSecond)) {
+                using (FileStream file = PathUtil.CreateWriteStream(LocalPath)) {
                     file.SetLength(0);
                     CopyStreams(source, file);
                     file.Close();
@@ -56,13 +56,13 @@ public class HttpDownload : TransferBase {
     }
 
     private bool FetchSize() {
-        if (BytesRemaining > 0)
+        if (TotalBytes > 0)
             return true;
 
         HeaderFetchTask headers = new HeaderFetchTask(context);
 
-        if (PageHandle.Execute(headers) && headers.BytesRemaining >= 0) {
-            BytesRemaining = headers.BytesRemaining;
+        if (PageHandle.Execute(headers) && headers.TotalBytes >= 0) {
+            TotalBytes = headers.TotalBytes;
             return true;
         }
 
@@ -75,7 +75,7 @@ public class HttpDownload : TransferBase {
         bool result;
 
         try {
-            DirectoryInfo directory = new DirectoryInfo(BucketName);
+            DirectoryInfo directory = new DirectoryInfo(LocalPath);
 
             do {
                 if (directory.Exists && (directory.Attributes & FileAttributes.ReparsePoint) != 0)
@@ -84,10 +84,10 @@ public class HttpDownload : TransferBase {
                 directory = directory.Parent;
             } while (directory.Parent != null);
 
-            DriveInfo drive = new DriveInfo(BucketName.Substring(0, 1));
-            result = drive.AvailableFreeSpace > BytesRemaining;
+            DriveInfo drive = new DriveInfo(LocalPath.Substring(0, 1));
+            result = drive.AvailableFreeSpace > TotalBytes;
         } catch (Exception ex) {
-            LogWarning(string.Format(ResourceLookup.GetString(29534), BucketName, ex.ToString()));
+            LogWarning(string.Format(ResourceLookup.GetString(29534), LocalPath, ex.ToString()));
             result = true;
         }
 

@@ -12,7 +12,7 @@ public class ItemLookupTask : StorageRequest {
         AssignStatus();
     }
 
-    public S3Object Completed {
+    public S3Object FoundObject {
         get {
             return foundObject;
         }
@@ -34,9 +34,9 @@ public class ItemLookupTask : StorageRequest {
             return false;
         }
         
-        if(pager.Completed.Length > 0 && pager.Completed[0].Contents.Length > 0)
+        if(pager.Pages.Length > 0 && pager.Pages[0].Contents.Length > 0)
         {
-            this.foundObject = pager.Completed[0].Contents[0];
+            this.foundObject = pager.Pages[0].Contents[0];
         }
         else
         {

@@ -8,15 +8,15 @@ public class PageFetchTask : TransferTask {
     private long rangeEnd;
 
     protected override void AssignStatus() {
-        Status = string.Format(ResourceLookup.GetString(30210), this.Size, this.Offset, source.SuffixedPath, context.SuffixedPath);
+        Status = string.Format(ResourceLookup.GetString(30210), this.PartNumber, this.PartCount, source.SuffixedPath, context.SuffixedPath);
     }
 
     public PageFetchTask(StorageConnection connection, long rangeStart, long rangeEnd, long partIndex, long partCount, StorageConnection source) : base(connection) {
         this.source      = source;
         this.rangeStart  = rangeStart;
         this.rangeEnd    = rangeEnd;
-        this.Size        = partIndex;
-        this.Offset      = partCount;
+        this.PartNumber  = partIndex;
+        this.PartCount   = partCount;
 
         AssignStatus();
     }
@@ -28,10 +28,10 @@ public class PageFetchTask : TransferTask {
         if(this.isStopped == true)
             return true;
 
-        this.AddQueryParameterValue(ResourceLookup.GetString(29273), this.Size.ToString());
+        this.AddQueryParameterValue(ResourceLookup.GetString(29273), this.PartNumber.ToString());
 
         this.SetHeader(ResourceLookup.GetString(28395), string.Format(ResourceLookup.GetString(18943), this.rangeStart, this.rangeEnd));
-        this.AddEncodedQueryParameter(ResourceLookup.GetString(29228), RemoteName, context.Account.SupportedSignatureVersion == 1);
+        this.AddEncodedQueryParameter(ResourceLookup.GetString(29228), UploadId, context.Account.SupportedSignatureVersion == 1);
         this.SetHeader(ResourceLookup.GetString(28572), source.SuffixedPath);
 
         using(WebResponse response = this.ValidateResponse(GetRequest(ResourceLookup.GetString(28993))))
@@ -42,7 +42,7 @@ public class PageFetchTask : TransferTask {
 
                 document.Load(responseStream);
 
-                LocalPath = document[ResourceLookup.GetString(18929)][ResourceLookup.GetString(25030)].InnerText;
+                ETag = document[ResourceLookup.GetString(18929)][ResourceLookup.GetString(25030)].InnerText;
 
                 responseStream.Close();
                 responseStream.Dispose();
@@ -51,7 +51,7 @@ public class PageFetchTask : TransferTask {
             response.Close();
         }
 
-        this.LogError(string.Format(ResourceLookup.GetString(18880), this.Size, this.Offset, source.SuffixedPath, context.SuffixedPath));
+        this.LogError(string.Format(ResourceLookup.GetString(18880), this.PartNumber, this.PartCount, source.SuffixedPath, context.SuffixedPath));
 
         return true;
     }

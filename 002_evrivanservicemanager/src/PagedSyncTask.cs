@@ -29,7 +29,7 @@ public class PagedSyncTask : TransferTask {
     public PagedSyncTask(StorageConnection connection, StorageConnection source, long size, SortedDictionary<string, string> headers) : base(connection) {
         this.source = source;
         AssignStatus();
-        BytesRemaining = size;
+        TotalBytes = size;
         this.headers = headers;
     }
 
@@ -42,17 +42,17 @@ public class PagedSyncTask : TransferTask {
 
         long partSize = 1024 * 1024 * 512;
 
-        this.Offset  = BytesRemaining / partSize;
+        this.PartCount  = TotalBytes / partSize;
 
-        if(BytesRemaining % partSize > 0)
-            this.Offset++;
+        if(TotalBytes % partSize > 0)
+            this.PartCount++;
 
-        this.Owner = new PartRegistry(this.Offset);
+        this.Parts = new PartRegistry(this.PartCount);
 
         lock(this.Children)
             this.Children = new List<TransferTask>();
 
-        if(string.IsNullOrEmpty(RemoteName))
+        if(string.IsNullOrEmpty(UploadId))
         {
             XmlStatusRequest request = new XmlStatusRequest(context);
             
@@ -68,12 +68,12 @@ public class PagedSyncTask : TransferTask {
                 return false;
             }
 
-            RemoteName      = request.RemoteName;
+            UploadId        = request.UploadId;
             aclsApplied     = request.aclsApplied;
         }
         else
         {
-            EntryListFetcher fetcher = new EntryListFetcher(context, RemoteName);
+            EntryListFetcher fetcher = new EntryListFetcher(context, UploadId);
 
             if(PageHandle.Execute(fetcher) == false)
             {
@@ -82,37 +82,37 @@ public class PagedSyncTask : TransferTask {
                 return false;
             }
 
-            foreach(EntryListFetcher.ListEntry entry in fetcher.Completed)
-                lock(this.Owner)
-                    this.Owner.TryAddEntry(this, entry.Id, entry.Name);
+            foreach(EntryListFetcher.ListEntry entry in fetcher.ListedParts)
+                lock(this.Parts)
+                    this.Parts.TryAddEntry(this, entry.PartNumber, entry.ETag);
         }
 
-        for(int part = 1; part <= this.Offset; part++)
+        for(int part = 1; part <= this.PartCount; part++)
         {
             if (this.isStopped == true)
                 break;
             
-            if(this.Owner.ContainsOffset(part) == false)
+            if(this.Parts.ContainsPart(part) == false)
             {
                 long startByte       = (part - 1) * partSize;
-                long endByte         = part == this.Offset ? BytesRemaining : part * partSize;
+                long endByte         = part == this.PartCount ? TotalBytes : part * partSize;
 
                 endByte--;
                 
-                PageFetchTask task   = new PageFetchTask(context, startByte, endByte, part, this.Offset, source);
+                PageFetchTask task   = new PageFetchTask(context, startByte, endByte, part, this.PartCount, source);
             
-                task.RemoteName      = RemoteName;
+                task.UploadId        = UploadId;
 
                 ((StorageRequest)task).Completed += OnChildFinished;
 
-                this.GetPageHandle(this.Offset).Enqueue(task);
+                this.GetPageHandle(this.PartCount).Enqueue(task);
 
                 lock(this.Children)
                     this.Children.Add(task);
             }
         }
 
-        while(this.Owner.IsComplete == false && this.isStopped == false)
+        while(this.Parts.IsComplete == false && this.isStopped == false)
             Thread.Sleep(100);
         
         return true;

@@ -24,8 +24,8 @@ public class PutAttributesRequest : TransferTask {
         this.SetHeader(AmzMetadataDirectiveHeader, "REPLACE");
         this.SetHeader(ResourceLookup.GetString(27673), MimeTypes.GetMimeType(context.Key));
         inheritParentAcls = true;
-        ResetState();
-        ChunkSize(context.Key);
+        ApplyUploadHeaders();
+        SetContentDisposition(context.Key);
 
         foreach(FileTypeEntry attribute in attributes)
             this.AddHeaderPair(attribute);

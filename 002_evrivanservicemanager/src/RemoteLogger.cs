@@ -292,7 +292,7 @@ public class RemoteLogger : LoggerBase
             WriteMessage(ResourceLookup.GetString(17685), new XmlEnvelope(loader).ToXml());
             return;
         }
-        Snapshot[] snapshots = loader.Completed;
+        Snapshot[] snapshots = loader.Buckets;
         StringBuilder builder = new StringBuilder();
         foreach (Snapshot snapshot in snapshots)
         {
@@ -307,7 +307,7 @@ public class RemoteLogger : LoggerBase
             WriteMessage(ResourceLookup.GetString(17638), new XmlEnvelope(check).ToXml());
             return;
         }
-        WriteMessage(ResourceLookup.GetString(17638), new XmlEnvelope(check.Completed.ToString()).ToXml());
+        WriteMessage(ResourceLookup.GetString(17638), new XmlEnvelope(check.IsAvailable.ToString()).ToXml());
     }
     public static void SendBucketCreated(ConnectivityCheck check)
     {

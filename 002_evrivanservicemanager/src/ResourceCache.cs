@@ -541,7 +541,7 @@ public class CacheFile
 			return -1;
 		}
 	}
-	public string RemoteName = null;
+	public string UploadId = null;
 	public bool DoNotRetryRead = false;
 	public object SyncRoot = new object();
 	public void DeleteFile()

@@ -8,7 +8,7 @@ public abstract class TransferBase : StorageRequest {
 
     #region VARIABLES
 
-    public string LocalPath;
+    public string ETag;
 
     #endregion
 
@@ -17,7 +17,7 @@ public abstract class TransferBase : StorageRequest {
 
     #region FUNCTIONS
 
-    protected int BufferSize { get { return global::AppConfig.Current.OverridePackageSize ? global::AppConfig.Current.PackageSize * 1024 : 0; } }
+    protected int MaxBytesPerSecond { get { return global::AppConfig.Current.OverridePackageSize ? global::AppConfig.Current.PackageSize * 1024 : 0; } }
 
     #region TIMERS
 
@@ -44,7 +44,7 @@ public abstract class TransferBase : StorageRequest {
     }
 
     protected void UpdateSpeed() {
-        BytesDone = BytesTotal / SampleCount;
+        BytesPerSecond = BytesTransferred / SampleCount;
         SampleCount++;
     }
 
@@ -52,8 +52,8 @@ public abstract class TransferBase : StorageRequest {
 
     protected void ResetState() {
         SampleCount = 1;
-        BytesTotal = 0;
-        BytesDone = 0;
+        BytesTransferred = 0;
+        BytesPerSecond = 0;
     }
 
     protected void CopyStreams(Stream source, Stream target) {
@@ -64,35 +64,35 @@ public abstract class TransferBase : StorageRequest {
 
         ProgressTimer.Enabled = true;
 
-        int b;
+        int read;
         byte[] buffer = new byte[chunk + 1];
-        int tmp = Environment.TickCount;
+        int lastThrottleTick = Environment.TickCount;
 
         do {
-            if (Environment.TickCount - tmp > 2000) {
+            if (Environment.TickCount - lastThrottleTick > 2000) {
                 //set download throttling if applicable
                 if (source is ByteSource)
-                    ((ByteSource)source).MaxBPS = BufferSize;
+                    ((ByteSource)source).MaxBPS = MaxBytesPerSecond;
                 if (target is ByteSource)
-                    ((ByteSource)target).MaxBPS = BufferSize;
+                    ((ByteSource)target).MaxBPS = MaxBytesPerSecond;
 
-                tmp = Environment.TickCount;
+                lastThrottleTick = Environment.TickCount;
             }
-            b = source.Read(buffer, 0, chunk);
-            target.Write(buffer, 0, b);
+            read = source.Read(buffer, 0, chunk);
+            target.Write(buffer, 0, read);
 
-            BytesTotal += b;
+            BytesTransferred += read;
 
-            if (BytesTotal >= BytesRemaining)
+            if (BytesTransferred >= TotalBytes)
                 break;
-            if (b < 1)
+            if (read < 1)
                 throw new OperationException();
         } while (!this.isStopped);
 
         ResetState();
         ProgressTimer.Enabled = false;
 
-        BytesTotal = BytesRemaining; //incase of overcalcuation or inequal byte results
+        BytesTransferred = TotalBytes; //incase of overcalcuation or inequal byte results
     }
 
     #pragma warning disable 612, 618
@@ -138,7 +138,7 @@ public abstract class TransferBase : StorageRequest {
                     totalRead += read;
 
                     //Speed Calculations
-                    BytesTotal += read;
+                    BytesTransferred += read;
 
                     //running buffer sum
                     if (totalRead < fileSize)
@@ -192,7 +192,7 @@ public abstract class TransferBase : StorageRequest {
                     totalRead += read;
 
                     //Speed Calculations
-                    BytesTotal += read;
+                    BytesTransferred += read;
 
                     //running buffer sum
                     if (totalRead < fileSize)

@@ -5,12 +5,12 @@ using System.Text;
 public abstract class TransferTask : TransferBase {
 
     #region VARIABLES
-    protected bool IsCancelled;
+    protected bool IsHashing;
     public long ChildBytes;
-    public string RemoteName;
-    public long Size;
-    public long Offset;
-    protected PartRegistry Owner;
+    public string UploadId;
+    public long PartNumber;
+    public long PartCount;
+    protected PartRegistry Parts;
     protected List<TransferTask> Children = new List<TransferTask>();
     #endregion
 
@@ -25,7 +25,7 @@ public abstract class TransferTask : TransferBase {
 
     #region FUNCTIONS
 
-    protected void ChunkSize(string path) {
+    protected void SetContentDisposition(string path) {
         string extension = PathUtil.GetFileExtension(path);
 
         if (!extension.Equals(ResourceLookup.GetString(28720), StringComparison.InvariantCultureIgnoreCase)
@@ -42,7 +42,7 @@ public abstract class TransferTask : TransferBase {
         SetHeader(ResourceLookup.GetString(27797), string.Format(ResourceLookup.GetString(29682), UrlBuilder.UrlEncode(fileName)));
     }
 
-    protected new void ResetState() {
+    protected void ApplyUploadHeaders() {
         try {
             if (context.Extras != null && context.Extras as S3Options != null) {
                 S3Options options = context.Extras as S3Options;
@@ -75,7 +75,7 @@ public abstract class TransferTask : TransferBase {
 
     public long PartSize {
         get {
-            long parts = BytesRemaining / global::AppConfig.Current.PartSize;
+            long parts = TotalBytes / global::AppConfig.Current.PartSize;
 
             if (parts < 10000)
                 return global::AppConfig.Current.PartSize;
@@ -84,8 +84,8 @@ public abstract class TransferTask : TransferBase {
         }
     }
 
-    public bool IsComplete {
-        get { return !string.IsNullOrEmpty(RemoteName) && Size > 0; }
+    public bool IsPart {
+        get { return !string.IsNullOrEmpty(UploadId) && PartNumber > 0; }
     }
 
     public TransferTask[] ChildrenSnapshot {
@@ -97,27 +97,27 @@ public abstract class TransferTask : TransferBase {
     }
 
     protected void OnChildFinished(StorageRequest request) {
-        if (request.State != 5)
+        if (request.State != JobStatus.Done)
             return;
 
-        request.BytesTotal = 0;
-        ChildBytes += request.BytesRemaining;
+        request.BytesTransferred = 0;
+        ChildBytes += request.TotalBytes;
 
         TransferTask child = request as TransferTask;
 
-        lock (Owner) {
-            Owner.TryAddEntry(this, child.Size, child.LocalPath);
+        lock (Parts) {
+            Parts.TryAddEntry(this, child.PartNumber, child.ETag);
 
-            if (!Owner.IsComplete)
+            if (!Parts.IsComplete)
                 return;
         }
 
-        Reset();
+        CompleteUpload();
     }
 
-    protected bool Reset() {
-        ConfigUploader uploader = new ConfigUploader(context, RemoteName, Owner.Entries);
-        ((StorageRequest)uploader).Acl = ((StorageRequest)this).Acl;
+    protected bool CompleteUpload() {
+        ConfigUploader uploader = new ConfigUploader(context, UploadId, Parts.Entries);
+        uploader.Acl = Acl;
         uploader.inheritParentAcls = true;
         uploader.parentAclsObtained = false;
         uploader.aclsApplied = aclsApplied;
@@ -128,7 +128,7 @@ public abstract class TransferTask : TransferBase {
             return false;
         }
 
-        State = 5;
+        State = JobStatus.Done;
 
         if (Completed != null)
             Completed(this);
@@ -138,12 +138,12 @@ public abstract class TransferTask : TransferBase {
 
     public override void Stop() {
         base.Stop();
-        BytesDone = 0;
+        BytesPerSecond = 0;
 
         lock (Children) {
             foreach (TransferTask child in Children) {
                 child.Stop();
-                child.BytesDone = 0;
+                child.BytesPerSecond = 0;
             }
         }
     }

@@ -94,7 +94,7 @@ public class WebDavFileSystem : FileSystemBase
             return _dir_listing;
         }
 
-        foreach (Snapshot bucket in loader.Completed)
+        foreach (Snapshot bucket in loader.Buckets)
         {
             CacheEntry entry = new CacheEntry(bucket.Name, 16u, true);
             entry.Flags = 16u;
@@ -122,13 +122,13 @@ public class WebDavFileSystem : FileSystemBase
             return _dir_listing;
         }
 
-        if (pager.Completed.Length <= 0)
+        if (pager.Pages.Length <= 0)
         {
             FileLogger.Instance.Warn(ResourceLookup.GetString(9405));
             return _dir_listing;
         }
 
-        foreach (BucketListing listing in pager.Completed)
+        foreach (BucketListing listing in pager.Pages)
         {
             S3Object[] objects = listing.Contents;
             for (int i = 0; i < objects.Length; ++i)
@@ -179,8 +179,8 @@ public class WebDavFileSystem : FileSystemBase
             if (_path.IsKeyMissing)
                 return new CacheEntry(_path.Name, 16u, true);
 
-            CacheEntry info = new CacheEntry(_path.Key, 128u, headers.Completed, headers.BytesRemaining);
-            write_to_info(headers.Headers2, ref info);
+            CacheEntry info = new CacheEntry(_path.Key, 128u, headers.LastModified, headers.TotalBytes);
+            write_to_info(headers.ResponseHeaders, ref info);
             return info;
         }
 
@@ -188,10 +188,10 @@ public class WebDavFileSystem : FileSystemBase
         if (false == PageHandle.Execute(pager))
             return null;
 
-        if (pager.Completed.Length <= 0 || pager.Completed[0].Contents.Length <= 0)
+        if (pager.Pages.Length <= 0 || pager.Pages[0].Contents.Length <= 0)
             return null;
 
-        S3Object[] objects = pager.Completed[0].Contents;
+        S3Object[] objects = pager.Pages[0].Contents;
         for (int i = 0; i < objects.Length; ++i)
         {
             S3Object item = objects[i];
@@ -205,7 +205,7 @@ public class WebDavFileSystem : FileSystemBase
 
         for (int i = 0; i < objects.Length; ++i)
         {
-            string name = objects[i].RemovePrefix(pager.Completed[0].Prefix);
+            string name = objects[i].RemovePrefix(pager.Pages[0].Prefix);
             if (false == string.IsNullOrEmpty(name))
                 return new CacheEntry(_path.Key, 16u, true);
         }
@@ -225,7 +225,7 @@ public class WebDavFileSystem : FileSystemBase
         if (false == PageHandle.Execute(headers))
             return false;
 
-        write_to_info(headers.Headers2, ref _info);
+        write_to_info(headers.ResponseHeaders, ref _info);
 
         _info.AttributesLoaded = true;
 
@@ -387,13 +387,13 @@ public class WebDavFileSystem : FileSystemBase
             return false;
         }
 
-        if (pager.Completed.Length <= 0)
+        if (pager.Pages.Length <= 0)
         {
             FileLogger.Instance.Warn(ResourceLookup.GetString(9310));
             return false;
         }
 
-        foreach (BucketListing listing in pager.Completed)
+        foreach (BucketListing listing in pager.Pages)
         {
             StorageConnection source = new StorageConnection(_old);
             StorageConnection destination = new StorageConnection(_new);
@@ -434,10 +434,10 @@ public class WebDavFileSystem : FileSystemBase
             return false; // i.e. directory not empty.
         }
 
-        bool notEmpty = pager.Completed.Length > 0 && pager.Completed[0].Contents.Length > 1;
+        bool notEmpty = pager.Pages.Length > 0 && pager.Pages[0].Contents.Length > 1;
 
-        if (false == notEmpty && pager.Completed.Length > 0 && 1 == pager.Completed[0].Contents.Length)
-            notEmpty = pager.Completed[0].Contents[0].Key != _path.Key;
+        if (false == notEmpty && pager.Pages.Length > 0 && 1 == pager.Pages[0].Contents.Length)
+            notEmpty = pager.Pages[0].Contents[0].Key != _path.Key;
 
         return !notEmpty;
     }
