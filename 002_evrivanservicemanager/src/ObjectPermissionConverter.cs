@@ -2,9 +2,9 @@ using System.Text;
 
 public static class ObjectPermissionConverter
 {
-    public static string ToObjectPermissionName(int access)
+    public static string ToStorageClassName(int storageClass)
     {
-        switch (access)
+        switch (storageClass)
         {
             case 0:
                 return ResourceLookup.GetString(27681);
@@ -22,21 +22,21 @@ public static class ObjectPermissionConverter
         return ResourceLookup.GetString(11816);
     }
 
-    public static int ParseObjectPermission(string access)
+    public static int ParseStorageClass(string storageClass)
     {
-        if (access != null)
+        if (storageClass != null)
         {
-            if (access == ResourceLookup.GetString(27681))
+            if (storageClass == ResourceLookup.GetString(27681))
                 return 0;
-            if (access == ResourceLookup.GetString(27702))
+            if (storageClass == ResourceLookup.GetString(27702))
                 return 1;
-            if (access == ResourceLookup.GetString(27658))
+            if (storageClass == ResourceLookup.GetString(27658))
                 return 2;
-            if (access == ResourceLookup.GetString(11881))
+            if (storageClass == ResourceLookup.GetString(11881))
                 return 3;
         }
 
-        FileLogger.Instance.Warn("Unhandled Access type " + access);
+        FileLogger.Instance.Warn("Unhandled Access type " + storageClass);
         return 4;
     }
 }

@@ -9,7 +9,7 @@ public class S3Object
     public string ETag;
     public long Size;
     public Grantee Owner;
-    public int Permission;
+    public int StorageClass;
     public DateTime LastModified = DateTime.MinValue;
 
     public S3Object(string key)
@@ -44,10 +44,10 @@ public class S3Object
                 result.Size = System.Convert.ToInt64(size.InnerText);
         }
 
-        XmlNode access = item["cachedaccess"]; 
-        if (access != null)
+        XmlNode storageClass = item["cachedaccess"]; 
+        if (storageClass != null)
         {
-            result.Permission = ObjectPermissionConverter.ParseObjectPermission(access.InnerText);
+            result.StorageClass = ObjectPermissionConverter.ParseStorageClass(storageClass.InnerText);
         }
 
         XmlNode owner = item["Owner"];
@@ -69,7 +69,7 @@ public class S3Object
         json.Append("{");
         json.AppendFormat(@"""prefix"":""{0}"", ", Key.Replace("\\", "\\\\").Replace("\"", "\\\""));
         json.AppendFormat(@"""size"":""{0}"", ", Size.ToString());
-        json.AppendFormat(@"""cachedaccess"":""{0}""", ObjectPermissionConverter.ToObjectPermissionName(Permission));
+        json.AppendFormat(@"""cachedaccess"":""{0}""", ObjectPermissionConverter.ToStorageClassName(StorageClass));
         json.Append("}");
         return json.ToString();
     }
@@ -85,7 +85,7 @@ public class S3Object
         XmlNode root = document.DocumentElement;
         S3Object result = new S3Object(root[ResourceLookup.GetString(8638)].InnerText);
         result.Size = long.Parse(root[ResourceLookup.GetString(8608)].InnerText);
-        result.Permission = ObjectPermissionConverter.ParseObjectPermission(root[ResourceLookup.GetString(8636)].InnerText);
+        result.StorageClass = ObjectPermissionConverter.ParseStorageClass(root[ResourceLookup.GetString(8636)].InnerText);
         return result;
     }
 
@@ -133,7 +133,7 @@ public class S3Object
             return false;
         if ((object)Owner != (object)other.Owner)
             return false;
-        return Permission == other.Permission;
+        return StorageClass == other.StorageClass;
     }
 
     public override int GetHashCode()
@@ -147,7 +147,7 @@ public class S3Object
         hashCode += Size.GetHashCode();
         if (Owner != null)
             hashCode += Owner.GetHashCode();
-        hashCode += Permission.GetHashCode();
+        hashCode += StorageClass.GetHashCode();
         return hashCode;
     }
 
@@ -166,7 +166,7 @@ public class S3Object
 
     public override string ToString()
     {
-        return string.Format(ResourceLookup.GetString(8635), Key, LastModified, ETag, Size, ObjectPermissionConverter.ToObjectPermissionName(Permission));
+        return string.Format(ResourceLookup.GetString(8635), Key, LastModified, ETag, Size, ObjectPermissionConverter.ToStorageClassName(StorageClass));
     }
 
     public bool HasSameKey(S3Object other)

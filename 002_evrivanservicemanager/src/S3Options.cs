@@ -29,7 +29,7 @@ public class S3Options : OptionsBase
         s.AppendFormat("         <EnableChunkedUpload>{0}</EnableChunkedUpload>\n",
             ServerSideEncryption.ToString());
         s.AppendFormat("         <MaxThreads>{0}</MaxThreads>\n",
-            ObjectPermissionConverter.ToObjectPermissionName(StorageClass));
+            ObjectPermissionConverter.ToStorageClassName(StorageClass));
         s.AppendFormat("         <UseReducedRedundancyStorage>{0}</UseReducedRedundancyStorage>\n",
             Accelerate.ToString());
         if (Profile != null)
@@ -44,7 +44,7 @@ public class S3Options : OptionsBase
         if (node["EnableChunkedUpload"] != null)
             result.ServerSideEncryption = Boolean.Parse(node["EnableChunkedUpload"].InnerText);
         if (node["MaxThreads"] != null)
-            result.StorageClass = ObjectPermissionConverter.ParseObjectPermission(node["MaxThreads"].InnerText);
+            result.StorageClass = ObjectPermissionConverter.ParseStorageClass(node["MaxThreads"].InnerText);
         if (node["UseReducedRedundancyStorage"] != null)
             result.Accelerate = Boolean.Parse(node["UseReducedRedundancyStorage"].InnerText);
         if (node["RegionEndpointCode"] != null)

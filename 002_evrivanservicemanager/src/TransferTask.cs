@@ -48,7 +48,7 @@ public abstract class TransferTask : TransferBase {
                 S3Options options = context.Extras as S3Options;
 
                 if (options.StorageClass != 0)
-                    SetHeader(ResourceLookup.GetString(27733), ObjectPermissionConverter.ToObjectPermissionName(options.StorageClass));
+                    SetHeader(ResourceLookup.GetString(27733), ObjectPermissionConverter.ToStorageClassName(options.StorageClass));
 
                 if (options.ServerSideEncryption)
                     SetHeader(ResourceLookup.GetString(28650), ResourceLookup.GetString(28623));
