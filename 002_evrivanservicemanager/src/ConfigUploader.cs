@@ -9,11 +9,11 @@ public class ConfigUploader : TransferTask {
         Status = string.Format(ResourceLookup.GetString(30694), context.Name, context.Key);
     }
 
-    private SortedDictionary<long, string> parts;
+    private SortedDictionary<long, string> partETags;
 
-    public ConfigUploader(StorageConnection connection, string uploadId, SortedDictionary<long, string> parts) : base(connection) {
+    public ConfigUploader(StorageConnection connection, string uploadId, SortedDictionary<long, string> partETags) : base(connection) {
         UploadId = uploadId;
-        this.parts = parts;
+        this.partETags = partETags;
     }
 
     public override bool Do() {
@@ -76,8 +76,8 @@ public class ConfigUploader : TransferTask {
         StringBuilder sb = new StringBuilder();
 
         sb.Append(ResourceLookup.GetString(30561));
-        foreach(int part in parts.Keys)
-            sb.AppendFormat(ResourceLookup.GetString(30535), part, parts[part]);
+        foreach(int part in partETags.Keys)
+            sb.AppendFormat(ResourceLookup.GetString(30535), part, partETags[part]);
         sb.Append(ResourceLookup.GetString(30477));
 
         return sb.ToString();
