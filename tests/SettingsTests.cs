@@ -3,6 +3,8 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using Xunit;
 
+// Compares AppConfig.Current field by field, so it runs where no other test changes the settings meanwhile.
+[Collection("service")]
 public class SettingsTests
 {
     [Fact]
